@@ -1,0 +1,6 @@
+namespace Selmelia.Modules
+{
+    public static partial class ImageProcessor
+    {
+    }
+}
