@@ -235,7 +235,7 @@ public static class AnimatedPopupBackground
         /// </summary>
         private async Task ShowWebBackgroundAsync(string themeKey)
         {
-            var themeHtml = AnimatedThemeWebContent.BuildThemeHtml(themeKey, radiusPx: GetInnerWebCornerRadius());
+            var themeHtml = AnimatedThemeWebContent.BuildThemeHtml(themeKey, cornerRadius: GetInnerWebCornerRadius());
             // No HTML for this key means there is nothing to show, so the solid surface is used.
             if (string.IsNullOrWhiteSpace(themeHtml))
             {
@@ -681,7 +681,7 @@ public static class AnimatedPopupBackground
 
             try
             {
-                _ = webView.CoreWebView2?.ExecuteScriptAsync(AnimatedThemeWebContent.BuildVisibilityScript(visible: false));
+                _ = webView.CoreWebView2?.ExecuteScriptAsync(AnimatedThemeWebContent.BuildVisibilityScript(hidden: false));
             }
             catch
             {
@@ -760,7 +760,7 @@ public static class AnimatedPopupBackground
             {
                 try
                 {
-                    _ = webView.CoreWebView2.ExecuteScriptAsync(AnimatedThemeWebContent.BuildVisibilityScript(visible: true));
+                    _ = webView.CoreWebView2.ExecuteScriptAsync(AnimatedThemeWebContent.BuildVisibilityScript(hidden: true));
                 }
                 catch
                 {

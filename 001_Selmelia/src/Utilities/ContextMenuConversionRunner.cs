@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Selmelia.CLI;
 using Selmelia.Modules;
-using Selmelia.Networking;
 
 namespace Selmelia.Utilities
 {

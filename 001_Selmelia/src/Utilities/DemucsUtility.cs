@@ -687,14 +687,16 @@ namespace Selmelia.Utilities
         {
             try
             {
-                using var reader = new AudioFileReader(wavPath);
+                // The input is always a WAV file here (other formats are converted first), so
+                // the NAudio.Core reader serves.
+                using var reader = new WaveFileReader(wavPath);
                 var waveFormat = reader.WaveFormat;
 
                 // Demucs requires 44100 Hz stereo float32 input.
                 // Resample & ensure mono/stereo matches SampleRate and 2 channels.
                 ISampleProvider sampleProvider;
                 // Resampling is applied only when the rate or channel count differs.
-                // AudioFileReader already yields float samples.
+                // ToSampleProvider yields float samples.
                 if (waveFormat.SampleRate != SampleRate || waveFormat.Channels != 2)
                 {
                     var outputFormat = WaveFormat.CreateIeeeFloatWaveFormat(SampleRate, 2);
@@ -706,7 +708,7 @@ namespace Selmelia.Utilities
                 }
                 else
                 {
-                    sampleProvider = reader;
+                    sampleProvider = reader.ToSampleProvider();
                 }
 
                 var samples = new List<float>();
@@ -759,7 +761,7 @@ namespace Selmelia.Utilities
 
         private static IEnumerable<string> EnumerateDemucsDirectories()
         {
-            var settings = Modules.UserSettings.LoadSettings();
+            var settings = UserSettings.LoadSettings();
             if (!string.IsNullOrEmpty(settings?.CustomModuleInstallPath))
             {
                 // Each root is checked in a "models" subfolder first, then directly.

@@ -4,6 +4,47 @@ using System.IO;
 
 namespace Selmelia.Utilities
 {
+    /// <summary>
+    /// One diagnostic report: what it is about, its metadata, the files it covers and, for retry
+    /// reports, the retry summary. The fingerprint identifies duplicates in the local queue.
+    /// </summary>
+    public sealed class DiagnosticEnvelope
+    {
+        public string Id { get; set; } = Guid.NewGuid().ToString("N");
+
+        public DateTime CreatedAtUtc { get; set; } = DateTime.UtcNow;
+
+        public string Kind { get; set; } = string.Empty;
+
+        public string Title { get; set; } = string.Empty;
+
+        public string Subject { get; set; } = string.Empty;
+
+        public string Summary { get; set; } = string.Empty;
+
+        public string Details { get; set; } = string.Empty;
+
+        public string Fingerprint { get; set; } = string.Empty;
+
+        public Dictionary<string, string> Metadata { get; set; } = new Dictionary<string, string>();
+
+        public List<DiagnosticFileRecord> Files { get; set; } = new List<DiagnosticFileRecord>();
+
+        public RetryDiagnosticRecord? Retry { get; set; }
+    }
+
+    /// <summary>
+    /// Original files chosen to go with a report, the ones left out, and a note for the user.
+    /// </summary>
+    public sealed class DiagnosticAttachmentSelection
+    {
+        public List<string> Attachments { get; } = new List<string>();
+
+        public List<string> OmittedPaths { get; } = new List<string>();
+
+        public string StatusMessage { get; set; } = string.Empty;
+    }
+
     public sealed class DiagnosticFileRecord
     {
         public string FileName { get; set; } = string.Empty;

@@ -580,7 +580,7 @@ namespace Selmelia.Utilities
 
             // Use effective module root (writable)
             var settings = UserSettings.LoadSettings();
-            string destFolder = ResourcePathResolver.GetEffectiveModuleRoot(settings, writable: true);
+            string destFolder = ResourcePathResolver.GetEffectiveModuleRoot(settings, createIfMissing: true);
 
             // If a bundled archive is available, use it and skip download entirely
             string? bundledArchive = GetBundledArchivePath(module);
@@ -1389,7 +1389,7 @@ namespace Selmelia.Utilities
                     OnModuleStateChanged(ModuleManager.ModuleType.RemoveBackground, state));
 
                 var settings = UserSettings.LoadSettings();
-                string destFolder = ResourcePathResolver.GetEffectiveModuleRoot(settings, writable: true);
+                string destFolder = ResourcePathResolver.GetEffectiveModuleRoot(settings, createIfMissing: true);
                 
                 // RemoveBackground specific path
                 destFolder = Path.Combine(destFolder, "models", "nobackground");

@@ -495,3 +495,60 @@ internal static class FeatureAccessPolicy
         return false;
     }
 }
+
+/// <summary>
+/// The licence-gated features; each has one entry in FeatureAccessPolicy's table.
+/// </summary>
+public enum SelmeliaFeature
+{
+    BatchConversion,
+    CliLicenseActivation,
+    UpscaleFast,
+    UpscaleQuality,
+    RemoveBackground,
+    Ocr,
+    VideoAi,
+    /// <summary>
+    /// The video tab's AI enhancement (upscaling, frame interpolation) is the VideoAi feature
+    /// under the name that tab uses.
+    /// </summary>
+    VideoAiEnhancement = VideoAi,
+    StemSplitting,
+    ImageColorOptimization,
+    ImageEdgeRefinement,
+    ImageHdr,
+    ImageTransparency,
+    VideoHighResolution,
+    VideoAdvancedCodecs,
+    VideoProCodecs,
+    VideoFilters,
+    VideoAdvancedEncoding,
+    AudioDsp,
+    AudioAdvancedEncoders,
+    DocumentOcr,
+    DocumentSplit,
+    DocumentSecurity,
+    DocumentAccessibility,
+    ArchiveAdvancedCompression,
+    ArchiveEncryption,
+    ArchiveVolumeSplit
+}
+
+/// <summary>
+/// The tier one feature needs (0 Free, 1 Basic, 2 Pro). The keys are English source text and
+/// are translated when read.
+/// </summary>
+public sealed class FeatureRequirement
+{
+    public SelmeliaFeature Feature { get; init; }
+
+    public int RequiredLevel { get; init; }
+
+    public string DisplayNameKey { get; init; } = string.Empty;
+
+    public string ReasonKey { get; init; } = string.Empty;
+
+    public string DisplayName => LocalizationManager.Instance.Translate(DisplayNameKey);
+
+    public string Reason => LocalizationManager.Instance.Translate(ReasonKey);
+}

@@ -9,6 +9,13 @@ namespace Selmelia.Utilities
     {
         private static Func<string>? _tierAccessor;
 
+        /// <summary>方案等級數字，與 GetLevel 相同</summary>
+        public static class Levels
+        {
+            public const int Basic = 1;
+            public const int Pro = 2;
+        }
+
         /// <summary>
         /// 初始化守衛 — 傳入方案等級取得委派
         /// </summary>

@@ -587,4 +587,42 @@ namespace Selmelia.Utilities
             }
         }
     }
+
+    public enum ModuleAvailabilityState
+    {
+        Ready,
+        Bundled,
+        Downloadable,
+        Missing
+    }
+
+    public enum ModuleInstallStage
+    {
+        Checking,
+        Downloading,
+        Extracting,
+        Finalizing,
+        Completed
+    }
+
+    public sealed class ModuleInstallProgress
+    {
+        public ModuleManager.ModuleType Module { get; set; }
+        public ModuleInstallStage Stage { get; set; }
+        public int Percent { get; set; }
+        public string Message { get; set; } = string.Empty;
+        public long BytesDownloaded { get; set; }
+        public long TotalBytes { get; set; }
+        public double BytesPerSecond { get; set; }
+    }
+
+    public sealed class ModuleInstallResult
+    {
+        public bool Success { get; set; }
+        public ModuleManager.ModuleType Module { get; set; }
+        public ModuleAvailabilityState Availability { get; set; }
+        public bool Installed { get; set; }
+        public string? InstallPath { get; set; }
+        public string? ErrorMessage { get; set; }
+    }
 }

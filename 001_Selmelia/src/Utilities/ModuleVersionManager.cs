@@ -637,4 +637,12 @@ namespace Selmelia.Utilities
             public string? Type { get; set; }
         }
     }
+
+    public enum ModuleUpdateStatus
+    {
+        NotApplicable,
+        VersionUnknown,
+        UpdateAvailable,
+        UpToDate
+    }
 }

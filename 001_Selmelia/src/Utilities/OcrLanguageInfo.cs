@@ -18,4 +18,40 @@ namespace Selmelia.Utilities
 
         public string ApproxSize { get; set; }
     }
+
+    /// <summary>
+    /// Text detection model generation. PPOCRv5 is the V5 model under its full name.
+    /// </summary>
+    public enum OcrDetectionVersion
+    {
+        V3,
+        V5,
+        PPOCRv5 = V5
+    }
+
+    /// <summary>
+    /// Recognition model groups; each group has its own recognition model and dictionary.
+    /// </summary>
+    public enum OcrLanguageGroup
+    {
+        English,
+        Latin,
+        Chinese,
+        ChineseTraditional,
+        Japanese,
+        Korean,
+        Cyrillic,
+        Arabic,
+        Devanagari,
+        Thai,
+        Greek
+    }
+
+    /// <summary>
+    /// Legacy model tier; the models are managed per language group, so only Lite remains.
+    /// </summary>
+    public enum OCRModelTier
+    {
+        Lite
+    }
 }

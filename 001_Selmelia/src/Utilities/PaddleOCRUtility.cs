@@ -126,7 +126,7 @@ namespace Selmelia.Utilities
         /// Get list of available languages for OCR.
         /// </summary>
         /// <returns>List of (code, name, size) tuples.</returns>
-        public static List<(string Code, string Name, string Size)> GetAvailableLanguages()
+        public static List<(string Code, string DisplayName, string Size)> GetAvailableLanguages()
         {
             var languages = new List<(string, string, string)>();
             var manager = OcrModelManager.Instance;

@@ -144,6 +144,25 @@ namespace Selmelia.Utilities
                 : Math.Max(workArea.Top, Math.Min(top, maxTop));
         }
 
+        /// <summary>
+        /// Work area of the monitor the owner (or the window itself) is on, in DIPs; the primary
+        /// work area while no window handle exists yet.
+        /// </summary>
+        private static Rect GetOwnerWorkAreaDip(Window window)
+        {
+            var reference = window.Owner ?? window;
+            var handle = new System.Windows.Interop.WindowInteropHelper(reference).Handle;
+            if (handle == IntPtr.Zero)
+            {
+                return SystemParameters.WorkArea;
+            }
+
+            var area = System.Windows.Forms.Screen.FromHandle(handle).WorkingArea;
+            var dpi = VisualTreeHelper.GetDpi(reference);
+            return new Rect(area.Left / dpi.DpiScaleX, area.Top / dpi.DpiScaleY,
+                            area.Width / dpi.DpiScaleX, area.Height / dpi.DpiScaleY);
+        }
+
         private static double GetScale()
         {
             try

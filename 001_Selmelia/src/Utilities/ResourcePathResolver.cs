@@ -43,9 +43,9 @@ namespace Selmelia.Utilities
             return candidate;
         }
 
-        public static string GetFallbackUserResourceRoot(bool ensureExists = true)
+        public static string GetFallbackUserResourceRoot(bool createIfMissing = true)
         {
-            if (ensureExists)
+            if (createIfMissing)
             {
                 return FallbackUserResourceRoot.Value;
             }
@@ -54,7 +54,7 @@ namespace Selmelia.Utilities
             return Path.Combine(localAppData, "Selmelia", "Resources");
         }
 
-        public static string GetEffectiveModuleRoot(bool ensureExists = true)
+        public static string GetEffectiveModuleRoot(bool createIfMissing = true)
         {
             SettingsData settings = null;
             try
@@ -66,18 +66,18 @@ namespace Selmelia.Utilities
                 // If settings cannot be loaded, fall back to app dir / local app data roots.
             }
 
-            return GetEffectiveModuleRoot(settings, ensureExists);
+            return GetEffectiveModuleRoot(settings, createIfMissing);
         }
 
-        public static string GetEffectiveModuleRoot(SettingsData settings, bool ensureExists = true)
+        public static string GetEffectiveModuleRoot(SettingsData settings, bool createIfMissing = true)
         {
             // 1) Explicit user-selected module location wins if writable.
             if (!string.IsNullOrWhiteSpace(settings?.CustomModuleInstallPath))
             {
                 string explicitRoot = NormalizePathOrNull(settings.CustomModuleInstallPath);
-                // Passing ensureExists true creates the chosen folder when it is missing, so
+                // Passing createIfMissing true creates the chosen folder when it is missing, so
                 // merely resolving the root can create directories on disk.
-                if (!string.IsNullOrEmpty(explicitRoot) && CanWriteToDirectory(explicitRoot, ensureExists: true))
+                if (!string.IsNullOrEmpty(explicitRoot) && CanWriteToDirectory(explicitRoot, createIfMissing: true))
                 {
                     return explicitRoot;
                 }
@@ -89,18 +89,18 @@ namespace Selmelia.Utilities
             // probe file can be written into it.
             if (!string.IsNullOrEmpty(appRoot)
                 && Directory.Exists(appRoot)
-                && CanWriteToDirectory(appRoot, ensureExists: false))
+                && CanWriteToDirectory(appRoot, createIfMissing: false))
             {
                 return appRoot;
             }
 
             // 3) Fallback to writable local app data module root.
-            return GetFallbackUserResourceRoot(ensureExists);
+            return GetFallbackUserResourceRoot(createIfMissing);
         }
 
-        public static string GetUserResourceRoot(bool ensureExists = true)
+        public static string GetUserResourceRoot(bool createIfMissing = true)
         {
-            return GetEffectiveModuleRoot(ensureExists);
+            return GetEffectiveModuleRoot(createIfMissing);
         }
 
         public static string GetLegacyAppDataResourceRoot()
@@ -109,7 +109,7 @@ namespace Selmelia.Utilities
             return Path.Combine(localAppData, "Selmelia", "Resources");
         }
 
-        public static bool CanWriteToDirectory(string path, bool ensureExists = true)
+        public static bool CanWriteToDirectory(string path, bool createIfMissing = true)
         {
             if (string.IsNullOrWhiteSpace(path))
                 return false;
@@ -117,7 +117,7 @@ namespace Selmelia.Utilities
             try
             {
                 string root = Path.GetFullPath(path);
-                if (ensureExists)
+                if (createIfMissing)
                 {
                     Directory.CreateDirectory(root);
                 }
@@ -178,7 +178,7 @@ namespace Selmelia.Utilities
 
             // With no existing match, the path points into the preferred writable root so callers
             // can create it there; the returned path itself may not exist.
-            string preferredRoot = GetEffectiveModuleRoot(ensureExists: true);
+            string preferredRoot = GetEffectiveModuleRoot(createIfMissing: true);
             return string.IsNullOrEmpty(relativePath) ? preferredRoot : Path.Combine(preferredRoot, relativePath);
         }
 
@@ -253,7 +253,7 @@ namespace Selmelia.Utilities
 
             // When nothing exists yet, a missing tool or model resolves under "tools" in the
             // writable root, never under "models" or the bare root.
-            string effectiveRoot = GetEffectiveModuleRoot(ensureExists: true);
+            string effectiveRoot = GetEffectiveModuleRoot(createIfMissing: true);
             return Path.Combine(effectiveRoot, "tools", relativePath);
         }
 
@@ -263,7 +263,7 @@ namespace Selmelia.Utilities
         /// </summary>
         public static string EnsureUserResourceSubdirectory(params string[] relativeSegments)
         {
-            string baseRoot = GetEffectiveModuleRoot(ensureExists: true);
+            string baseRoot = GetEffectiveModuleRoot(createIfMissing: true);
             string combined = baseRoot;
             if (relativeSegments != null)
             {
@@ -280,12 +280,12 @@ namespace Selmelia.Utilities
         private static IEnumerable<string> EnumerateRootsInternal()
         {
             // Order sets lookup priority. The effective root comes first so updated files beat
-            // legacy copies. ensureExists is false so enumeration itself creates no folders,
+            // legacy copies. createIfMissing is false so enumeration itself creates no folders,
             // except when the custom path wins, since that check always creates it.
-            yield return GetEffectiveModuleRoot(ensureExists: false);
+            yield return GetEffectiveModuleRoot(createIfMissing: false);
             // Fallback and legacy app data roots resolve to the same path; the de-duplication in
             // GetResourceRoots keeps only the first.
-            yield return GetFallbackUserResourceRoot(ensureExists: false);
+            yield return GetFallbackUserResourceRoot(createIfMissing: false);
             yield return GetLegacyAppDataResourceRoot();
             yield return GetAppResourceRoot();
             yield return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "resources");

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Collections.Generic;
-using Selmelia.Helpers;
 
 namespace Selmelia.Utilities
 {
@@ -16,12 +15,13 @@ namespace Selmelia.Utilities
         /// The JSON key is "k", not "Key", so renaming the property leaves stored files readable,
         /// but changing the attribute value makes existing entries lose their key.
         /// </summary>
-        [JsonPropertyName("k")] public string Key { get; set; } = "";
+        [JsonPropertyName("k")] public string Id { get; set; } = "";
         /// <summary>
         /// Stored as "v". An entry whose JSON lacks "v" keeps this initializer and counts as
         /// visible.
         /// </summary>
-        [JsonPropertyName("v")] public bool Visible { get; set; } = true;
+        [JsonPropertyName("v")] public bool Enabled { get; set; } = true;
+        public int Order { get; set; }
     }
 
     /// <summary>

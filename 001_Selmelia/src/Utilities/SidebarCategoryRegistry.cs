@@ -180,11 +180,4 @@ namespace Selmelia.Utilities
             }
         }
     }
-
-    public class SidebarItemConfig
-    {
-        public string Id { get; set; } = string.Empty;
-        public bool Enabled { get; set; } = true;
-        public int Order { get; set; }
-    }
 }

@@ -87,6 +87,19 @@ namespace Selmelia.Utilities
         }
     }
 
+    /// <summary>
+    /// Which view the update banner shows: a plain notice, download progress, install progress,
+    /// an installer ready to run, or an install waiting for its download.
+    /// </summary>
+    public enum UpdateBannerState
+    {
+        UpdateAvailable,
+        Downloading,
+        Installing,
+        ReadyToInstall,
+        InstallQueued
+    }
+
     internal sealed class UpdateDownloadManager
     {
         private const int BufferSize = 81920;

@@ -10,6 +10,8 @@ using Selmelia.Utilities;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Threading.Tasks;
+using System.Collections.Generic;
+using System.Windows.Threading;
 
 namespace Selmelia.Views
 {
@@ -604,6 +606,128 @@ namespace Selmelia.Views
                 // leaves a stray file in the temp folder.
                 try { if (File.Exists(previewPath)) File.Delete(previewPath); } catch { /* ignore */ }
             }
+        }
+
+        /// <summary>
+        /// Shows filePath in the drop area. Animated GIF/WebP/(A)PNG files play frame by frame
+        /// unless animated previews are turned off; other images are decoded by WPF, and formats
+        /// WPF cannot read go through the rasterized PNG preview. A newer call wins: results of an
+        /// older, slower call are dropped through _previewRequestVersion.
+        /// </summary>
+        private async void DisplayPreview(string filePath)
+        {
+            int version = ++_previewRequestVersion;
+            StopFrameAnimation();
+
+            if (string.IsNullOrEmpty(filePath) || !File.Exists(filePath))
+            {
+                ShowPreviewMessage(T("File not found"));
+                return;
+            }
+
+            string extension = Path.GetExtension(filePath);
+            PreparePreviewSurface();
+
+            if (AnimatedImageExtensions.Contains(extension) && !(UserSettings.LoadSettings()?.DisableAllPreviews ?? false))
+            {
+                string tempDir = Path.Combine(Path.GetTempPath(), "Selmelia_Preview", $"frames_{Guid.NewGuid():N}");
+                var frames = await AnimatedPreviewFrames.ExtractFramesAsync(filePath, tempDir);
+                bool isCurrent = version == _previewRequestVersion;
+                if (isCurrent && frames.Count > 1)
+                {
+                    _animFrameTempDir = tempDir;
+                    StartFrameAnimation(frames);
+                    return;
+                }
+                try { Directory.Delete(tempDir, true); } catch { }
+                if (!isCurrent) return;
+            }
+
+            BitmapSource? source = null;
+            if (!RasterizedPreviewExtensions.Contains(extension))
+            {
+                try { source = await Task.Run(() => LoadBitmapSourceFromPath(filePath)); } catch { source = null; }
+            }
+            source ??= await TryCreateRasterizedPreviewAsync(filePath);
+            if (version != _previewRequestVersion) return;
+
+            if (source == null)
+            {
+                ShowPreviewMessage(T("Preview not available for {0}", Path.GetFileName(filePath)));
+                return;
+            }
+
+            // Small images, such as icons and pixel art, are enlarged without smoothing so they stay crisp.
+            var scalingMode = source.PixelWidth <= 256 && source.PixelHeight <= 256
+                ? BitmapScalingMode.NearestNeighbor
+                : BitmapScalingMode.HighQuality;
+            ApplyPreviewSource(source, scalingMode);
+        }
+
+        /// <summary>
+        /// Plays the decoded frames in imgPreview through one WriteableBitmap, so each tick only
+        /// copies pixels instead of swapping the image source.
+        /// </summary>
+        private void StartFrameAnimation(List<BitmapSource> frames)
+        {
+            _animFrames = frames;
+            _frameAnimIndex = 0;
+            var first = frames[0];
+            _animWriteableBitmap = new WriteableBitmap(first.PixelWidth, first.PixelHeight, 96, 96, PixelFormats.Bgra32, null);
+            CopyFrameToWriteableBitmap(first);
+            ApplyPreviewSource(_animWriteableBitmap, BitmapScalingMode.HighQuality);
+
+            _frameAnimTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(1000.0 / AnimatedPreviewFrames.FramesPerSecond) };
+            _frameAnimTimer.Tick += (s, e) =>
+            {
+                if (_animFrames == null || _animFrames.Count == 0) return;
+                _frameAnimIndex = (_frameAnimIndex + 1) % _animFrames.Count;
+                CopyFrameToWriteableBitmap(_animFrames[_frameAnimIndex]);
+            };
+            // A hidden tab keeps the frames but does not tick; IsVisibleChanged restarts the timer.
+            if (IsVisible) _frameAnimTimer.Start();
+        }
+
+        private void CopyFrameToWriteableBitmap(BitmapSource frame)
+        {
+            // Frames of one file share a size; a frame that differs is skipped rather than stretched.
+            if (_animWriteableBitmap == null || frame.PixelWidth != _animWriteableBitmap.PixelWidth || frame.PixelHeight != _animWriteableBitmap.PixelHeight) return;
+            int stride = frame.PixelWidth * 4;
+            var pixels = new byte[stride * frame.PixelHeight];
+            frame.CopyPixels(pixels, stride, 0);
+            _animWriteableBitmap.WritePixels(new Int32Rect(0, 0, frame.PixelWidth, frame.PixelHeight), pixels, stride, 0);
+        }
+
+        /// <summary>
+        /// Stops the frame animation, drops its frames and deletes the extracted frame folder.
+        /// Safe to call when nothing is playing.
+        /// </summary>
+        private void StopFrameAnimation()
+        {
+            _frameAnimTimer?.Stop();
+            _frameAnimTimer = null;
+            _animFrames = null;
+            _frameAnimIndex = 0;
+            _animWriteableBitmap = null;
+            if (!string.IsNullOrEmpty(_animFrameTempDir))
+            {
+                try { Directory.Delete(_animFrameTempDir, true); } catch { }
+                _animFrameTempDir = null;
+            }
+        }
+
+        private string FormatBytes(long bytes)
+        {
+            // Binary steps of 1024: 1536 bytes reads "1.5 KB"; anything from 1024 GB up stays in GB.
+            if (bytes < 1024)
+                return T("{0} B", bytes);
+            double kb = bytes / 1024.0;
+            if (kb < 1024)
+                return T("{0:F1} KB", kb);
+            double mb = kb / 1024.0;
+            if (mb < 1024)
+                return T("{0:F1} MB", mb);
+            return T("{0:F1} GB", mb / 1024.0);
         }
     }
 }

@@ -14,7 +14,6 @@ using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
-using static Selmelia.Modules.VideoConvert;
 using SDImage = System.Drawing.Image;
 using SDBitmap = System.Drawing.Bitmap;
 using NPoint = System.Windows.Point;

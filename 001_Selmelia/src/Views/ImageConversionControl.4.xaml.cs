@@ -15,21 +15,16 @@ using Microsoft.Win32;
 using System.Windows.Shell;
 using Selmelia.Utilities;
 using Selmelia.Modules;
-using Selmelia.Interfaces;
-using Selmelia.Utilities.Commands;
 using System.Windows.Interop;
 using System.Runtime.InteropServices;
 using SixLabors.ImageSharp.PixelFormats;
 using System.Windows.Media.Effects;
+using System.Windows.Media.Imaging;
 
 namespace Selmelia.Views
 {
     public partial class ImageConversionControl : UserControl
     {
-        private static readonly HashSet<string> AnimatedImageExtensions = new(StringComparer.OrdinalIgnoreCase)
-        {
-            ".gif", ".webp", ".apng"
-        };
         private static readonly HashSet<string> RasterizedPreviewExtensions = new(StringComparer.OrdinalIgnoreCase)
         {
             ".heic", ".heif", ".avif", ".jxl"
@@ -157,130 +152,247 @@ namespace Selmelia.Views
                 $"cmyk({Math.Round(cyan * 100)}%, {Math.Round(magenta * 100)}%, {Math.Round(yellow * 100)}%, {Math.Round(black * 100)}%)");
         }
 
-        /// <summary>
-        /// Clicking again while a run is active only requests cancellation; the running call's
-        /// finally block resets the button and clears cts.
-        /// </summary>
-        private async void btnConvert_Click(object sender, RoutedEventArgs e)
+        private string GetPaletteFormatLabel() => _paletteValueFormat switch
         {
-            // A non-null cts means a conversion is in flight, so this same button acts as Cancel.
-            if (cts != null)
+            PaletteValueFormat.Rgb => "RGB",
+            PaletteValueFormat.Hsl => "HSL",
+            PaletteValueFormat.Cmyk => "CMYK",
+            _ => "HEX"
+        };
+
+        private string FormatPaletteValue(ImagePaletteColor color) => _paletteValueFormat switch
+        {
+            PaletteValueFormat.Rgb => $"rgb({color.R}, {color.G}, {color.B})",
+            PaletteValueFormat.Hsl => FormatHslValue(color),
+            PaletteValueFormat.Cmyk => FormatCmykValue(color),
+            _ => color.Hex
+        };
+
+        /// <summary>
+        /// Extracts up to MaxPaletteColorsPerImage dominant colours from every loaded image and
+        /// shows them in the drop area in place of the preview. The images stay loaded.
+        /// </summary>
+        private async Task ProcessColorPaletteAsync()
+        {
+            if (isProcessing) return;
+            isProcessing = true;
+            lvImageFiles.IsEnabled = false;
+            StopFrameAnimation();
+            _lastPaletteResults.Clear();
+            try
             {
-                cts.Cancel();
+                var files = imageFiles.ToList();
+                for (int i = 0; i < files.Count; i++)
+                {
+                    SetProgressStatus(T("Extracting colors... {0}%", (int)Math.Round(i * 100.0 / files.Count)));
+                    _lastPaletteResults.Add(await ExtractImagePaletteAsync(files[i]));
+                }
+            }
+            finally
+            {
+                isProcessing = false;
+                lvImageFiles.IsEnabled = true;
+            }
+
+            _isPaletteResultsVisible = true;
+            RenderPaletteResults();
+            UpdateFileListVisibility();
+            int succeeded = _lastPaletteResults.Count(r => r.ErrorMessage == null);
+            SetStatus(T("Extracted colors from {0} of {1} images.", succeeded, _lastPaletteResults.Count));
+        }
+
+        private async Task<ImagePaletteResult> ExtractImagePaletteAsync(ImageFileItem file)
+        {
+            var result = new ImagePaletteResult { FileName = file.FileName };
+            try
+            {
+                // The same decoders as the preview: WPF first, the rasterized PNG for the rest.
+                BitmapSource? source = null;
+                if (!RasterizedPreviewExtensions.Contains(file.FileExtension ?? string.Empty))
+                {
+                    try { source = await Task.Run(() => LoadBitmapSourceFromPath(file.FilePath)); } catch { source = null; }
+                }
+                source ??= await TryCreateRasterizedPreviewAsync(file.FilePath);
+                if (source == null)
+                {
+                    result.ErrorMessage = T("Could not read the colors of this image.");
+                    return result;
+                }
+                result.Colors = await Task.Run(() => BuildPalette(source));
+            }
+            catch (Exception ex)
+            {
+                result.ErrorMessage = ex.Message;
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Samples the image at up to 256 px on its long side and groups opaque pixels into buckets
+        /// of 16 levels per channel; the fullest buckets give the palette. Percentages are shares
+        /// of all sampled opaque pixels.
+        /// </summary>
+        private static List<ImagePaletteColor> BuildPalette(BitmapSource source)
+        {
+            double scale = Math.Min(1.0, 256.0 / Math.Max(1, Math.Max(source.PixelWidth, source.PixelHeight)));
+            BitmapSource sampled = scale < 1.0 ? new TransformedBitmap(source, new ScaleTransform(scale, scale)) : source;
+            var bgra = new FormatConvertedBitmap(sampled, PixelFormats.Bgra32, null, 0);
+            int stride = bgra.PixelWidth * 4;
+            var pixels = new byte[stride * bgra.PixelHeight];
+            bgra.CopyPixels(pixels, stride, 0);
+
+            var buckets = new Dictionary<int, PaletteBucket>();
+            int sampledPixels = 0;
+            for (int i = 0; i + 3 < pixels.Length; i += 4)
+            {
+                // Mostly transparent pixels show no colour, so they are left out.
+                if (pixels[i + 3] < 128) continue;
+                var pixel = new Rgba32(pixels[i + 2], pixels[i + 1], pixels[i], pixels[i + 3]);
+                int key = ((pixel.R >> 4) << 8) | ((pixel.G >> 4) << 4) | (pixel.B >> 4);
+                if (!buckets.TryGetValue(key, out var bucket))
+                {
+                    bucket = new PaletteBucket();
+                    buckets[key] = bucket;
+                }
+                bucket.Add(pixel);
+                sampledPixels++;
+            }
+
+            return buckets.Values
+                .OrderByDescending(b => b.Count)
+                .Take(MaxPaletteColorsPerImage)
+                .Select(b => b.ToPaletteColor(sampledPixels))
+                .ToList();
+        }
+
+        /// <summary>
+        /// Fills paletteResultsPanel from _lastPaletteResults in the current value format: a swatch,
+        /// its value and its share per colour, headed by the file name when several images ran.
+        /// </summary>
+        private void RenderPaletteResults()
+        {
+            paletteResultsPanel.Children.Clear();
+            btnPaletteValueFormat.Content = GetPaletteFormatLabel();
+
+            TextBlock Text(string text)
+            {
+                var block = new TextBlock { Text = text, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
+                block.SetResourceReference(TextBlock.ForegroundProperty, "PrimaryForegroundBrush");
+                return block;
+            }
+
+            foreach (var result in _lastPaletteResults)
+            {
+                if (_lastPaletteResults.Count > 1)
+                {
+                    var header = Text(result.FileName);
+                    header.FontWeight = FontWeights.SemiBold;
+                    header.Margin = new Thickness(0, 6, 0, 4);
+                    paletteResultsPanel.Children.Add(header);
+                }
+
+                if (result.ErrorMessage != null)
+                {
+                    var error = Text(result.ErrorMessage);
+                    error.Opacity = 0.7;
+                    paletteResultsPanel.Children.Add(error);
+                    continue;
+                }
+
+                foreach (var color in result.Colors)
+                {
+                    var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 2, 0, 2) };
+                    row.Children.Add(new Border
+                    {
+                        Width = 22,
+                        Height = 22,
+                        CornerRadius = new CornerRadius(4),
+                        Margin = new Thickness(0, 0, 8, 0),
+                        Background = new SolidColorBrush(Color.FromRgb(color.R, color.G, color.B))
+                    });
+                    var value = Text(FormatPaletteValue(color));
+                    value.Width = 190;
+                    row.Children.Add(value);
+                    var share = Text(color.Percentage.ToString("0.0", CultureInfo.CurrentCulture) + "%");
+                    share.Opacity = 0.7;
+                    row.Children.Add(share);
+                    paletteResultsPanel.Children.Add(row);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Steps the colour values through HEX, RGB, HSL and CMYK, cross-fading the list. Clicks
+        /// during a cross-fade are ignored.
+        /// </summary>
+        private void btnPaletteValueFormat_Click(object sender, RoutedEventArgs e)
+        {
+            if (_isPaletteFormatTransitioning) return;
+            _paletteValueFormat = (PaletteValueFormat)(((int)_paletteValueFormat + 1) % Enum.GetValues(typeof(PaletteValueFormat)).Length);
+
+            if (UserSettings.LoadSettings()?.ReduceMotion ?? false)
+            {
+                RenderPaletteResults();
                 return;
             }
 
-            if (lvImageFiles.SelectedItem is not ImageFileItem selectedFile)
+            _isPaletteFormatTransitioning = true;
+            var half = TimeSpan.FromTicks(PaletteCrossFadeDuration.Ticks / 2);
+            var fadeOut = new DoubleAnimation(1, 0, half);
+            fadeOut.Completed += (s, args) =>
             {
-                MessageBox.Show(T("Please select an image file first!"), T("No File Selected"), MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
-            }
-
-            if (string.IsNullOrWhiteSpace(selectedFile.FilePath) || !System.IO.File.Exists(selectedFile.FilePath))
-            {
-                MessageBox.Show(T("The selected file could not be found."), T("File Not Found"), MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
-            }
-
-            var selectedFormatItem = cbToFormat.SelectedItem as ComboBoxItem;
-            string? outputExt;
-            if (_isEnhancementMode)
-            {
-                outputExt = selectedFormatItem?.Tag as string;
-                if (string.IsNullOrEmpty(outputExt))
+                RenderPaletteResults();
+                var fadeIn = new DoubleAnimation(0, 1, half);
+                fadeIn.Completed += (s2, args2) =>
                 {
-                    // Enhancement mode never rejects a missing format; it falls back to PNG
-                    // output.
-                    outputExt = ".png"; // default output for enhancement
-                }
-            }
-            else
+                    paletteResultsPanel.BeginAnimation(OpacityProperty, null);
+                    _isPaletteFormatTransitioning = false;
+                };
+                paletteResultsPanel.BeginAnimation(OpacityProperty, fadeIn);
+            };
+            paletteResultsPanel.BeginAnimation(OpacityProperty, fadeOut);
+        }
+
+        /// <summary>
+        /// Leaves the palette view: the results go and the drop area shows the loaded images again,
+        /// faded in over PaletteCrossFadeDuration unless motion is reduced.
+        /// </summary>
+        private void RestoreDropAreaContentAfterPalette()
+        {
+            HidePaletteResults();
+            UpdateFileListVisibility();
+            if (imageFiles.Count == 1)
             {
-                outputExt = selectedFormatItem?.Tag as string;
-
-                if (string.IsNullOrEmpty(outputExt))
-                {
-                    MessageBox.Show(T("Please select a valid target format."), "Format Error", MessageBoxButton.OK, MessageBoxImage.Warning);
-                    return;
-                }
-                // Casing is normalised again straight after, so the upper-case step has no effect
-                // on the final toFormat.
-                outputExt = outputExt.ToUpperInvariant();
+                DisplayPreview(imageFiles[0].FilePath);
             }
 
-            string toFormat = outputExt.ToLowerInvariant();
-
-            var (isValid, sanitizedPath, errorMessage) = PathSanitizer.ValidateFilePath(selectedFile.FilePath);
-            if (!isValid)
+            if (!(UserSettings.LoadSettings()?.ReduceMotion ?? false))
             {
-                MessageBox.Show(errorMessage, T("Invalid Path"), MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
+                UIElement shown = imageFiles.Count > 1 ? lvImageFiles : previewContent;
+                shown.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, PaletteCrossFadeDuration));
             }
-            selectedFile.FilePath = sanitizedPath;
+        }
 
-            if (!_isEnhancementMode)
-            {
-                var permissionResult = CheckFormatPermission(toFormat, "Image");
-                if (permissionResult != FormatPermissionResult.Allowed)
-                {
-                    ShowBilingualFormatBlockedAlert(toFormat, "Image");
-                    return;
-                }
-            }
-            else
-            {
-                if (!((App)Application.Current).FeatureAccessManager.CheckAccess(Modules.AppFeature.ImageUpscale))
-                {
-                    ShowUpgradeMessage(T("Image upscaling"), T("Pro"));
-                    return;
-                }
-            }
+        /// <summary>
+        /// A drop onto palette results starts over: the results and the images they came from are
+        /// cleared before the dropped files load.
+        /// </summary>
+        private void ClearPaletteAndLoadedImagesForReplacement()
+        {
+            HidePaletteResults();
+            StopFrameAnimation();
+            imageFiles.Clear();
+            UpdateFileListVisibility();
+        }
 
-            // The same-format check runs last, after path, permission and licence checks, so those
-            // messages take priority over "already in the target format".
-            if (!AreEquivalentFormats(selectedFile.FileExtension, toFormat))
-            {
-                cts = new CancellationTokenSource();
-                AnimateConversionButtonToCancel();
-                var timeoutCts = new CancellationTokenSource(TimeSpan.FromMinutes(5));
-                // Either a user cancel or the five-minute timeout cancels the linked token; both
-                // end up in the same OperationCanceledException path.
-                var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cts.Token, timeoutCts.Token);
-                try
-                {
-                    conversionStopwatch = Stopwatch.StartNew();
-                    var result = await ProcessImageFileAsync(selectedFile, toFormat, linkedCts.Token);
-
-                    conversionStopwatch?.Stop();
-
-                    HandleConversionResult(
-                        result.Success,
-                        result.outputPath,
-                        result.wasCancelled,
-                        result.errorMessage,
-                        result.wasRepaired);
-                }
-                catch (OperationCanceledException)
-                {
-                    conversionStopwatch?.Stop();
-                    SetStatus(T("Conversion cancelled"));
-                }
-                finally
-                {
-                    linkedCts.Dispose();
-                    timeoutCts.Dispose();
-                    // cts must go back to null, otherwise the next click would be read as a cancel
-                    // request rather than a new conversion.
-                    cts?.Dispose();
-                    cts = null;
-                    await ResetConversionButtonAnimated();
-                }
-            }
-            else
-            {
-                SetStatus(T("File is already in the target format."));
-                MessageBox.Show(T("Source file is already in the target format."), T("No Conversion Needed"), MessageBoxButton.OK, MessageBoxImage.Information);
-            }
+        /// <summary>
+        /// The convert button (and its compact twin) runs the batch in ConvertImages, which also
+        /// treats a second click during a run as Cancel and hands enhancement mode to
+        /// ProcessEnhancementAsync.
+        /// </summary>
+        private void btnConvert_Click(object sender, RoutedEventArgs e)
+        {
+            ConvertImages();
         }
 
         // Animation method to change button to cancel state
@@ -615,13 +727,8 @@ namespace Selmelia.Views
             
             if (currentBrush == null || originalBrush == null) return;
 
-            // Restore original background with animation
-            var animationTask = currentBrush.AnimateTo(originalBrush.Color, 300);
-
-            // Restore original text immediately
-            button.Content = originalText;
-
-            await animationTask;
+            // Restore original background and text with animation
+            await TogglePreviewFromSettingsButtonAsync(button, originalBackground, originalText);
         }
     }
 }

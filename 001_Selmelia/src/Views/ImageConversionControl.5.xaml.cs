@@ -1,9 +1,5 @@
 using Selmelia.Utilities;
-using Selmelia.Controls;
-using Selmelia.Modules.ImageProcessing;
-using Selmelia.Modules.MatrixTools;
 using Selmelia.Modules.MetadataProcessing;
-using Selmelia.Modules.SystemUtils;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,7 +10,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using MessageBox = Selmelia.Controls.WacAlertMessageBox;
 
 namespace Selmelia.Views
 {
@@ -126,9 +121,9 @@ namespace Selmelia.Views
                 var capturedSuccess = successCount;
                 var progressHandler = new Progress<double>(p =>
                 {
-                    // p is the fraction of the current file, so with 3 of 10 done and p = 0.5 this
-                    // shows (3 + 0.5) * 100 / 10 = 35%.
-                    int partialPercent = (int)Math.Round((capturedSuccess + p) * 100.0 / totalFiles);
+                    // p is the current file's percent (0-100), so with 3 of 10 done and p = 50
+                    // this shows (3 + 0.5) * 100 / 10 = 35%.
+                    int partialPercent = (int)Math.Round((capturedSuccess + p / 100.0) * 100.0 / totalFiles);
                     SetProgressStatus(T("Converting... {0}%", partialPercent));
                 });
 

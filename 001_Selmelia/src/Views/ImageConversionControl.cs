@@ -6,8 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using Selmelia.Converters;
-using Selmelia.Converters.Image;
 using System.Windows.Controls.Primitives;
 using System.Collections.ObjectModel;
 using Selmelia.Utilities;
@@ -70,7 +68,7 @@ namespace Selmelia.Views
         private const string FallbackImageTargetFormat = "PNG";
         private const int MaxPaletteColorsPerImage = 12;
         private string _sessionImageTargetFormat;
-        private PaletteValueFormat _paletteValueFormat = PaletteValueFormat.HexUppercase;
+        private PaletteValueFormat _paletteValueFormat = PaletteValueFormat.Hex;
         private bool _isPaletteResultsVisible;
         private bool _isPaletteFormatTransitioning;
         private readonly List<ImagePaletteResult> _lastPaletteResults = new List<ImagePaletteResult>();

@@ -1,4 +1,3 @@
-using Selmelia.Converters;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -32,7 +32,10 @@ namespace Selmelia.Views
                 return;
             }
 
-            if (!ThemedRestartDialog.Show(code))
+            // The restart prompt is shown in the newly picked language.
+            var restartDialog = new Selmelia.Views.Dialogs.ThemedRestartDialogWindow { Owner = Window.GetWindow(this) };
+            restartDialog.ApplyLanguageOverride(code);
+            if (restartDialog.ShowDialog() != true)
             {
                 // If the restart is declined, the combo goes back to the active language so the UI
                 // does not show a language that is not in use.

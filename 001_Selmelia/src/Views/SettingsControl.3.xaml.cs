@@ -410,7 +410,7 @@ namespace Selmelia.Views
 
             // Animated variants are left out of the list. A stored animated id can still be
             // selected through the canonical-id match in SelectThemeInDropdown.
-            var themes = ThemeRegistry.GetAllThemes(includeAnimatedVariants: false);
+            var themes = ThemeRegistry.GetAllThemes(false);
 
             foreach (var theme in themes)
             {
@@ -580,6 +580,24 @@ namespace Selmelia.Views
             collapseAnimation.Completed += (s, _) => OnLicenseExpanderCollapseCompleted(content, parentScroll, savedScrollOffset);
             content.BeginAnimation(FrameworkElement.MaxHeightProperty, collapseAnimation);
             content.BeginAnimation(UIElement.OpacityProperty, fadeAnimation);
+        }
+
+        /// <summary>
+        /// Ends the re-measure started in RefreshLicenseExpanderLayout: the collapse animation's
+        /// hold on MaxHeight and Opacity is released, the expander closes and opens again so it
+        /// measures the new content, and the saved scroll position is restored.
+        /// </summary>
+        private void OnLicenseExpanderCollapseCompleted(FrameworkElement content, ScrollViewer? parentScroll, double savedScrollOffset)
+        {
+            content.BeginAnimation(FrameworkElement.MaxHeightProperty, null);
+            content.BeginAnimation(UIElement.OpacityProperty, null);
+            content.Opacity = 1;
+            // Added before closing so the Collapsed handler does not animate the hidden content again.
+            _suppressNextCollapsed.Add(LicenseExpander);
+            LicenseExpander.IsExpanded = false;
+            ExpanderAnimations.InvalidateCachedHeight(LicenseExpander);
+            LicenseExpander.IsExpanded = true;
+            parentScroll?.ScrollToVerticalOffset(savedScrollOffset);
         }
 
         /// <summary>

@@ -510,8 +510,6 @@ namespace Selmelia.Views
             
         }
 
-        
-        private List<SidebarItemVM> _sidebarItemsVM;
 
         #region Module Management Methods
 

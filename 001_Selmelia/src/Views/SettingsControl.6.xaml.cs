@@ -15,7 +15,6 @@ using Button = System.Windows.Controls.Button;
 using Color = System.Windows.Media.Color;
 using Image = System.Windows.Controls.Image;
 using Path = System.IO.Path;
-using PathIcon = Selmelia.Views.PathIcon;
 using UserControl = System.Windows.Controls.UserControl;
 using Window = System.Windows.Window;
 using static Selmelia.Utilities.LocalizationManager;

@@ -87,14 +87,14 @@ namespace Selmelia.Views
                     // The path is validated before anything is changed, so a rejected folder
                     // leaves the text box, settings and modules as they were.
                     var validation = ModuleManager.ValidateInstallPath(newBasePath);
-                    if (!validation.isValid)
+                    if (!validation.Success)
                     {
-                        System.Windows.MessageBox.Show(validation.error, "Invalid Path", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        System.Windows.MessageBox.Show(validation.ErrorMessage, "Invalid Path", MessageBoxButton.OK, MessageBoxImage.Warning);
                         return;
                     }
 
                     string currentBasePath = ResourcePathResolver.GetEffectiveModuleRoot(
-                        Selmelia.Utilities.UserSettings.LoadSettings(), forBackendTools: true);
+                        Selmelia.Utilities.UserSettings.LoadSettings(), true);
                     try
                     {
                         // Paths are compared after full normalisation and ignoring case, so

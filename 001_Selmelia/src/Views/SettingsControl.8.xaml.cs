@@ -5,8 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using Selmelia.Utilities;
-using Selmelia.Resources;
-using static Selmelia.LocalizationManager;
 
 namespace Selmelia.Views
 {

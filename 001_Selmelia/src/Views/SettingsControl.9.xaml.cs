@@ -5,21 +5,14 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using Selmelia.Utilities;
-using Selmelia.Core;
-using Selmelia.Services;
-using Selmelia.ViewModels;
 using System.Text.Json;
 using System.Windows.Forms;
 using MessageBox = System.Windows.MessageBox;
 using Binding = System.Windows.Data.Binding;
 using System.Windows.Shapes;
 using System.Windows.Media.Effects;
-using static Selmelia.Utilities.QualitySettings;
-using static Selmelia.Core.VideoConverter;
-using static Selmelia.Core.ImageConverter;
 using System.Windows.Data;
 using System.Net.Http.Json;
-using Selmelia.Localization;
 namespace Selmelia.Views
 {
     /// <summary>

@@ -23,8 +23,13 @@ namespace Selmelia.Views
     {
         private bool _isSafeMode = false;
         // Fallback map for translations when keys are missing from language resources
-        private static readonly Dictionary<string, string> _translationFallbacks = new()
+        private static readonly Dictionary<string, string> _translationFallbacks = new(StringComparer.OrdinalIgnoreCase)
         {
+            // Restart prompt
+            { "RestartRequiredTitle", "Restart Required" },
+            { "RestartRequiredMessage", "Selmelia needs to restart to fully apply the new language. Restart now?" },
+            { "RestartNow", "Restart Now" },
+            { "RemindMeLater", "Cancel" },
             // Behavior
             { "Automatic Updates", "Automatic Updates" },
             { "Auto Convert on Drop", "Auto Convert on Drop" },
@@ -162,10 +167,6 @@ namespace Selmelia.Views
 
         // Track pending sidebar ordering/visibility changes until apply
         private List<SidebarItemVM> _sidebarItemsVM = new();
-        /// <summary>
-        /// Expanders listed here have their next Collapsed event ignored once.
-        /// </summary>
-        private readonly HashSet<Expander> _suppressNextCollapsed = new();
         private bool _moduleStatusesInitialized = false;
         private bool _isAnimatedThemeFpsLimitSelectionInternal = false;
         private readonly Dictionary<TextBlock, string> _pendingStatusText = new();

@@ -6,11 +6,12 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using Selmelia.Modules;
 using Selmelia.Utilities;
-using Selmelia.ViewModels;
 using System.Diagnostics;
 using System.Media;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
+using System.IO;
+using System.Windows.Media.Imaging;
 using static Selmelia.Utilities.ConversionProgress;
 
 namespace Selmelia.Views
@@ -59,6 +60,181 @@ namespace Selmelia.Views
         {
             ".webm", ".mov", ".mkv", ".gif", ".webp", ".apng"
         };
+
+        private int _previewRequestVersion;
+        private static readonly Brush TransparencyCheckerBrush = CreateTransparencyCheckerBrush();
+
+        /// <summary>
+        /// Shows filePath in the drop area: files the media element plays open paused on their
+        /// first frame (MOV only while MOV previews are on), GIF/WebP/APNG play frame by frame,
+        /// and everything else, or everything once animated previews are off, shows a still
+        /// frame. A newer call wins; older, slower calls drop their results.
+        /// </summary>
+        private async void DisplayPreview(string filePath)
+        {
+            int version = ++_previewRequestVersion;
+            StopVideoPlayback();
+            mediaPreview.Source = null;
+            mediaPreview.Visibility = Visibility.Collapsed;
+            videoControls.Visibility = Visibility.Collapsed;
+            imagePreview.Source = null;
+            imagePreview.Visibility = Visibility.Collapsed;
+
+            if (string.IsNullOrEmpty(filePath) || !File.Exists(filePath))
+            {
+                DropZoneTransitionHelper.ShowText(txtDropArea, T("File not found"));
+                return;
+            }
+
+            string extension = Path.GetExtension(filePath);
+            var settings = UserSettings.LoadSettings();
+            bool animatedPreviewsOff = settings?.DisableAllPreviews ?? false;
+
+            // Only files that really carry alpha get the checkerboard behind them.
+            bool hasAlpha = PotentiallyTransparentExtensions.Contains(extension) && await HasAlphaChannelAsync(filePath);
+            if (version != _previewRequestVersion) return;
+            previewContent.Background = hasAlpha ? TransparencyCheckerBrush : Brushes.Transparent;
+
+            if (LoopingFormatExtensions.Contains(extension) && !animatedPreviewsOff)
+            {
+                string tempDir = Path.Combine(Path.GetTempPath(), "Selmelia_Preview", $"frames_{Guid.NewGuid():N}");
+                var frames = await AnimatedPreviewFrames.ExtractFramesAsync(filePath, tempDir);
+                bool isCurrent = version == _previewRequestVersion;
+                if (isCurrent && frames.Count > 1)
+                {
+                    _animFrameTempDir = tempDir;
+                    StartFrameAnimation(frames);
+                    return;
+                }
+                try { Directory.Delete(tempDir, true); } catch { }
+                if (!isCurrent) return;
+            }
+
+            bool isMov = extension.Equals(".mov", StringComparison.OrdinalIgnoreCase);
+            if (!animatedPreviewsOff && SupportsPreviewPlayback(filePath) && !LoopingFormatExtensions.Contains(extension)
+                && !(isMov && (settings?.DisableMovPreview ?? false)))
+            {
+                _knownVideoDuration = null;
+                sliderVideoPosition.Maximum = 0;
+                txtVideoTime.Text = "0:00 / --:--";
+                mediaPreview.IsMuted = true;
+                mediaPreview.Source = new Uri(filePath);
+                // Play then Pause, with scrubbing on, draws the first frame without playing.
+                mediaPreview.Play();
+                mediaPreview.Pause();
+                txtDropArea.Visibility = Visibility.Collapsed;
+                DropZoneTransitionHelper.FadeIn(mediaPreview);
+                videoControls.Visibility = Visibility.Visible;
+                return;
+            }
+
+            DisplayStaticPreview(filePath);
+        }
+
+        /// <summary>
+        /// Shows one still frame of the file in imagePreview, or its name when FFmpeg cannot decode
+        /// it. Also the fallback when the media element fails to open a file.
+        /// </summary>
+        private async void DisplayStaticPreview(string filePath)
+        {
+            int version = _previewRequestVersion;
+            var still = await AnimatedPreviewFrames.ExtractStillAsync(filePath);
+            if (version != _previewRequestVersion) return;
+
+            if (still == null)
+            {
+                DropZoneTransitionHelper.ShowText(txtDropArea, T("Loaded: {0}", Path.GetFileName(filePath)));
+                return;
+            }
+
+            imagePreview.Source = still;
+            DropZoneTransitionHelper.FadeIn(imagePreview);
+            txtDropArea.Visibility = Visibility.Collapsed;
+        }
+
+        /// <summary>
+        /// With several files the list takes the drop area, so the preview stops and only the
+        /// count is shown.
+        /// </summary>
+        private void ShowVideoMultiFileSummary()
+        {
+            ++_previewRequestVersion;
+            StopVideoPlayback();
+            mediaPreview.Source = null;
+            mediaPreview.Visibility = Visibility.Collapsed;
+            videoControls.Visibility = Visibility.Collapsed;
+            imagePreview.Source = null;
+            imagePreview.Visibility = Visibility.Collapsed;
+            DropZoneTransitionHelper.ShowText(txtDropArea, T("{0} video files loaded", videoFiles.Count));
+        }
+
+        /// <summary>
+        /// Plays the decoded frames of a looping format in imagePreview through one
+        /// WriteableBitmap, so each tick only copies pixels.
+        /// </summary>
+        private void StartFrameAnimation(List<BitmapSource> frames)
+        {
+            _isLoopingFormat = true;
+            _animFrames = frames;
+            _frameAnimIndex = 0;
+            var first = frames[0];
+            _animWriteableBitmap = new WriteableBitmap(first.PixelWidth, first.PixelHeight, 96, 96, PixelFormats.Bgra32, null);
+            CopyFrameToWriteableBitmap(first);
+            imagePreview.Source = _animWriteableBitmap;
+            DropZoneTransitionHelper.FadeIn(imagePreview);
+            txtDropArea.Visibility = Visibility.Collapsed;
+
+            _frameAnimTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(1000.0 / AnimatedPreviewFrames.FramesPerSecond) };
+            _frameAnimTimer.Tick += (s, e) =>
+            {
+                if (_animFrames == null || _animFrames.Count == 0) return;
+                _frameAnimIndex = (_frameAnimIndex + 1) % _animFrames.Count;
+                CopyFrameToWriteableBitmap(_animFrames[_frameAnimIndex]);
+            };
+            // A hidden tab keeps the frames but does not tick; IsVisibleChanged restarts the timer.
+            if (IsVisible) _frameAnimTimer.Start();
+        }
+
+        private void CopyFrameToWriteableBitmap(BitmapSource frame)
+        {
+            // Frames of one file share a size; a frame that differs is skipped rather than stretched.
+            if (_animWriteableBitmap == null || frame.PixelWidth != _animWriteableBitmap.PixelWidth || frame.PixelHeight != _animWriteableBitmap.PixelHeight) return;
+            int stride = frame.PixelWidth * 4;
+            var pixels = new byte[stride * frame.PixelHeight];
+            frame.CopyPixels(pixels, stride, 0);
+            _animWriteableBitmap.WritePixels(new Int32Rect(0, 0, frame.PixelWidth, frame.PixelHeight), pixels, stride, 0);
+        }
+
+        /// <summary>
+        /// Stops the frame animation, drops its frames and deletes the extracted frame folder.
+        /// Safe to call when nothing is playing.
+        /// </summary>
+        private void StopFrameAnimation()
+        {
+            _frameAnimTimer?.Stop();
+            _frameAnimTimer = null;
+            _animFrames = null;
+            _frameAnimIndex = 0;
+            _animWriteableBitmap = null;
+            if (!string.IsNullOrEmpty(_animFrameTempDir))
+            {
+                try { Directory.Delete(_animFrameTempDir, true); } catch { }
+                _animFrameTempDir = null;
+            }
+        }
+
+        private static Brush CreateTransparencyCheckerBrush()
+        {
+            var tiles = new DrawingGroup();
+            tiles.Children.Add(new GeometryDrawing(new SolidColorBrush(Color.FromRgb(0xCC, 0xCC, 0xCC)), null, new RectangleGeometry(new Rect(0, 0, 16, 16))));
+            var dark = new GeometryGroup();
+            dark.Children.Add(new RectangleGeometry(new Rect(0, 0, 8, 8)));
+            dark.Children.Add(new RectangleGeometry(new Rect(8, 8, 8, 8)));
+            tiles.Children.Add(new GeometryDrawing(new SolidColorBrush(Color.FromRgb(0x99, 0x99, 0x99)), null, dark));
+            var brush = new DrawingBrush(tiles) { TileMode = TileMode.Tile, Viewport = new Rect(0, 0, 16, 16), ViewportUnits = BrushMappingMode.Absolute };
+            brush.Freeze();
+            return brush;
+        }
 
         private void ShowUpgradeRequiredPopup(string featureName)
         {

@@ -80,8 +80,36 @@ namespace Selmelia.Views
                     string outputPath = string.Empty;
                     bool replaceOriginal = false;
 
+                    // The save location is resolved on the UI thread, since it may ask the user
+                    // through the save-location dialog. Priority: replace the original, then the
+                    // custom folder, then next to the input.
                     await Dispatcher.InvokeAsync(() =>
                     {
+                        string outputFileName = Path.GetFileNameWithoutExtension(file.FilePath) + outputExtension;
+                        if (videoOptions.ReplaceOriginal)
+                        {
+                            replaceOriginal = true;
+                            outputPath = Path.ChangeExtension(file.FilePath, outputExtension);
+                            // Same container as the input: the encoder cannot write over the file
+                            // it reads, so the new file gets a free name beside it.
+                            if (string.Equals(outputPath, file.FilePath, StringComparison.OrdinalIgnoreCase))
+                            {
+                                outputPath = GetUniqueOutputPath(outputPath);
+                            }
+                        }
+                        else if (videoOptions.UseCustomSaveDirectory && !string.IsNullOrWhiteSpace(videoOptions.CustomSaveDirectory))
+                        {
+                            outputPath = Path.Combine(videoOptions.CustomSaveDirectory, outputFileName);
+                        }
+                        else
+                        {
+                            var saveLocation = GetSafeOutputPath(Path.GetDirectoryName(file.FilePath), outputFileName);
+                            saveDialogCancelled = saveLocation.WasCancelled;
+                            if (saveLocation.IsSuccess)
+                            {
+                                outputPath = saveLocation.Path;
+                            }
+                        }
                     }, System.Windows.Threading.DispatcherPriority.Background);
 
                     if (saveDialogCancelled)
@@ -214,7 +242,7 @@ namespace Selmelia.Views
                                     SetStatus(totalFiles == 1
                                         ? T("Converting to {0}... 100%", targetDisplayName)
                                         : T("Converting to {0}... 100% (overall 100%)", targetDisplayName), false);
-                                    SetStatus(T("Finalizing output..."));
+                                    SetStatus(T("Finalizing output..."), false);
                                     _ = SimulateProgress(finalizingLowerLimit: lastOverallPercent);
                                 }
                             }
@@ -359,12 +387,48 @@ namespace Selmelia.Views
                 {
                     if (failedFiles.Count > 0)
                     {
-                        await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.Background);
+                        await Dispatcher.InvokeAsync(() => Selmelia.Utilities.BugReportHelper.ShowConversionFailurePopup(this, failedFiles), System.Windows.Threading.DispatcherPriority.Background);
                     }
                 }
                 return false; // Indicate completion
             }
         }
+
+        /// <summary>
+        /// The finalizing pulse of one file. The call that holds the file's token runs until that
+        /// token is cancelled; a call without a token only marks that the encoder has reached
+        /// 100%, which starts the pulse. While it runs, "Finalizing output..." is shown as
+        /// progress text (it neither fades nor drops below finalizingLowerLimit percent).
+        /// </summary>
+        private async Task SimulateProgress(CancellationToken token = default, int finalizingLowerLimit = 0)
+        {
+            if (!token.CanBeCanceled)
+            {
+                _finalizingFloorPercent = finalizingLowerLimit;
+                _isFinalizingOutput = true;
+                return;
+            }
+
+            _isFinalizingOutput = false;
+            try
+            {
+                while (true)
+                {
+                    await Task.Delay(500, token);
+                    if (_isFinalizingOutput)
+                    {
+                        int percent = Math.Clamp(Math.Max(finalizingLowerLimit, _finalizingFloorPercent), 0, 100);
+                        SetStatus(T("Finalizing output... {0}%", percent), false);
+                    }
+                }
+            }
+            catch (OperationCanceledException)
+            {
+            }
+        }
+
+        private volatile bool _isFinalizingOutput;
+        private volatile int _finalizingFloorPercent;
 
         private async Task ProcessVideoEnhancementAsync()
         {
@@ -430,14 +494,6 @@ namespace Selmelia.Views
             // Restore original appearance
             button.ClearValue(System.Windows.Controls.Button.BackgroundProperty);
             button.Content = originalText;
-        }
-
-        private async void VideoConversionControl_Loaded(object sender, System.Windows.RoutedEventArgs e)
-        {
-            // Unsubscribed first so reloading the control, for example when switching tabs, does
-            // not refresh hardware capabilities again.
-            Loaded -= VideoConversionControl_Loaded;
-            await RefreshHardwareCapabilitiesAsync();
         }
     }
 }

@@ -227,6 +227,12 @@ namespace Selmelia.Views
                 DropArea.Padding = new Thickness(16);
                 DropArea.Margin = new Thickness(0, 0, 0, 20);
             }
+
+            // Hardware capabilities are refreshed on the first load only, so reloading the
+            // control, for example when switching tabs, does not refresh them again.
+            if (_hardwareCapabilitiesRefreshed) return;
+            _hardwareCapabilitiesRefreshed = true;
+            await RefreshHardwareCapabilitiesAsync();
         }
 
         private void VideoConversionControl_Unloaded(object sender, RoutedEventArgs e)
@@ -388,6 +394,7 @@ namespace Selmelia.Views
 
         // ---- Hardware encoder integration ----
         private HardwareEncoderCapabilities _hardwareCapabilities;
+        private bool _hardwareCapabilitiesRefreshed;
 
         private async Task RefreshHardwareCapabilitiesAsync()
         {

@@ -376,7 +376,7 @@ namespace Selmelia.Views
             {
                 // Enhancement mode skips the file-count and format checks below and returns
                 // without touching the conversion state.
-                await ProcessEnhancementAsync();
+                await ProcessVideoEnhancementAsync();
                 return;
             }
 
@@ -408,7 +408,7 @@ namespace Selmelia.Views
             {
                 // The conversion runs on a pool thread so the UI stays responsive. A true result
                 // means the save-location prompt was dismissed.
-                bool saveAsCanceled = await Task.Run(() => ProcessAllVideos(toFormat, _cancellationTokenSource.Token));
+                bool saveAsCanceled = await Task.Run(() => ProcessVideoConvertAsync(toFormat, _cancellationTokenSource.Token));
                 // The save-location case is tested first, so a run with no location chosen reports
                 // that case rather than a plain cancellation.
                 if (saveAsCanceled)

@@ -7,7 +7,6 @@ namespace Selmelia.Utilities.Theming
     using System.Windows.Media;
     using System.Windows.Media.Imaging;
     using System.Windows.Threading;
-    using Selmelia.Models;
     using WpfColor = System.Windows.Media.Color;
 
     /// <summary>Applies validated theme tokens to the shared WPF resource dictionary.</summary>
