@@ -24,7 +24,7 @@ using WinForms = System.Windows.Forms;
 
 namespace Selmelia
 {
-    public partial class MainWindow : Window, INotifyPropertyChanged, System.Windows.Markup.IComponentConnector
+    public partial class MainWindow : Window, INotifyPropertyChanged
     {
         /// <summary>
         /// Positions the guided tour window relative to the target control according to the placement mode
@@ -109,6 +109,71 @@ namespace Selmelia
             tourWindow.Top = top + verticalOffset;
         }
         
+        /// <summary>
+        /// Opens a popup in its own borderless window owned by this one, placed against the target
+        /// (and kept there while the main window moves), fading and scaling in from 0.94. The
+        /// returned window is what CloseCurrentTourWindowAsync later fades out.
+        /// </summary>
+        private Window ShowGuidedTourWindow(FrameworkElement popup, UIElement target, double xOffset, double yOffset, PlacementMode placement)
+        {
+            var scale = new ScaleTransform(0.94, 0.94);
+            popup.RenderTransform = scale;
+            popup.RenderTransformOrigin = new Point(0.5, 0.5);
+
+            var tourWindow = new Window
+            {
+                Owner = this,
+                WindowStyle = WindowStyle.None,
+                AllowsTransparency = true,
+                Background = Brushes.Transparent,
+                ResizeMode = ResizeMode.NoResize,
+                ShowInTaskbar = false,
+                SizeToContent = SizeToContent.WidthAndHeight,
+                Topmost = Topmost,
+                Opacity = 0,
+                Content = popup
+            };
+
+            void Reposition(object sender, EventArgs e) => PositionGuidedTourWindow(tourWindow, target, xOffset, yOffset, placement);
+
+            tourWindow.Loaded += (s, e) =>
+            {
+                Reposition(s, e);
+                var fadeIn = new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(150));
+                var scaleIn = new DoubleAnimation(0.94, 1, TimeSpan.FromMilliseconds(150))
+                {
+                    EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
+                };
+                tourWindow.BeginAnimation(UIElement.OpacityProperty, fadeIn);
+                scale.BeginAnimation(ScaleTransform.ScaleXProperty, scaleIn);
+                scale.BeginAnimation(ScaleTransform.ScaleYProperty, scaleIn);
+            };
+            tourWindow.SizeChanged += Reposition;
+            LocationChanged += Reposition;
+            tourWindow.Closed += (s, e) => LocationChanged -= Reposition;
+
+            tourWindow.Show();
+            return tourWindow;
+        }
+
+        /// <summary>
+        /// Ends a standalone hint: fades out any tour popup still open over the window and brings
+        /// the window back to full opacity.
+        /// </summary>
+        private async Task FadeInMainWindow()
+        {
+            foreach (var owned in OwnedWindows.OfType<Window>().Where(w => w.Content is GuidedTourPopup).ToList())
+            {
+                _currentTourWindow = owned;
+                await CloseCurrentTourWindowAsync();
+            }
+
+            if (Opacity < 1.0)
+            {
+                BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(Opacity, 1.0, TimeSpan.FromMilliseconds(200)));
+            }
+        }
+
         private Point TransformScreenPointFromDevice(Point screenPoint)
         {
             var presentationSource = PresentationSource.FromVisual(this);

@@ -21,8 +21,6 @@ using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
 using UserControl = System.Windows.Controls.UserControl;
 using Selmelia.Utilities;
 using Selmelia.Utilities.Theming;
-using Selmelia.Handlers;
-using Selmelia.Services;
 using Selmelia;
 
 namespace Selmelia

@@ -5,7 +5,6 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using static Selmelia.Utilities.TabAnimationHelper;
 using Selmelia.Utilities;
 using Selmelia.Views;
 
@@ -93,7 +92,7 @@ namespace Selmelia
         }
         public void RefreshLicenseDisplay()
         {
-            var settingsControl = FindName("SettingsPage") as Selmelia.Views.SettingsControl;
+            var settingsControl = FindName("SettingsPage") as Selmelia.Views.SettingsControl ?? MainContent.Content as Selmelia.Views.SettingsControl;
             if (settingsControl != null)
             {
                 settingsControl.CheckLicense();
@@ -188,14 +187,11 @@ namespace Selmelia
         /// </summary>
         private string GetCurrentTabType()
         {
-            // Find the currently visible conversion control
+            // Find the currently visible conversion control; the tabs are hosted in MainContent
             var mainTabControl = this.FindName("MainTabControl") as TabControl;
-            if (mainTabControl == null) return "All";
+            var selectedTab = mainTabControl?.SelectedItem as TabItem;
 
-            var selectedTab = mainTabControl.SelectedItem as TabItem;
-            if (selectedTab == null) return "All";
-
-            string tabHeader = selectedTab.Header?.ToString() ?? "";
+            string tabHeader = selectedTab?.Header?.ToString() ?? "";
 
             // Map tab headers to conversion types
             if (tabHeader.Contains("Video")) return "Video";
@@ -208,7 +204,7 @@ namespace Selmelia
             if (tabHeader.Contains("Archive")) return "Archive";
 
             // Check content as backup
-            var content = selectedTab.Content;
+            var content = selectedTab?.Content ?? MainContent.Content;
             if (content is VideoConversionControl) return "Video";
             if (content is ImageConversionControl) return "Image";
             if (content is AudioConversionControl) return "Audio";

@@ -329,6 +329,96 @@ namespace Selmelia
             _activeHighlightButton = null;
         }
 
+        /// <summary>
+        /// Replaces the sidebar buttons with one per category, in the given order. Each button's
+        /// Tag is the module name NavigationButton_Click switches on; the one matching
+        /// selectedTag is selected. Buttons can be dragged to reorder, and all but Settings can be
+        /// hidden from their context menu.
+        /// </summary>
+        private void RebuildSidebarPanel(List<SidebarCategory> orderedCategories, string selectedTag)
+        {
+            CloseSidebarTooltips();
+            ResetActiveHighlight();
+            SidebarPanel.Children.Clear();
+            _buttonCategoryMap.Clear();
+            _selectedNavButton = null;
+
+            Button selectedButton = null;
+            foreach (var category in orderedCategories)
+            {
+                string title = T(category.TitleKey);
+                var button = new Button
+                {
+                    Tag = category.Tag,
+                    Style = (Style)FindResource("NavigationButtonStyle"),
+                    ToolTip = new ToolTip { Content = title },
+                    AllowDrop = true,
+                    Content = CreateSidebarIcon(category)
+                };
+                System.Windows.Automation.AutomationProperties.SetName(button, title);
+
+                button.Click += NavigationButton_Click;
+                button.PreviewMouseLeftButtonDown += SidebarButton_PreviewMouseLeftButtonDown;
+                button.PreviewMouseMove += SidebarButton_PreviewMouseMove;
+                button.DragOver += SidebarButton_DragOver;
+                button.Drop += SidebarButton_Drop;
+
+                if (category.Id != SidebarCategories.Settings.Id)
+                {
+                    var hideItem = new MenuItem { Header = T("Hide from sidebar") };
+                    hideItem.Click += (s, e) => ToggleSidebarItem(button);
+                    var menu = new ContextMenu();
+                    menu.Items.Add(hideItem);
+                    button.ContextMenu = menu;
+                }
+
+                _buttonCategoryMap[button] = category;
+                SidebarPanel.Children.Add(button);
+
+                if (string.Equals(category.Tag, selectedTag, StringComparison.Ordinal))
+                {
+                    selectedButton = button;
+                }
+            }
+
+            InvalidateSidebarItemStride();
+            if (selectedButton != null)
+            {
+                SelectSidebarButton(selectedButton);
+            }
+            UpdateSidebarEdgeFade();
+        }
+
+        /// <summary>
+        /// A glyph from the icon font, or a stroked path for categories that give path data.
+        /// </summary>
+        private static UIElement CreateSidebarIcon(SidebarCategory category)
+        {
+            if (!string.IsNullOrEmpty(category.IconPathData))
+            {
+                var path = new System.Windows.Shapes.Path
+                {
+                    Data = Geometry.Parse(category.IconPathData),
+                    StrokeThickness = 1.5,
+                    Width = 20,
+                    Height = 20,
+                    Stretch = Stretch.Uniform
+                };
+                path.SetBinding(System.Windows.Shapes.Shape.StrokeProperty, new System.Windows.Data.Binding("Foreground")
+                {
+                    RelativeSource = new System.Windows.Data.RelativeSource(System.Windows.Data.RelativeSourceMode.FindAncestor, typeof(Button), 1)
+                });
+                return path;
+            }
+
+            return new TextBlock
+            {
+                Text = category.IconGlyph,
+                FontFamily = new FontFamily("Segoe MDL2 Assets"),
+                FontSize = 18
+            };
+        }
+
         private void AnimateSidebarHighlight(string categoryId, bool reduceMotion, double speed)
         {
             if (reduceMotion || string.IsNullOrWhiteSpace(categoryId))

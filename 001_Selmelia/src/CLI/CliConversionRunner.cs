@@ -768,7 +768,7 @@ internal static class CliConversionRunner
 
         // The shared router is consulted first. The extension table is only a fallback for types
         // it does not resolve, so a type listed in both goes wherever the router sends it.
-        var routedTab = FileTypeRouter.GetTargetTab(inputPath);
+        var routedTab = FileTypeRouter.GetTargetTab(inputPath, string.Empty);
         if (!string.IsNullOrEmpty(routedTab))
         {
             return routedTab;
@@ -886,7 +886,7 @@ internal static class CliConversionRunner
         }
 
         // Direct processor call
-        var ok = await VideoProcessor.ConvertAsync(input, output, opts, ct: ct, progress: progress);
+        var ok = await VideoProcessor.ConvertAsync(input, output, opts, ct, progress);
         return ok
             ? CliOperationOutcome.SuccessWithoutRetry()
             : CliOperationOutcome.Fail(T("Video conversion failed."), CliExitCode.ConversionFailed);
@@ -993,7 +993,7 @@ internal static class CliConversionRunner
             return CliOperationOutcome.FromRetry(retryResult);
         }
 
-        var (ok, err) = await AudioProcessor.ConvertAudioAsync(input, output, opts, ct: ct, enableProcessLogging: true, progress: progress);
+        var (ok, err) = await AudioProcessor.ConvertAudioAsync(input, output, opts, ct, progress);
         return ok
             ? CliOperationOutcome.SuccessWithoutRetry()
             : CliOperationOutcome.Fail(err, CliExitCode.ConversionFailed);
@@ -1160,7 +1160,7 @@ internal static class CliConversionRunner
             if (TryGet<string>(p, "fonts", out var fo)) opts.Fonts = ParseEnum<ConversionOptions.FontHandling>(fo);
             if (TryGet<bool>(p, "preserveHyperlinks", out var ph)) opts.PreserveHyperlinks = ph;
             if (TryGet<bool>(p, "optimizeImages", out var oi)) opts.OptimizeImages = oi;
-            if (TryGet<bool>(p, "preserveMetadata", out var pm)) opts.Metadata = pm ? ConversionOptions.MetadataHandling.Preserve : ConversionOptions.MetadataHandling.Remove;
+            if (TryGet<bool>(p, "preserveMetadata", out var pm)) opts.Metadata = pm ? ConversionOptions.MetadataHandling.Preserve : ConversionOptions.MetadataHandling.Strip;
             // An explicit metadata mode overrides the preserveMetadata boolean mapped just above.
             if (TryGet<string>(p, "metadata", out var metadata)) opts.Metadata = ParseEnum<ConversionOptions.MetadataHandling>(metadata);
             if (TryGet<string>(p, "compression", out var comp)) opts.Compression = ParseEnum<ConversionOptions.CompressionLevel>(comp);

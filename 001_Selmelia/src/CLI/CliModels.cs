@@ -304,3 +304,68 @@ internal class ModuleStatusResult
     [JsonProperty("modules")]
     public List<ModuleStatus> Modules { get; set; } = new();
 }
+
+/// <summary>
+/// The commands listed in CliCommandRegistry; Help is the default for an empty or unknown line.
+/// </summary>
+internal enum CliCommandKind
+{
+    Help,
+    Convert,
+    Batch,
+    Inspect,
+    ToolsIdentify,
+    ToolsMetadata,
+    ToolsHash,
+    ToolsRename,
+    ToolsQr,
+    LicenseStatus,
+    LicenseActivate,
+    LicenseValidate,
+    FormatsList,
+    ModulesList,
+    ModulesPrepare,
+    ModulesInstall
+}
+
+/// <summary>
+/// Human text is the default; --json switches to the CliResult JSON.
+/// </summary>
+internal enum CliOutputMode
+{
+    Human,
+    Json
+}
+
+/// <summary>
+/// "auto" (Balanced) is the default; only "off" turns retry off.
+/// </summary>
+internal enum CliRetryMode
+{
+    Balanced,
+    Off
+}
+
+/// <summary>
+/// "auto" (Balanced) is the default; only "off" turns repair off.
+/// </summary>
+internal enum CliRepairMode
+{
+    Balanced,
+    Off
+}
+
+/// <summary>
+/// Process exit codes; 1 to 4 are the codes the MCP host passes on (bad arguments, licence
+/// denied, missing input/tool/module, failed conversion).
+/// </summary>
+internal enum CliExitCode
+{
+    Success = 0,
+    UsageError = 1,
+    LicenseDenied = 2,
+    MissingInputToolOrModule = 3,
+    ConversionFailed = 4,
+    LicenseCommandFailed = 5,
+    Cancelled = 130
+}

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.IO;
 using Selmelia.Modules;
 using Selmelia.Modules.FileInspection;
 using Selmelia.Modules.FileRenaming;

@@ -136,7 +136,7 @@ namespace Selmelia.CLI
             Type optionsType,
             IEnumerable<string> essentialOptionNames,
             IEnumerable<string> examples,
-            IDictionary<string, string> aliases = null,
+            IDictionary<string, string> aliasOverrides = null,
             IEnumerable<string> hiddenPropertyNames = null,
             IDictionary<string, CliOptionDescriptor> manualDescriptors = null)
         {
@@ -151,7 +151,7 @@ namespace Selmelia.CLI
             // Copies the caller's map into a new case-insensitive one, so lookups ignore case and
             // later changes to the caller's dictionary do not reach this topic. Two caller keys
             // that differ only in case make this constructor throw on the duplicate.
-            Aliases = new Dictionary<string, string>(aliases ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase);
+            Aliases = new Dictionary<string, string>(aliasOverrides ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase);
             // Null becomes an empty set. Membership checks ignore case, so "Quality" and "quality"
             // name the same hidden property, and duplicates collapse silently.
             HiddenPropertyNames = new HashSet<string>(hiddenPropertyNames ?? Array.Empty<string>(), StringComparer.OrdinalIgnoreCase);

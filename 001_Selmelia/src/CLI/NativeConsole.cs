@@ -77,6 +77,34 @@ namespace Selmelia.CLI
             IntPtr lpReserved);
 
         /// <summary>
+        /// Gives the windowed executable a console for `--cli`: redirected output (pipes or files)
+        /// keeps the standard handles; otherwise the parent's console is attached, or a new one is
+        /// allocated when there is none, and output goes through CONOUT$.
+        /// </summary>
+        public static NativeConsoleSession PrepareForCli()
+        {
+            if (HasRedirectedStandardHandle(StdOutputHandle) || HasRedirectedStandardHandle(StdErrorHandle))
+            {
+                return new NativeConsoleSession(ownsConsole: false, attachedToParent: false);
+            }
+
+            if (GetConsoleWindow() != IntPtr.Zero)
+            {
+                InitializeConsoleHandles();
+                return new NativeConsoleSession(ownsConsole: false, attachedToParent: false);
+            }
+
+            var attached = AttachConsole(ATTACH_PARENT_PROCESS);
+            var owns = !attached && AllocConsole();
+            if (attached || owns)
+            {
+                InitializeConsoleHandles();
+            }
+
+            return new NativeConsoleSession(owns, attached);
+        }
+
+        /// <summary>
         /// Pending progress output is finished and flushed before the handles are closed. Only a
         /// console this process owns is freed, so a parent's console is left alone.
         /// </summary>

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using System.Text;
 using Selmelia.Modules;
 using Selmelia.Shared.Workflow;
@@ -1290,7 +1291,7 @@ internal static class ReleaseCliHandler
                     MaxResults = invocation.MaxFiles ?? int.MaxValue,
                     IncludeDirectories = false,
                     TabResolver = path =>
-                        FileTypeRouter.GetTargetTab(path) ?? GuessTabFromExtension(Path.GetExtension(path))
+                        FileTypeRouter.GetTargetTab(path, string.Empty) ?? GuessTabFromExtension(Path.GetExtension(path))
                 });
             }
             catch (Exception ex) when (ex is ArgumentException or DirectoryNotFoundException)
@@ -1619,7 +1620,7 @@ internal static class ReleaseCliHandler
 
         var info = new FileInfo(filePath);
         // The router's tab wins; the extension table is only a fallback.
-        var tabName = FileTypeRouter.GetTargetTab(filePath);
+        var tabName = FileTypeRouter.GetTargetTab(filePath, string.Empty);
         if (tabName is null)
         {
             var ext = Path.GetExtension(filePath).ToLowerInvariant();
@@ -3267,7 +3268,7 @@ internal static class ReleaseCliHandler
             };
         }
 
-        return TabToCategory(FileTypeRouter.GetTargetTab(inputPath) ?? GuessTabFromExtension(Path.GetExtension(inputPath)));
+        return TabToCategory(FileTypeRouter.GetTargetTab(inputPath, string.Empty) ?? GuessTabFromExtension(Path.GetExtension(inputPath)));
     }
 
     private static string? GuessTabFromExtension(string? ext)

@@ -12,9 +12,7 @@ using SharpCompress.Compressors.LZMA;
 using SharpCompress.Compressors.PPMd;
 using SharpCompress.Compressors.Xz;
 using SharpCompress.Writers.Tar;
-using Selmelia.Components.MessageBoxes;
 using Selmelia.Utilities;
-using ZstdLib = ZstdNet.Zstd;
 
 namespace Selmelia.Modules
 {

@@ -690,4 +690,42 @@ namespace Selmelia.Modules
                 || msg.Contains("no such file or directory");
         }
     }
+
+    /// <summary>
+    /// What a conversion failure was classified as; Classify returns one of these.
+    /// </summary>
+    public enum ConversionErrorCategory
+    {
+        Unknown,
+        ToolBlocked,
+        PermissionDenied,
+        DRMProtected,
+        StorageExhausted,
+        OutOfMemory,
+        ToolMissing,
+        HardwareFailure,
+        CodecIncompatible,
+        CodecUnsupported,
+        AVSyncError,
+        InputTruncated,
+        InputCorrupt,
+        CodecBug,
+        FormatLimitation
+    }
+
+    /// <summary>
+    /// The recovery approach that GetRecommendedStrategy maps a category to.
+    /// </summary>
+    public enum RetryStrategy
+    {
+        ProgressiveSimplification,
+        SkipToBridge,
+        SimplifyThenBridge,
+        SkipToRepair,
+        DisableHardwareThenRetry,
+        SimplifyThenRetry,
+        ExtractToolThenRetry,
+        AlternateCodecThenBridge,
+        Abort
+    }
 }

@@ -8,6 +8,13 @@ using System.Threading.Tasks;
 namespace Selmelia.Modules {
     public static partial class ConversionRetryOrchestrator {
         private sealed partial class NaturalPathComparer : IComparer<string> {
+            public int Compare(string? x, string? y) {
+                if (ReferenceEquals(x, y)) return 0;
+                if (x == null) return -1;
+                if (y == null) return 1;
+                return CompareNatural(x, y);
+            }
+
             /// <summary>
             /// Digit runs are compared by numeric value, so "page2" sorts before "page10". Letters
             /// are compared case-insensitively.
@@ -35,6 +42,19 @@ namespace Selmelia.Modules {
                 return left.Length.CompareTo(right.Length);
             }
             public static readonly NaturalPathComparer Instance = new();
+        }
+
+        /// <summary>
+        /// Outcome of TrySalvageEBookAttemptAsync; the flags are handed on to SuccessRepaired.
+        /// </summary>
+        public sealed class EBookNativeSalvageResult {
+            public bool Attempted { get; init; }
+            public bool Success { get; init; }
+            public string Strategy { get; init; } = string.Empty;
+            public string ErrorMessage { get; init; } = string.Empty;
+            public bool InputWasRepaired { get; init; }
+            public bool UsedBridgeConversion { get; init; }
+            public string? BridgeFormat { get; init; }
         }
         /// <summary>
         /// This tries a built-in route only when the first failure looks recoverable.

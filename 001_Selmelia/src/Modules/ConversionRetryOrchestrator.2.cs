@@ -9,7 +9,6 @@ using System.Buffers.Binary;
 using Selmelia.Utilities;
 using Selmelia.Views;
 using Microsoft.Win32;
-using DroppedConversionSummary = Selmelia.Modules.DroppedFileConversionCoordinator.ConversionSummary;
 
 namespace Selmelia.Modules
 {
@@ -64,7 +63,7 @@ namespace Selmelia.Modules
                 log.AppendLine("=== Attempt 1: Original settings ===");
                 try
                 {
-                    var (ok, detail) = await AudioProcessor.ConvertAudioAsync(inputPath, outputPath, options, ct, progress, preserveSourceTags: true);
+                    var (ok, detail) = await AudioProcessor.ConvertAudioAsync(inputPath, outputPath, options, ct, progress);
                     // A success flag from the processor is not enough; the written file must also
                     // validate, or be repaired, before it counts.
                     if (ok && await ValidateOrRepairOutputAsync(outputPath, inputPath, default, null))
@@ -99,7 +98,7 @@ namespace Selmelia.Modules
                         log.AppendLine("=== Retry after tool/module recovery: Original settings ===");
                         try
                         {
-                            var (okAfterRecovery, detailAfterRecovery) = await AudioProcessor.ConvertAudioAsync(inputPath, outputPath, options, ct, progress, preserveSourceTags: true);
+                            var (okAfterRecovery, detailAfterRecovery) = await AudioProcessor.ConvertAudioAsync(inputPath, outputPath, options, ct, progress);
                             if (okAfterRecovery && await ValidateOrRepairOutputAsync(outputPath, inputPath, default, null))
                             {
                                 AppendProcessorSuccessDetail(log, detailAfterRecovery);
@@ -138,7 +137,7 @@ namespace Selmelia.Modules
                         log.AppendLine("=== Retry after tool recovery: Original settings ===");
                         try
                         {
-                            var (okAfterRecovery, detailAfterRecovery) = await AudioProcessor.ConvertAudioAsync(inputPath, outputPath, options, ct, progress, preserveSourceTags: true);
+                            var (okAfterRecovery, detailAfterRecovery) = await AudioProcessor.ConvertAudioAsync(inputPath, outputPath, options, ct, progress);
                             if (okAfterRecovery && await ValidateOrRepairOutputAsync(outputPath, inputPath, default, null))
                             {
                                 AppendProcessorSuccessDetail(log, detailAfterRecovery);
@@ -320,7 +319,7 @@ namespace Selmelia.Modules
                         // Simplification works on a clone, so the next attempts still start from
                         // the caller's full options.
                         SimplifyAudioOptions(simplified);
-                        var (ok, detail) = await AudioProcessor.ConvertAudioAsync(inputPath, outputPath, simplified, ct, progress, preserveSourceTags: true);
+                        var (ok, detail) = await AudioProcessor.ConvertAudioAsync(inputPath, outputPath, simplified, ct, progress);
                         if (ok && await ValidateOrRepairOutputAsync(outputPath, inputPath, default, null))
                         {
                             AppendProcessorSuccessDetail(log, detail);
@@ -370,9 +369,7 @@ namespace Selmelia.Modules
                         stripped.SampleRate = "44100";
                         stripped.EmbedAlbumArt = false;
                         stripped.PreserveMetadata = false;
-                        // preserveSourceTags stays true even though metadata is stripped through
-                        // ExtraArgs and PreserveMetadata; these settings are left as they are.
-                        var (ok, detail) = await AudioProcessor.ConvertAudioAsync(inputPath, outputPath, stripped, ct, progress, preserveSourceTags: true);
+                        var (ok, detail) = await AudioProcessor.ConvertAudioAsync(inputPath, outputPath, stripped, ct, progress);
                         if (ok && await ValidateOrRepairOutputAsync(outputPath, inputPath, default, null))
                         {
                             AppendProcessorSuccessDetail(log, detail);
@@ -418,8 +415,8 @@ namespace Selmelia.Modules
                         {
                             var bridgeOpts = CloneAudioOptions(options);
                             SimplifyAudioOptions(bridgeOpts);
-                            var result = await AudioProcessor.ConvertAudioAsync(src, dst, bridgeOpts, token, progress, preserveSourceTags: true);
-                            return result.ok;
+                            var result = await AudioProcessor.ConvertAudioAsync(src, dst, bridgeOpts, token, progress);
+                            return result.success;
                         }, ct);
                     if (okBridge && await ValidateOrRepairOutputAsync(outputPath, inputPath, default, null))
                         return SuccessRepaired(inputPath, outputPath, log, totalUserSteps, "bridge:" + detailBridge, initialErrorCategory, false, false, true, detailBridge);
@@ -469,11 +466,11 @@ namespace Selmelia.Modules
                             SimplifyAudioOptions(minimal);
                             // The repaired copy is converted, but validation below still compares
                             // against the original inputPath.
-                            var (ok, detailRepaired) = await AudioProcessor.ConvertAudioAsync(err, outputPath, minimal, ct, progress, preserveSourceTags: true);
+                            var (ok, detailRepaired) = await AudioProcessor.ConvertAudioAsync(err, outputPath, minimal, ct, progress);
                             if (ok && await ValidateOrRepairOutputAsync(outputPath, inputPath, default, null))
                             {
                                 AppendProcessorSuccessDetail(log, detailRepaired);
-                                return SuccessRepaired(inputPath, outputPath, log, totalUserSteps, "pre-repair", initialErrorCategory, repairedPreRetry: true);
+                                return SuccessRepaired(inputPath, outputPath, log, totalUserSteps, "pre-repair", initialErrorCategory, inputWasRepaired: true);
                             }
                             log.AppendLine($"Result: Conversion of repaired file failed - {detailRepaired}");
                         }
@@ -519,8 +516,8 @@ namespace Selmelia.Modules
                     finalSalvageOpts.SampleRate = "44100";
                     finalSalvageOpts.EmbedAlbumArt = false;
                     finalSalvageOpts.PreserveMetadata = false;
-                    var result = await AudioProcessor.ConvertAudioAsync(src, dst, finalSalvageOpts, token, progress, preserveSourceTags: true);
-                    return result.ok;
+                    var result = await AudioProcessor.ConvertAudioAsync(src, dst, finalSalvageOpts, token, progress);
+                    return result.success;
                 },
                 async (candidateOutput, candidateInput, token, candidateLog) =>
                 {

@@ -165,7 +165,7 @@ public static partial class ConversionRetryOrchestrator
                 log.AppendLine();
                 log.AppendLine("=== Retry Strategy Override ===");
                 log.AppendLine("A required tool is present but blocked from running; aborting automatic retries.");
-                return FailureResult(log, 7, ConversionErrorCategory.ToolBlocked, blockedToolMsg, failureCode: "tool_blocked");
+                return FailureResult(log, 7, ConversionErrorCategory.ToolBlocked, blockedToolMsg, reasonCode: "tool_blocked");
             }
 
             // Some initial categories make the remaining attempts pointless. This check runs only
@@ -385,7 +385,7 @@ public static partial class ConversionRetryOrchestrator
                 // followed by the route, and as a separate field.
                 if (bridgeSuccess && await ValidateOrRepairOutputAsync(outputPath, inputPath))
                     return SuccessRepaired(inputPath, outputPath, log, 7, "bridge:" + bridgeRoute,
-                        initialErrorCategory, usedBridgeConversion: true, bridgeRouteStep: bridgeRoute);
+                        initialErrorCategory, usedBridgeConversion: true, bridgeFormat: bridgeRoute);
                 log.AppendLine("Result: All bridge routes failed");
             }
             catch (OperationCanceledException) { throw; }
@@ -415,7 +415,7 @@ public static partial class ConversionRetryOrchestrator
                     if (success && await ValidateOrRepairOutputAsync(outputPath, inputPath))
                     {
                         AppendProcessorSuccessDetail(log, error);
-                        return SuccessRepaired(inputPath, outputPath, log, 7, "pre-repair", initialErrorCategory, usedInputRepair: true);
+                        return SuccessRepaired(inputPath, outputPath, log, 7, "pre-repair", initialErrorCategory, inputWasRepaired: true);
                     }
                     log.AppendLine($"Result: Conversion of repaired file failed - {error}");
                 }
@@ -439,8 +439,8 @@ public static partial class ConversionRetryOrchestrator
                 inputPath,
                 outputPath,
                 "Image",
-                totalAttempts: 7,
                 attemptNumber: 7,
+                attemptsTotal: 7,
                 initialErrorCategory,
                 log,
                 async (src, dst, token) =>
@@ -587,7 +587,7 @@ public static partial class ConversionRetryOrchestrator
                 log.AppendLine();
                 log.AppendLine("=== Retry Strategy Override ===");
                 log.AppendLine("A required tool is present but blocked from running; aborting automatic retries.");
-                return FailureResult(log, 5, ConversionErrorCategory.ToolBlocked, blockedToolMsg, failureCode: "tool_blocked");
+                return FailureResult(log, 5, ConversionErrorCategory.ToolBlocked, blockedToolMsg, reasonCode: "tool_blocked");
             }
 
             if (ShouldAbortRetries(initialErrorCategory, initialErrorText))
@@ -698,7 +698,7 @@ public static partial class ConversionRetryOrchestrator
                     SimplifyArchiveOptions(o4);
                     var (success, error) = await ArchiveProcessor.ConvertArchiveAsync(tempRepaired, outputPath, targetFormat, o4, progress, ct);
                     if (success && await ValidateOrRepairOutputAsync(outputPath, inputPath))
-                        return SuccessRepaired(inputPath, outputPath, log, 5, "pre-repair", initialErrorCategory, usedInputRepair: true);
+                        return SuccessRepaired(inputPath, outputPath, log, 5, "pre-repair", initialErrorCategory, inputWasRepaired: true);
                     log.AppendLine($"Result: Conversion of repaired file failed - {error}");
                 }
             }
@@ -719,8 +719,8 @@ public static partial class ConversionRetryOrchestrator
                 inputPath,
                 outputPath,
                 "Archive",
-                totalAttempts: 5,
                 attemptNumber: 5,
+                attemptsTotal: 5,
                 initialErrorCategory,
                 log,
                 async (src, dst, token) =>

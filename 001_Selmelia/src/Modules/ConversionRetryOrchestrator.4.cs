@@ -1,5 +1,3 @@
-using Selmelia.Explorer;
-using Selmelia.Services;
 using Selmelia.Utilities;
 using System;
 using System.IO;
@@ -53,7 +51,7 @@ namespace Selmelia.Modules
             var routePlan = InitializeRoutePlan(inputPath, outputPath, "Document", log);
             outputPath = routePlan.ResolvedOutputPath;
 
-            var preflightFailure = RunSharedPreflightChecks(inputPath, outputPath, log, totalAttempts: 7);
+            var preflightFailure = RunSharedPreflightChecks(inputPath, outputPath, log, attemptsTotal: 7);
             if (preflightFailure != null)
             {
                 return ApplyRoutePlanOutcome(preflightFailure, routePlan);
@@ -61,7 +59,7 @@ namespace Selmelia.Modules
 
             // From here on, progress is the session's reporter, so each processor's 0–1 progress
             // is mapped into the current attempt's share of the overall bar.
-            using var retryProgress = BeginRetryProgressSession(progress, totalAttempts: 7);
+            using var retryProgress = BeginRetryProgressSession(progress, attemptsTotal: 7);
             progress = retryProgress.Progress;
             retryProgress.AdvanceToAttempt(1);
 
@@ -73,7 +71,7 @@ namespace Selmelia.Modules
                 // A processor reporting success is not enough. The output must also pass
                 // validation, or the attempt counts as a failure.
                 if (success && await ValidateOrRepairOutputAsync(outputPath, inputPath))
-                    return ApplyRoutePlanOutcome(SuccessRepaired(inputPath, outputPath, log, totalAttempts: 7, strategy: "original"), routePlan);
+                    return ApplyRoutePlanOutcome(SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 7, successfulStrategy: "original"), routePlan);
 
                 log.AppendLine($"Result: Failed - {err}");
                 // The first failure's text and category are kept. They drive the DJVU abort, the
@@ -94,7 +92,7 @@ namespace Selmelia.Modules
                     {
                         var (s2, e2) = await DocumentProcessor.ConvertDocumentAsync(inputPath, outputPath, options, progress, ct);
                         if (s2 && await ValidateOrRepairOutputAsync(outputPath, inputPath))
-                            return ApplyRoutePlanOutcome(SuccessRepaired(inputPath, outputPath, log, totalAttempts: 7, strategy: "tool-recovery", initialErrorCategory: initialErrorCategory, toolRecovered: true), routePlan);
+                            return ApplyRoutePlanOutcome(SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 7, successfulStrategy: "tool-recovery", errorCategory: initialErrorCategory, toolRecovered: true), routePlan);
                         log.AppendLine($"Result: Still failed after recovery - {e2}");
                     }
                     catch (OperationCanceledException) { throw; }
@@ -122,7 +120,7 @@ namespace Selmelia.Modules
                     {
                         var (s2, e2) = await DocumentProcessor.ConvertDocumentAsync(inputPath, outputPath, options, progress, ct);
                         if (s2 && await ValidateOrRepairOutputAsync(outputPath, inputPath))
-                            return ApplyRoutePlanOutcome(SuccessRepaired(inputPath, outputPath, log, totalAttempts: 7, strategy: "tool-recovery", initialErrorCategory: initialErrorCategory, toolRecovered: true), routePlan);
+                            return ApplyRoutePlanOutcome(SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 7, successfulStrategy: "tool-recovery", errorCategory: initialErrorCategory, toolRecovered: true), routePlan);
                         log.AppendLine($"Result: Failed after recovery - {e2}");
                     }
                     catch (OperationCanceledException) { throw; }
@@ -147,7 +145,7 @@ namespace Selmelia.Modules
                 log.AppendLine("DJVU input requires a DjVuLibre/ddjvu image decoder; skipping generic document bridges and salvage.");
                 return ApplyRoutePlanOutcome(FailureResult(
                     log,
-                    totalAttempts: 7,
+                    attemptsTotal: 7,
                     initialErrorCategory,
                     BuildDjvuDecoderMissingMessage(),
                     inputPath: inputPath,
@@ -185,7 +183,7 @@ namespace Selmelia.Modules
                     try
                     {
                         var (loSuccess, loError) = await LibreOfficeUtility.ConvertAsync(
-                            inputPath, targetExt, loOutputDir, ct: ct);
+                            inputPath, targetExt, loOutputDir, cancellationToken: ct);
 
                         // LibreOffice names the output after the input file
                         var expectedLoOutput = Path.Combine(loOutputDir,
@@ -206,7 +204,7 @@ namespace Selmelia.Modules
                             // No input path is passed, so validation here cannot compare the
                             // output against the source.
                             if (await ValidateOrRepairOutputAsync(outputPath, null))
-                                return ApplyRoutePlanOutcome(SuccessRepaired(inputPath, outputPath, log, totalAttempts: 7, strategy: "libreoffice-headless", initialErrorCategory: initialErrorCategory), routePlan);
+                                return ApplyRoutePlanOutcome(SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 7, successfulStrategy: "libreoffice-headless", errorCategory: initialErrorCategory), routePlan);
                         }
                         log.AppendLine($"Result: Failed - {loError}");
                         // Clean up unwanted LO output
@@ -248,7 +246,7 @@ namespace Selmelia.Modules
 
                     var (success, err) = await DocumentProcessor.ConvertDocumentAsync(inputPath, outputPath, lowerQualityOptions, progress, ct);
                     if (success && await ValidateOrRepairOutputAsync(outputPath, inputPath))
-                        return ApplyRoutePlanOutcome(SuccessRepaired(inputPath, outputPath, log, totalAttempts: 7, strategy: "disable-ocr", initialErrorCategory: initialErrorCategory), routePlan);
+                        return ApplyRoutePlanOutcome(SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 7, successfulStrategy: "disable-ocr", errorCategory: initialErrorCategory), routePlan);
                     log.AppendLine($"Result: Failed - {err}");
                 }
                 catch (OperationCanceledException) { throw; }
@@ -279,7 +277,7 @@ namespace Selmelia.Modules
 
                     var (success, err) = await DocumentProcessor.ConvertDocumentAsync(inputPath, outputPath, lowQualityOptions, progress, ct);
                     if (success && await ValidateOrRepairOutputAsync(outputPath, inputPath))
-                        return ApplyRoutePlanOutcome(SuccessRepaired(inputPath, outputPath, log, totalAttempts: 7, strategy: "simplified", initialErrorCategory: initialErrorCategory), routePlan);
+                        return ApplyRoutePlanOutcome(SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 7, successfulStrategy: "simplified", errorCategory: initialErrorCategory), routePlan);
                     log.AppendLine($"Result: Failed - {err}");
                 }
                 catch (OperationCanceledException) { throw; }
@@ -318,7 +316,7 @@ namespace Selmelia.Modules
                 // Validation uses the original input, even though the last bridge leg read an
                 // intermediate file.
                 if (bridgeSuccess && await ValidateOrRepairOutputAsync(outputPath, inputPath))
-                    return ApplyRoutePlanOutcome(SuccessRepaired(inputPath, outputPath, log, totalAttempts: 7, strategy: $"bridge:{bridgeFmt}", initialErrorCategory: initialErrorCategory, routedViaBridge: true, bridgeRouteUsed: bridgeFmt), routePlan);
+                    return ApplyRoutePlanOutcome(SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 7, successfulStrategy: $"bridge:{bridgeFmt}", errorCategory: initialErrorCategory, usedBridgeConversion: true, bridgeFormat: bridgeFmt), routePlan);
                 log.AppendLine($"Result: All bridge routes failed");
             }
             catch (OperationCanceledException) { throw; }
@@ -349,7 +347,7 @@ namespace Selmelia.Modules
                     // The output is validated against the original input, not the repaired
                     // temporary file.
                     if (success && await ValidateOrRepairOutputAsync(outputPath, inputPath))
-                        return ApplyRoutePlanOutcome(SuccessRepaired(inputPath, outputPath, log, totalAttempts: 7, strategy: "pre-repair", initialErrorCategory: initialErrorCategory, preRepaired: true), routePlan);
+                        return ApplyRoutePlanOutcome(SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 7, successfulStrategy: "pre-repair", errorCategory: initialErrorCategory, inputWasRepaired: true), routePlan);
                     log.AppendLine($"Result: Conversion of repaired file failed - {err}");
                 }
             }
@@ -372,8 +370,8 @@ namespace Selmelia.Modules
                 inputPath,
                 outputPath,
                 "Document",
-                totalAttempts: 7,
                 attemptNumber: 7,
+                attemptsTotal: 7,
                 initialErrorCategory,
                 log,
                 async (sourcePath, destinationPath, token) =>
@@ -406,7 +404,7 @@ namespace Selmelia.Modules
                         sourcePath,
                         targetExt,
                         loOutputDir,
-                        ct: token);
+                        cancellationToken: token);
                     if (!loSuccess)
                         return false;
 
@@ -441,7 +439,7 @@ namespace Selmelia.Modules
                     return ApplyRoutePlanOutcome(finalSalvage, routePlan);
                 }
 
-            return ApplyRoutePlanOutcome(FailureResult(log, totalAttempts: 7, initialErrorCategory, "All retry attempts failed.", inputPath: inputPath, outputPath: outputPath), routePlan);
+            return ApplyRoutePlanOutcome(FailureResult(log, attemptsTotal: 7, initialErrorCategory, "All retry attempts failed.", inputPath: inputPath, outputPath: outputPath), routePlan);
         }
 
         // ═══════════════════════════════════════════════════════════
@@ -463,7 +461,7 @@ namespace Selmelia.Modules
 
             // For subtitles, preflight runs on the caller's output path before the route plan is
             // built. The subtitle results below are returned without ApplyRoutePlanOutcome.
-            var preflightFailure = RunSharedPreflightChecks(inputPath, outputPath, log, totalAttempts: 5);
+            var preflightFailure = RunSharedPreflightChecks(inputPath, outputPath, log, attemptsTotal: 5);
             if (preflightFailure != null)
             {
                 return preflightFailure;
@@ -471,7 +469,7 @@ namespace Selmelia.Modules
 
             var routePlan = InitializeRoutePlan(inputPath, outputPath, "Subtitle", log);
 
-            using var retryProgress = BeginRetryProgressSession(progress, totalAttempts: 5);
+            using var retryProgress = BeginRetryProgressSession(progress, attemptsTotal: 5);
             progress = retryProgress.Progress;
             retryProgress.AdvanceToAttempt(1);
 
@@ -481,7 +479,7 @@ namespace Selmelia.Modules
             {
                 var convResult = await SubtitleProcessor.ConvertAsync(inputPath, outputPath, options, progress, ct);
                 if (convResult.Success && await ValidateOrRepairOutputAsync(outputPath, inputPath))
-                    return SuccessRepaired(inputPath, outputPath, log, totalAttempts: 5, strategy: "original");
+                    return SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 5, successfulStrategy: "original");
 
                 log.AppendLine($"Result: Failed - {convResult.ErrorMessage}");
                 initialErrorText = convResult.ErrorMessage ?? string.Empty;
@@ -497,7 +495,7 @@ namespace Selmelia.Modules
                     {
                         var convResult2 = await SubtitleProcessor.ConvertAsync(inputPath, outputPath, options, progress, ct);
                         if (convResult2.Success && await ValidateOrRepairOutputAsync(outputPath, inputPath))
-                            return SuccessRepaired(inputPath, outputPath, log, totalAttempts: 5, strategy: "tool-recovery", initialErrorCategory: initialErrorCategory, toolRecovered: true);
+                            return SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 5, successfulStrategy: "tool-recovery", errorCategory: initialErrorCategory, toolRecovered: true);
                         log.AppendLine($"Result: Failed after recovery - {convResult2.ErrorMessage}");
                     }
                     catch (OperationCanceledException) { throw; }
@@ -523,7 +521,7 @@ namespace Selmelia.Modules
                     {
                         var convResult = await SubtitleProcessor.ConvertAsync(inputPath, outputPath, options, progress, ct);
                         if (convResult.Success && await ValidateOrRepairOutputAsync(outputPath, inputPath))
-                            return SuccessRepaired(inputPath, outputPath, log, totalAttempts: 5, strategy: "tool-recovery", initialErrorCategory: initialErrorCategory, toolRecovered: true);
+                            return SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 5, successfulStrategy: "tool-recovery", errorCategory: initialErrorCategory, toolRecovered: true);
                         log.AppendLine($"Result: Failed after recovery - {convResult.ErrorMessage}");
                     }
                     catch (OperationCanceledException) { throw; }
@@ -546,10 +544,10 @@ namespace Selmelia.Modules
 
                 return FailureResult(
                     log,
-                    totalAttempts: 5,
+                    attemptsTotal: 5,
                     ConversionErrorCategory.ToolBlocked,
                     blockedExceptionMessage,
-                    strategy: "tool_blocked");
+                    reasonCode: "tool_blocked");
             }
 
             // Errors that retries cannot fix stop here, so attempts 2 to 5 never run.
@@ -561,7 +559,7 @@ namespace Selmelia.Modules
 
                 return FailureResult(
                     log,
-                    totalAttempts: 5,
+                    attemptsTotal: 5,
                     initialErrorCategory,
                     BuildAbortErrorMessage(initialErrorCategory, initialErrorText));
             }
@@ -581,7 +579,7 @@ namespace Selmelia.Modules
 
                 var convResult = await SubtitleProcessor.ConvertAsync(inputPath, outputPath, utf8Options, progress, ct);
                 if (convResult.Success && await ValidateOrRepairOutputAsync(outputPath, inputPath))
-                    return SuccessRepaired(inputPath, outputPath, log, totalAttempts: 5, strategy: "utf8-strip-formatting", initialErrorCategory: initialErrorCategory);
+                    return SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 5, successfulStrategy: "utf8-strip-formatting", errorCategory: initialErrorCategory);
                 log.AppendLine($"Result: Failed - {convResult.ErrorMessage}");
             }
             catch (OperationCanceledException) { throw; }
@@ -610,7 +608,7 @@ namespace Selmelia.Modules
                         return (await SubtitleProcessor.ConvertAsync(src, dst, bridgeOptions, progress, token)).Success;
                     }, ct);
                 if (bridgeSuccess && await ValidateOrRepairOutputAsync(outputPath, inputPath))
-                    return SuccessRepaired(inputPath, outputPath, log, totalAttempts: 5, strategy: $"bridge:{bridgeFmt}", initialErrorCategory: initialErrorCategory, routedViaBridge: true, bridgeRouteUsed: bridgeFmt);
+                    return SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 5, successfulStrategy: $"bridge:{bridgeFmt}", errorCategory: initialErrorCategory, usedBridgeConversion: true, bridgeFormat: bridgeFmt);
                 log.AppendLine("Result: All bridge routes failed");
             }
             catch (OperationCanceledException) { throw; }
@@ -639,7 +637,7 @@ namespace Selmelia.Modules
                     // The output is checked against the original input, not the repaired temporary
                     // copy.
                     if (convResult.Success && await ValidateOrRepairOutputAsync(outputPath, inputPath))
-                        return SuccessRepaired(inputPath, outputPath, log, totalAttempts: 5, strategy: "pre-repair", initialErrorCategory: initialErrorCategory, preRepaired: true);
+                        return SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 5, successfulStrategy: "pre-repair", errorCategory: initialErrorCategory, inputWasRepaired: true);
                     log.AppendLine($"Result: Conversion of repaired file failed - {convResult.ErrorMessage}");
                 }
             }
@@ -660,8 +658,8 @@ namespace Selmelia.Modules
                 inputPath,
                 outputPath,
                 "Subtitle",
-                totalAttempts: 5,
                 attemptNumber: 5,
+                attemptsTotal: 5,
                 initialErrorCategory,
                 log,
                 async (sourcePath, destinationPath, token) =>
@@ -693,7 +691,7 @@ namespace Selmelia.Modules
 
             // This is reached only after every attempt and the salvage have failed. Unlike the
             // abort paths above, it passes the input and output paths to the failure result.
-            return FailureResult(log, totalAttempts: 5, initialErrorCategory, "All retry attempts failed.", inputPath: inputPath, outputPath: outputPath);
+            return FailureResult(log, attemptsTotal: 5, initialErrorCategory, "All retry attempts failed.", inputPath: inputPath, outputPath: outputPath);
         }
     }
 }

@@ -66,7 +66,7 @@ namespace Selmelia.Modules
                 if (success)
                     success = await ValidateOrRepairOutputAsync(outputPath, inputPath);
                 if (success)
-                    return SuccessRepaired(inputPath, outputPath, log, totalRetries: 5, "original");
+                    return SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 5, "original");
                 else
                 {
                     log.AppendLine($"Result: Failed - {convResult.ErrorMessage}");
@@ -90,7 +90,7 @@ namespace Selmelia.Modules
                             if (success)
                                 success = await ValidateOrRepairOutputAsync(outputPath, inputPath);
                             if (success)
-                                return SuccessRepaired(inputPath, outputPath, log, totalRetries: 5, "tool-recovery", initialErrorCategory, false, true);
+                                return SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 5, "tool-recovery", initialErrorCategory, false, true);
 
                             log.AppendLine($"Result: Failed after recovery - {convResult2.ErrorMessage}");
                         }
@@ -130,7 +130,7 @@ namespace Selmelia.Modules
                         if (success)
                             success = await ValidateOrRepairOutputAsync(outputPath, inputPath);
                         if (success)
-                            return SuccessRepaired(inputPath, outputPath, log, totalRetries: 5, "tool-recovery", initialErrorCategory, false, true);
+                            return SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 5, "tool-recovery", initialErrorCategory, false, true);
 
                         log.AppendLine($"Result: Failed after recovery - {convResult2.ErrorMessage}");
                     }
@@ -156,7 +156,7 @@ namespace Selmelia.Modules
                 log.AppendLine();
                 log.AppendLine("=== Retry Strategy Override ===");
                 log.AppendLine("A required tool is present but blocked from running; aborting automatic retries.");
-                return FailureResult(log, totalRetries: 5, initialErrorCategory: ConversionErrorCategory.ToolBlocked, errorMessage: blockedToolMessage, "tool_blocked");
+                return FailureResult(log, attemptsTotal: 5, errorCategory: ConversionErrorCategory.ToolBlocked, finalError: blockedToolMessage, "tool_blocked");
             }
 
             // Some error categories mean no setting change can help, so the run stops here. The
@@ -168,9 +168,9 @@ namespace Selmelia.Modules
                 log.AppendLine($"Initial error classified as {initialErrorCategory}; aborting automatic retries.");
                 return FailureResult(
                     log,
-                    totalRetries: 5,
-                    initialErrorCategory: initialErrorCategory,
-                    errorMessage: BuildAbortErrorMessage(initialErrorCategory, initialErrorText));
+                    attemptsTotal: 5,
+                    errorCategory: initialErrorCategory,
+                    finalError: BuildAbortErrorMessage(initialErrorCategory, initialErrorText));
             }
 
             // ── Attempt 2: Disable web optimization ──
@@ -191,7 +191,7 @@ namespace Selmelia.Modules
                 if (success)
                     success = await ValidateOrRepairOutputAsync(outputPath, inputPath);
                 if (success)
-                    return SuccessRepaired(inputPath, outputPath, log, totalRetries: 5, "disable-web-optimization", initialErrorCategory);
+                    return SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 5, "disable-web-optimization", initialErrorCategory);
                 else
                     log.AppendLine($"Result: Failed - {convResult.ErrorMessage}");
             }
@@ -231,7 +231,7 @@ namespace Selmelia.Modules
                 // Validation compares against the original input, not the intermediate file, so a
                 // bridged output is judged as a conversion of the user's file.
                 if (success) success = await ValidateOrRepairOutputAsync(outputPath, inputPath);
-                if (success) return SuccessRepaired(inputPath, outputPath, log, totalRetries: 5, $"bridge:{bridgeFmt}", initialErrorCategory, usedBridgeConversion: true, bridgeFormat: bridgeFmt);
+                if (success) return SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 5, $"bridge:{bridgeFmt}", initialErrorCategory, usedBridgeConversion: true, bridgeFormat: bridgeFmt);
                 log.AppendLine("Result: All bridge routes failed");
             }
             catch (OperationCanceledException) { throw; }
@@ -260,7 +260,7 @@ namespace Selmelia.Modules
                     if (success)
                         success = await ValidateOrRepairOutputAsync(outputPath, inputPath);
                     if (success)
-                        return SuccessRepaired(inputPath, outputPath, log, totalRetries: 5, "pre-repair", initialErrorCategory, inputWasRepaired: true);
+                        return SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 5, "pre-repair", initialErrorCategory, inputWasRepaired: true);
                     else
                         log.AppendLine($"Result: Conversion of repaired file failed - {convResult4.ErrorMessage}");
                 }
@@ -283,11 +283,11 @@ namespace Selmelia.Modules
                 inputPath,
                 outputPath,
                 "Font",
-                totalRetries: 5,
-                finalAttempt: 5,
+                attemptNumber: 5,
+                attemptsTotal: 5,
                 initialErrorCategory,
                 log,
-                attemptConvertAsync: async (src, dst, token) =>
+                convertFunc: async (src, dst, token) =>
                 {
                     var finalOpts = CloneFontOptions(options);
                     finalOpts.OptimizeForWeb = false;
@@ -300,7 +300,7 @@ namespace Selmelia.Modules
                     finalOpts.ThreadCount = 1;
                     return (await FontProcessor.ConvertAsync(src, dst, finalOpts, progress, token)).Success;
                 },
-                attemptPostValidateAsync: async (candidateOutput, candidateInput, token, candidateLog) =>
+                validateFunc: async (candidateOutput, candidateInput, token, candidateLog) =>
                     await ValidateOrRepairOutputAsync(candidateOutput, candidateInput, token, candidateLog),
                 progress: progress,
                 ct: ct);
@@ -311,9 +311,9 @@ namespace Selmelia.Modules
             // results, which carry neither.
             return FailureResult(
                 log,
-                totalRetries: 5,
-                initialErrorCategory: initialErrorCategory,
-                errorMessage: "All retry attempts failed.",
+                attemptsTotal: 5,
+                errorCategory: initialErrorCategory,
+                finalError: "All retry attempts failed.",
                 inputPath: inputPath,
                 outputPath: outputPath);
         }
@@ -364,7 +364,7 @@ namespace Selmelia.Modules
                 if (success)
                     success = await ValidateOrRepairOutputAsync(outputPath, inputPath);
                 if (success)
-                    return SuccessRepaired(inputPath, outputPath, log, totalRetries: 7, "original");
+                    return SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 7, "original");
                 else
                 {
                     // The raw error text is kept because later stages (EPUB repair, native
@@ -384,7 +384,7 @@ namespace Selmelia.Modules
                             if (success)
                                 success = await ValidateOrRepairOutputAsync(outputPath, inputPath);
                             if (success)
-                                return SuccessRepaired(inputPath, outputPath, log, totalRetries: 7, "tool-recovery", initialErrorCategory, false, true);
+                                return SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 7, "tool-recovery", initialErrorCategory, false, true);
 
                             // After a failed recovery retry, the newest error replaces the first
                             // one, so every later text-based decision sees the most recent
@@ -425,7 +425,7 @@ namespace Selmelia.Modules
                         if (success)
                             success = await ValidateOrRepairOutputAsync(outputPath, inputPath);
                         if (success)
-                            return SuccessRepaired(inputPath, outputPath, log, totalRetries: 7, "tool-recovery", initialErrorCategory, false, true);
+                            return SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 7, "tool-recovery", initialErrorCategory, false, true);
 
                         initialFailure = err2;
                         log.AppendLine($"Result: Failed after recovery - {err2}");
@@ -452,9 +452,9 @@ namespace Selmelia.Modules
                 log.AppendLine($"Initial error classified as {initialErrorCategory}; aborting automatic retries.");
                 return FailureResult(
                     log,
-                    totalRetries: 7,
-                    initialErrorCategory: initialErrorCategory,
-                    errorMessage: BuildAbortErrorMessage(initialErrorCategory, initialFailure));
+                    attemptsTotal: 7,
+                    errorCategory: initialErrorCategory,
+                    finalError: BuildAbortErrorMessage(initialErrorCategory, initialFailure));
             }
 
             // ── Attempt 2: EPUB container repair retry ──
@@ -476,7 +476,7 @@ namespace Selmelia.Modules
                         if (success)
                             success = await ValidateOrRepairOutputAsync(outputPath, inputPath);
                         if (success)
-                            return SuccessRepaired(inputPath, outputPath, log, totalRetries: 7, "epub-container-repair", initialErrorCategory, inputWasRepaired: true);
+                            return SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 7, "epub-container-repair", initialErrorCategory, inputWasRepaired: true);
                         log.AppendLine($"Result: Failed - {err2}");
                     }
                     else
@@ -517,7 +517,7 @@ namespace Selmelia.Modules
             {
                 // Native salvage may itself repair input or bridge; its flags are passed through
                 // so the result records what actually happened.
-                var nativeSalvage = await TryNativeEBookSalvageAsync(inputPath, outputPath, initialFailure, log, ct, progress);
+                var nativeSalvage = await TrySalvageEBookAttemptAsync(inputPath, outputPath, initialFailure, log, ct, progress);
                 bool validationSuccess = nativeSalvage.Success;
                 if (validationSuccess)
                     validationSuccess = await ValidateOrRepairOutputAsync(outputPath, inputPath);
@@ -526,7 +526,7 @@ namespace Selmelia.Modules
                         inputPath,
                         outputPath,
                         log,
-                        totalRetries: 7,
+                        attemptsTotal: 7,
                         nativeSalvage.Strategy,
                         initialErrorCategory,
                         inputWasRepaired: nativeSalvage.InputWasRepaired,
@@ -563,7 +563,7 @@ namespace Selmelia.Modules
                     if (success)
                         success = await ValidateOrRepairOutputAsync(outputPath, inputPath);
                     if (success)
-                        return SuccessRepaired(inputPath, outputPath, log, totalRetries: 7, "ebook-compatibility", initialErrorCategory);
+                        return SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 7, "ebook-compatibility", initialErrorCategory);
 
                     log.AppendLine($"Result: Failed - {err2}");
                 }
@@ -608,7 +608,7 @@ namespace Selmelia.Modules
                 if (success)
                     success = await ValidateOrRepairOutputAsync(outputPath, inputPath);
                 if (success)
-                    return SuccessRepaired(inputPath, outputPath, log, totalRetries: 7, "simplified", initialErrorCategory);
+                    return SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 7, "simplified", initialErrorCategory);
                 else
                     log.AppendLine($"Result: Failed - {err2}");
             }
@@ -662,7 +662,7 @@ namespace Selmelia.Modules
                             if (ok5b)
                                 ok5b = await ValidateOrRepairOutputAsync(outputPath, inputPath);
                             if (ok5b)
-                                return SuccessRepaired(inputPath, outputPath, log, totalRetries: 7,
+                                return SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 7,
                                     "libreoffice-html-bridge", initialErrorCategory, usedBridgeConversion: true, bridgeFormat: ".html");
                             log.AppendLine($"Result: HTML→eBook conversion failed - {err5b}");
                         }
@@ -704,7 +704,7 @@ namespace Selmelia.Modules
 
                 bool success = bridgeSuccess;
                 if (success) success = await ValidateOrRepairOutputAsync(outputPath, inputPath);
-                if (success) return SuccessRepaired(inputPath, outputPath, log, totalRetries: 7, $"bridge:{bridgeFmt}", initialErrorCategory, usedBridgeConversion: true, bridgeFormat: bridgeFmt);
+                if (success) return SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 7, $"bridge:{bridgeFmt}", initialErrorCategory, usedBridgeConversion: true, bridgeFormat: bridgeFmt);
                 log.AppendLine("Result: All bridge routes failed");
             }
             catch (OperationCanceledException) { throw; }
@@ -728,7 +728,7 @@ namespace Selmelia.Modules
                     if (success)
                         success = await ValidateOrRepairOutputAsync(outputPath, inputPath);
                     if (success)
-                        return SuccessRepaired(inputPath, outputPath, log, totalRetries: 7, "pre-repair", initialErrorCategory, inputWasRepaired: true);
+                        return SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 7, "pre-repair", initialErrorCategory, inputWasRepaired: true);
                     log.AppendLine($"Result: Conversion of repaired file failed - {err2}");
                 }
             }
@@ -748,11 +748,11 @@ namespace Selmelia.Modules
                 inputPath,
                 outputPath,
                 "eBook",
-                totalRetries: 8,
-                finalAttempt: 7,
+                attemptNumber: 7,
+                attemptsTotal: 8,
                 initialErrorCategory,
                 log,
-                attemptConvertAsync: async (src, dst, token) =>
+                convertFunc: async (src, dst, token) =>
                 {
                     // Final salvage repeats the attempt 5 simplification on a fresh copy, applied
                     // to whichever source the salvage helper supplies.
@@ -761,9 +761,9 @@ namespace Selmelia.Modules
                         : new Dictionary<string, string>();
                     finalOpts["--no-images"] = string.Empty;
                     finalOpts["--minimum-line-height"] = "0";
-                    return (await EBookConverter.ConvertEBookAsync(src, dst, finalOpts, token, progress)).Success;
+                    return (await EBookConverter.ConvertEBookAsync(src, dst, finalOpts, token, progress)).success;
                 },
-                attemptPostValidateAsync: async (candidateOutput, candidateInput, token, candidateLog) =>
+                validateFunc: async (candidateOutput, candidateInput, token, candidateLog) =>
                     await ValidateOrRepairOutputAsync(candidateOutput, candidateInput, token, candidateLog),
                 progress: progress,
                 ct: ct);
@@ -772,9 +772,9 @@ namespace Selmelia.Modules
 
             return FailureResult(
                 log,
-                totalRetries: 7,
+                attemptsTotal: 7,
                 initialErrorCategory,
-                errorMessage: "All retry attempts failed.",
+                finalError: "All retry attempts failed.",
                 inputPath: inputPath,
                 outputPath: outputPath);
         }

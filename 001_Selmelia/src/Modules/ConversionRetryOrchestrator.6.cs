@@ -25,7 +25,7 @@ public static partial class ConversionRetryOrchestrator
         var preflight = RunSharedPreflightChecks(inputPath, outputPath, log, 5);
         if (preflight != null) return preflight;
 
-        using var retryProgress = BeginRetryProgressSession(progress, totalAttempts: 5);
+        using var retryProgress = BeginRetryProgressSession(progress, attemptsTotal: 5);
         progress = retryProgress.Progress;
 
         // ── Attempt 1: Original settings ─────────────────────────────────
@@ -38,11 +38,11 @@ public static partial class ConversionRetryOrchestrator
             if (attempt1Success)
                 attempt1Success = await ValidateOrRepairOutputAsync(outputPath, inputPath);
             if (attempt1Success)
-                return SuccessRepaired(inputPath, outputPath, log, 5, repairMethod: "original");
+                return SuccessRepaired(inputPath, outputPath, log, 5, successfulStrategy: "original");
 
             log.AppendLine($"Result: Failed - {convResult.ErrorMessage}");
             initialErrorText = convResult.ErrorMessage ?? string.Empty;
-            initialErrorCategory = ConversionErrorClassifier.Classify(errorText: convResult.ErrorMessage);
+            initialErrorCategory = ConversionErrorClassifier.Classify(stderr: convResult.ErrorMessage);
             // The error message is classified and handed to tool recovery, because a failed result
             // carries no exception. When recovery reports success, the whole attempt is repeated
             // once with unchanged options before any simplification is tried.
@@ -60,9 +60,9 @@ public static partial class ConversionRetryOrchestrator
                         recoveredSuccess = await ValidateOrRepairOutputAsync(outputPath, inputPath);
                     if (recoveredSuccess)
                         return SuccessRepaired(inputPath, outputPath, log, 5,
-                            repairMethod: "tool-recovery",
-                            initialErrorCategory: initialErrorCategory,
-                            dependencyRecovered: true);
+                            successfulStrategy: "tool-recovery",
+                            errorCategory: initialErrorCategory,
+                            toolRecovered: true);
                     log.AppendLine($"Result: Still failed after recovery - {convResultRecovered.ErrorMessage}");
                 }
                 catch (OperationCanceledException) { throw; }
@@ -90,9 +90,9 @@ public static partial class ConversionRetryOrchestrator
                         recoveredSuccess = await ValidateOrRepairOutputAsync(outputPath, inputPath);
                     if (recoveredSuccess)
                         return SuccessRepaired(inputPath, outputPath, log, 5,
-                            repairMethod: "tool-recovery",
-                            initialErrorCategory: initialErrorCategory,
-                            dependencyRecovered: true);
+                            successfulStrategy: "tool-recovery",
+                            errorCategory: initialErrorCategory,
+                            toolRecovered: true);
                     log.AppendLine($"Result: Failed after recovery - {convResult.ErrorMessage}");
                 }
                 catch (OperationCanceledException) { throw; }
@@ -115,9 +115,9 @@ public static partial class ConversionRetryOrchestrator
             log.AppendLine("=== Retry Strategy Override ===");
             log.AppendLine("A required tool is present but blocked from running; aborting automatic retries.");
             return FailureResult(log, 5,
-                initialErrorCategory: ConversionErrorCategory.ToolBlocked,
-                message: blockedToolMessage,
-                repairMethod: "tool_blocked");
+                errorCategory: ConversionErrorCategory.ToolBlocked,
+                finalError: blockedToolMessage,
+                reasonCode: "tool_blocked");
         }
 
         // Some error categories would fail the same way under every strategy, so the remaining
@@ -128,8 +128,8 @@ public static partial class ConversionRetryOrchestrator
             log.AppendLine("=== Retry Strategy Override ===");
             log.AppendLine($"Initial error classified as {initialErrorCategory}; aborting automatic retries.");
             return FailureResult(log, 5,
-                initialErrorCategory: initialErrorCategory,
-                message: BuildAbortErrorMessage(initialErrorCategory, initialErrorText));
+                errorCategory: initialErrorCategory,
+                finalError: BuildAbortErrorMessage(initialErrorCategory, initialErrorText));
         }
 
         // ── Attempt 2: Disable extra post-processing flags, lower quality ──
@@ -161,7 +161,7 @@ public static partial class ConversionRetryOrchestrator
             if (attempt2Success)
                 attempt2Success = await ValidateOrRepairOutputAsync(outputPath, inputPath);
             if (attempt2Success)
-                return SuccessRepaired(inputPath, outputPath, log, 5, repairMethod: "simplified-post-processing", initialErrorCategory: initialErrorCategory);
+                return SuccessRepaired(inputPath, outputPath, log, 5, successfulStrategy: "simplified-post-processing", errorCategory: initialErrorCategory);
 
             log.AppendLine($"Result: Failed - {convResult.ErrorMessage}");
         }
@@ -202,10 +202,10 @@ public static partial class ConversionRetryOrchestrator
                 attempt3Success = await ValidateOrRepairOutputAsync(outputPath, inputPath);
             if (attempt3Success)
                 return SuccessRepaired(inputPath, outputPath, log, 5,
-                    repairMethod: $"bridge:{bridgeFmt}",
-                    initialErrorCategory: initialErrorCategory,
-                    bridgeConversionUsed: true,
-                    bridgeFormatUsed: bridgeFmt);
+                    successfulStrategy: $"bridge:{bridgeFmt}",
+                    errorCategory: initialErrorCategory,
+                    usedBridgeConversion: true,
+                    bridgeFormat: bridgeFmt);
 
             log.AppendLine("Result: All bridge routes failed");
         }
@@ -247,9 +247,9 @@ public static partial class ConversionRetryOrchestrator
                     attempt4Success = await ValidateOrRepairOutputAsync(outputPath, inputPath);
                 if (attempt4Success)
                     return SuccessRepaired(inputPath, outputPath, log, 5,
-                        repairMethod: "pre-repair",
-                        initialErrorCategory: initialErrorCategory,
-                        inputPreRepaired: true);
+                        successfulStrategy: "pre-repair",
+                        errorCategory: initialErrorCategory,
+                        inputWasRepaired: true);
 
                 log.AppendLine($"Result: Conversion of repaired file failed - {convResult.ErrorMessage}");
             }
@@ -287,8 +287,8 @@ public static partial class ConversionRetryOrchestrator
         if (final != null) return final;
 
         return FailureResult(log, 5,
-            initialErrorCategory: initialErrorCategory,
-            message: "All retry attempts failed.",
+            errorCategory: initialErrorCategory,
+            finalError: "All retry attempts failed.",
             inputPath: inputPath,
             outputPath: outputPath);
     }
@@ -556,10 +556,7 @@ public static partial class ConversionRetryOrchestrator
             }
 
             var stagedOptions = options != null ? CloneAudioOptions(options) : null;
-            // inputAlreadyRepaired is true because the staged copy is a byte-for-byte copy of the
-            // original and is not meant to go through input repair again inside the audio
-            // processor.
-            var (success, err) = await AudioProcessor.ConvertAudioAsync(stagedInput, stagedOutput, stagedOptions, ct, progress, inputAlreadyRepaired: true);
+            var (success, err) = await AudioProcessor.ConvertAudioAsync(stagedInput, stagedOutput, stagedOptions, ct, progress);
             var attemptSuccess = success;
             if (attemptSuccess)
                 attemptSuccess = await ValidateOrRepairOutputAsync(stagedOutput, stagedInput);

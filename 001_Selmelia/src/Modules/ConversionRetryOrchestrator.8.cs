@@ -10,7 +10,6 @@ using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using Selmelia.Types;
 using Selmelia.Utilities;
 using DocumentFormat.OpenXml.Packaging;
 using ExcelDataReader;
@@ -77,7 +76,7 @@ namespace Selmelia.Modules
                 if (convertedRepaired)
                 {
                     return SuccessRepaired(inputPath, outputPath, log, attemptsTotal, "exhaustive-repair-staging",
-                        initialErrorCategory, repairedInput: true);
+                        initialErrorCategory, inputWasRepaired: true);
                 }
 
                 log.AppendLine($"Exhaustive salvage: Repaired-input staging failed - {repairedStageDetail}");
@@ -93,7 +92,7 @@ namespace Selmelia.Modules
                 if (bridgeOk)
                 {
                     return SuccessRepaired(inputPath, outputPath, log, attemptsTotal, $"exhaustive-repair-bridge:{bridgeFormat}",
-                        initialErrorCategory, repairedInput: true, usedBridge: true, bridgeFormat: bridgeFormat);
+                        initialErrorCategory, inputWasRepaired: true, usedBridgeConversion: true, bridgeFormat: bridgeFormat);
                 }
 
                 log.AppendLine("Exhaustive salvage: Repaired-input bridge routes failed.");
@@ -588,6 +587,17 @@ namespace Selmelia.Modules
             }
         }
 
+        private sealed class WebpAnimationInfo
+        {
+            public bool IsValidContainer { get; set; }
+            public bool IsAnimated { get; set; }
+            public int FrameCount { get; set; }
+            public int Width { get; set; }
+            public int Height { get; set; }
+            public double DurationSeconds { get; set; }
+            public string Error { get; set; } = string.Empty;
+        }
+
         private static WebpAnimationInfo InspectWebpAnimation(string path)
         {
             var info = new WebpAnimationInfo();
@@ -857,7 +867,7 @@ namespace Selmelia.Modules
         {
             try
             {
-                using var archive = SharpCompress.Archives.ArchiveFactory.Open(path);
+                using var archive = SharpCompress.Archives.ArchiveFactory.OpenArchive(path);
                 // An archive that holds only directories, or nothing, is rejected.
                 var firstEntry = archive.Entries.FirstOrDefault(entry => !entry.IsDirectory);
                 if (firstEntry == null)
@@ -868,6 +878,28 @@ namespace Selmelia.Modules
                 // stream throws and fails validation.
                 _ = stream.ReadByte();
                 return true;
+            }
+            catch
+            {
+                // Compressed tarballs (tar.gz, tar.bz2) open only as a forward-only stream.
+                return ValidateArchiveOutputAsStream(path);
+            }
+        }
+
+        private static bool ValidateArchiveOutputAsStream(string path)
+        {
+            try
+            {
+                using var file = File.OpenRead(path);
+                using var reader = SharpCompress.Readers.ReaderFactory.OpenReader(file);
+                while (reader.MoveToNextEntry())
+                {
+                    if (reader.Entry.IsDirectory) continue;
+                    using var stream = reader.OpenEntryStream();
+                    _ = stream.ReadByte();
+                    return true;
+                }
+                return false;
             }
             catch
             {

@@ -332,7 +332,7 @@ namespace Selmelia.Modules
         {
             try
             {
-                using (var archive = SharpCompress.Archives.ArchiveFactory.Open(path))
+                using (var archive = SharpCompress.Archives.ArchiveFactory.OpenArchive(path))
                 {
                     bool hasMimeType = false;
                     bool hasContentXml = false;
@@ -388,7 +388,7 @@ namespace Selmelia.Modules
         {
             try
             {
-                using (var archive = SharpCompress.Archives.ArchiveFactory.Open(path))
+                using (var archive = SharpCompress.Archives.ArchiveFactory.OpenArchive(path))
                 {
                     bool hasMimeType = false;
                     bool hasContainerXml = false;

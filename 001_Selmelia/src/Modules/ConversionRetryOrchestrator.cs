@@ -19,6 +19,120 @@ public static partial class ConversionRetryOrchestrator
         return new(progress, attemptsTotal);
     }
 
+    private static readonly AsyncLocal<RetryExecutionState?> CurrentRetryExecutionState = new();
+    private static readonly AsyncLocal<RetryProgressSession?> CurrentRetryProgressSession = new();
+
+    /// <summary>
+    /// Per-run memory of repair artifacts and failures, so a retry chain does not loop on the same
+    /// file; current for the flow that created it until disposed.
+    /// </summary>
+    private sealed class RetryExecutionState : IDisposable
+    {
+        private readonly RetryExecutionState? _previous;
+        public HashSet<string> SeenRepairArtifacts { get; } = new(StringComparer.Ordinal);
+        public HashSet<string> SeenArtifactFailures { get; } = new(StringComparer.Ordinal);
+
+        public RetryExecutionState()
+        {
+            _previous = CurrentRetryExecutionState.Value;
+            CurrentRetryExecutionState.Value = this;
+        }
+
+        public void Dispose()
+        {
+            if (CurrentRetryExecutionState.Value == this)
+                CurrentRetryExecutionState.Value = _previous;
+        }
+    }
+
+    /// <summary>
+    /// Maps each attempt's own 0-100 progress into its slice of the whole retry chain, so the
+    /// caller sees one rising bar across all attempts.
+    /// </summary>
+    private sealed class RetryProgressSession : IDisposable
+    {
+        private readonly IProgress<double>? _outer;
+        private readonly int _attemptsTotal;
+        private readonly RetryProgressSession? _previous;
+        private readonly object _gate = new();
+        private int _attempt = 1;
+        private double _lastReported;
+        private bool _completed;
+
+        public RetryProgressSession(IProgress<double>? progress, int attemptsTotal)
+        {
+            _outer = progress;
+            _attemptsTotal = Math.Max(1, attemptsTotal);
+            Progress = new SliceProgress(this);
+            _previous = CurrentRetryProgressSession.Value;
+            CurrentRetryProgressSession.Value = this;
+        }
+
+        public IProgress<double> Progress { get; }
+
+        public void AdvanceToAttempt(int attemptNumber)
+        {
+            lock (_gate)
+            {
+                if (attemptNumber > _attempt)
+                    _attempt = Math.Min(attemptNumber, _attemptsTotal);
+            }
+            ReportAttemptPercent(0);
+        }
+
+        public IDisposable BeginAttempt(int attemptNumber)
+        {
+            AdvanceToAttempt(attemptNumber);
+            return new AttemptScope(this);
+        }
+
+        public void Complete()
+        {
+            lock (_gate)
+            {
+                if (_completed) return;
+                _completed = true;
+                _lastReported = 100;
+            }
+            _outer?.Report(100);
+        }
+
+        public void Dispose()
+        {
+            if (CurrentRetryProgressSession.Value == this)
+                CurrentRetryProgressSession.Value = _previous;
+        }
+
+        private void ReportAttemptPercent(double percent)
+        {
+            double overall;
+            lock (_gate)
+            {
+                if (_completed) return;
+                double clamped = Math.Clamp(double.IsNaN(percent) ? 0 : percent, 0, 100);
+                overall = ((_attempt - 1) + clamped / 100.0) / _attemptsTotal * 100.0;
+                // Never move the bar backwards when a later attempt restarts at 0.
+                if (overall < _lastReported) return;
+                _lastReported = overall;
+            }
+            _outer?.Report(overall);
+        }
+
+        private sealed class SliceProgress : IProgress<double>
+        {
+            private readonly RetryProgressSession _session;
+            public SliceProgress(RetryProgressSession session) => _session = session;
+            public void Report(double value) => _session.ReportAttemptPercent(value);
+        }
+
+        private sealed class AttemptScope : IDisposable
+        {
+            private readonly RetryProgressSession _session;
+            public AttemptScope(RetryProgressSession session) => _session = session;
+            public void Dispose() => _session.ReportAttemptPercent(100);
+        }
+    }
+
     /// <summary>
     /// Runs up to nine numbered attempts plus a validated same-format copy and a priority
     /// forced-decoder salvage, and returns on the first output that passes validation. Cancellation
@@ -50,7 +164,7 @@ public static partial class ConversionRetryOrchestrator
         // ================================================================
         // SHARED PRE-FLIGHT CHECKS (fast-fail for fundamental issues)
         // ================================================================
-        var preflight = RunSharedPreflightChecks(inputPath, outputPath, log, totalAttempts: 9);
+        var preflight = RunSharedPreflightChecks(inputPath, outputPath, log, attemptsTotal: 9);
         // A non-null value is already a finished failure result, so no conversion is attempted.
         if (preflight != null) return preflight;
 
@@ -76,7 +190,7 @@ public static partial class ConversionRetryOrchestrator
                 if (result)
                     result = await OutputIsValidForVideoAsync(outputPath, inputPath, log);
                 if (result)
-                    return SuccessRepaired(inputPath, outputPath, log, totalAttempts: 9, strategyUsed: "original");
+                    return SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 9, successfulStrategy: "original");
                 log.AppendLine("Result: Failed (returned false)");
                 initialErrorText = "processor returned false";
                 // A false return carries no exception, so the classifier gets only this fixed
@@ -101,10 +215,10 @@ public static partial class ConversionRetryOrchestrator
                         if (result)
                             result = await OutputIsValidForVideoAsync(outputPath, inputPath, log);
                         if (result)
-                            return SuccessRepaired(inputPath, outputPath, log, totalAttempts: 9,
-                                strategyUsed: "tool-recovery",
-                                classifiedErrorCategory: initialErrorCategory,
-                                toolRecoveryUsed: true);
+                            return SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 9,
+                                successfulStrategy: "tool-recovery",
+                                errorCategory: initialErrorCategory,
+                                toolRecovered: true);
                         log.AppendLine("Result: Still failed after recovery");
                     }
                     catch (OperationCanceledException) { throw; }
@@ -148,10 +262,10 @@ public static partial class ConversionRetryOrchestrator
                         if (result)
                             result = await OutputIsValidForVideoAsync(outputPath, inputPath, log);
                         if (result)
-                            return SuccessRepaired(inputPath, outputPath, log, totalAttempts: 9,
-                                strategyUsed: "tool-recovery",
-                                classifiedErrorCategory: initialErrorCategory,
-                                toolRecoveryUsed: true);
+                            return SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 9,
+                                successfulStrategy: "tool-recovery",
+                                errorCategory: initialErrorCategory,
+                                toolRecovered: true);
                         log.AppendLine("Result: Still failed after tool recovery");
                     }
                     catch (OperationCanceledException) { throw; }
@@ -184,9 +298,9 @@ public static partial class ConversionRetryOrchestrator
                 });
 
             if (copied)
-                return SuccessRepaired(inputPath, outputPath, log, totalAttempts: 9,
-                    strategyUsed: "same-format-validated-copy",
-                    classifiedErrorCategory: initialErrorCategory);
+                return SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 9,
+                    successfulStrategy: "same-format-validated-copy",
+                    errorCategory: initialErrorCategory);
 
             log.AppendLine($"Normalize fallback failed - {copyError}");
             CleanupPartialOutput(outputPath);
@@ -200,10 +314,10 @@ public static partial class ConversionRetryOrchestrator
             log.AppendLine();
             log.AppendLine("=== Retry Strategy Override ===");
             log.AppendLine("A required tool is present but blocked from running; aborting automatic retries.");
-            return FailureResult(log, totalAttempts: 9,
-                classifiedErrorCategory: ConversionErrorCategory.ToolBlocked,
-                error: blockedPath,
-                errorClassification: "tool_blocked");
+            return FailureResult(log, attemptsTotal: 9,
+                errorCategory: ConversionErrorCategory.ToolBlocked,
+                finalError: blockedPath,
+                reasonCode: "tool_blocked");
         }
 
         // Errors the classifier deems unrecoverable stop the chain here. This happens after the
@@ -213,9 +327,9 @@ public static partial class ConversionRetryOrchestrator
             log.AppendLine();
             log.AppendLine("=== Retry Strategy Override ===");
             log.AppendLine($"Initial error classified as {initialErrorCategory}; aborting automatic retries.");
-            return FailureResult(log, totalAttempts: 9,
-                classifiedErrorCategory: initialErrorCategory,
-                error: BuildAbortErrorMessage(initialErrorCategory, initialErrorText));
+            return FailureResult(log, attemptsTotal: 9,
+                errorCategory: initialErrorCategory,
+                finalError: BuildAbortErrorMessage(initialErrorCategory, initialErrorText));
         }
 
         if (!routePlan.AllowGenericSimplificationRetries)
@@ -274,9 +388,9 @@ public static partial class ConversionRetryOrchestrator
                         salvaged = await OutputIsValidForVideoAsync(outputPath, inputPath, log);
 
                     if (salvaged)
-                        return SuccessRepaired(inputPath, outputPath, log, totalAttempts: 9,
-                            strategyUsed: "forced-input-decoder",
-                            classifiedErrorCategory: initialErrorCategory);
+                        return SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 9,
+                            successfulStrategy: "forced-input-decoder",
+                            errorCategory: initialErrorCategory);
 
                     log.AppendLine("Result: Forced input decoder salvage did not succeed; continuing with standard retries.");
                 }
@@ -304,15 +418,15 @@ public static partial class ConversionRetryOrchestrator
                 try
                 {
                     var silentStrategy = await TryRecoverMissingAudioStreamAsync(
-                        inputPath, outputPath, tempPath: null, log, progress, ct);
+                        inputPath, outputPath, options: null, log, progress, ct);
 
                     // Success needs both a non-blank strategy name, which becomes strategyUsed in
                     // the result, and output that passes validation.
                     if (!string.IsNullOrWhiteSpace(silentStrategy) && await OutputIsValidForVideoAsync(outputPath, inputPath, log))
                     {
-                        return SuccessRepaired(inputPath, outputPath, log, totalAttempts: 9,
-                            strategyUsed: silentStrategy,
-                            classifiedErrorCategory: initialErrorCategory);
+                        return SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 9,
+                            successfulStrategy: silentStrategy,
+                            errorCategory: initialErrorCategory);
                     }
 
                     log.AppendLine("Result: Failed - generated silence could not be written as a valid audio output.");
@@ -343,7 +457,7 @@ public static partial class ConversionRetryOrchestrator
                     if (result)
                         result = await OutputIsValidForVideoAsync(outputPath, inputPath, log);
                     if (result)
-                        return SuccessRepaired(inputPath, outputPath, log, totalAttempts: 9, strategyUsed: "error-tolerant", classifiedErrorCategory: initialErrorCategory);
+                        return SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 9, successfulStrategy: "error-tolerant", errorCategory: initialErrorCategory);
                     log.AppendLine("Result: Failed (returned false)");
                 }
                 catch (OperationCanceledException) { throw; }
@@ -379,7 +493,7 @@ public static partial class ConversionRetryOrchestrator
                     if (result)
                         result = await OutputIsValidForVideoAsync(outputPath, inputPath, log);
                     if (result)
-                        return SuccessRepaired(inputPath, outputPath, log, totalAttempts: 9, strategyUsed: "simplified", classifiedErrorCategory: initialErrorCategory);
+                        return SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 9, successfulStrategy: "simplified", errorCategory: initialErrorCategory);
                     log.AppendLine("Result: Failed (returned false)");
                 }
                 catch (OperationCanceledException) { throw; }
@@ -423,7 +537,7 @@ public static partial class ConversionRetryOrchestrator
                         if (result)
                             result = await OutputIsValidForVideoAsync(outputPath, inputPath, log);
                         if (result)
-                            return SuccessRepaired(inputPath, outputPath, log, totalAttempts: 9, strategyUsed: $"alternate-codec:{altCodec}", classifiedErrorCategory: initialErrorCategory);
+                            return SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 9, successfulStrategy: $"alternate-codec:{altCodec}", errorCategory: initialErrorCategory);
                         log.AppendLine("Result: Alternate codec failed");
                     }
                     else
@@ -462,9 +576,9 @@ public static partial class ConversionRetryOrchestrator
                     inputPath, outputPath, options, log, progress, ct);
                 if (!string.IsNullOrWhiteSpace(webpBridge))
                 {
-                    return SuccessRepaired(inputPath, outputPath, log, totalAttempts: 9,
-                        strategyUsed: webpBridge,
-                        classifiedErrorCategory: initialErrorCategory);
+                    return SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 9,
+                        successfulStrategy: webpBridge,
+                        errorCategory: initialErrorCategory);
                 }
 
                 // Each bridge leg runs with cloned, simplified options, and the bridge output is
@@ -482,11 +596,11 @@ public static partial class ConversionRetryOrchestrator
                     ok = await OutputIsValidForVideoAsync(outputPath, inputPath, log);
 
                 if (ok)
-                    return SuccessRepaired(inputPath, outputPath, log, totalAttempts: 9,
-                        strategyUsed: $"bridge:{strategy}",
-                        classifiedErrorCategory: initialErrorCategory,
-                        bridgeUsed: true,
-                        bridgeIntermediateFormat: strategy);
+                    return SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 9,
+                        successfulStrategy: $"bridge:{strategy}",
+                        errorCategory: initialErrorCategory,
+                        usedBridgeConversion: true,
+                        bridgeFormat: strategy);
 
                 log.AppendLine("Result: All bridge routes failed");
             }
@@ -520,8 +634,8 @@ public static partial class ConversionRetryOrchestrator
                     if (result)
                         result = await OutputIsValidForVideoAsync(outputPath, inputPath, log);
                     if (result)
-                        return SuccessRepaired(inputPath, outputPath, log, totalAttempts: 9,
-                            strategyUsed: "pre-repair", classifiedErrorCategory: initialErrorCategory, inputRepaired: true);
+                        return SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 9,
+                            successfulStrategy: "pre-repair", errorCategory: initialErrorCategory, inputWasRepaired: true);
                     log.AppendLine("Result: Conversion of repaired file failed (returned false)");
                 }
             }
@@ -568,9 +682,9 @@ public static partial class ConversionRetryOrchestrator
                 if (result)
                     result = await OutputIsValidForVideoAsync(outputPath, inputPath, log);
                 if (result)
-                    return SuccessRepaired(inputPath, outputPath, log, totalAttempts: 9,
-                        strategyUsed: "max-compatibility",
-                        classifiedErrorCategory: initialErrorCategory);
+                    return SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 9,
+                        successfulStrategy: "max-compatibility",
+                        errorCategory: initialErrorCategory);
 
                 log.AppendLine("Result: Maximum compatibility attempt failed");
             }
@@ -600,9 +714,9 @@ public static partial class ConversionRetryOrchestrator
                 if (result)
                     result = await OutputIsValidForVideoAsync(outputPath, inputPath, log);
                 if (result)
-                    return SuccessRepaired(inputPath, outputPath, log, totalAttempts: 9,
-                        strategyUsed: audioOnlyOutput ? "raw-audio-extraction" : "raw-stream-extraction",
-                        classifiedErrorCategory: initialErrorCategory);
+                    return SuccessRepaired(inputPath, outputPath, log, attemptsTotal: 9,
+                        successfulStrategy: audioOnlyOutput ? "raw-audio-extraction" : "raw-stream-extraction",
+                        errorCategory: initialErrorCategory);
 
                 log.AppendLine("Result: Raw stream extraction failed");
             }
@@ -618,7 +732,7 @@ public static partial class ConversionRetryOrchestrator
         // The first output that validates wins.
         var exhaustiveResult = await TryExhaustiveFinalSalvageAsync(
             inputPath, outputPath, "Video",
-            totalAttempts: 9, attemptBaseIndex: 9,
+            attemptNumber: 9, attemptsTotal: 9,
             initialErrorCategory, log,
             async (src, dst, token) =>
             {
@@ -644,10 +758,10 @@ public static partial class ConversionRetryOrchestrator
 
         // Reached only after all nine attempts fail. The category reported is the one from attempt
         // 1, not from any later failure.
-        return FailureResult(log, totalAttempts: 9,
-            classifiedErrorCategory: initialErrorCategory,
-            error: "All retry attempts failed.",
-            sourcePath: inputPath,
+        return FailureResult(log, attemptsTotal: 9,
+            errorCategory: initialErrorCategory,
+            finalError: "All retry attempts failed.",
+            inputPath: inputPath,
             outputPath: outputPath);
     }
 }

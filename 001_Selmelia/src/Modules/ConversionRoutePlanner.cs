@@ -397,4 +397,21 @@ namespace Selmelia.Modules {
             return Path.ChangeExtension(outputPath, extension);
         }
     }
+
+    internal enum ConversionRouteOperation {
+        Convert,
+        Normalize,
+        Salvage
+    }
+
+    internal enum ConversionFailureBucket {
+        Unknown,
+        SameFormatNormalize,
+        InvalidExportRoute,
+        NativeDependencyMissing,
+        PermissionOrEnvironment,
+        CorruptedSourceSalvage,
+        InvalidCodecOrContainerPairing,
+        UnsupportedFeature
+    }
 }

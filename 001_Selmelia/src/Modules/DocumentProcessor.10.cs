@@ -678,7 +678,7 @@ namespace Selmelia.Modules
                 }
 
                 List<int>? boundaryPages = null;
-                if (splitType == ConversionOptions.SplitType.ByFirstLevelHeading || splitType == ConversionOptions.SplitType.BySecondLevelHeading)
+                if (splitType == ConversionOptions.SplitType.ByHeading || splitType == ConversionOptions.SplitType.ByChapter)
                 {
                     boundaryPages = GetPdfOutlineBoundaries(pdfPath, headingLevel);
                 }

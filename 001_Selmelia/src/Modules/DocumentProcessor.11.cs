@@ -4,9 +4,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
-using Selmelia.Models;
-using Selmelia.Services;
-using Selmelia.Utils;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
@@ -377,7 +374,7 @@ namespace Selmelia.Modules
                     // and quality have no effect on this path.
                     if (inlineMode)
                     {
-                        var mime = GetMimeType(data);
+                        var mime = GetMimeType(DetectImageFormat(data));
                         var base64 = Convert.ToBase64String(data);
                         return $"data:{mime};base64,{base64}";
                     }

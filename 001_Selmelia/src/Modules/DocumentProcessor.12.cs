@@ -1004,14 +1004,14 @@ namespace Selmelia.Modules
             {
                 // Decode DJVU to TIFF (better preserves color/metadata).
                 var (success, tiffOutputPath, error) = Selmelia.Utilities.DjvuUtility
-                    .DecodeToTiffAsync(inputPath, enableLayers: true, cancellationToken: System.Threading.CancellationToken.None)
+                    .DecodeToTiffAsync(inputPath, allPages: true, cancellationToken: System.Threading.CancellationToken.None)
                     .GetAwaiter().GetResult();
 
                 // A failed decode is logged with a dialog and returns false before any PDF work
                 // starts.
                 if (!success || string.IsNullOrWhiteSpace(tiffOutputPath))
                 {
-                    ConversionErrorHandler.LogError("DJVU Conversion", new InvalidOperationException(error), showDialog: true);
+                    ConversionErrorHandler.LogError("DJVU Conversion", new InvalidOperationException(error), continueOnError: true);
                     return false;
                 }
 
@@ -1036,7 +1036,7 @@ namespace Selmelia.Modules
             }
             catch (Exception ex)
             {
-                ConversionErrorHandler.LogError("DJVU Conversion", ex, showDialog: true);
+                ConversionErrorHandler.LogError("DJVU Conversion", ex, continueOnError: true);
                 return false;
             }
             finally

@@ -421,6 +421,36 @@ namespace Selmelia.Modules
             }
         }
 
+        // The WPF types stay in the three methods below, so the LibreOffice routes and their
+        // fallbacks also run where the WPF assemblies are not loaded (the CLI without the desktop
+        // runtime).
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static bool HasWpfApplication()
+        {
+            try { return ProbeWpfApplication(); } catch (Exception) { return false; }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static bool ProbeWpfApplication() => Application.Current != null;
+
+        /// <summary>
+        /// The download is started through the dispatcher so the banner is created on the UI
+        /// thread, but it is awaited on the calling thread. A task that was never assigned counts
+        /// as a failed download.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static bool DownloadModuleWithBannerOnUiThread(ModuleManager.ModuleType module, string title, string message)
+        {
+            System.Threading.Tasks.Task<bool>? downloadTask = null;
+            Application.Current.Dispatcher.Invoke(() =>
+            {
+                downloadTask = ModuleDownloadHelper.DownloadModuleWithBannerAsync(
+                    Application.Current.MainWindow, module, title, message);
+            });
+
+            return downloadTask?.GetAwaiter().GetResult() ?? false;
+        }
+
         /// <summary>
         /// Downloads LibreOffice through the banner helper only when a WPF application is running.
         /// Without one, a missing install simply returns false.
@@ -432,22 +462,12 @@ namespace Selmelia.Modules
                 return true;
             }
 
-            if (Application.Current != null)
+            if (HasWpfApplication())
             {
-                System.Threading.Tasks.Task<bool>? downloadTask = null;
-                // The download is started through the dispatcher so the banner is created on the
-                // UI thread, but it is awaited on the calling thread.
-                Application.Current.Dispatcher.Invoke(() =>
-                {
-                    downloadTask = ModuleDownloadHelper.DownloadModuleWithBannerAsync(
-                        Application.Current.MainWindow,
-                        ModuleManager.ModuleType.LibreOffice,
-                        EmailSender.T("Document Converter"),
-                        EmailSender.T("Document conversion requires additional files"));
-                });
-
-                // A task that was never assigned counts as a failed download.
-                var downloadSuccess = downloadTask?.GetAwaiter().GetResult() ?? false;
+                var downloadSuccess = DownloadModuleWithBannerOnUiThread(
+                    ModuleManager.ModuleType.LibreOffice,
+                    EmailSender.T("Document Converter"),
+                    EmailSender.T("Document conversion requires additional files"));
                 if (downloadSuccess)
                 {
                     // The earlier negative detection must be cleared, or the recheck could report
@@ -494,19 +514,12 @@ namespace Selmelia.Modules
                     return;
                 }
 
-                System.Threading.Tasks.Task<bool>? langTask = null;
-                // Without a running WPF application, Application.Current is null here. The
-                // resulting exception is caught below, so no banner is shown.
-                Application.Current.Dispatcher.Invoke(() =>
-                {
-                    langTask = ModuleDownloadHelper.DownloadModuleWithBannerAsync(
-                        Application.Current.MainWindow,
-                        ModuleManager.ModuleType.LibreOffice,
-                        EmailSender.T("Language Pack"),
-                        string.Format(EmailSender.T("Downloading language pack: {0}"), libreOfficeLanguage));
-                });
-
-                var success = langTask?.GetAwaiter().GetResult() ?? false;
+                // Without a running WPF application (or without WPF at all) this call throws. The
+                // exception is caught below, so no banner is shown.
+                var success = DownloadModuleWithBannerOnUiThread(
+                    ModuleManager.ModuleType.LibreOffice,
+                    EmailSender.T("Language Pack"),
+                    string.Format(EmailSender.T("Downloading language pack: {0}"), libreOfficeLanguage));
             }
             catch (Exception)
             {

@@ -146,7 +146,7 @@ namespace Selmelia.Modules
                 }
 
                 // Additional GUI-specific checks
-                bool isGuiMode = System.Windows.Application.Current != null;
+                bool isGuiMode = HasWpfApplication();
 
                 // Check if LibreOffice is installed (for GUI mode, show download dialog)
                 if (isGuiMode)

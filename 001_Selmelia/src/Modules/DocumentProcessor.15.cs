@@ -11,7 +11,6 @@ using HtmlAgilityPack;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using MarkdigMarkdown = Markdig.Markdown;
-using Selmelia.Modules.Conversion;
 
 namespace Selmelia.Modules
 {

@@ -1,4 +1,3 @@
-using Selmelia.Services;
 using Selmelia.Utilities;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
@@ -41,7 +40,6 @@ using HtmlAgilityPack;
 using System.Buffers;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using Selmelia.UI;
 
 namespace Selmelia.Modules
 {
@@ -779,9 +777,9 @@ namespace Selmelia.Modules
                 {
                     // Fallback: convert to text first, then to PDF
                     string tempTextPath = Path.Combine(tempFolder, "temp.txt");
-                    // The intermediate text pass runs with the watermark disabled so that it is
-                    // applied only once, when the text is rendered to PDF below. OCR is fixed to
-                    // English with the basic engine.
+                    // The intermediate text pass carries no watermark (ConvertDocumentAsync takes
+                    // none), so it is applied only once, when the text is rendered to PDF below. OCR
+                    // is off, fixed to English with the basic engine.
                     bool textSuccess = ConvertDocumentAsync(
                         inputPath,
                         tempTextPath,
@@ -805,26 +803,23 @@ namespace Selmelia.Modules
                         splitCustomPattern,
                         splitDocumentsFolder,
                         compression,
-                        watermarkEnabled: false,
-                        watermarkAsAnnotation: false,
-                        watermarkText: null,
-                        passwordProtected,
-                        userPassword,
-                        ownerPassword,
-                        encryption,
-                        allowPrinting,
-                        allowCopying,
-                        allowModifying,
-                        allowAnnotations,
-                        pdfCompliance,
-                        autoDetectCdaStylesheet,
-                        preferredCdaStylesheetId,
-                        customCdaStylesheetPath,
-                        forcePdfAForCda,
-                        passesQualityControl: false,
-                        ocrLanguages: "eng",
+                        passwordProtected: passwordProtected,
+                        userPassword: userPassword,
+                        ownerPassword: ownerPassword,
+                        encryption: encryption,
+                        allowPrinting: allowPrinting,
+                        allowCopying: allowCopying,
+                        allowModifying: allowModifying,
+                        allowAnnotations: allowAnnotations,
+                        pdfCompliance: pdfCompliance,
+                        autoDetectCdaStylesheet: autoDetectCdaStylesheet,
+                        preferredCdaStylesheetId: preferredCdaStylesheetId,
+                        customCdaStylesheetPath: customCdaStylesheetPath,
+                        forcePdfAForCda: forcePdfAForCda,
+                        useOCR: false,
+                        ocrLanguage: "eng",
                         ocrEngine: ConversionOptions.OCREngineType.Basic,
-                        tagProCloudConfiguration: null).ConfigureAwait(false).GetAwaiter().GetResult().Item1;
+                        conversionOptions: null).ConfigureAwait(false).GetAwaiter().GetResult().Item1;
 
                     // Unlike the other branches, a failure here throws instead of returning false.
                     if (!textSuccess)
@@ -898,10 +893,10 @@ namespace Selmelia.Modules
                 string xlsxText;
                 try
                 {
-                    // The preferred extraction includes formulas and chart text. If it throws, the
+                    // The preferred extraction includes formulas from every sheet. If it throws, the
                     // plain ZIP-based extractor is tried instead. An exception from that extractor
                     // reaches the outer handler, and the method returns false.
-                    xlsxText = ExtractXlsxTextEnhanced(inputPath, includeFormulas: true, includeCharts: true);
+                    xlsxText = ExtractXlsxTextEnhanced(inputPath, preserveFormulas: true, processAllSheets: true, selectedSheets: null);
                 }
                 catch (Exception loEx)
                 {

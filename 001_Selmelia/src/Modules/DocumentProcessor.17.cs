@@ -23,7 +23,6 @@ using SharpCompress.Archives.Rar;
 using SharpCompress.Archives.SevenZip;
 using SharpCompress.Common;
 using UglyToad.PdfPig;
-using UglyToad.PdfPig.Rendering;
 using PdfSimpleTable = Selmelia.Modules.DocumentProcessor.PdfSimpleTable;
 using ZstdNet;
 using ColorMatrix = System.Drawing.Imaging.ColorMatrix;

@@ -90,8 +90,7 @@ namespace Selmelia.Modules
 
                     if (ext == ".pdf")
                     {
-                        ExtractPdfImagesFromPdf(inputPath, fakeOutputPath, imagesFolder, includeCaptions: false, captionText: "",
-                            captionPosition: "Center", spacingMultiplier: 0.5, fontSizePt: 24, addFigureNumbering: false, imageQuality: "High");
+                        ExtractPdfImagesFromPdf(inputPath, fakeOutputPath, imagesFolder, optimizeImages: false, quality: "High");
                         // The result is true whenever the extractor returns without throwing, even
                         // if no images were found. CountExtractedImageFiles gives the real count.
                         any = true;
@@ -100,9 +99,8 @@ namespace Selmelia.Modules
                     {
                         using (var archive = ZipFile.OpenRead(inputPath))
                         {
-                            ExtractDocxImages(archive, imagesFolder, includeCaptions: false, imagesFolder,
-                                addFigureNumbering: false, captionText: "", captionPosition: "Center", spacingMultiplier: 0.5,
-                                fontSizePt: 24, optimizeImages: false, imageQuality: "High");
+                            ExtractDocxImages(archive, imagesFolder, inlineMode: false, imagesFolder,
+                                optimizeImages: false, quality: "High");
                             any = true;
                         }
                     }
@@ -110,9 +108,8 @@ namespace Selmelia.Modules
                     {
                         using (var archive = ZipFile.OpenRead(inputPath))
                         {
-                            ExtractOdtImages(archive, imagesFolder, includeCaptions: false, imagesFolder,
-                                addFigureNumbering: false, captionText: "", captionPosition: "Center", spacingMultiplier: 0.5,
-                                fontSizePt: 24, optimizeImages: false, imageQuality: "High");
+                            ExtractOdtImages(archive, imagesFolder, inlineMode: false, imagesFolder,
+                                optimizeImages: false, quality: "High");
                             any = true;
                         }
                     }
@@ -120,9 +117,8 @@ namespace Selmelia.Modules
                     {
                         using (var archive = ZipFile.OpenRead(inputPath))
                         {
-                            ExtractPptxImages(archive, imagesFolder, includeCaptions: false, imagesFolder,
-                                addFigureNumbering: false, captionText: "", captionPosition: "Center", spacingMultiplier: 0.5,
-                                fontSizePt: 24, optimizeImages: false, imageQuality: "High");
+                            ExtractPptxImages(archive, imagesFolder, inlineMode: false, imagesFolder,
+                                optimizeImages: false, quality: "High");
                             any = true;
                         }
                     }
@@ -130,16 +126,14 @@ namespace Selmelia.Modules
                     {
                         using (var archive = ZipFile.OpenRead(inputPath))
                         {
-                            ExtractXlsxImages(archive, imagesFolder, includeCaptions: false, imagesFolder,
-                                addFigureNumbering: false, captionText: "", captionPosition: "Center", spacingMultiplier: 0.5,
-                                fontSizePt: 24, optimizeImages: false, imageQuality: "High");
+                            ExtractXlsxImages(archive, imagesFolder, inlineMode: false, imagesFolder,
+                                optimizeImages: false, quality: "High");
                             any = true;
                         }
                     }
                     else if (ext == ".rtf")
                     {
-                        ExtractRtfImages(inputPath, imagesFolder, imagesFolder, includeCaptions: false, captionText: "",
-                            captionPosition: "Center", spacingMultiplier: 0.5, fontSizePt: 24);
+                        ExtractRtfImages(inputPath, imagesFolder, imagesFolder);
                         any = true;
                     }
                     else

@@ -73,7 +73,7 @@ namespace Selmelia.Modules
         {
             // The case-insensitive comparer makes keys that differ only by case share one slot.
             var result = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-            Flatten(token, string.Empty, result);
+            FlattenJsonToken(token, string.Empty, result);
             return result;
         }
 

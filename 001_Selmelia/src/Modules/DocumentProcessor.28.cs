@@ -23,8 +23,6 @@ using ExcelDataReader;
 using ZXing;
 using ZXing.Common;
 using Markdig;
-// Avoid ambiguity with System.Drawing.Image
-using DocImage = DocumentFormat.OpenXml.Presentation.Image;
 using DrawingText = DocumentFormat.OpenXml.Drawing.Text;
 using P = DocumentFormat.OpenXml.Presentation;
 using WordText = DocumentFormat.OpenXml.Wordprocessing.Text;

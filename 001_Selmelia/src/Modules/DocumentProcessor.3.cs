@@ -110,7 +110,7 @@ namespace Selmelia.Modules
                         ConversionErrorHandler.LogError(
                             "PDF to DOCX",
                             new InvalidOperationException("Failed to create DOCX from extracted PDF pages."),
-                            showToUser: true);
+                            continueOnError: true);
                     }
                     // Once any pages were extracted, the method always returns here. The
                     // plain-text path below is reached only when extraction produced no pages.
@@ -132,14 +132,14 @@ namespace Selmelia.Modules
                 ConversionErrorHandler.LogError(
                     "PDF to DOCX",
                     new InvalidOperationException("Could not extract any content from the PDF. The file may be scanned/image-only (try enabling OCR) or corrupted."),
-                    showToUser: true);
+                    continueOnError: true);
                 return false;
             }
             catch (Exception ex)
             {
                 // Every failure, including OCR and LibreOffice exceptions, is logged and shown to
                 // the user.
-                ConversionErrorHandler.LogError("PDF to DOCX", ex, showToUser: true);
+                ConversionErrorHandler.LogError("PDF to DOCX", ex, continueOnError: true);
                 return false;
             }
         }

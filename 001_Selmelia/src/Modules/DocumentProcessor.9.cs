@@ -130,7 +130,7 @@ namespace Selmelia.Modules
                     for (int i = 0; i < header.NumFields; i++)
                     {
                         string fieldName = header.Fields[i].Name;
-                        object value = reader.GetValue(i);
+                        object value = reader.GetValue(i + 1);
                         properties[fieldName] = value;
                     }
                     

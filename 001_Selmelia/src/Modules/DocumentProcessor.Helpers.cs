@@ -350,7 +350,7 @@ namespace Selmelia.Modules
                     {
                         // If LogError throws for a fatal error, the outer catch turns that into a
                         // false result.
-                        ConversionErrorHandler.LogError("GIS Conversion", ex, throwOnFatal: true);
+                        ConversionErrorHandler.LogError("GIS Conversion", ex, continueOnError: false);
                         return false;
                     }
 
@@ -360,7 +360,7 @@ namespace Selmelia.Modules
                     // empty default arm.
                     if (features == null || features.Features == null || features.Features.Count == 0)
                     {
-                        ConversionErrorHandler.LogError("GIS Conversion", new InvalidDataException($"No geographic features could be read from the {inputExt} input."), throwOnFatal: true);
+                        ConversionErrorHandler.LogError("GIS Conversion", new InvalidDataException($"No geographic features could be read from the {inputExt} input."), continueOnError: false);
                         return false;
                     }
 
@@ -384,13 +384,13 @@ namespace Selmelia.Modules
                     }
                     catch (Exception ex)
                     {
-                        ConversionErrorHandler.LogError("GIS Conversion", ex, throwOnFatal: true);
+                        ConversionErrorHandler.LogError("GIS Conversion", ex, continueOnError: false);
                         return false;
                     }
 
                     if (features == null || features.Features == null || features.Features.Count == 0)
                     {
-                        ConversionErrorHandler.LogError("GIS Conversion", new InvalidDataException($"No geographic features could be read from the {inputExt} input."), throwOnFatal: true);
+                        ConversionErrorHandler.LogError("GIS Conversion", new InvalidDataException($"No geographic features could be read from the {inputExt} input."), continueOnError: false);
                         return false;
                     }
 

@@ -15,6 +15,62 @@ namespace Selmelia.Modules
     // DocumentProcessor handles document conversions across various formats
     public static partial class DocumentProcessor
     {
+        /// <summary>
+        /// Offers the Inkscape download in the desktop window. Kept out of ConvertDocumentAsync so
+        /// that the WPF types load only here, and the CLI runs where no WPF is present.
+        /// </summary>
+        private static async Task PromptForInkscapeDownloadAsync()
+        {
+            if (System.Windows.Application.Current != null)
+            {
+                bool inkscapeInstalled = await ModuleDownloadHelper.DownloadModuleWithBannerAsync(
+                    System.Windows.Application.Current.MainWindow,
+                    ModuleManager.ModuleType.Inkscape,
+                    EmailSender.T("Vector Graphics", Array.Empty<object>()),
+                    EmailSender.T("Vector format conversion requires additional files", Array.Empty<object>()));
+                
+                if (!inkscapeInstalled)
+                {
+                    // User declined download, stop conversion
+                    throw new OperationCanceledException("User declined Inkscape download");
+                }
+            }
+        }
+
+        /// <summary>
+        /// Options-object form used by the retry orchestrator, the CLI and the eBook fallback: it
+        /// spreads a ConversionOptions over the parameter list of the full overload below.
+        /// </summary>
+        public static async Task<(bool success, string errorMessage)> ConvertDocumentAsync(
+            string inputPath,
+            string outputPath,
+            ConversionOptions? options,
+            IProgress<double>? progress = null,
+            System.Threading.CancellationToken cancellationToken = default)
+        {
+            options ??= new ConversionOptions();
+            cancellationToken.ThrowIfCancellationRequested();
+            progress?.Report(0);
+            var result = await ConvertDocumentAsync(
+                inputPath, outputPath,
+                options.Quality.ToString(), options.Layout.ToString(), options.Fonts.ToString(),
+                options.PreserveHyperlinks, options.OptimizeImages,
+                options.ExtractImagesToFolder, options.ImageExtractionPath,
+                options.PreserveMetadata, options.Metadata,
+                options.DocumentTitle, options.DocumentAuthor, options.DocumentSubject, options.DocumentKeywords,
+                options.SplitDocumentEnabled, options.SplitDocument, options.PagesPerDocument, options.SplitHeadingLevel,
+                options.SplitCustomPattern, null,
+                options.Compression, options.ReplaceOriginal, options.UseCustomSaveDirectory, options.CustomSaveDirectory,
+                options.PasswordProtected, options.UserPassword, options.OwnerPassword, options.Encryption,
+                options.AllowPrinting, options.AllowCopying, options.AllowModifying, options.AllowAnnotations,
+                options.PdfStandard,
+                options.AutoDetectCdaStylesheet, options.PreferredCdaStylesheetId, options.CustomCdaStylesheetPath, options.ForcePdfAForCda,
+                options.UseOCR || options.OcrEnabled, options.OCRLanguage, options.OCREngine,
+                options);
+            if (result.success) progress?.Report(100);
+            return result;
+        }
+
         public static async Task<(bool success, string errorMessage)> ConvertDocumentAsync(
             string inputPath,
             string outputPath,
@@ -122,7 +178,7 @@ namespace Selmelia.Modules
                     }
                     catch (Exception validationEx)
                     {
-                        ConversionErrorHandler.LogError("Input Validation", validationEx, continueProcessing: false);
+                        ConversionErrorHandler.LogError("Input Validation", validationEx, continueOnError: false);
                         // Don't return failure, continue with fallback handlers
                     }
 
@@ -195,20 +251,7 @@ namespace Selmelia.Modules
                     // If Inkscape is needed but not installed, prompt for download BEFORE attempting conversion
                     if (isVectorInput && isVectorOutput && !InkscapeUtility.IsInkscapeInstalled())
                     {
-                        if (System.Windows.Application.Current != null)
-                        {
-                            bool inkscapeInstalled = await ModuleDownloadHelper.DownloadModuleWithBannerAsync(
-                                System.Windows.Application.Current.MainWindow,
-                                ModuleManager.ModuleType.Inkscape,
-                                EmailSender.T("Vector Graphics", Array.Empty<object>()),
-                                EmailSender.T("Vector format conversion requires additional files", Array.Empty<object>()));
-                            
-                            if (!inkscapeInstalled)
-                            {
-                                // User declined download, stop conversion
-                                throw new OperationCanceledException("User declined Inkscape download");
-                            }
-                        }
+                        await PromptForInkscapeDownloadAsync();
                     }
                     
                     if (isVectorInput && isVectorOutput && InkscapeUtility.IsInkscapeInstalled())
@@ -362,7 +405,7 @@ namespace Selmelia.Modules
                                 ConversionErrorHandler.LogError(
                                     "PDF Text Extraction",
                                     new InvalidDataException("PDF text extraction produced no readable text after native and OCR attempts."),
-                                    continueProcessing: true);
+                                    continueOnError: true);
                                 conversionSuccess = false;
                             }
                             // Write text based on quality setting
@@ -1095,7 +1138,7 @@ namespace Selmelia.Modules
                                 ConversionErrorHandler.LogError(
                                     "Text Extraction",
                                     new InvalidDataException($"Could not extract readable text from {inputExt} for plain-text output."),
-                                    continueProcessing: true);
+                                    continueOnError: true);
                                 conversionSuccess = false;
                             }
                             else
@@ -1282,7 +1325,7 @@ namespace Selmelia.Modules
                         }
                         catch (Exception validationEx)
                         {
-                            ConversionErrorHandler.LogError("Output Validation", validationEx, continueProcessing: true);
+                            ConversionErrorHandler.LogError("Output Validation", validationEx, continueOnError: true);
                             // Mark as failure if validation fails
                             conversionSuccess = false;
                         }
@@ -1292,7 +1335,7 @@ namespace Selmelia.Modules
                         ConversionErrorHandler.LogError(
                             "Output Validation",
                             new InvalidDataException($"Conversion reported success but output file was not created: {outputPath}"),
-                            continueProcessing: true);
+                            continueOnError: true);
                         conversionSuccess = false;
                     }
                     
@@ -1303,7 +1346,7 @@ namespace Selmelia.Modules
                     {
                         ConversionErrorHandler.LogError("Conversion Error", 
                             new InvalidOperationException($"Conversion from {inputExt} to {outputExt} failed"), 
-                            continueProcessing: true);
+                            continueOnError: true);
                     }
 
                     // Save error log if requested
@@ -1317,7 +1360,7 @@ namespace Selmelia.Modules
                     var innerMessage = ex.InnerException?.Message;
                     var friendlyMessage = GetFriendlyErrorMessage(ex, inputExt, outputExt);
 
-                    ConversionErrorHandler.LogError("Conversion Error", ex, continueProcessing: true);
+                    ConversionErrorHandler.LogError("Conversion Error", ex, continueOnError: true);
                     
                     // Get detailed error information
                     string errorInfo = ConversionErrorHandler.GetErrorSummary();

@@ -9,7 +9,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.IO.Compression;
-using Selmelia.Models;
 
 namespace Selmelia.Modules
 {
@@ -846,7 +845,7 @@ namespace Selmelia.Modules
                         }
                         else
                         {
-                            return (false, "DOC format requires pre-conversion to DOCX. LibreOffice conversion failed: " + docxResult.message);
+                            return (false, "DOC format requires pre-conversion to DOCX. LibreOffice conversion failed: " + docxResult.error);
                         }
                     }
                     catch (Exception preEx)
@@ -1265,11 +1264,11 @@ namespace Selmelia.Modules
                         return (true, null);
                     }
 
-                    return (false, "Samsung S Note image export failed: " + imageResult.message);
+                    return (false, "Samsung S Note image export failed: " + imageResult.errorMessage);
                 }
 
                 var pdfOk = await Task.Run(() => DocumentProcessor.ConvertImagesToPdf(
-                    new[] { extractedImage }, outputPath), ct);
+                    new[] { extractedImage }, outputPath, "High"), ct);
 
                 if (pdfOk && File.Exists(outputPath) && new FileInfo(outputPath).Length > 0)
                 {

@@ -48,7 +48,7 @@ namespace Selmelia.Modules
                 args += $" \"{tempOutput}\"";
                 progress?.Report(0.3);
 
-                var (exitCode, _) = await RunProcessAsync(ffmpegPath, args, timeoutMs: 600000, ct);
+                var (exitCode, _, _) = await RunProcessAsync(ffmpegPath, args, timeoutMs: 600000, ct);
 
                 // Exit code 0 alone is not trusted; the temp output must also exist and be
                 // non-empty before it replaces the output.
@@ -87,7 +87,7 @@ namespace Selmelia.Modules
             // Ogg, MP3 and AAC paths.
             reEncodeArgs += $" -c:a flac \"{tempOutput}\"";
 
-            var (reEncodeExit, _) = await RunProcessAsync(ffmpegPath, reEncodeArgs, timeoutMs: 1800000, ct);
+            var (reEncodeExit, _, _) = await RunProcessAsync(ffmpegPath, reEncodeArgs, timeoutMs: 1800000, ct);
             progress?.Report(0.7);
 
             if (reEncodeExit == 0 && File.Exists(tempOutput) && new FileInfo(tempOutput).Length > 0)
@@ -111,13 +111,13 @@ namespace Selmelia.Modules
             {
                 // Step 3a: Decode to WAV
                 string wavArgs = $"-y -fflags +genpts+discardcorrupt -err_detect ignore_err -i \"{inputPath}\" -c:a pcm_s16le \"{wavIntermediate}\"";
-                var (wavExit, _) = await RunProcessAsync(ffmpegPath, wavArgs, timeoutMs: 1800000, ct);
+                var (wavExit, _, _) = await RunProcessAsync(ffmpegPath, wavArgs, timeoutMs: 1800000, ct);
 
                 if (wavExit == 0 && File.Exists(wavIntermediate) && new FileInfo(wavIntermediate).Length > 0)
                 {
                     // Step 3b: Re-encode the clean WAV to FLAC
                     string flacFromWavArgs = $"-y -i \"{wavIntermediate}\" -c:a flac \"{tempOutput}\"";
-                    var (flacExit, _) = await RunProcessAsync(ffmpegPath, flacFromWavArgs, timeoutMs: 1800000, ct);
+                    var (flacExit, _, _) = await RunProcessAsync(ffmpegPath, flacFromWavArgs, timeoutMs: 1800000, ct);
 
                     if (flacExit == 0 && File.Exists(tempOutput) && new FileInfo(tempOutput).Length > 0)
                     {
@@ -170,7 +170,7 @@ namespace Selmelia.Modules
                 args += $" \"{tempOutput}\"";
                 progress?.Report(0.3);
 
-                var (exitCode, _) = await RunProcessAsync(ffmpegPath, args, timeoutMs: 600000, ct);
+                var (exitCode, _, _) = await RunProcessAsync(ffmpegPath, args, timeoutMs: 600000, ct);
 
                 if (exitCode == 0 && File.Exists(tempOutput) && new FileInfo(tempOutput).Length > 0)
                 {
@@ -202,7 +202,7 @@ namespace Selmelia.Modules
             // as corrupt.
             reEncodeArgs += $" -vn -c:a {codecLib} {codecArgs} \"{tempOutput}\"";
 
-            var (reEncodeExit, _) = await RunProcessAsync(ffmpegPath, reEncodeArgs, timeoutMs: 1800000, ct);
+            var (reEncodeExit, _, _) = await RunProcessAsync(ffmpegPath, reEncodeArgs, timeoutMs: 1800000, ct);
             progress?.Report(0.8);
 
             if (reEncodeExit == 0 && File.Exists(tempOutput) && new FileInfo(tempOutput).Length > 0)
@@ -254,7 +254,7 @@ namespace Selmelia.Modules
                 argList.Add($"\"{tempOutput}\"");
 
                 progress?.Report(0.3);
-                var (exitCode, _) = await RunProcessAsync(ffmpegPath, string.Join(" ", argList), timeoutMs: 600000, ct);
+                var (exitCode, _, _) = await RunProcessAsync(ffmpegPath, string.Join(" ", argList), timeoutMs: 600000, ct);
 
                 if (exitCode == 0 && File.Exists(tempOutput) && new FileInfo(tempOutput).Length > 0)
                 {
@@ -282,7 +282,7 @@ namespace Selmelia.Modules
                 reEncodeArgs += " -ac 2";
             reEncodeArgs += $" -vn -c:a libmp3lame -q:a 2 \"{tempOutput}\"";
 
-            var (reEncodeExit, _) = await RunProcessAsync(ffmpegPath, reEncodeArgs, timeoutMs: 1800000, ct);
+            var (reEncodeExit, _, _) = await RunProcessAsync(ffmpegPath, reEncodeArgs, timeoutMs: 1800000, ct);
             progress?.Report(0.8);
 
             if (reEncodeExit == 0 && File.Exists(tempOutput) && new FileInfo(tempOutput).Length > 0)
@@ -332,7 +332,7 @@ namespace Selmelia.Modules
                 args += $" \"{tempOutput}\"";
                 progress?.Report(0.3);
 
-                var (exitCode, _) = await RunProcessAsync(ffmpegPath, args, timeoutMs: 600000, ct);
+                var (exitCode, _, _) = await RunProcessAsync(ffmpegPath, args, timeoutMs: 600000, ct);
 
                 if (exitCode == 0 && File.Exists(tempOutput) && new FileInfo(tempOutput).Length > 0)
                 {
@@ -359,7 +359,7 @@ namespace Selmelia.Modules
                 reEncodeArgs += " -ac 2";
             reEncodeArgs += $" -vn -c:a aac -b:a 192k \"{tempOutput}\"";
 
-            var (reEncodeExit, _) = await RunProcessAsync(ffmpegPath, reEncodeArgs, timeoutMs: 1800000, ct);
+            var (reEncodeExit, _, _) = await RunProcessAsync(ffmpegPath, reEncodeArgs, timeoutMs: 1800000, ct);
             progress?.Report(0.8);
 
             if (reEncodeExit == 0 && File.Exists(tempOutput) && new FileInfo(tempOutput).Length > 0)
@@ -399,7 +399,7 @@ namespace Selmelia.Modules
             remuxArgs += $" \"{tempOutput}\"";
             progress?.Report(0.3);
 
-            var (remuxExitCode, _) = await RunProcessAsync(ffmpegPath, remuxArgs, timeoutMs: 600000, ct);
+            var (remuxExitCode, _, _) = await RunProcessAsync(ffmpegPath, remuxArgs, timeoutMs: 600000, ct);
 
             if (remuxExitCode == 0 && File.Exists(tempOutput) && new FileInfo(tempOutput).Length > 0)
             {
@@ -439,7 +439,7 @@ namespace Selmelia.Modules
                 reEncodeArgs += " -ac 2";
             reEncodeArgs += $" -vn {codecArgs} \"{tempOutput}\"";
 
-            var (reEncodeExit, _) = await RunProcessAsync(ffmpegPath, reEncodeArgs, timeoutMs: 1800000, ct);
+            var (reEncodeExit, _, _) = await RunProcessAsync(ffmpegPath, reEncodeArgs, timeoutMs: 1800000, ct);
             progress?.Report(0.8);
 
             if (reEncodeExit == 0 && File.Exists(tempOutput) && new FileInfo(tempOutput).Length > 0)

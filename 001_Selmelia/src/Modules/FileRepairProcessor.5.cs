@@ -956,7 +956,7 @@ namespace Selmelia.Modules
                 var profile = image.Metadata?.ExifProfile;
                 if (profile == null) return;
 
-                if (profile.TryGetValue(SixLabors.ImageSharp.Metadata.Profiles.Exif.ExifTag.Orientation, out var orientationValue))
+                if (profile.GetValue(SixLabors.ImageSharp.Metadata.Profiles.Exif.ExifTag.Orientation) is { } orientationValue)
                 {
                     // Orientation 1 is upright. Any other value, including unknown ones, is
                     // reported.

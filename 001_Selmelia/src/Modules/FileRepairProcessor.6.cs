@@ -82,7 +82,7 @@ public static partial class FileRepairProcessor
 
         // Run a deeper decode check to detect corruption
         string ffmpegDecodeArgs = $"-v warning -i \"{filePath}\" -f null -";
-        var (_, _, decodeStderr) = await RunProcessAsync(ffprobePath, ffmpegDecodeArgs, 30000, cancellationToken);
+        var (_, _, decodeStderr) = await RunProcessAsync(FindFFmpegPath() ?? ffprobePath, ffmpegDecodeArgs, 30000, cancellationToken);
 
         progress?.Report(0.65);
 

@@ -7,6 +7,17 @@ using System.Threading.Tasks;
 
 namespace Selmelia.Modules
 {
+    /// <summary>
+    /// Ordered from harmless to worst; anything above Info makes a file unhealthy.
+    /// </summary>
+    public enum IssueSeverity
+    {
+        Info,
+        Warning,
+        Error,
+        Critical
+    }
+
     public class FileHealthIssue
     {
         public string Id { get; set; } = string.Empty;
@@ -47,7 +58,7 @@ namespace Selmelia.Modules
 
     public static partial class FileRepairProcessor
     {
-        private static async Task AnalyzeAudioAsync(string filePath, FileHealthReport report,
+        private static async Task AnalyzeAudioFileAsync(string filePath, FileHealthReport report,
             IProgress<double>? progress = null,
             CancellationToken cancellationToken = default)
         {
@@ -98,7 +109,7 @@ namespace Selmelia.Modules
                 // Decoding the whole file to the null muxer surfaces stream-level errors that the
                 // header probe alone would not report.
                 var decodeArgs = $"-v warning -i \"{filePath}\" -f null -";
-                var (decodeExit, _, decodeStderr) = await RunProcessAsync(probePath, decodeArgs, 30000, cancellationToken);
+                var (decodeExit, _, decodeStderr) = await RunProcessAsync(FindFFmpegPath() ?? probePath, decodeArgs, 30000, cancellationToken);
                 progress?.Report(0.65);
 
                 if (exitCode != 0 || string.IsNullOrWhiteSpace(probeOutput))
@@ -166,7 +177,7 @@ namespace Selmelia.Modules
             catch { /* statistical analysis is supplementary — ignore failures */ }
         }
 
-        private static async Task RepairMediaAsync(string inputPath, string outputPath,
+        private static async Task RepairMediaFileAsync(string inputPath, string outputPath,
             List<FileHealthIssue> issues,
             FileRepairResult result,
             IProgress<double>? progress = null,

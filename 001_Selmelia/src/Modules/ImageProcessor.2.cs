@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Windows.Media.Imaging;
 using ImageMagick;
 using LibHeifSharp;
-using Selmelia.Converters;
 using Selmelia.Views;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Formats;
@@ -105,7 +104,7 @@ namespace Selmelia.Modules
                         // The image has already been confirmed to contain transparency. This makes
                         // sure Magick keeps an alpha channel in the output.
                         if (!img.HasAlpha)
-                            img.Alpha(ImageMagick.AlphaOption.Set);
+                            img.Alpha(ImageMagick.AlphaAction.Set);
 
                         img.Write(outputPath);
                     }
@@ -219,7 +218,7 @@ namespace Selmelia.Modules
         /// </summary>
         /// <param name="inputPath">The input path.</param>
         /// <returns>A task containing the result.</returns>
-        private static async Task<(bool success, string error, string tempPng)> DecodeHeicViaLibHeifAsync(string inputPath)
+        private static async Task<(bool success, string error, string decodedPath)> DecodeHeicViaLibHeifAsync(string inputPath)
         {
             return await Task.Run(() =>
             {

@@ -869,7 +869,7 @@ namespace Selmelia.Modules
                 image.BackgroundColor = MagickColors.White;
                 // Alpha is removed after the white background is set so transparent areas become
                 // white instead of black.
-                image.Alpha(AlphaOption.Remove);
+                image.Alpha(AlphaAction.Remove);
             }
         }
 

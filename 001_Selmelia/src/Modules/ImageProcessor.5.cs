@@ -262,6 +262,16 @@ namespace Selmelia.Modules
                     }
                     else
                     {
+                        // EPS through Magick (Ghostscript) first; Magick can report success for EPS yet
+                        // write nothing, so the output is checked before success is trusted.
+                        if (inputExtForOptimize == ".eps" && EnsureMagickNativeLibraryReady())
+                        {
+                            var (epsMagickOk, _) = await ConvertWithMagickAsync(normalizedInput, outputPath, options);
+                            if (epsMagickOk && File.Exists(outputPath) && new FileInfo(outputPath).Length > 0)
+                                return (true, string.Empty);
+                            try { if (File.Exists(outputPath)) File.Delete(outputPath); } catch { }
+                        }
+
                         // First try the embedded preview of EPS/AI files (pure managed, no extra module needed)
                         if (inputExtForOptimize == ".eps" || inputExtForOptimize == ".ai")
                         {
@@ -276,14 +286,9 @@ namespace Selmelia.Modules
                         // Without a running WPF application, for example in headless use, no
                         // prompt is shown, imported stays false and the fixed error message below
                         // is returned.
-                        if (Application.Current != null)
+                        if (HasWpfApplication())
                         {
-                            var currentWindow = Application.Current.MainWindow;
-                            imported = await ModuleDownloadHelper.DownloadModuleWithBannerAsync(
-                                currentWindow, 
-                                ModuleManager.ModuleType.Inkscape,
-                                EmailSender.T("Vector Graphics"),
-                                EmailSender.T("Vector format conversion requires additional files"));
+                            imported = await PromptInkscapeDownloadAsync();
                             // Declining the download throws instead of returning a result. Callers
                             // must handle OperationCanceledException separately from a normal
                             // failure.
@@ -338,7 +343,7 @@ namespace Selmelia.Modules
                 {
                     // PDF, HTML, ICO and CUR targets return here no matter what the input is, so
                     // camera RAW, DDS and Magick decoding below never apply to them.
-                    var pdfSuccess = await Task.Run(() => PdfSharpUtility.CreatePdfFromImage(normalizedInput, outputPath));
+                    var pdfSuccess = await Task.Run(() => DocumentProcessor.ConvertImagesToPdf(new[] { normalizedInput }, outputPath, "High"));
                     return (pdfSuccess, pdfSuccess ? string.Empty : "PDF conversion failed.");
                 }
 
@@ -352,16 +357,16 @@ namespace Selmelia.Modules
                 // ICO/CUR output - executed before Magick checks
                 if (outputExtForOptimize == ".ico")
                 {
-                    var icoResult = await Task.Run(() => WriteMultiSizeIconFile(normalizedInput, outputPath, false));
+                    var icoResult = await Task.Run(() => ConvertToIcon(normalizedInput, outputPath, options));
                     // An empty error message from the icon writer is replaced with a generic one,
                     // so callers never get a failure without text.
-                    return icoResult.success ? icoResult : (false, string.IsNullOrWhiteSpace(icoResult.errorMessage) ? "Icon conversion failed." : icoResult.errorMessage);
+                    return icoResult.success ? icoResult : (false, string.IsNullOrWhiteSpace(icoResult.errorLog) ? "Icon conversion failed." : icoResult.errorLog);
                 }
                 if (outputExtForOptimize == ".cur")
                 {
                     // For cursors only the success flag is kept, so any detailed error from the
                     // writer is replaced by the generic message.
-                    var curSuccess = await Task.Run(() => WriteMultiSizeIconFile(normalizedInput, outputPath, true).success);
+                    var curSuccess = await Task.Run(() => ConvertToCursor(normalizedInput, outputPath));
                     return (curSuccess, curSuccess ? string.Empty : "Cursor conversion failed.");
                 }
 
@@ -387,7 +392,7 @@ namespace Selmelia.Modules
                         return avifWithAlpha;
                     }
                     // "no-alpha" flows into the general FFmpeg path; other failures try libheif
-                    if (avifWithAlpha.errorMessage != "no-alpha" && IsLibHeifAv1EncoderAvailable())
+                    if (avifWithAlpha.error != "no-alpha" && IsLibHeifAv1EncoderAvailable())
                     {
                         var avifLibHeif = await ConvertToAvifViaLibHeifAsync(normalizedInput, outputPath, options!);
                         if (avifLibHeif.success)
@@ -482,6 +487,21 @@ namespace Selmelia.Modules
 
                 if (result.success)
                 {
+                    // FFmpeg may exit successfully but write a file that does not match the target
+                    // format (AVIF, JXL, JPEG 2000). The content is checked and the file deleted
+                    // before falling back to Magick, which has dedicated encoders for them.
+                    if (!VerifyOutputFormat(outputPath, outputExtForOptimize))
+                    {
+                        try { File.Delete(outputPath); } catch { }
+                        if (EnsureMagickNativeLibraryReady())
+                        {
+                            var (magickOk, magickErr) = await ConvertWithMagickAsync(normalizedInput, outputPath, options);
+                            if (magickOk) return (true, string.Empty);
+                            return (false, $"FFmpeg could not produce a valid {outputExtForOptimize.TrimStart('.').ToUpper()} file and ImageMagick fallback also failed ({magickErr}).");
+                        }
+                        return (false, $"FFmpeg could not produce a valid {outputExtForOptimize.TrimStart('.').ToUpper()} file at {outputPath}. The encoder for this format may not be available in your FFmpeg build.");
+                    }
+
                     progress?.Report(100.0);
                     return (true, string.Empty);
                 }
@@ -733,7 +753,7 @@ namespace Selmelia.Modules
                             catch { }
                         }
                     }
-                    safeMagickError = magickRawToRaw.errorMessage ?? string.Empty;
+                    safeMagickError = magickRawToRaw.error ?? string.Empty;
                 }
 
                 if (rawFormatDetected)
@@ -780,11 +800,15 @@ namespace Selmelia.Modules
                 var chainResult = await ConvertWithGdiPlusAsync(normalizedInput, outputPath, options);
                 // A GDI+ failure with no message gets the FFmpeg error instead, so the caller
                 // always has text to show.
-                if (!chainResult.success && string.IsNullOrWhiteSpace(chainResult.errorMessage))
+                if (!chainResult.success && string.IsNullOrWhiteSpace(chainResult.error))
                 {
                     return (false, $"Image conversion failed after FFmpeg and GDI+ fallbacks. FFmpeg error: {ffmpegError}");
                 }
                 return chainResult;
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                return (false, $"Image conversion error: {ex.Message}");
             }
             finally
             {
@@ -803,6 +827,27 @@ namespace Selmelia.Modules
                 // intermediate that normalizedInput pointed to.
                 hdrPreProcess?.Dispose();
             }
+        }
+
+        // The WPF types stay in these methods, so ConvertImageAsync also runs where the WPF
+        // assemblies are not loaded (the CLI on hosts without the desktop runtime).
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static bool HasWpfApplication()
+        {
+            try { return ProbeWpfApplication(); } catch (Exception) { return false; }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static bool ProbeWpfApplication() => Application.Current != null;
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static Task<bool> PromptInkscapeDownloadAsync()
+        {
+            return ModuleDownloadHelper.DownloadModuleWithBannerAsync(
+                Application.Current.MainWindow,
+                ModuleManager.ModuleType.Inkscape,
+                EmailSender.T("Vector Graphics"),
+                EmailSender.T("Vector format conversion requires additional files"));
         }
     }
 }

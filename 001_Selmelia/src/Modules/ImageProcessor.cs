@@ -263,190 +263,6 @@ namespace Selmelia.Modules
             }
         }
 
-        /// <summary>
-        /// Converts an image file from one format to another using the specified options.
-        /// </summary>
-        /// <param name="inputPath">Path to the input image file.</param>
-        /// <param name="outputPath">Path where the output image file will be saved.</param>
-        /// <param name="options">Conversion options. If null, uses default settings.</param>
-        /// <param name="progress">Optional progress reporting interface.</param>
-        /// <param name="cancellationToken">Token to cancel the conversion.</param>
-        /// <returns>A tuple indicating success and an error message if failed.</returns>
-        public static async Task<(bool success, string error)> ConvertImageAsync(
-            string inputPath,
-            string outputPath,
-            ImageConversionOptions options = null,
-            IProgress<double> progress = null,
-            System.Threading.CancellationToken cancellationToken = default)
-        {
-            try
-            {
-                progress?.Report(10.0);
-
-                // Validate input and output paths
-                var inputValidation = ValidateInputImage(inputPath);
-                if (!inputValidation.isValid)
-                {
-                    return (false, inputValidation.errorMessage);
-                }
-
-                var outputValidation = ValidateOutputPath(outputPath);
-                if (!outputValidation.isValid)
-                {
-                    return (false, outputValidation.errorMessage);
-                }
-
-                progress?.Report(20.0);
-
-                // Use default options if none provided
-                options ??= new ImageConversionOptions();
-
-                // DDS output always goes through texconv and returns directly, skipping the
-                // Magick, GPU and FFmpeg chain whatever the result.
-                if (ImageProcessor.IsDdsFormat(Path.GetExtension(outputPath)))
-                {
-                    progress?.Report(30.0);
-                    var (ddsSuccess, ddsError) = await ImageProcessor.ConvertToDdsViaMagickAsync(inputPath, outputPath, options, cancellationToken);
-                    if (ddsSuccess)
-                    {
-                        progress?.Report(100.0);
-                    }
-                    return (ddsSuccess, ddsError);
-                }
-
-                progress?.Report(30.0);
-
-                // Prefer Magick.NET when either:
-                // 1) Input is EPS and Ghostscript is available (vector-first).
-                // 2) We are converting to (and from) formats handled by Magick's codecs.
-                bool isEps = Path.GetExtension(inputPath)?.ToLowerInvariant() == ".eps";
-                string inputExt = Path.GetExtension(inputPath)?.ToLowerInvariant() ?? string.Empty;
-                string outputExt = Path.GetExtension(outputPath)?.ToLowerInvariant() ?? string.Empty;
-                // Either side being in the list is enough to route through Magick, so a
-                // Magick-only input is decoded by Magick even when the output is a common format.
-                bool isMagickTarget = MagickTargetExtensions.Contains(outputExt) || MagickTargetExtensions.Contains(inputExt);
-
-                // Magick is tried only if its native runtime loads; otherwise EPS and
-                // Magick-listed formats go down the GPU/FFmpeg path below.
-                if ((isEps || isMagickTarget) && EnsureMagickNativeLibraryReady())
-                {
-                    var (ok, err) = await ConvertWithMagickAsync(inputPath, outputPath, options, cancellationToken);
-                    if (!ok)
-                    {
-                        // Magick refused (no decoder/encoder for this format). Fall back to FFmpeg.
-                        try { if (System.IO.File.Exists(outputPath)) System.IO.File.Delete(outputPath); } catch { }
-                        var (ffOk, ffErr) = await ConvertImageWithFFmpegAsync(inputPath, outputPath, options, useGPU: false, isSvg: false, isHeic: false, isAvif: false, cancellationToken: cancellationToken);
-                        if (ffOk) return (true, string.Empty);
-
-                        // FFmpeg also failed — try GDI+ as another fallback
-                        var (gdiOk, gdiErr) = await ConvertWithGdiPlusAsync(inputPath, outputPath, options);
-                        if (gdiOk) return (true, string.Empty);
-
-                        return (false, $"Magick.NET failed ({err}); FFmpeg fallback also failed ({ffErr}); GDI+ fallback also failed ({gdiErr}).");
-                    }
-
-                    // Magick can report success for EPS yet write nothing. The output is therefore
-                    // checked for existence and non-zero size before success is trusted.
-                    if (isEps)
-                    {
-                        // Ensure the primary result was actually produced and is valid.
-                        bool producedPrimaryOutput = System.IO.File.Exists(outputPath) && new System.IO.FileInfo(outputPath).Length > 0;
-                        if (producedPrimaryOutput)
-                        {
-                            return (true, string.Empty);
-                        }
-
-                        // If Magick completed but output is missing/empty, fall back to FFmpeg then GDI+.
-                        var (ffOk, ffErr) = await ConvertImageWithFFmpegAsync(inputPath, outputPath, options, useGPU: false, isSvg: false, isHeic: false, isAvif: false, cancellationToken: cancellationToken);
-                        if (ffOk) return (true, string.Empty);
-
-                        var epsGdiResult = await ConvertWithGdiPlusAsync(inputPath, outputPath, options);
-                        if (epsGdiResult.success) return (true, string.Empty);
-
-                        // The last resort converts the preview image embedded in the EPS, which
-                        // can differ from the vector artwork in size and detail.
-                        var (epsOk, epsErr) = await TryConvertViaEpsPreviewAsync(inputPath, outputPath, options);
-                        if (epsOk) return (true, string.Empty);
-
-                        return (false, $"Ghostscript completed without a usable output file (Magick error: {err}; FFmpeg error: {ffErr}; GDI+ error: {epsGdiResult.error}; EPS preview fallback error: {epsErr}).");
-                    }
-
-                    // Library-backed formats are definitive.
-                    if (string.IsNullOrWhiteSpace(err)) return (ok, string.Empty);
-                    return (false, err);
-                }
-
-                // Prefer GPU if option set; call GPU wrapper which handles availability + fallback.
-                if (options.UseHardwareAcceleration)
-                {
-                    progress?.Report(40.0);
-                    var gpuResult = await ConvertImageWithGPUAsync(inputPath, outputPath, options);
-                    if (gpuResult.success) 
-                    {
-                        progress?.Report(80.0);
-                        return (true, string.Empty);
-                    }
-                    
-                    // If GPU fails, fall through to FFmpeg
-                    progress?.Report(50.0);
-                }
-
-                progress?.Report(60.0);
-
-                // Build FFmpeg arguments
-                bool isInputSvg = ".svg".Equals(Path.GetExtension(inputPath), StringComparison.OrdinalIgnoreCase);
-                bool isInputHeic = ".heic".Equals(Path.GetExtension(inputPath), StringComparison.OrdinalIgnoreCase) ||
-                                   ".heif".Equals(Path.GetExtension(inputPath), StringComparison.OrdinalIgnoreCase);
-                bool isInputAvif = ".avif".Equals(Path.GetExtension(inputPath), StringComparison.OrdinalIgnoreCase);
-                var ffmpegResult = await ConvertImageWithFFmpegAsync(inputPath, outputPath, options, useGPU: false, isSvg: isInputSvg, isHeic: isInputHeic, isAvif: isInputAvif, cancellationToken: cancellationToken);
-                if (ffmpegResult.success)
-                {
-                    progress?.Report(70.0);
-
-                    // FFmpeg may silently fail to encode modern codecs (AVIF, JXL, JPEG 2000).
-                    // Verify the output is the expected format before accepting success.
-                    string outExt = Path.GetExtension(outputPath).ToLowerInvariant();
-                    // FFmpeg can exit successfully but write a file that does not match the target
-                    // format. The content is checked and the file deleted before falling back to
-                    // Magick.
-                    if (!VerifyOutputFormat(outputPath, outExt))
-                    {
-                        try { File.Delete(outputPath); } catch { }
-                        // Try ImageMagick — it has dedicated encoders for AVIF, JXL, JPEG 2000.
-                        if (EnsureMagickNativeLibraryReady())
-                        {
-                            var (magickOk, magickErr) = await ConvertWithMagickAsync(inputPath, outputPath, options, cancellationToken);
-                            if (magickOk) return (true, string.Empty);
-                            return (false, $"FFmpeg could not produce a valid {outExt.TrimStart('.').ToUpper()} file and ImageMagick fallback also failed ({magickErr}).");
-                        }
-                        return (false, $"FFmpeg could not produce a valid {outExt.TrimStart('.').ToUpper()} file at {outputPath}. The encoder for this format may not be available in your FFmpeg build.");
-                    }
-
-                    progress?.Report(100.0);
-                    return (true, string.Empty);
-                }
-                else
-                {
-                    // Try ImageMagick as fallback for formats FFmpeg might not handle well.
-                    if (EnsureMagickNativeLibraryReady())
-                    {
-                        var (magickOk, magickErr) = await ConvertWithMagickAsync(inputPath, outputPath, options, cancellationToken);
-                        if (magickOk) return (true, string.Empty);
-                        return (false, $"FFmpeg conversion failed: {ffmpegResult.error}; ImageMagick fallback also failed ({magickErr}).");
-                    }
-                    return (false, $"FFmpeg conversion failed: {ffmpegResult.error}");
-                }
-            }
-            catch (System.OperationCanceledException)
-            {
-                return (false, "Conversion was cancelled.");
-            }
-            catch (Exception ex)
-            {
-                return (false, $"Image conversion error: {ex.Message}");
-            }
-        }
-
         private static async Task<(bool success, string error)> TryConvertViaEpsPreviewAsync(string epsPath, string outputPath, ImageConversionOptions options)
         {
             string previewPath = TryExtractEpsPreview(epsPath);
@@ -683,7 +499,7 @@ namespace Selmelia.Modules
             return string.Equals(extension, ".dds", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal static async Task<(bool success, string workingPath, string error)> DecodeDdsViaMagickAsync(string inputPath)
+        internal static async Task<(bool success, string decodedPath, string error)> DecodeDdsViaMagickAsync(string inputPath)
         {
             try
             {
@@ -875,7 +691,7 @@ namespace Selmelia.Modules
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var candidates = new List<string>();
 
-            candidates.AddRange(AddVariants(ToolExtractionService.GetExtractedDirectory(ToolExtractionService.BundledTool.Texconv)));
+            candidates.AddRange(GetTexconvCandidatePaths(ToolExtractionService.GetExtractedDirectory(ToolExtractionService.BundledTool.Texconv)));
             candidates.Add(ResourcePathResolver.ResolveToolOrModelPath("Texconv", "texconv.exe"));
             candidates.Add(ResourcePathResolver.ResolveToolOrModelPath("Texconv", "bin", "texconv.exe"));
             candidates.Add(ResourcePathResolver.ResolveToolOrModelPath("Texconv", "x64", "texconv.exe"));
@@ -887,10 +703,10 @@ namespace Selmelia.Modules
 
             foreach (var root in ResourcePathResolver.GetResourceRoots())
             {
-                candidates.AddRange(AddVariants(Path.Combine(root, "tools", "Texconv")));
-                candidates.AddRange(AddVariants(Path.Combine(root, "tools", "texconv")));
-                candidates.AddRange(AddVariants(Path.Combine(root, "Texconv")));
-                candidates.AddRange(AddVariants(Path.Combine(root, "texconv")));
+                candidates.AddRange(GetTexconvCandidatePaths(Path.Combine(root, "tools", "Texconv")));
+                candidates.AddRange(GetTexconvCandidatePaths(Path.Combine(root, "tools", "texconv")));
+                candidates.AddRange(GetTexconvCandidatePaths(Path.Combine(root, "Texconv")));
+                candidates.AddRange(GetTexconvCandidatePaths(Path.Combine(root, "texconv")));
             }
 
             candidates.Add(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "texconv.exe"));
@@ -957,7 +773,7 @@ namespace Selmelia.Modules
                         if (!options.EnableTransparency && frame.HasAlpha)
                         {
                             frame.BackgroundColor = MagickColors.White;
-                            frame.Alpha(AlphaOption.Remove);
+                            frame.Alpha(AlphaAction.Remove);
                         }
 
                         frame.Format = MagickFormat.Png;
@@ -1029,7 +845,7 @@ namespace Selmelia.Modules
                 }
 
                 image.BackgroundColor = MagickColors.White;
-                image.Alpha(AlphaOption.Remove);
+                image.Alpha(AlphaAction.Remove);
                 image.Format = MagickFormat.Png;
                 image.Write(pngPath);
             }, cancellationToken);
@@ -1058,8 +874,8 @@ namespace Selmelia.Modules
             // Auto picks BC3 only when a pixel is actually translucent; an alpha channel that is
             // fully 255 everywhere still yields BC1.
             return hasTransparency
-                ? ImageConversionOptions.DdsCompressionFormatOption.BC3
-                : ImageConversionOptions.DdsCompressionFormatOption.BC1;
+                ? ImageConversionOptions.DdsCompressionFormatOption.Dxt5
+                : ImageConversionOptions.DdsCompressionFormatOption.Dxt1;
         }
 
         private static bool HasAnyNonOpaqueAlpha(string imagePath, System.Threading.CancellationToken cancellationToken)

@@ -13,6 +13,16 @@ using Assimp.Unmanaged;
 
 namespace Selmelia.Modules
 {
+    public class ModelConversionResult
+    {
+        public bool Success { get; set; }
+        public string ErrorMessage { get; set; } = string.Empty;
+        public string InputPath { get; set; } = string.Empty;
+        public string OutputPath { get; set; } = string.Empty;
+        public string OutputFormat { get; set; } = string.Empty;
+        public long OutputSizeBytes { get; set; }
+    }
+
     /// <summary>
     /// Provides 3D model format conversion using Assimp (Open Asset Import Library).
     /// Supports formats: OBJ, FBX, STL, PLY, GLTF, GLB, DAE, 3DS, 3MF, OFF, X, and many more.
@@ -264,14 +274,15 @@ namespace Selmelia.Modules
 
                         using (var importer = new AssimpContext())
                         {
-                            var importFlags = options.MaximumCompatibility
+                            var importFlags = !options.TriangulateMeshes && !options.CleanInvalidData
                                 ? PostProcessSteps.None
                                 : PostProcessSteps.Triangulate
                                   | PostProcessSteps.ValidateDataStructure
                                   | PostProcessSteps.FindDegenerates;
 
                             // The default flags triangulate, validate and drop degenerate faces.
-                            // MaximumCompatibility imports with no post-processing at all.
+                            // With triangulation and cleanup both off, the import runs with no
+                            // post-processing at all.
                             var scene = importer.ImportFile(assimpImportPath, importFlags);
 
                             // Retry with a minimal flag set for malformed files that crash Assimp's postprocess
@@ -297,7 +308,7 @@ namespace Selmelia.Modules
                             }
 
                             // Optional center-at-origin: translates the scene so its bounding box center sits at (0,0,0).
-                            if (options.CenterAtOrigin)
+                            if (options.CenterScene)
                             {
                                 // Centering runs before bone removal and scaling. It only changes
                                 // the root node transform, so scaling afterwards scales around the
@@ -340,7 +351,7 @@ namespace Selmelia.Modules
                                 scene.RootNode.Transform *= Matrix4x4.FromScaling(new Vector3D(options.ScaleMultiplier, options.ScaleMultiplier, options.ScaleMultiplier));
                             }
 
-                            if (options.DropEmptyNodes && scene.RootNode != null)
+                            if (options.RemoveEmptyNodes && scene.RootNode != null)
                             {
                                 PruneEmptyNodes(scene.RootNode);
                             }
@@ -375,10 +386,10 @@ namespace Selmelia.Modules
                                             // The scale condition here matches the one used for
                                             // the main export flags, so both export paths add
                                             // GlobalScale and OptimizeGraph under the same rules.
-                                            if ((options.ScaleMultiplier > 0.001f && Math.Abs(options.ScaleMultiplier - 1.0f) > 0.001f) || options.DropEmptyNodes)
+                                            if ((options.ScaleMultiplier > 0.001f && Math.Abs(options.ScaleMultiplier - 1.0f) > 0.001f) || options.RemoveEmptyNodes)
                                             {
                                                 if ((options.ScaleMultiplier > 0.001f && Math.Abs(options.ScaleMultiplier - 1.0f) > 0.001f)) userFlags |= PostProcessSteps.GlobalScale;
-                                                if (options.DropEmptyNodes) userFlags |= PostProcessSteps.OptimizeGraph;
+                                                if (options.RemoveEmptyNodes) userFlags |= PostProcessSteps.OptimizeGraph;
                                             }
 
                                             // This path writes straight to outputPath without
@@ -423,7 +434,7 @@ namespace Selmelia.Modules
                                                   | PostProcessSteps.ValidateDataStructure;
                                 if ((options.ScaleMultiplier > 0.001f && Math.Abs(options.ScaleMultiplier - 1.0f) > 0.001f))
                                     exportFlags |= PostProcessSteps.GlobalScale;
-                                if (options.DropEmptyNodes)
+                                if (options.RemoveEmptyNodes)
                                     exportFlags |= PostProcessSteps.OptimizeGraph;
                                 // The managed scene is turned into a native structure so that the
                                 // native export call can be used directly and its return code

@@ -60,3 +60,14 @@ public class RetryConversionResult
     public ConversionErrorCategory? ErrorCategory { get; set; }
     public string? ReasonCode { get; set; }
 }
+
+/// <summary>
+/// How the final output relates to the requested target (set by FinalizeOutcomeClassification).
+/// </summary>
+public enum RetryOutcomeKind
+{
+    Exact,
+    Bridge,
+    Repaired,
+    ClosestValid
+}

@@ -425,6 +425,40 @@ namespace Selmelia.Modules
             }
         }
 
+        /// <summary>
+        /// The reverse of FillTensorChannels: reads the first three NCHW channels (R, G, B in
+        /// 0.0-1.0) of the model output and writes the top-left width x height pixels, dropping
+        /// the padding.
+        /// </summary>
+        private static unsafe Bitmap Float16TensorToBitmap(Tensor<Float16> tensor, int width, int height)
+        {
+            int tensorH = tensor.Dimensions[2];
+            int tensorW = tensor.Dimensions[3];
+            var bmp = new Bitmap(width, height, PixelFormat.Format24bppRgb);
+            var bmpData = bmp.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
+            try
+            {
+                byte* ptr = (byte*)bmpData.Scan0;
+                for (int y = 0; y < Math.Min(height, tensorH); y++)
+                {
+                    for (int x = 0; x < Math.Min(width, tensorW); x++)
+                    {
+                        byte* pixel = ptr + (y * bmpData.Stride) + (x * 3);
+                        pixel[2] = ToByte((float)tensor[0, 0, y, x]);
+                        pixel[1] = ToByte((float)tensor[0, 1, y, x]);
+                        pixel[0] = ToByte((float)tensor[0, 2, y, x]);
+                    }
+                }
+            }
+            finally
+            {
+                bmp.UnlockBits(bmpData);
+            }
+            return bmp;
+
+            static byte ToByte(float value) => (byte)Math.Clamp((int)MathF.Round(value * 255f), 0, 255);
+        }
+
         private static void CopyTensorChannels(Float16[] buffer, int srcOffset, int dstOffset, int width, int height)
         {
             int tensorSize = height * width;

@@ -12,6 +12,13 @@ using Selmelia.Views;
 
 namespace Selmelia.Modules
 {
+    public enum DNxConversionType
+    {
+        None,
+        DNxHD,
+        DNxHR
+    }
+
     public static class VideoProcessor
     {
         private static readonly string[] HardwareH264Priority = new[] { "h264_nvenc", "h264_qsv", "h264_amf" };

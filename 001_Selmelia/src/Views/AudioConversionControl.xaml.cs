@@ -2041,7 +2041,7 @@ namespace Selmelia.Views
 
                 try
                 {
-                    var retryResult = await ConversionRetryOrchestrator.ConvertAudioWithRetryAsync(file.FilePath, outputPath, audioOptions, cancellationToken, progress);
+                    var retryResult = await ConversionRetryOrchestrator.ConvertAudioWithRetryAsync(file.FilePath, outputPath, options, cancellationToken, progress);
                     success = retryResult.Success;
                     wasRepaired = retryResult.InputWasRepaired;
                     // The resolved path wins when the orchestrator reports one, because the size,
@@ -2759,13 +2759,14 @@ namespace Selmelia.Views
         {
             string extension = System.IO.Path.GetExtension(filePath).ToLower();
 
-            // Extensions in the audio list use AudioFileReader. Everything else, including video,
-            // goes through Media Foundation and its installed codecs.
-            if (IsAudioExtension(extension))
+            // WAV and AIFF in the audio list are read directly (as NAudio's AudioFileReader does).
+            // Everything else, including video, goes through Media Foundation and its installed
+            // codecs.
+            if (extension is ".wav" or ".aiff" or ".aif")
             {
-                var reader = new AudioFileReader(filePath);
+                WaveStream reader = extension == ".wav" ? new WaveFileReader(filePath) : new AiffFileReader(filePath);
                 disposable = reader;
-                return reader;
+                return reader.ToSampleProvider();
             }
             else
             {

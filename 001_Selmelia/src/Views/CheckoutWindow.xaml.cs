@@ -11,7 +11,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using Selmelia.Utilities;
-using Selmelia.Utilities.LicenseManager;
+using static Selmelia.Utilities.LicenseManager;
 using Microsoft.Web.WebView2.Core;
 using Newtonsoft.Json;
 
@@ -547,6 +547,22 @@ namespace Selmelia.Views
 
             ResizeWindow(baseWidth * finalScale, baseHeight * finalScale);
             CenterAndClamp(workArea);
+        }
+
+        /// <summary>
+        /// Work area of the monitor the owner (or this window) is on, in DIPs; the primary work
+        /// area while no window handle exists yet.
+        /// </summary>
+        private Rect GetOwnerWorkAreaDip() {
+            var reference = Owner ?? this;
+            var handle = new System.Windows.Interop.WindowInteropHelper(reference).Handle;
+            if (handle == IntPtr.Zero)
+                return SystemParameters.WorkArea;
+
+            var area = System.Windows.Forms.Screen.FromHandle(handle).WorkingArea;
+            var dpi = VisualTreeHelper.GetDpi(reference);
+            return new Rect(area.Left / dpi.DpiScaleX, area.Top / dpi.DpiScaleY,
+                            area.Width / dpi.DpiScaleX, area.Height / dpi.DpiScaleY);
         }
 
         /// <summary>

@@ -527,7 +527,7 @@ namespace Selmelia.Views
                 var files = (string[])e.Data.GetData(DataFormats.FileDrop);
                 
                 // Route files to appropriate conversion tabs
-                var routedFiles = FileTypeRouter.RouteFiles(files, "DocumentConversion", isFileTab: true);
+                var routedFiles = FileTypeRouter.RouteFiles(files, "DocumentConversion", extractArchives: true);
                 
                 // Process archives first
                 if (routedFiles.TryGetValue("_ExtractAndRoute", out var archiveFiles) && archiveFiles.Count > 0)
@@ -1585,10 +1585,10 @@ namespace Selmelia.Views
                     if (conversionOptions != null)
                     {
                         var replaceOriginalExtract = conversionOptions.ReplaceOriginal;
-                        var useCustomDirectory = conversionOptions.UseCustomSaveDirectory && !string.IsNullOrWhiteSpace(conversionOptions.CustomSaveDirectory);
+                        var useCustomExtractDirectory = conversionOptions.UseCustomSaveDirectory && !string.IsNullOrWhiteSpace(conversionOptions.CustomSaveDirectory);
                         // For extraction, a custom directory only applies when "replace original"
                         // is off. Otherwise images go next to the source.
-                        if (!replaceOriginalExtract && useCustomDirectory)
+                        if (!replaceOriginalExtract && useCustomExtractDirectory)
                         {
                             extractDirectory = conversionOptions.CustomSaveDirectory;
                         }

@@ -215,7 +215,7 @@ namespace Selmelia.Views
             SetControlVisibility("chkExtractImages", isPdfFormat);
             SetControlVisibility("chkOptimizeForWeb", isPdfFormat);
 
-            if (FindName("cmbTableHandling") is ComboBox cmbTable)
+            if (FindName("cbTableHandling") is ComboBox cmbTable)
             {
                 cmbTable.Visibility = supportsTables ? Visibility.Visible : Visibility.Collapsed;
             }
@@ -949,10 +949,10 @@ namespace Selmelia.Views
                     conversionOptions.DocumentColorSpace = ConversionOptions.ColorSpace.Auto;
                 }
 
-                // Anything greater than Dpi300 (600 and 1200) is Pro-only, matching the disabled
-                // combo indices 3 and up. Reordering the combo items or the enum changes which
-                // choices get gated.
-                if (conversionOptions.ImageDpi > ConversionOptions.ImageResolution.Dpi300)
+                // Anything past the "300 DPI" combo entry (index 2; 600 and 1200) is Pro-only,
+                // matching the disabled combo indices 3 and up. ImageDpi holds the combo index, so
+                // reordering the combo items changes which choices get gated.
+                if ((int)conversionOptions.ImageDpi > 2)
                 {
                     conversionOptions.ImageDpi = ConversionOptions.ImageResolution.Auto;
                 }

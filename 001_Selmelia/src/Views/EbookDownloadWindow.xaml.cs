@@ -88,7 +88,7 @@ namespace Selmelia.Views
             this.DataContext = this;
 
             var settings = UserSettings.LoadSettings();
-            var moduleRoot = ResourcePathResolver.GetEffectiveModuleRoot(settings, requireWrite: true);
+            var moduleRoot = ResourcePathResolver.GetEffectiveModuleRoot(settings, createIfMissing: true);
             var moduleDir = ModuleManager.GetModuleSubdirectory(ModuleManager.ModuleType.EbookConverter);
 
             // Initialize paths with the ebook converter module folder as the destination

@@ -434,7 +434,7 @@ namespace Selmelia.Views
                 var files = (string[])e.Data.GetData(DataFormats.FileDrop);
                 if (files is not null && files.Length > 0)
                 {
-                    var routedFiles = FileTypeRouter.RouteFiles(files, "FontConversion", allowArchiveExtract: true);
+                    var routedFiles = FileTypeRouter.RouteFiles(files, "FontConversion", extractArchives: true);
 
                     // Handle archive extraction first
                     if (routedFiles.TryGetValue("_ExtractAndRoute", out var archiveMatches) && archiveMatches.Count > 0)

@@ -379,7 +379,7 @@ namespace Selmelia.Views
                 }
 
                 // Route all dropped files to their correct tabs
-                var routedFiles = FileTypeRouter.RouteFiles(droppedFiles, "SubtitleConversion", acceptCompressedArchives: true);
+                var routedFiles = FileTypeRouter.RouteFiles(droppedFiles, "SubtitleConversion", extractArchives: true);
 
                 // Handle extraction of compressed archives
                 if (routedFiles.TryGetValue("_ExtractAndRoute", out List<string>? archiveFiles) && archiveFiles.Count > 0)

@@ -7,7 +7,6 @@ using System.Windows.Media.Animation;
 using System.Globalization;
 using Selmelia.Modules;
 using Selmelia.Utilities;
-using Selmelia.ViewModels;
 using WinForms = System.Windows.Forms;
 
 namespace Selmelia.Views

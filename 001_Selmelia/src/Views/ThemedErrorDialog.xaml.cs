@@ -467,4 +467,15 @@ namespace Selmelia.Views
 
         #endregion
     }
+
+    /// <summary>
+    /// Picks the colour and glyph of a ThemedErrorDialog.
+    /// </summary>
+    public enum MessageDialogType
+    {
+        Error,
+        Warning,
+        Info,
+        Success
+    }
 }

@@ -407,7 +407,7 @@ namespace Selmelia.Views
             {
                 string[] files = (string[])e.Data.GetData(DataFormats.FileDrop);
 
-                var routedFiles = FileTypeRouter.RouteFiles(files, "EBookConversion", enableFileSplit: true);
+                var routedFiles = FileTypeRouter.RouteFiles(files, "EBookConversion", extractArchives: true);
 
                 // Archives are handed to the main window for extraction and rerouting before other
                 // groups are processed.
@@ -1066,7 +1066,7 @@ namespace Selmelia.Views
                 {
                     var result = await EBookConverter.ConvertAsync(file.FilePath, outputPath, conversionOptions, cancellationToken, progress);
                     success = result.success;
-                    errorMessage = result.errorMessage;
+                    errorMessage = result.message;
                 }
                 catch (Exception ex)
                 {

@@ -38,7 +38,7 @@ internal sealed class CopyFileResponseData
     public long SizeBytes { get; init; }
 }
 
-/// <summary>Return type for the <c>convert_pipeline</c> tool.</summary>
+/// <summary>Return type for the <c>run_pipeline</c> tool.</summary>
 internal sealed class PipelineResponseData
 {
     public required List<PipelineResultData> Results { get; init; }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Selmelia.Domain;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 

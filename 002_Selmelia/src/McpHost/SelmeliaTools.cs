@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Globalization;
 using System.Text.Json;
+using Selmelia.Domain;
 using Selmelia.Shared.Workflow;
 using ModelContextProtocol;
 using ModelContextProtocol.Protocol;
@@ -142,7 +143,7 @@ public sealed class SelmeliaTools
             !string.Equals(reserved.OnError, "stop", StringComparison.OrdinalIgnoreCase) &&
             !string.Equals(reserved.OnError, "continue", StringComparison.OrdinalIgnoreCase))
         {
-            return Fail("batch", 1, "`on_error` must be either `stop` or `continue`.", warnings: reserved.Warnings);
+            return Fail("batch", 1, "`onError` must be either `stop` or `continue`.", warnings: reserved.Warnings);
         }
         // Folder discovery needs outputDir so that mirrored relative folders have a root to go
         // under.
@@ -834,7 +835,7 @@ public sealed class SelmeliaTools
     {
         if (string.IsNullOrWhiteSpace(licenseKey))
         {
-            return Task.FromResult(Fail("license activate", 1, "A non-empty `license_key` is required."));
+            return Task.FromResult(Fail("license activate", 1, "A non-empty `licenseKey` is required."));
         }
 
         var runner = RequireRunner(cliRunner);

@@ -4,6 +4,36 @@ using System.Text;
 namespace Selmelia.Modules.FileInspection;
 
 /// <summary>
+/// What FileInspector found out about one file.
+/// </summary>
+public sealed class FileInspectionReport
+{
+    public string FilePath { get; set; } = string.Empty;
+    public string FileName { get; set; } = string.Empty;
+    public string Extension { get; set; } = string.Empty;
+    public long SizeBytes { get; set; }
+    public string SizeDisplay { get; set; } = string.Empty;
+    public DateTime Created { get; set; }
+    public DateTime Modified { get; set; }
+    public string Attributes { get; set; } = string.Empty;
+    public bool IsValid { get; set; } = true;
+    public string? ErrorMessage { get; set; }
+    public string? DetectedFormat { get; set; }
+    public string? MimeType { get; set; }
+    public string[] DetectedExtensions { get; set; } = Array.Empty<string>();
+    /// <summary>
+    /// Null when there is no verdict (unknown format, or a format without extensions).
+    /// </summary>
+    public bool? ExtensionMatches { get; set; }
+    public double Entropy { get; set; }
+    public string EntropyNote { get; set; } = string.Empty;
+    public bool IsText { get; set; }
+    public string TextEncoding { get; set; } = string.Empty;
+    public string TextPreview { get; set; } = string.Empty;
+    public string HexPreview { get; set; } = string.Empty;
+}
+
+/// <summary>
 /// Identifies what a file really is by examining its bytes instead of trusting the
 /// extension: magic-number signatures, lightweight text/JSON/XML
 /// sniffing, entropy analysis and a hex preview.

@@ -3,6 +3,26 @@ using System.Collections.Generic;
 
 namespace Selmelia.Modules.MetadataProcessing;
 
+public enum MetadataFileType
+{
+    Unknown,
+    Audio,
+    Video,
+    Image,
+    Document
+}
+
+/// <summary>
+/// Where a metadata field was read from.
+/// </summary>
+public enum MetadataSource
+{
+    Unknown,
+    TagLib,
+    Exif,
+    Document
+}
+
 /// <summary>
 /// Represents a single metadata field with support for revert
 /// </summary>

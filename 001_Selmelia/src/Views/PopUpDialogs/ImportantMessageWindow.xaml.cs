@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using Selmelia.Utilities;
-using Selmelia.Utilities.AppUpdater;
+using static Selmelia.Utilities.AppUpdater;
 
 namespace Selmelia.Views.PopUpDialogs
 {

@@ -88,7 +88,7 @@ public static class WorkflowFileDiscovery
             throw new ArgumentOutOfRangeException(nameof(request.MaxResults), "MaxResults must be greater than zero.");
         }
 
-        string normalizedCategory = NormalizeCategory(request.Category);
+        string? normalizedCategory = NormalizeCategory(request.Category);
         if (!IsSupportedCategory(normalizedCategory))
         {
             throw new ArgumentException($"Unsupported category `{request.Category}`.", nameof(request));
@@ -236,7 +236,7 @@ public static class WorkflowFileDiscovery
 
         // A resolver tab outside the known names maps to "unknown", but its tab name is still kept
         // in DetectedTab.
-        string category = TabToCategory(detectedTab);
+        string? category = TabToCategory(detectedTab);
         return new WorkflowFileClassification
         {
             FileCategory = string.IsNullOrWhiteSpace(category) ? "unknown" : category,
