@@ -16,24 +16,22 @@ namespace Selmelia.Modules
     public static partial class DocumentProcessor
     {
         /// <summary>
-        /// Offers the Inkscape download in the desktop window. Kept out of ConvertDocumentAsync so
-        /// that the WPF types load only here, and the CLI runs where no WPF is present.
+        /// Offers the Inkscape download in the desktop window (callers check HasWpfApplication
+        /// first). Kept out of ConvertDocumentAsync so that the WPF types load only here, and the
+        /// CLI runs where no WPF is present.
         /// </summary>
         private static async Task PromptForInkscapeDownloadAsync()
         {
-            if (System.Windows.Application.Current != null)
+            bool inkscapeInstalled = await ModuleDownloadHelper.DownloadModuleWithBannerAsync(
+                System.Windows.Application.Current.MainWindow,
+                ModuleManager.ModuleType.Inkscape,
+                EmailSender.T("Vector Graphics", Array.Empty<object>()),
+                EmailSender.T("Vector format conversion requires additional files", Array.Empty<object>()));
+            
+            if (!inkscapeInstalled)
             {
-                bool inkscapeInstalled = await ModuleDownloadHelper.DownloadModuleWithBannerAsync(
-                    System.Windows.Application.Current.MainWindow,
-                    ModuleManager.ModuleType.Inkscape,
-                    EmailSender.T("Vector Graphics", Array.Empty<object>()),
-                    EmailSender.T("Vector format conversion requires additional files", Array.Empty<object>()));
-                
-                if (!inkscapeInstalled)
-                {
-                    // User declined download, stop conversion
-                    throw new OperationCanceledException("User declined Inkscape download");
-                }
+                // User declined download, stop conversion
+                throw new OperationCanceledException("User declined Inkscape download");
             }
         }
 
@@ -249,7 +247,7 @@ namespace Selmelia.Modules
                     bool isVectorOutput = InkscapeOutputFormats.Contains(outputExt);
                     
                     // If Inkscape is needed but not installed, prompt for download BEFORE attempting conversion
-                    if (isVectorInput && isVectorOutput && !InkscapeUtility.IsInkscapeInstalled())
+                    if (isVectorInput && isVectorOutput && !InkscapeUtility.IsInkscapeInstalled() && HasWpfApplication())
                     {
                         await PromptForInkscapeDownloadAsync();
                     }
