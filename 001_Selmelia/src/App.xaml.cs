@@ -66,6 +66,10 @@ namespace Selmelia
             ReloadSettingsFromDisk();
             LocalizationManager.Instance.SetLanguage(CurrentSettings.PreferredLanguage ?? "en-US");
 
+            // Popups take the app-wide UI scale; module tracking drops installs that are gone.
+            PopupScaleHelper.Register();
+            ModuleVersionManager.ValidateInstalledModules();
+
             // Feature checks across the app read the tier through LicenseGuard; only a valid
             // licence counts, anything else is Free.
             LicenseManager = new LicenseManager();

@@ -92,7 +92,7 @@ namespace Selmelia
         }
         public void RefreshLicenseDisplay()
         {
-            var settingsControl = FindName("SettingsPage") as Selmelia.Views.SettingsControl ?? MainContent.Content as Selmelia.Views.SettingsControl;
+            var settingsControl = MainContent.Content as Selmelia.Views.SettingsControl;
             if (settingsControl != null)
             {
                 settingsControl.CheckLicense();

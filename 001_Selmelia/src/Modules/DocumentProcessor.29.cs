@@ -19,6 +19,11 @@ namespace Selmelia.Modules
             ".md", ".markdown", ".mdown", ".mkd"
         };
 
+        private static readonly HashSet<string> ImageContainerExtensions = new(StringComparer.OrdinalIgnoreCase)
+        {
+            ".pdf", ".docx", ".odt", ".pptx", ".xlsx", ".rtf"
+        };
+
         private static bool IsMarkdownExtension(string ext)
         {
             return !string.IsNullOrWhiteSpace(ext) && MarkdownExtensions.Contains(ext);
@@ -92,6 +97,14 @@ namespace Selmelia.Modules
             if (string.IsNullOrWhiteSpace(inputPath) || !File.Exists(inputPath))
             {
                 return (false, string.Empty, $"Input file not found: {inputPath}");
+            }
+
+            // ExtractImagesAsync reads these containers and copies any other input as an image,
+            // so only image files are let through besides them.
+            string inputExt = Path.GetExtension(inputPath).ToLowerInvariant();
+            if (!ImageContainerExtensions.Contains(inputExt) && !IsImageExtension(inputExt) && !ExtractedImageExtensions.Contains(inputExt))
+            {
+                return (false, string.Empty, $"Image extraction is not supported for {inputExt} files.");
             }
 
             ct.ThrowIfCancellationRequested();

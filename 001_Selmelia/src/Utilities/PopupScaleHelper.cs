@@ -148,7 +148,7 @@ namespace Selmelia.Utilities
         /// Work area of the monitor the owner (or the window itself) is on, in DIPs; the primary
         /// work area while no window handle exists yet.
         /// </summary>
-        private static Rect GetOwnerWorkAreaDip(Window window)
+        internal static Rect GetOwnerWorkAreaDip(Window window)
         {
             var reference = window.Owner ?? window;
             var handle = new System.Windows.Interop.WindowInteropHelper(reference).Handle;

@@ -135,7 +135,7 @@ internal static class CheckoutPurchaseLauncher
                          ?? owner?.Owner as MainWindow
                          ?? Application.Current?.MainWindow as MainWindow;
         mainWindow?.UpdateWindowTitle(licenseInfo.LicenseType);
-        (mainWindow?.FindName("SettingsPage") as SettingsControl)
+        (mainWindow?.MainContent.Content as SettingsControl)
             ?.UpdateLicenseDisplay(licenseInfo);
         RefreshContextMenuForLicenseTier();
     }

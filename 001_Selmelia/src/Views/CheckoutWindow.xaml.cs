@@ -530,7 +530,7 @@ namespace Selmelia.Views
             double baseWidth  = fallback ? RuntimeFallbackWindowWidth  : BaseWindowWidth;
             double baseHeight = fallback ? RuntimeFallbackWindowHeight : BaseWindowHeight;
 
-            var workArea = GetOwnerWorkAreaDip();
+            var workArea = PopupScaleHelper.GetOwnerWorkAreaDip(this);
 
             double cap = Math.Max(uiScale, 1.0);
             // Uses 94% so a margin stays around the popup. A zero or negative fitScale falls
@@ -547,22 +547,6 @@ namespace Selmelia.Views
 
             ResizeWindow(baseWidth * finalScale, baseHeight * finalScale);
             CenterAndClamp(workArea);
-        }
-
-        /// <summary>
-        /// Work area of the monitor the owner (or this window) is on, in DIPs; the primary work
-        /// area while no window handle exists yet.
-        /// </summary>
-        private Rect GetOwnerWorkAreaDip() {
-            var reference = Owner ?? this;
-            var handle = new System.Windows.Interop.WindowInteropHelper(reference).Handle;
-            if (handle == IntPtr.Zero)
-                return SystemParameters.WorkArea;
-
-            var area = System.Windows.Forms.Screen.FromHandle(handle).WorkingArea;
-            var dpi = VisualTreeHelper.GetDpi(reference);
-            return new Rect(area.Left / dpi.DpiScaleX, area.Top / dpi.DpiScaleY,
-                            area.Width / dpi.DpiScaleX, area.Height / dpi.DpiScaleY);
         }
 
         /// <summary>

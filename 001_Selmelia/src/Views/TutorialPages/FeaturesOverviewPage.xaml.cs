@@ -101,7 +101,7 @@ namespace Selmelia.Views.TutorialPages
             {
                 mainWindow.UpdateWindowTitle(licenseInfo.LicenseType);
 
-                if (mainWindow.FindName("SettingsPage") is SettingsControl settings)
+                if (mainWindow.MainContent.Content is SettingsControl settings)
                 {
                     settings.UpdateLicenseDisplay(licenseInfo);
                 }

@@ -656,7 +656,7 @@ namespace Selmelia.Views.TutorialPages
                         mainWindow.UpdateWindowTitle(licenseInfo.LicenseType);
                         
                         // Update settings page if it exists
-                        var settingsPage = mainWindow.FindName("SettingsPage") as SettingsControl;
+                        var settingsPage = mainWindow.MainContent.Content as SettingsControl;
                         if (settingsPage != null)
                         {
                             settingsPage.UpdateLicenseDisplay(licenseInfo);
