@@ -7,7 +7,10 @@ internal static class CliProcess
 {
     public static string DllPath => Path.Combine(AppContext.BaseDirectory, "Selmelia-CLI.dll");
 
-    public static (int ExitCode, string StdOut, string StdErr) Run(params string[] args)
+    public static (int ExitCode, string StdOut, string StdErr) Run(params string[] args) => Run(null, args);
+
+    /// <summary>As Run, with these variables added to the CLI's environment (e.g. a temporary user profile).</summary>
+    public static (int ExitCode, string StdOut, string StdErr) Run(IReadOnlyDictionary<string, string>? environment, params string[] args)
     {
         var info = new ProcessStartInfo("dotnet")
         {
@@ -16,6 +19,11 @@ internal static class CliProcess
             RedirectStandardInput = true,
             UseShellExecute = false,
         };
+        foreach (var (name, value) in environment ?? new Dictionary<string, string>())
+        {
+            info.Environment[name] = value;
+        }
+
         info.ArgumentList.Add(DllPath);
         foreach (var arg in args)
         {

@@ -96,8 +96,10 @@ internal static class ReleaseCliHandler
         catch (Exception ex)
         {
             // Any unexpected failure, including invalid --set or --params input, is reported as a
-            // usage error rather than a crash.
-            return WriteError(ex.Message, CliExitCode.UsageError, GetVersion(), null, invocation?.CommandText, invocation?.OutputMode ?? CliOutputMode.Human);
+            // usage error rather than a crash. Those throw while parsing, before the invocation
+            // exists, so --json is then looked for in the raw arguments.
+            return WriteError(ex.Message, CliExitCode.UsageError, GetVersion(), null, invocation?.CommandText,
+                invocation?.OutputMode ?? (args?.Contains("--json", StringComparer.OrdinalIgnoreCase) == true ? CliOutputMode.Json : CliOutputMode.Human));
         }
     }
 

@@ -291,14 +291,10 @@ internal class FFmpegArgumentBuilder
     public void EnsureMapAllStreams()
     {
         // If the user supplied -map, the default mapping is dropped entirely, so the user's maps
-        // are the only ones.
+        // (passed through by Build) are the only ones.
         if (!_extraArgsDict.ContainsKey("-map"))
         {
             _mapAllStreams = true;
-        }
-        else
-        {
-            _usedExtraArgsKeys.Add("-map");
         }
     }
 
@@ -310,10 +306,6 @@ internal class FFmpegArgumentBuilder
         if (!_extraArgsDict.ContainsKey("-movflags"))
         {
             _movFlagsFastStart = true;
-        }
-        else
-        {
-            _usedExtraArgsKeys.Add("-movflags");
         }
     }
 
@@ -396,7 +388,8 @@ internal class FFmpegArgumentBuilder
             if (!_usedExtraArgsKeys.Contains(kvp.Key))
             {
                 sb.Append(kvp.Key);
-                if (!string.IsNullOrEmpty(kvp.Value)) sb.Append(' ').Append(kvp.Value);
+                // A value that held spaces inside quotes is quoted again, so it stays one argument.
+                if (!string.IsNullOrEmpty(kvp.Value)) sb.Append(' ').Append(kvp.Value.Contains(' ') ? $"\"{kvp.Value}\"" : kvp.Value);
                 sb.Append(' ');
             }
         }

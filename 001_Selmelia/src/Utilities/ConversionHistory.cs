@@ -19,6 +19,7 @@ namespace Selmelia.Utilities
     public static class ConversionHistory
     {
         private static ObservableCollection<ConversionHistoryItem> _historyItems;
+        private static Task _pendingSaves = Task.CompletedTask;
         private static readonly object HistorySync = new object();
         private const string HistoryMutexName = @"Local\SelmeliaConversionHistory";
         private static readonly JsonSerializerOptions SerializerOptions = new JsonSerializerOptions { WriteIndented = true };
@@ -34,6 +35,8 @@ namespace Selmelia.Utilities
         {
             _historyItems = new ObservableCollection<ConversionHistoryItem>();
             ReplaceHistoryItems(LoadHistoryItemsFromFile());
+            // A CLI process ends right after its conversion: queued saves finish before it exits.
+            AppDomain.CurrentDomain.ProcessExit += (_, _) => _pendingSaves.Wait(TimeSpan.FromSeconds(10));
         }
 
         public static void AddHistoryItem(ConversionHistoryItem item)
@@ -48,7 +51,7 @@ namespace Selmelia.Utilities
             var normalizedItem = CloneAndNormalize(item);
 
             // Keep disk I/O off the UI thread.
-            _ = Task.Run(() =>
+            var save = Task.Run(() =>
             {
                 try
                 {
@@ -76,6 +79,7 @@ namespace Selmelia.Utilities
                 {
                 }
             });
+            lock (HistorySync) { _pendingSaves = Task.WhenAll(_pendingSaves, save); }
         }
 
         public static void AddToHistory(ConversionHistoryItem item)
