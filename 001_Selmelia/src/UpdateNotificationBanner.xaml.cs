@@ -49,29 +49,14 @@ namespace Selmelia.Views
 
             string version = updateInfo?.NewVersion ?? string.Empty;
             bool showProgress = bannerState == UpdateBannerState.Downloading;
-            switch (bannerState)
+            (txtTitle.Text, txtSubtitle.Text) = bannerState switch
             {
-                case UpdateBannerState.Downloading:
-                    txtTitle.Text = T("Downloading update...");
-                    txtSubtitle.Text = T("Version {0}", version);
-                    break;
-                case UpdateBannerState.Installing:
-                    txtTitle.Text = T("Installing update...");
-                    txtSubtitle.Text = T("Version {0}", version);
-                    break;
-                case UpdateBannerState.ReadyToInstall:
-                    txtTitle.Text = T("Update ready to install");
-                    txtSubtitle.Text = T("Click to install version {0}.", version);
-                    break;
-                case UpdateBannerState.InstallQueued:
-                    txtTitle.Text = T("Update queued");
-                    txtSubtitle.Text = T("Version {0} installs once its download finishes.", version);
-                    break;
-                default:
-                    txtTitle.Text = T("New version available!");
-                    txtSubtitle.Text = T("Click to update to version {0}.", version);
-                    break;
-            }
+                UpdateBannerState.Downloading => (T("Downloading update..."), T("Version {0}", version)),
+                UpdateBannerState.Installing => (T("Installing update..."), T("Version {0}", version)),
+                UpdateBannerState.ReadyToInstall => (T("Update ready to install"), T("Click to install version {0}.", version)),
+                UpdateBannerState.InstallQueued => (T("Update queued"), T("Version {0} installs once its download finishes.", version)),
+                _ => (T("New version available!"), T("Click to update to version {0}.", version))
+            };
 
             ProgressPanel.Visibility = showProgress ? Visibility.Visible : Visibility.Collapsed;
             double percent = Math.Max(0, Math.Min(100, progressPercent));

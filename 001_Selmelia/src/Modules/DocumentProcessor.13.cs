@@ -422,10 +422,10 @@ namespace Selmelia.Modules
         }
 
         // The WPF types stay in the three methods below, so the LibreOffice routes and their
-        // fallbacks also run where the WPF assemblies are not loaded (the CLI without the desktop
-        // runtime).
+        // fallbacks, and the image routes that also ask HasWpfApplication, run where the WPF
+        // assemblies are not loaded (the CLI without the desktop runtime).
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static bool HasWpfApplication()
+        internal static bool HasWpfApplication()
         {
             try { return ProbeWpfApplication(); } catch (Exception) { return false; }
         }

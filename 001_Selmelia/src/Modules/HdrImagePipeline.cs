@@ -121,36 +121,37 @@ namespace Selmelia.Modules
 
             if (options.HdrPrefer16Bit)
             {
-                using var image = new Image<Rgb48>(width, height);
-                for (int y = 0; y < height; y++)
-                {
-                    for (int x = 0; x < width; x++)
-                    {
-                        int i = (y * width + x) * channels;
-                        ushort r = (ushort)Math.Round(Map(pixels[i]) * 65535);
-                        ushort g = channels == 3 ? (ushort)Math.Round(Map(pixels[i + 1]) * 65535) : r;
-                        ushort b = channels == 3 ? (ushort)Math.Round(Map(pixels[i + 2]) * 65535) : r;
-                        image[x, y] = new Rgb48(r, g, b);
-                    }
-                }
-                image.SaveAsPng(pngPath);
+                SavePng(pngPath, width, height, channels, pixels, v => Math.Round(Map(v) * 65535),
+                    (r, g, b) => new Rgb48((ushort)r, (ushort)g, (ushort)b));
             }
             else
             {
-                using var image = new Image<Rgb24>(width, height);
-                for (int y = 0; y < height; y++)
-                {
-                    for (int x = 0; x < width; x++)
-                    {
-                        int i = (y * width + x) * channels;
-                        byte r = (byte)Math.Round(Map(pixels[i]) * 255);
-                        byte g = channels == 3 ? (byte)Math.Round(Map(pixels[i + 1]) * 255) : r;
-                        byte b = channels == 3 ? (byte)Math.Round(Map(pixels[i + 2]) * 255) : r;
-                        image[x, y] = new Rgb24(r, g, b);
-                    }
-                }
-                image.SaveAsPng(pngPath);
+                SavePng(pngPath, width, height, channels, pixels, v => Math.Round(Map(v) * 255),
+                    (r, g, b) => new Rgb24((byte)r, (byte)g, (byte)b));
             }
+        }
+
+        /// <summary>
+        /// Writes the pixels as a PNG of TPixel: toLevel turns a sample into its rounded channel
+        /// level, and a one-channel (grey) map uses its level for all three channels.
+        /// </summary>
+        private static void SavePng<TPixel>(string pngPath, int width, int height, int channels, float[] pixels,
+            Func<float, double> toLevel, Func<double, double, double, TPixel> toPixel)
+            where TPixel : unmanaged, IPixel<TPixel>
+        {
+            using var image = new Image<TPixel>(width, height);
+            for (int y = 0; y < height; y++)
+            {
+                for (int x = 0; x < width; x++)
+                {
+                    int i = (y * width + x) * channels;
+                    double r = toLevel(pixels[i]);
+                    double g = channels == 3 ? toLevel(pixels[i + 1]) : r;
+                    double b = channels == 3 ? toLevel(pixels[i + 2]) : r;
+                    image[x, y] = toPixel(r, g, b);
+                }
+            }
+            image.SaveAsPng(pngPath);
         }
 
         /// <summary>

@@ -286,7 +286,7 @@ namespace Selmelia.Modules
                         // Without a running WPF application, for example in headless use, no
                         // prompt is shown, imported stays false and the fixed error message below
                         // is returned.
-                        if (HasWpfApplication())
+                        if (DocumentProcessor.HasWpfApplication())
                         {
                             imported = await PromptInkscapeDownloadAsync();
                             // Declining the download throws instead of returning a result. Callers
@@ -829,17 +829,8 @@ namespace Selmelia.Modules
             }
         }
 
-        // The WPF types stay in these methods, so ConvertImageAsync also runs where the WPF
+        // The WPF types stay in this method, so ConvertImageAsync also runs where the WPF
         // assemblies are not loaded (the CLI on hosts without the desktop runtime).
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static bool HasWpfApplication()
-        {
-            try { return ProbeWpfApplication(); } catch (Exception) { return false; }
-        }
-
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static bool ProbeWpfApplication() => Application.Current != null;
-
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static Task<bool> PromptInkscapeDownloadAsync()
         {

@@ -11,17 +11,16 @@ namespace Selmelia.Utilities
     public static class EbookConverterUtility
     {
         private const string ExecutableName = "ebook-convert.exe";
-        private static readonly TimeSpan CacheLifetime = TimeSpan.FromMinutes(30);
 
-        private static string? _cachedPath;
-        private static string? _cachedError;
-        private static DateTime _cacheExpiry = DateTime.MinValue;
+        private static readonly CachedModuleLookup Lookup = new(
+            ModuleManager.ModuleType.EbookConverter,
+            directory => File.Exists(Path.Combine(directory, ExecutableName)),
+            EnumerateDirectories,
+            directory => Path.Combine(directory, ExecutableName));
 
         public static void InvalidateCache()
         {
-            _cachedPath = null;
-            _cachedError = null;
-            _cacheExpiry = DateTime.MinValue;
+            Lookup.Invalidate();
         }
 
         public static bool IsEbookConverterInstalled()
@@ -39,59 +38,23 @@ namespace Selmelia.Utilities
 
         public static bool TryResolveEbookConvertExecutable(out string executablePath, out string error)
         {
-            if (DateTime.Now < _cacheExpiry)
+            string? path = Lookup.GetPath();
+            if (path != null)
             {
-                if (_cachedPath != null && File.Exists(_cachedPath))
-                {
-                    executablePath = _cachedPath;
-                    error = string.Empty;
-                    return true;
-                }
-
-                if (_cachedPath == null && _cachedError != null)
-                {
-                    executablePath = string.Empty;
-                    error = _cachedError;
-                    return false;
-                }
-            }
-
-            _cacheExpiry = DateTime.Now + CacheLifetime;
-            if (ModuleInstallResolver.TryResolveModuleDirectory(
-                    ModuleManager.ModuleType.EbookConverter,
-                    EnumerateDirectories(),
-                    directory => File.Exists(Path.Combine(directory, ExecutableName)),
-                    out string directory))
-            {
-                _cachedPath = Path.Combine(directory, ExecutableName);
-                _cachedError = null;
-                executablePath = _cachedPath;
+                executablePath = path;
                 error = string.Empty;
                 return true;
             }
 
-            _cachedPath = null;
-            _cachedError = "eBook converter (ebook-convert.exe) not found. Please install the eBook Converter module.";
             executablePath = string.Empty;
-            error = _cachedError;
+            error = "eBook converter (ebook-convert.exe) not found. Please install the eBook Converter module.";
             return false;
         }
 
         private static IEnumerable<string> EnumerateDirectories()
         {
-            string folder = ModuleManager.GetModuleFolderName(ModuleManager.ModuleType.EbookConverter);
-            var settings = UserSettings.LoadSettings();
-            if (!string.IsNullOrEmpty(settings?.CustomModuleInstallPath))
-            {
-                yield return Path.Combine(settings.CustomModuleInstallPath, "tools", folder);
-                yield return Path.Combine(settings.CustomModuleInstallPath, folder);
-            }
-
-            foreach (string root in ResourcePathResolver.GetResourceRoots())
-            {
-                yield return Path.Combine(root, "tools", folder);
-                yield return Path.Combine(root, folder);
-            }
+            foreach (string directory in ModuleInstallResolver.EnumerateModuleDirectories(ModuleManager.ModuleType.EbookConverter))
+                yield return directory;
 
             foreach (var special in new[] { Environment.SpecialFolder.ProgramFiles, Environment.SpecialFolder.ProgramFilesX86 })
             {

@@ -280,26 +280,9 @@ namespace Selmelia.Utilities
             try
             {
                 progress?.Report((0.0, $"Downloading {description}..."));
-                using (var response = await _httpClient.GetAsync(ModelDownloadBaseUrl + packageName, HttpCompletionOption.ResponseHeadersRead, cancellationToken))
-                {
-                    response.EnsureSuccessStatusCode();
-                    long total = response.Content.Headers.ContentLength ?? 0;
-
-                    await using var source = await response.Content.ReadAsStreamAsync(cancellationToken);
-                    await using var destination = new FileStream(tempFile, FileMode.Create, FileAccess.Write, FileShare.None, 81920, true);
-                    var buffer = new byte[81920];
-                    long read = 0;
-                    int count;
-                    while ((count = await source.ReadAsync(buffer, cancellationToken)) > 0)
-                    {
-                        await destination.WriteAsync(buffer.AsMemory(0, count), cancellationToken);
-                        read += count;
-                        if (total > 0)
-                        {
-                            progress?.Report((0.9 * read / total, $"Downloading {description}... {read * 100 / total}%"));
-                        }
-                    }
-                }
+                await HttpFileDownload.DownloadAsync(_httpClient, ModelDownloadBaseUrl + packageName, tempFile,
+                    (read, total) => progress?.Report((0.9 * read / total, $"Downloading {description}... {read * 100 / total}%")),
+                    cancellationToken);
 
                 progress?.Report((0.9, $"Installing {description}..."));
                 Directory.CreateDirectory(targetDirectory);

@@ -81,18 +81,15 @@ namespace Selmelia.Utilities
         private const int ModelInputSize = 320;
         private static readonly float[] Mean = { 0.485f, 0.456f, 0.406f };
         private static readonly float[] Std = { 0.229f, 0.224f, 0.225f };
-        private static readonly TimeSpan CacheLifetime = TimeSpan.FromMinutes(30);
         private static readonly HttpClient _httpClient = new() { Timeout = TimeSpan.FromMinutes(15) };
 
-        private static string? _cachedPath;
-        private static bool? _cachedInstalled;
-        private static DateTime _cacheExpiry = DateTime.MinValue;
+        private static readonly CachedModuleLookup Lookup = new(
+            ModuleManager.ModuleType.RemoveBackground,
+            directory => Enum.GetValues<RembgModel>().Any(model => File.Exists(Path.Combine(directory, GetModelFileName(model)))));
 
         public static void InvalidateCache()
         {
-            _cachedPath = null;
-            _cachedInstalled = null;
-            _cacheExpiry = DateTime.MinValue;
+            Lookup.Invalidate();
         }
 
         /// <summary>
@@ -122,20 +119,7 @@ namespace Selmelia.Utilities
         /// </summary>
         public static string? GetRemBgPath()
         {
-            if (_cachedInstalled.HasValue && DateTime.Now < _cacheExpiry)
-            {
-                return _cachedPath;
-            }
-
-            bool found = ModuleInstallResolver.TryResolveModuleDirectory(
-                ModuleManager.ModuleType.RemoveBackground,
-                EnumerateDirectories(),
-                directory => Enum.GetValues<RembgModel>().Any(model => File.Exists(Path.Combine(directory, GetModelFileName(model)))),
-                out string resolved);
-            _cachedInstalled = found;
-            _cachedPath = found ? resolved : null;
-            _cacheExpiry = DateTime.Now + CacheLifetime;
-            return _cachedPath;
+            return Lookup.GetPath();
         }
 
         public static bool IsModelInstalled(RembgModel model)
@@ -185,25 +169,8 @@ namespace Selmelia.Utilities
 
             try
             {
-                using (var response = await _httpClient.GetAsync(ModelDownloadBaseUrl + fileName, HttpCompletionOption.ResponseHeadersRead, cancellationToken))
-                {
-                    response.EnsureSuccessStatusCode();
-                    long total = response.Content.Headers.ContentLength ?? 0;
-                    await using var source = await response.Content.ReadAsStreamAsync(cancellationToken);
-                    await using var target = new FileStream(tempFile, FileMode.Create, FileAccess.Write, FileShare.None, 81920, true);
-                    var buffer = new byte[81920];
-                    long read = 0;
-                    int count;
-                    while ((count = await source.ReadAsync(buffer, cancellationToken)) > 0)
-                    {
-                        await target.WriteAsync(buffer.AsMemory(0, count), cancellationToken);
-                        read += count;
-                        if (total > 0)
-                        {
-                            progress?.Report(read * 100.0 / total);
-                        }
-                    }
-                }
+                await HttpFileDownload.DownloadAsync(_httpClient, ModelDownloadBaseUrl + fileName, tempFile,
+                    (read, total) => progress?.Report(read * 100.0 / total), cancellationToken);
 
                 Directory.CreateDirectory(directory);
                 File.Move(tempFile, Path.Combine(directory, fileName), overwrite: true);
@@ -457,23 +424,6 @@ namespace Selmelia.Utilities
                 RembgModel.U2NetHumanSeg => "u2net_human_seg.onnx",
                 _ => "u2net.onnx"
             };
-        }
-
-        private static IEnumerable<string> EnumerateDirectories()
-        {
-            string folder = ModuleManager.GetModuleFolderName(ModuleManager.ModuleType.RemoveBackground);
-            var settings = UserSettings.LoadSettings();
-            if (!string.IsNullOrEmpty(settings?.CustomModuleInstallPath))
-            {
-                yield return Path.Combine(settings.CustomModuleInstallPath, "models", folder);
-                yield return Path.Combine(settings.CustomModuleInstallPath, folder);
-            }
-
-            foreach (string root in ResourcePathResolver.GetResourceRoots())
-            {
-                yield return Path.Combine(root, "models", folder);
-                yield return Path.Combine(root, folder);
-            }
         }
     }
 }

@@ -11,34 +11,18 @@ namespace Selmelia.Utilities
     /// </summary>
     public static class WhisperUtility
     {
-        private static readonly TimeSpan CacheLifetime = TimeSpan.FromMinutes(30);
-
-        private static bool? _cachedInstalled;
-        private static string? _cachedPath;
-        private static DateTime _cacheExpiry = DateTime.MinValue;
+        private static readonly CachedModuleLookup Lookup = new(
+            ModuleManager.ModuleType.Whisper,
+            directory => Directory.EnumerateFiles(directory, "*", SearchOption.AllDirectories).Any());
 
         public static void InvalidateCache()
         {
-            _cachedInstalled = null;
-            _cachedPath = null;
-            _cacheExpiry = DateTime.MinValue;
+            Lookup.Invalidate();
         }
 
         public static bool IsWhisperInstalled()
         {
-            if (_cachedInstalled.HasValue && DateTime.Now < _cacheExpiry)
-                return _cachedInstalled.Value;
-
-            bool found = ModuleInstallResolver.TryResolveModuleDirectory(
-                ModuleManager.ModuleType.Whisper,
-                EnumerateDirectories(),
-                directory => Directory.EnumerateFiles(directory, "*", SearchOption.AllDirectories).Any(),
-                out string resolvedPath);
-
-            _cachedInstalled = found;
-            _cachedPath = found ? resolvedPath : null;
-            _cacheExpiry = DateTime.Now + CacheLifetime;
-            return found;
+            return Lookup.GetPath() != null;
         }
 
         /// <summary>
@@ -46,24 +30,7 @@ namespace Selmelia.Utilities
         /// </summary>
         public static string? GetWhisperPath()
         {
-            return IsWhisperInstalled() ? _cachedPath : null;
-        }
-
-        private static IEnumerable<string> EnumerateDirectories()
-        {
-            string folder = ModuleManager.GetModuleFolderName(ModuleManager.ModuleType.Whisper);
-            var settings = UserSettings.LoadSettings();
-            if (!string.IsNullOrEmpty(settings?.CustomModuleInstallPath))
-            {
-                yield return Path.Combine(settings.CustomModuleInstallPath, "models", folder);
-                yield return Path.Combine(settings.CustomModuleInstallPath, folder);
-            }
-
-            foreach (string root in ResourcePathResolver.GetResourceRoots())
-            {
-                yield return Path.Combine(root, "models", folder);
-                yield return Path.Combine(root, folder);
-            }
+            return Lookup.GetPath();
         }
     }
 }

@@ -11,7 +11,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Threading.Tasks;
 using System.Collections.Generic;
-using System.Windows.Threading;
 
 namespace Selmelia.Views
 {
@@ -630,17 +629,8 @@ namespace Selmelia.Views
 
             if (AnimatedImageExtensions.Contains(extension) && !(UserSettings.LoadSettings()?.DisableAllPreviews ?? false))
             {
-                string tempDir = Path.Combine(Path.GetTempPath(), "Selmelia_Preview", $"frames_{Guid.NewGuid():N}");
-                var frames = await AnimatedPreviewFrames.ExtractFramesAsync(filePath, tempDir);
-                bool isCurrent = version == _previewRequestVersion;
-                if (isCurrent && frames.Count > 1)
-                {
-                    _animFrameTempDir = tempDir;
-                    StartFrameAnimation(frames);
+                if (await AnimatedPreviewFrames.TryStartAnimationAsync(filePath, () => version == _previewRequestVersion, StartFrameAnimation))
                     return;
-                }
-                try { Directory.Delete(tempDir, true); } catch { }
-                if (!isCurrent) return;
             }
 
             BitmapSource? source = null;
@@ -668,53 +658,26 @@ namespace Selmelia.Views
         /// Plays the decoded frames in imgPreview through one WriteableBitmap, so each tick only
         /// copies pixels instead of swapping the image source.
         /// </summary>
-        private void StartFrameAnimation(List<BitmapSource> frames)
+        private void StartFrameAnimation(List<BitmapSource> frames, string tempDir)
         {
+            _animFrameTempDir = tempDir;
             _animFrames = frames;
             _frameAnimIndex = 0;
-            var first = frames[0];
-            _animWriteableBitmap = new WriteableBitmap(first.PixelWidth, first.PixelHeight, 96, 96, PixelFormats.Bgra32, null);
-            CopyFrameToWriteableBitmap(first);
+            _animWriteableBitmap = AnimatedPreviewFrames.CreateFrameBitmap(frames[0]);
             ApplyPreviewSource(_animWriteableBitmap, BitmapScalingMode.HighQuality);
 
-            _frameAnimTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(1000.0 / AnimatedPreviewFrames.FramesPerSecond) };
-            _frameAnimTimer.Tick += (s, e) =>
-            {
-                if (_animFrames == null || _animFrames.Count == 0) return;
-                _frameAnimIndex = (_frameAnimIndex + 1) % _animFrames.Count;
-                CopyFrameToWriteableBitmap(_animFrames[_frameAnimIndex]);
-            };
+            _frameAnimTimer = AnimatedPreviewFrames.CreateFrameTimer(
+                () => AnimatedPreviewFrames.ShowNextFrame(_animFrames, ref _frameAnimIndex, _animWriteableBitmap));
             // A hidden tab keeps the frames but does not tick; IsVisibleChanged restarts the timer.
             if (IsVisible) _frameAnimTimer.Start();
-        }
-
-        private void CopyFrameToWriteableBitmap(BitmapSource frame)
-        {
-            // Frames of one file share a size; a frame that differs is skipped rather than stretched.
-            if (_animWriteableBitmap == null || frame.PixelWidth != _animWriteableBitmap.PixelWidth || frame.PixelHeight != _animWriteableBitmap.PixelHeight) return;
-            int stride = frame.PixelWidth * 4;
-            var pixels = new byte[stride * frame.PixelHeight];
-            frame.CopyPixels(pixels, stride, 0);
-            _animWriteableBitmap.WritePixels(new Int32Rect(0, 0, frame.PixelWidth, frame.PixelHeight), pixels, stride, 0);
         }
 
         /// <summary>
         /// Stops the frame animation, drops its frames and deletes the extracted frame folder.
         /// Safe to call when nothing is playing.
         /// </summary>
-        private void StopFrameAnimation()
-        {
-            _frameAnimTimer?.Stop();
-            _frameAnimTimer = null;
-            _animFrames = null;
-            _frameAnimIndex = 0;
-            _animWriteableBitmap = null;
-            if (!string.IsNullOrEmpty(_animFrameTempDir))
-            {
-                try { Directory.Delete(_animFrameTempDir, true); } catch { }
-                _animFrameTempDir = null;
-            }
-        }
+        private void StopFrameAnimation() => AnimatedPreviewFrames.StopFrameAnimation(
+            ref _frameAnimTimer, ref _animFrames, ref _frameAnimIndex, ref _animWriteableBitmap, ref _animFrameTempDir);
 
         private string FormatBytes(long bytes)
         {

@@ -550,7 +550,7 @@ namespace Selmelia.Shared.Workflow
         /// Each tab name maps back to a supported category. Anything else, including null, gives
         /// "unknown", which never equals a supported filter.
         /// </summary>
-        private static string TabToCategory(string tabName)
+        internal static string TabToCategory(string tabName)
         {
             return tabName switch
             {
