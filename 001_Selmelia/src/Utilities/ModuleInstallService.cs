@@ -136,13 +136,25 @@ namespace Selmelia.Utilities
 
             if (module == ModuleManager.ModuleType.OCR)
             {
-                await InstallOcrAsync(progress, cancellationToken);
+                try
+                {
+                    await InstallOcrAsync(progress, cancellationToken);
+                }
+                catch (Exception ex) when (!(ex is OperationCanceledException))
+                {
+                    return Failure(module, ModuleAvailabilityState.Downloadable, $"Failed to download {ModuleManager.GetModuleName(module)}.");
+                }
+
                 return FinalizeInstalledModule(module);
             }
 
             if (module == ModuleManager.ModuleType.RemoveBackground)
             {
-                await InstallRemoveBackgroundAsync(destinationRoot, progress, cancellationToken);
+                if (!await InstallRemoveBackgroundAsync(destinationRoot, progress, cancellationToken))
+                {
+                    return Failure(module, ModuleAvailabilityState.Downloadable, $"Failed to download {ModuleManager.GetModuleName(module)}.");
+                }
+
                 return FinalizeInstalledModule(module);
             }
 
@@ -189,7 +201,7 @@ namespace Selmelia.Utilities
             await OcrModelManager.Instance.EnsureDefaultModelsAsync(combinedProgress, cancellationToken);
         }
 
-        private static async Task InstallRemoveBackgroundAsync(
+        private static async Task<bool> InstallRemoveBackgroundAsync(
             string destinationRoot,
             IProgress<ModuleInstallProgress>? progress,
             CancellationToken cancellationToken)
@@ -209,11 +221,12 @@ namespace Selmelia.Utilities
 
                 if (!downloaded)
                 {
-                    throw new InvalidOperationException("Download failed.");
+                    return false;
                 }
 
                 var modelDirectory = Path.Combine(destinationRoot, "models", "nobackground");
                 await ExtractArchiveToFolderAsync(tempArchive, modelDirectory, progress, ModuleManager.ModuleType.RemoveBackground, cancellationToken);
+                return true;
             }
             finally
             {

@@ -94,15 +94,18 @@ public class CliInfoCommandTests
         Assert.Contains("not bundled", (string?)json["errors"]![0]);
     }
 
-    [Fact]
-    public void ModulesInstallReportsTheFailedDownload()
+    [Theory]
+    [InlineData("libreoffice")]
+    [InlineData("ocr")]
+    [InlineData("rembg")]
+    public void ModulesInstallReportsTheFailedDownload(string module)
     {
         using var sandbox = new CliSandbox();
 
-        var (code, json) = sandbox.RunJson("modules", "install", "libreoffice");
+        var (code, json) = sandbox.RunJson("modules", "install", module);
 
         Assert.Equal(4, code);
-        Assert.Equal("libreoffice", (string?)json["data"]![0]!["id"]);
+        Assert.Equal(module, (string?)json["data"]![0]!["id"]);
         Assert.False((bool)json["data"]![0]!["ready"]!);
         Assert.Contains("Failed to download", (string?)json["errors"]![0]);
     }

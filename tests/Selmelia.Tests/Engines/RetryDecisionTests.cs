@@ -77,6 +77,29 @@ public sealed class RetryDecisionTests : IDisposable
     }
 
     [Fact]
+    public async Task Zip_cut_before_its_central_directory_is_repaired_from_the_local_headers()
+    {
+        var input = PathOf("cut.zip");
+        using (var zip = System.IO.Compression.ZipFile.Open(input, System.IO.Compression.ZipArchiveMode.Create))
+        {
+            foreach (var name in new[] { "a.txt", "docs/b.txt" })
+            {
+                using var writer = new StreamWriter(zip.CreateEntry(name).Open());
+                writer.Write("text of " + name);
+            }
+        }
+        var bytes = File.ReadAllBytes(input);
+        File.WriteAllBytes(input, bytes[..(bytes.Length - 30)]);
+
+        var result = await ConversionRetryOrchestrator.ConvertArchiveWithRetryAsync(input, PathOf("cut.tar"), "tar", new ArchiveConversionOptions());
+
+        Assert.True(result.Success, result.FinalError);
+        Assert.True(result.InputWasRepaired, result.RetryLog);
+        using var tar = SharpCompress.Archives.ArchiveFactory.OpenArchive(PathOf("cut.tar"));
+        Assert.Equal(["a.txt", "docs/b.txt"], tar.Entries.Where(e => !e.IsDirectory).Select(e => e.Key).Order());
+    }
+
+    [Fact]
     public async Task Ape_target_is_written_as_flac_and_reported_as_closest_valid()
     {
         var input = PathOf("tone.wav");
