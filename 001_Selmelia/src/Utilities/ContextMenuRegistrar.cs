@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using Selmelia.Shared.Workflow;
 
 namespace Selmelia.Utilities
 {
@@ -83,19 +84,8 @@ namespace Selmelia.Utilities
             }
 
             string normalized = extension.StartsWith('.') ? extension : "." + extension;
-            return FileTypeRouter.GetTargetTab("file" + normalized, string.Empty) switch
-            {
-                "ImageConversion" => "image",
-                "VideoConversion" => "video",
-                "AudioConversion" => "audio",
-                "DocumentConversion" => "document",
-                "eBookConversion" => "ebook",
-                "ArchiveConversion" => "archive",
-                "FontConversion" => "font",
-                "ModelConversion" => "model",
-                "SubtitleConversion" => "subtitle",
-                _ => null
-            };
+            string category = WorkflowFileDiscovery.TabToCategory(FileTypeRouter.GetTargetTab("file" + normalized, string.Empty));
+            return category == "unknown" ? null : category;
         }
 
         public static IReadOnlyList<ContextMenuFormat> GetFormatsForCategory(string category)
