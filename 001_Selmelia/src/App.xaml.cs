@@ -31,6 +31,9 @@ namespace Selmelia
 
         public LicenseManager LicenseManager { get; private set; }
 
+        /// <summary>Feature checks by AppFeature, answered from the licence level (FeatureAccessPolicy).</summary>
+        public FeatureAccessManager FeatureAccessManager { get; } = new FeatureAccessManager();
+
         public enum ManualUpdateCheckStatus
         {
             NoUpdate,

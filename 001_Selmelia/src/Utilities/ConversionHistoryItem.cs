@@ -38,6 +38,8 @@ namespace Selmelia.Utilities
         public string Status { get; set; }
         public string ErrorMessage { get; set; }
         public string OperationType { get; set; }
+        /// <summary>Length of the output media in seconds (0 when it could not be probed).</summary>
+        public decimal OutputDurationSeconds { get; set; }
 
         /// <summary>
         /// Unlike OutputExists, this is not cached and checks the disk on every read.

@@ -386,14 +386,192 @@ namespace Selmelia.Views
         }
 
         /// <summary>
+        /// Clicking again while a run is active only requests cancellation; the running call's
+        /// finally block resets the button and clears cts.
+        /// </summary>
+        private async void btnConvert_Click(object sender, RoutedEventArgs e)
+        {
+            // A non-null cts means a conversion is in flight, so this same button acts as Cancel.
+            if (cts != null)
+            {
+                cts.Cancel();
+                return;
+            }
+
+            if (lvImageFiles.SelectedItem is not ImageFileItem selectedFile)
+            {
+                MessageBox.Show(T("Please select an image file first!"), T("No File Selected"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
+            if (string.IsNullOrWhiteSpace(selectedFile.FilePath) || !System.IO.File.Exists(selectedFile.FilePath))
+            {
+                MessageBox.Show(T("The selected file could not be found."), T("File Not Found"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
+            var selectedFormatItem = cbToFormat.SelectedItem as ComboBoxItem;
+            string? outputExt;
+            if (_isEnhancementMode)
+            {
+                outputExt = selectedFormatItem?.Tag as string;
+                if (string.IsNullOrEmpty(outputExt))
+                {
+                    // Enhancement mode never rejects a missing format; it falls back to PNG
+                    // output.
+                    outputExt = ".png"; // default output for enhancement
+                }
+            }
+            else
+            {
+                outputExt = selectedFormatItem?.Tag as string;
+
+                if (string.IsNullOrEmpty(outputExt))
+                {
+                    MessageBox.Show(T("Please select a valid target format."), "Format Error", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
+                }
+                // Casing is normalised again straight after, so the upper-case step has no effect
+                // on the final toFormat.
+                outputExt = outputExt.ToUpperInvariant();
+            }
+
+            string toFormat = outputExt.ToLowerInvariant();
+
+            var (isValid, sanitizedPath, errorMessage) = PathSanitizer.ValidateFilePath(selectedFile.FilePath);
+            if (!isValid)
+            {
+                MessageBox.Show(errorMessage, T("Invalid Path"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+            selectedFile.FilePath = sanitizedPath;
+
+            if (!_isEnhancementMode)
+            {
+                var permissionResult = CheckFormatPermission(toFormat, "Image");
+                if (permissionResult != FormatPermissionResult.Allowed)
+                {
+                    ShowBilingualFormatBlockedAlert(toFormat, "Image");
+                    return;
+                }
+            }
+            else
+            {
+                if (!((App)Application.Current).FeatureAccessManager.CheckAccess(Modules.AppFeature.ImageUpscale))
+                {
+                    ShowUpgradeMessage(T("Image upscaling"), T("Pro"));
+                    return;
+                }
+            }
+
+            // The same-format check runs last, after path, permission and licence checks, so those
+            // messages take priority over "already in the target format".
+            if (!AreEquivalentFormats(selectedFile.FileExtension, toFormat))
+            {
+                cts = new CancellationTokenSource();
+                AnimateConversionButtonToCancel();
+                var timeoutCts = new CancellationTokenSource(TimeSpan.FromMinutes(5));
+                // Either a user cancel or the five-minute timeout cancels the linked token; both
+                // end up in the same OperationCanceledException path.
+                var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cts.Token, timeoutCts.Token);
+                try
+                {
+                    conversionStopwatch = Stopwatch.StartNew();
+                    var result = await ProcessImageFileAsync(selectedFile, toFormat, linkedCts.Token);
+
+                    conversionStopwatch?.Stop();
+
+                    HandleConversionResult(
+                        result.Success,
+                        result.outputPath,
+                        result.wasCancelled,
+                        result.errorMessage,
+                        result.wasRepaired);
+                }
+                catch (OperationCanceledException)
+                {
+                    conversionStopwatch?.Stop();
+                    SetStatus(T("Conversion cancelled"));
+                }
+                finally
+                {
+                    linkedCts.Dispose();
+                    timeoutCts.Dispose();
+                    // cts must go back to null, otherwise the next click would be read as a cancel
+                    // request rather than a new conversion.
+                    cts?.Dispose();
+                    cts = null;
+                    await ResetConversionButtonAnimated();
+                }
+            }
+            else
+            {
+                SetStatus(T("File is already in the target format."));
+                MessageBox.Show(T("Source file is already in the target format."), T("No Conversion Needed"), MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+        }
+
+        /// <summary>The running conversion's cancel source, shared with ConvertImages.</summary>
+        private CancellationTokenSource? cts
+        {
+            get => _cancellationTokenSource;
+            set => _cancellationTokenSource = value;
+        }
+
+        private Stopwatch? conversionStopwatch;
+
+        private enum FormatPermissionResult
+        {
+            Allowed,
+            RequiresUpgrade
+        }
+
+        /// <summary>The licence tier that a target format needs, checked against the current level.</summary>
+        private static FormatPermissionResult CheckFormatPermission(string format, string category) =>
+            LicenseGuard.GetLevel() >= FeatureAccessPolicy.GetRequiredTierForContextMenuFormat(category, format)
+                ? FormatPermissionResult.Allowed
+                : FormatPermissionResult.RequiresUpgrade;
+
+        private void ShowBilingualFormatBlockedAlert(string format, string category) =>
+            ShowUpgradeRequiredPopup(T("{0} conversion ({1})", format.ToUpperInvariant(), T(category)));
+
+        private void ShowUpgradeMessage(string featureName, string requiredTier) =>
+            ShowUpgradeRequiredPopup(T("{0} ({1})", featureName, requiredTier));
+
+        /// <summary>
+        /// Status for one converted file: the result and its time, or the failure through the
+        /// conversion-failure popup.
+        /// </summary>
+        private void HandleConversionResult(bool success, string outputPath, bool wasCancelled, string? errorMessage, bool wasRepaired)
+        {
+            if (wasCancelled)
+            {
+                SetStatus(T("Conversion canceled - no save location selected."));
+                RestorePreviewAfterCancellation();
+                return;
+            }
+
+            if (!success)
+            {
+                SetStatus(T("Conversion failed."));
+                var file = lvImageFiles.SelectedItem as ImageFileItem;
+                Selmelia.Utilities.BugReportHelper.ShowConversionFailurePopup(this,
+                    new List<(string FileName, string ErrorLog, string InputPath, string OutputFormat, string OutputPath)>
+                    { (file?.FileName, errorMessage ?? string.Empty, file?.FilePath, Path.GetExtension(outputPath ?? string.Empty).TrimStart('.'), outputPath) });
+                return;
+            }
+
+            string summary = T("Converted {0} in {1:F1} s.", Path.GetFileName(outputPath), conversionStopwatch?.Elapsed.TotalSeconds ?? 0);
+            if (wasRepaired) summary += " (Repaired)";
+            SetStatus(summary);
+        }
+
+        /// <summary>
         /// The convert button (and its compact twin) runs the batch in ConvertImages, which also
         /// treats a second click during a run as Cancel and hands enhancement mode to
         /// ProcessEnhancementAsync.
         /// </summary>
-        private void btnConvert_Click(object sender, RoutedEventArgs e)
-        {
-            ConvertImages();
-        }
+        private void btnConvertImages_Click(object sender, RoutedEventArgs e) => ConvertImages();
 
         // Animation method to change button to cancel state
         private void AnimateConversionButtonToCancel()
@@ -727,8 +905,13 @@ namespace Selmelia.Views
             
             if (currentBrush == null || originalBrush == null) return;
 
-            // Restore original background and text with animation
-            await TogglePreviewFromSettingsButtonAsync(button, originalBackground, originalText);
+            // Restore original background with animation
+            var animationTask = currentBrush.AnimateTo(originalBrush.Color, 300);
+
+            // Restore original text immediately
+            button.Content = originalText;
+
+            await animationTask;
         }
     }
 }

@@ -526,7 +526,7 @@ namespace Selmelia.Views
             // nothing but files were already loaded.
             if (Utilities.UserSettings.LoadSettings().AutoConvertOnDrop && imageFiles.Count > 0)
             {
-                btnConvert_Click(null, null);
+                ConvertImages();
             }
 
             // Starts the re-enable timer on the normal path; the free-mode early return starts its

@@ -576,6 +576,344 @@ namespace Selmelia.Views
             txtEnhancementIcon.BeginAnimation(UIElement.OpacityProperty, fadeOut);
         }
         
+        private string FormatFileSize(long bytes) => FormatBytes(bytes);
+
+        private async Task ProcessEnhancementAsync()
+        {
+            // Index 1 goes to interpolation before the isProcessing check, so a second click in
+            // that mode is handled as a cancel by ProcessFrameInterpolationAsync.
+            if (cbEnhancementType.SelectedIndex == 1)
+            {
+                await ProcessFrameInterpolationAsync();
+                return;
+            }
+
+            // A click while a batch is running acts as Cancel. It signals the token the running
+            // loop checks, and that loop then ends at its next check or through
+            // OperationCanceledException.
+            if (isProcessing)
+            {
+                _upscaleCts?.Cancel();
+                SetStatus(T("Upscaling canceled."));
+                ResetConversionUIState();
+                await ResetConversionButtonAnimated();
+                isProcessing = false;
+                return;
+            }
+            
+            // The selected item must be a string starting with "Upscale to ". Any other item or an
+            // empty file list stops here before any license or model check.
+            if (videoFiles.Count == 0 || cbEnhancementType.SelectedItem is not string upscaleType || !upscaleType.StartsWith("Upscale to "))
+            {
+                SetStatus(T("Please select a video and an upscale option."));
+                return;
+            }
+
+            if (!FeatureAccessPolicy.IsAllowed(SelmeliaFeature.VideoAi))
+            {
+                SetStatus(T("Super resolution video upscaling requires a Basic or Pro license."));
+                ShowUpgradeRequiredPopup(T("Super Resolution Upscale"));
+                return;
+            }
+
+            long totalBatchOriginalBytes = videoFiles.Sum(f => f.OriginalSize);
+            long remainingBatchBytes = totalBatchOriginalBytes;
+
+            if (!UpscaleProcessor.IsUpscaleAvailable())
+            {
+                SetStatus(T("Upscale models not found. Please ensure the Upscale models are installed."));
+                return;
+            }
+
+            int totalFiles = videoFiles.Count;
+            int processedCount = 0;
+            var failedFiles = new List<string>();
+            isProcessing = true;
+            _upscaleCts = new System.Threading.CancellationTokenSource();
+
+            int targetResolution = 0;
+            // 8K is tested first and 1080p last. If no label matches, targetResolution stays 0 and
+            // that value is passed on unchanged.
+            if (upscaleType.Contains("8K")) targetResolution = 4320;
+            else if (upscaleType.Contains("4K")) targetResolution = 2160;
+            else if (upscaleType.Contains("2K")) targetResolution = 1440;
+            else if (upscaleType.Contains("1080p")) targetResolution = 1080;
+
+            // Animate convert button to Cancel during upscaling
+            AnimateConversionButtonToCancel();
+            
+            // Disable file list interaction during conversion
+            lvVideoFiles.IsEnabled = false;
+
+            System.ValueTuple<string, Microsoft.ML.OnnxRuntime.InferenceSession>? esrganCacheEntry = null;
+            System.Collections.Concurrent.ConcurrentDictionary<string, Microsoft.ML.OnnxRuntime.InferenceSession?>? realesrganCache = null;
+            // The tier defaults to 2x unless the label contains "4x". A label with (, [ or { is
+            // treated as a model selection and its parsed tier replaces this default.
+            string upscaleTier = upscaleType.Contains("4x") ? "4x" : "2x";
+            bool hasModelSelection = upscaleType.Contains("(") || upscaleType.Contains("[") || upscaleType.Contains("{");
+            // Sessions are created once before the loop and shared by every file in the batch.
+            // They are disposed only after the loop ends.
+            if (hasModelSelection)
+            {
+                var (model, tier) = UpscaleProcessor.ParseModelSelection(upscaleType);
+                upscaleTier = tier;
+                if (model == "esrgan-real")
+                    esrganCacheEntry = UpscaleProcessor.GetOrCreateEsrganRealWithTierSession(tier);
+                else
+                    realesrganCache = UpscaleProcessor.GetOrCreateRealesrganSession();
+            }
+
+            // Files are taken from the front and each one is removed, whether it succeeds, fails
+            // or is skipped, so the loop always moves forward. A break leaves the rest in the
+            // list, and the list is cleared at the end.
+            while (videoFiles.Count > 0)
+            {
+                if (_upscaleCts.Token.IsCancellationRequested) 
+                {
+                    break;
+                }
+                
+                // The list is read again on every pass instead of being snapshotted, so every
+                // removal, including the ones in the skip paths, changes what comes next.
+                var file = videoFiles.First();
+                
+                // Display the current file in preview
+                DisplayPreview(file.FilePath);
+                
+                // Show initial upscaling status
+                SetProgressStatus(T("Upscaling..."));
+                
+                string? scale = null;
+
+                // Basic input/output paths
+                string outputPath;
+                
+                // Keep the original extension
+                string originalExt = Path.GetExtension(file.FilePath);
+                string nameWithoutExt = Path.GetFileNameWithoutExtension(file.FilePath);
+                string outFileName = nameWithoutExt + "_upscaled" + originalExt;
+                
+                // Determine output directory (same logic as ProcessConvertAsync)
+                if (videoOptions.ReplaceOriginal)
+                {
+                    // Replace original file
+                    outputPath = file.FilePath;
+                }
+                else if (videoOptions.UseCustomSaveDirectory && !string.IsNullOrWhiteSpace(videoOptions.CustomSaveDirectory))
+                {
+                    // Use custom save directory
+                    try 
+                    {
+                        Directory.CreateDirectory(videoOptions.CustomSaveDirectory);
+                        outputPath = Path.Combine(videoOptions.CustomSaveDirectory, outFileName);
+                    }
+                    catch (Exception) 
+                    {
+                        // Fallback to same directory as input or smart output folder
+                        string inputDir = Path.GetDirectoryName(file.FilePath);
+                        var fallbackResult = GetSafeOutputPath(inputDir, outFileName);
+                        
+                        // Canceling the save-location prompt stops the whole batch, not just this
+                        // file.
+                        if (fallbackResult.WasCancelled) 
+                        {
+                            SetStatus(T("Video upscaling canceled - no save location selected."));
+                            break;
+                        }
+                        else if (!fallbackResult.IsSuccess)
+                        {
+                            failedFiles.Add(file.FileName);
+                            videoFiles.Remove(file);
+                            continue;
+                        }
+                        
+                        outputPath = fallbackResult.Path;
+                    }
+                }
+                else
+                {
+                    // Uses smart output folder with demo mode protection
+                    string inputDir = Path.GetDirectoryName(file.FilePath);
+                    var saveLocationResult = GetSafeOutputPath(inputDir, outFileName);
+                    
+                    if (saveLocationResult.WasCancelled) 
+                    {
+                        SetStatus(T("Video upscaling canceled - no save location selected."));
+                        break;
+                    }
+                    else if (!saveLocationResult.IsSuccess)
+                    {
+                        failedFiles.Add(file.FileName);
+                        videoFiles.Remove(file);
+                        continue;
+                    }
+                    
+                    outputPath = saveLocationResult.Path;
+                }
+                
+                // If not replacing original, ensure we have a unique output path
+                if (!videoOptions.ReplaceOriginal)
+                {
+                    outputPath = GetUniqueOutputPath(outputPath);
+                }
+
+                try
+                {
+                    string currentPhase = "Extracting";
+                    decimal totalDurationSec = 0;
+
+                    // Progress<T> captures the current synchronization context, and the percent
+                    // handler below reads currentPhase, so the last reported phase appears next to
+                    // each percentage.
+                    var phaseProgress = new Progress<string>(phase =>
+                    {
+                        currentPhase = phase;
+                        Dispatcher.Invoke(() => SetProgressStatus($"{Loc.Get("Upscaling")}... {currentPhase}"));
+                    });
+
+                    var percentProgress = new Progress<double>(p =>
+                    {
+                        Dispatcher.Invoke(() =>
+                        {
+                            // Worked example: with 300 MB left in the batch and p = 40,
+                            // remainingFrac is 0.6 and about 180 MB is shown. The whole remaining
+                            // batch is scaled by the current file's progress, so the number is a
+                            // rough estimate, not an exact byte count.
+                            double remainingFrac = Math.Max(0, 1.0 - p / 100.0);
+                            long estimatedRemainingBytes = (long)(remainingBatchBytes * remainingFrac);
+                            string sizeStr = FormatFileSize(estimatedRemainingBytes);
+                            SetProgressStatus($"{Loc.Get("Upscaling")}... {currentPhase} {Math.Round(p)}% / {sizeStr}");
+                        });
+                    });
+
+                    bool success = await UpscaleProcessor.UpscaleVideoAsync(
+                        file.FilePath,
+                        outputPath,
+                        scale,
+                        0,
+                        targetResolution,
+                        upscaleTier,
+                        percentProgress,
+                        _upscaleCts.Token,
+                        phaseProgress,
+                        esrganCacheEntry,
+                        realesrganCache
+                    );
+
+                    if (success)
+                    {
+                        // Get unified video duration for Chained Actions job creation
+                        try {
+                            // If probing the duration fails, it stays 0 and the file still counts
+                            // as a success.
+                            var (probeFormat, dur, srcFps, probeCodec) = await UniversalVideoProcessor.GetSourceInfoAsync(file.FilePath);
+                            totalDurationSec = (decimal)Math.Max(0.0, dur);
+                        } catch {}
+                        
+                        // Continue with the success path
+                        bool fileProcessed = UniversalVideoProcessor.FinalizeOutputFileAsync(file.FilePath, outputPath, videoOptions).Result;
+                        if (fileProcessed && File.Exists(outputPath))
+                        {
+                            var fileInfo = new FileInfo(outputPath);
+                            long newSize = fileInfo.Length;
+                            
+                            ConversionHistory.AddHistoryItem(new ConversionHistoryItem
+                            {
+                                FileName = file.FileName,
+                                OriginalPath = file.FilePath,
+                                OutputPath = outputPath,
+                                OriginalSize = file.OriginalSize,
+                                NewSize = newSize,
+                                TimeStamp = DateTime.Now,
+                                ConversionType = "Video",
+                                FromFormat = Path.GetExtension(file.FilePath).TrimStart('.').ToUpper(),
+                                ToFormat = Path.GetExtension(file.FilePath).TrimStart('.').ToUpper(),
+                                WasReplaced = videoOptions.ReplaceOriginal,
+                                Status = "Success",
+                                OperationType = "Upscale",
+                                OutputDurationSeconds = totalDurationSec // Unified video duration for Chained Actions job creation
+                            });
+                            processedCount++;
+                        }
+                        else
+                        {
+                            failedFiles.Add(file.FileName);
+                        }
+                    }
+                    else 
+                        failedFiles.Add(file.FileName);
+                }
+                catch (OperationCanceledException) { break; }
+                catch (Exception) 
+                { 
+                    failedFiles.Add(file.FileName);
+                }
+                finally
+                {
+                    // The estimate drops by this file's size whether it succeeded, failed or was
+                    // canceled, and is clamped at zero, so the next file's "remaining" figure
+                    // never counts work already passed over.
+                    remainingBatchBytes = Math.Max(0, remainingBatchBytes - file.OriginalSize);
+                }
+
+                videoFiles.Remove(file);
+                
+                // Update progress
+                if (videoFiles.Count > 0)
+                {
+                    // Only successful files count toward this figure. Worked example: 2 successes
+                    // out of 5 files shows 40%, even if a third file has failed.
+                    int overallProgress = (int)Math.Round(((double)processedCount / totalFiles) * 100);
+                    SetProgressStatus($"{Loc.Get("Upscaling")}... {overallProgress}%");
+                }
+                
+                // Simple delay for next file
+                await Task.Delay(100);
+                
+                // Display the next file (if any) before starting the upscaling process
+                if (videoFiles.Count > 0)
+                {
+                    DisplayPreview(videoFiles.First().FilePath);
+                }
+            }
+                    
+            // The token is checked before the sessions and the token source are disposed, so a
+            // cancel is reported as canceled rather than as a partial count.
+            if (_upscaleCts.Token.IsCancellationRequested)
+            {
+                SetStatus(T("Upscaling canceled."));
+            }
+            else if (failedFiles.Count > 0)
+            {
+                SetStatus(string.Format(T("Upscaled {0} of {1} videos. {2} failed."), processedCount, totalFiles, failedFiles.Count));
+            }
+            else
+            {
+                SetStatus(string.Format(T("Upscaled {0} of {1} videos successfully."), processedCount, totalFiles));
+            }
+            
+            ResetConversionUIState();
+
+            // Re-animate the button back from Cancel to original state
+            await ResetConversionButtonAnimated();
+
+            // Each cached session is disposed here after the batch. The cache entries are not used
+            // again in this method.
+            esrganCacheEntry?.Item2?.Dispose();
+            if (realesrganCache != null) foreach (var kvp in realesrganCache) kvp.Value?.Dispose();
+            _upscaleCts.Dispose();
+            // Nulling the source makes the ?.Cancel in the cancel path do nothing until a new
+            // batch creates one.
+            _upscaleCts = null;
+            isProcessing = false;
+            
+            // The list is cleared even after a cancel or a break, so files that were never
+            // processed are dropped from the panel.
+            videoFiles.Clear();
+            UpdateFileListVisibility();
+            ResetUI();
+        }
+
         private async Task ProcessFrameInterpolationAsync()
         {
             if (isProcessing)
