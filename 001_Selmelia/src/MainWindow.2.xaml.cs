@@ -943,6 +943,7 @@ namespace Selmelia
             // control has already handled them.
             AddHandler(UIElement.PreviewMouseMoveEvent, new System.Windows.Input.MouseEventHandler(MainWindow_MouseMove), true);
             StateChanged += MainWindow_StateChanged;
+            InitializeNotifyIcon();
 
             UpdateStatusTextMargin();
             App.ThemeChanged += UpdateAnimatedBackground;

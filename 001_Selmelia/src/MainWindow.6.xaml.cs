@@ -81,6 +81,11 @@ namespace Selmelia
             if (WindowState == WindowState.Minimized)
             {
                 _isMinimized = true;
+                if (UserSettings.LoadSettings().MinimizeToSystemTray)
+                {
+                    Hide();
+                    _notifyIcon.Visible = true;
+                }
             }
             else if (WindowState == WindowState.Maximized)
             {
