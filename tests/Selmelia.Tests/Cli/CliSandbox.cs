@@ -16,7 +16,9 @@ internal sealed class CliSandbox : IDisposable
 {
     private readonly Dictionary<string, string> _environment;
 
-    public CliSandbox()
+    /// <param name="withTools">Links each outside program that .ci/setup-tools put in the user's module
+    /// root into this profile's own (its tools folder), so the CLI finds them here too.</param>
+    public CliSandbox(bool withTools = false)
     {
         Root = Directory.CreateTempSubdirectory("selmelia-cli-").FullName;
         // .NET on Linux answers an empty LocalApplicationData when the folder does not exist (the
@@ -27,6 +29,16 @@ internal sealed class CliSandbox : IDisposable
         closedPort.Start();
         var proxy = "http://127.0.0.1:" + ((IPEndPoint)closedPort.LocalEndpoint).Port;
         closedPort.Stop();
+        if (withTools)
+        {
+            var tools = Directory.CreateDirectory(Path.Combine(LocalAppData, "Selmelia", "Resources", "tools")).FullName;
+            var userTools = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Selmelia", "Resources", "tools");
+            foreach (var tool in Directory.GetDirectories(userTools))
+            {
+                Directory.CreateSymbolicLink(Path.Combine(tools, Path.GetFileName(tool)), tool);
+            }
+        }
+
         _environment = new Dictionary<string, string>
         {
             ["HOME"] = Path.Combine(Root, "profile"),

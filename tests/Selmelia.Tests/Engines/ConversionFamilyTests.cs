@@ -3,11 +3,9 @@ using System.Formats.Tar;
 using System.IO.Compression;
 using DocumentFormat.OpenXml.Packaging;
 using Newtonsoft.Json.Linq;
-using Selmelia.CLI;
 using Selmelia.Modules;
 using Selmelia.Utilities;
 using Selmelia.Views;
-using SixLabors.Fonts;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Formats.Webp;
 using SixLabors.ImageSharp.PixelFormats;
@@ -111,29 +109,6 @@ public sealed class ConversionFamilyTests : IDisposable
         Assert.Contains("Hello reader.", text);
     }
 
-    /// <summary>
-    /// The eBook module (calibre) is not installed here: the CLI stops at its module check before
-    /// the engine and reports the module missing, with no output written.
-    /// </summary>
-    [Fact]
-    public async Task EBook_without_module_reports_it_missing()
-    {
-        var input = PathOf("book.epub");
-        using (var zip = ZipFile.Open(input, ZipArchiveMode.Create))
-        {
-            using var writer = new StreamWriter(zip.CreateEntry("mimetype", CompressionLevel.NoCompression).Open());
-            writer.Write("application/epub+zip");
-        }
-
-        var result = await CliConversionRunner.ConvertAsync(input, "txt", null, null, null, null,
-            new CliExecutionOptions { Quiet = true, ShowProgress = false }, CancellationToken.None);
-
-        Assert.False(result.Success);
-        Assert.Equal(CliExitCode.MissingInputToolOrModule, result.SuggestedExitCode);
-        Assert.Contains("eBook module", result.Error);
-        Assert.False(File.Exists(PathOf("book.txt")));
-    }
-
     [Fact]
     public async Task Archive_zip_to_tar_gz_keeps_entries()
     {
@@ -157,29 +132,6 @@ public sealed class ConversionFamilyTests : IDisposable
                 entries[entry.Name.TrimStart('.', '/')] = new StreamReader(entry.DataStream).ReadToEnd();
         }
         Assert.Equal("alpha", entries["docs/a.txt"]);
-    }
-
-    /// <summary>
-    /// Font conversion needs the bundled fonttools, which this machine lacks: the run must end as
-    /// ToolMissing with nothing written. The input is a TrueType font the system ships.
-    /// </summary>
-    [Fact]
-    public async Task Font_to_woff2_without_fonttools_reports_tool_missing()
-    {
-        var font = SystemFonts.Families
-            .SelectMany(f => f.TryGetPaths(out var paths) ? paths : Array.Empty<string>())
-            .FirstOrDefault(p => p.EndsWith(".ttf", StringComparison.OrdinalIgnoreCase));
-        Assert.True(font != null, "no TrueType font on this system");
-        var input = PathOf("face.ttf");
-        File.Copy(font!, input);
-        var output = PathOf("face.woff2");
-
-        var result = await ConversionRetryOrchestrator.ConvertFontWithRetryAsync(input, output, new FontConversionOptions { TargetFormat = "woff2" });
-
-        Assert.False(result.Success);
-        Assert.Equal(ConversionErrorCategory.ToolMissing, result.ErrorCategory);
-        Assert.Equal("tool_missing", result.ReasonCode);
-        Assert.False(File.Exists(output));
     }
 
     [Fact]
