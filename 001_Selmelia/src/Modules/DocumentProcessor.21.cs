@@ -398,7 +398,9 @@ namespace Selmelia.Modules
                 .ConfigureDefaultValuesHandling(YamlDotNet.Serialization.DefaultValuesHandling.OmitNull)
                 .Build();
 
-            var yamlInput = Newtonsoft.Json.JsonConvert.DeserializeObject(json.ToString());
+            // Read back as tables of rows of plain values: YamlDotNet walks a JObject's values as
+            // empty lists.
+            var yamlInput = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, List<Dictionary<string, object>>>>(json.ToString());
 
             using (var writer = new StreamWriter(outputPath, false, Encoding.UTF8))
             {
