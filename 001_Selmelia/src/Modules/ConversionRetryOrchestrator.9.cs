@@ -460,6 +460,7 @@ namespace Selmelia.Modules
                 case ".txt":
                 case ".tcx":
                 case ".csv":
+                case ".tsv":
                 case ".xml":
                 case ".yml":
                 case ".htm":

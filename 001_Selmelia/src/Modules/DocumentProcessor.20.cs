@@ -589,6 +589,19 @@ namespace Selmelia.Modules
                 {
                     return LoadVCardAsStructuredData(inputPath);
                 }
+                if (inputExt == ".xlsx" || inputExt == ".xlsm")
+                {
+                    // The first sheet's cells (values, not formulas) are written as CSV and read
+                    // back as a CSV input is.
+                    var sheetCsv = Path.Combine(tempFolder, Path.GetFileNameWithoutExtension(inputPath) + ".csv");
+                    ConvertXlsxToCsv(inputPath, sheetCsv, preserveFormulas: false);
+                    var table = dataset.EnsureTable("Sheet");
+                    foreach (var row in ReadSeparatedValuesEnhanced(sheetCsv, ','))
+                    {
+                        table.Rows.Add(row);
+                    }
+                    return dataset;
+                }
                 if (inputExt == ".csv" || inputExt == ".tsv")
                 {
                     var table = dataset.EnsureTable(Path.GetFileNameWithoutExtension(inputPath) ?? "Data");
