@@ -1170,7 +1170,8 @@ internal static class ReleaseCliHandler
         }
 
         var input = invocation.Inputs[0];
-        if (!File.Exists(input))
+        // The compress tools take a folder as well as a file.
+        if (!File.Exists(input) && !(Directory.Exists(input) && invocation.Tool?.StartsWith("compress-", StringComparison.OrdinalIgnoreCase) == true))
         {
             return WriteError(T("Input file not found: {0}", input), CliExitCode.MissingInputToolOrModule, version, warnings, outputMode: invocation.OutputMode);
         }
