@@ -7,6 +7,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using SubtitlesParser.Classes;
 using SubtitlesParser.Classes.Parsers;
 
@@ -21,13 +22,13 @@ namespace Selmelia.Modules
     }
 
     /// <summary>
-    /// Converts subtitle files between SRT, WebVTT, ASS/SSA, SBV, MicroDVD (.sub) and plain text,
+    /// Converts subtitle files between SRT, WebVTT, ASS/SSA, SBV, MicroDVD (.sub), TTML/DFXP and plain text,
     /// applying the clean-up choices of SubtitleConversionOptions on the way.
     /// </summary>
     public static class SubtitleProcessor
     {
         private static readonly HashSet<string> WritableFormats = new(StringComparer.OrdinalIgnoreCase)
-        { "srt", "vtt", "webvtt", "ass", "ssa", "sbv", "sub", "txt" };
+        { "srt", "vtt", "webvtt", "ass", "ssa", "sbv", "sub", "ttml", "dfxp", "txt" };
         private static readonly Regex FormattingTags = new(@"<[^>]+>|\{\\[^}]*\}", RegexOptions.Compiled);
         private static readonly Regex HearingImpaired = new(@"\[[^\]]*\]|\([^)]*\)|^[A-Z][A-Z .'-]+:\s*", RegexOptions.Compiled | RegexOptions.Multiline);
 
@@ -217,6 +218,15 @@ namespace Selmelia.Modules
                     sb.Append("{1}{1}25\n");
                     foreach (var item in items)
                         sb.Append($"{{{Math.Round(item.StartTime * fps / 1000)}}}{{{Math.Round(item.EndTime * fps / 1000)}}}{string.Join("|", item.Lines)}\n");
+                    break;
+                case "ttml":
+                case "dfxp":
+                    XNamespace tt = "http://www.w3.org/ns/ttml";
+                    var div = new XElement(tt + "div");
+                    foreach (var item in items)
+                        div.Add(new XElement(tt + "p", new XAttribute("begin", Clock(item.StartTime, '.')), new XAttribute("end", Clock(item.EndTime, '.')),
+                            item.Lines.SelectMany((l, i) => i == 0 ? new object[] { l } : new object[] { new XElement(tt + "br"), l })));
+                    sb.Append(new XElement(tt + "tt", new XElement(tt + "body", div))).Append('\n');
                     break;
                 case "txt":
                     foreach (var item in items)
