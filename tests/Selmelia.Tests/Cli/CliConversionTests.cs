@@ -1,4 +1,6 @@
+using System.IO.Compression;
 using System.Text.Json.Nodes;
+using ClosedXML.Excel;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Formats.Jpeg;
 
@@ -54,6 +56,72 @@ public class CliConversionTests
         var output = Path.ChangeExtension(input, format);
         Assert.Contains("Converted: " + input + " -> " + output, stdout);
         Assert.Contains(expected, File.ReadAllText(output).ReplaceLineEndings("\n"));
+    }
+
+    [Fact]
+    public void ConvertWritesASpreadsheetsCellsAsCsv()
+    {
+        using var sandbox = new CliSandbox();
+        var input = sandbox.PathOf("stock.xlsx");
+        using (var workbook = new XLWorkbook())
+        {
+            var sheet = workbook.AddWorksheet("Stock");
+            sheet.Cell("A1").Value = "name";
+            sheet.Cell("B1").Value = "qty";
+            sheet.Cell("C1").Value = "total";
+            sheet.Cell("A2").Value = "Ada, Ltd";
+            sheet.Cell("B2").Value = 3;
+            sheet.Cell("C2").FormulaA1 = "B2*2";
+            workbook.SaveAs(input);
+        }
+
+        var (code, _, stderr) = sandbox.Run("convert", "--input", input, "--output-format", "csv");
+
+        Assert.True(code == 0, stderr);
+        Assert.Equal(["\"name\",\"qty\",\"total\"", "\"Ada, Ltd\",\"3\",\"6\""], File.ReadAllLines(sandbox.PathOf("stock.csv")));
+    }
+
+    [Fact]
+    public void ConvertToYamlKeepsEachRowsValues()
+    {
+        using var sandbox = new CliSandbox();
+        var input = sandbox.WriteText("people.json", "[{\"Name\":\"Ada\",\"age\":36},{\"Name\":\"Bob\",\"age\":41}]");
+
+        var (code, _, stderr) = sandbox.Run("convert", "--input", input, "--output-format", "yaml");
+
+        Assert.True(code == 0, stderr);
+        Assert.Equal("Json:\n- Name: Ada\n  age: 36\n- Name: Bob\n  age: 41\n", File.ReadAllText(sandbox.PathOf("people.yaml")).ReplaceLineEndings("\n"));
+    }
+
+    [Fact]
+    public void CompressToolPacksAFoldersFilesIntoAZip()
+    {
+        using var sandbox = new CliSandbox();
+        sandbox.WriteText("album/a.txt", "first");
+        sandbox.WriteText("album/sub/b.txt", "second");
+
+        var (code, _, stderr) = sandbox.Run("convert", "--input", sandbox.PathOf("album"), "--tool", "compress-zip");
+
+        Assert.True(code == 0, stderr);
+        using var zip = ZipFile.OpenRead(sandbox.PathOf("album.zip"));
+        Assert.Equal(
+            new[] { ("album/a.txt", "first"), ("album/sub/b.txt", "second") },
+            zip.Entries.Select(entry => (entry.FullName, new StreamReader(entry.Open()).ReadToEnd())).Order());
+    }
+
+    [Fact]
+    public void SubtitlesRoundTripThroughTtmlKeepEveryCue()
+    {
+        using var sandbox = new CliSandbox();
+        const string srt = "1\n00:00:01,000 --> 00:00:02,500\nHello & there\nsecond line\n\n2\n00:01:03,040 --> 00:01:04,250\nBye\n\n";
+        var input = sandbox.WriteText("talk.srt", srt);
+
+        var (toTtml, _, stderr) = sandbox.Run("convert", "--input", input, "--output-format", "ttml");
+        Assert.True(toTtml == 0, stderr);
+        var (back, _, stderrBack) = sandbox.Run("convert", "--input", sandbox.PathOf("talk.ttml"), "--output", sandbox.PathOf("back.srt"));
+
+        Assert.True(back == 0, stderrBack);
+        Assert.Equal(srt, File.ReadAllText(sandbox.PathOf("back.srt")));
     }
 
     [Fact]
