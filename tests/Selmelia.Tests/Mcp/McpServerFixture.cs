@@ -9,7 +9,9 @@ namespace Selmelia.Tests.Mcp;
 /// <summary>
 /// Starts the MCP host (copied beside the tests) once over stdio and once over loopback HTTP, each
 /// with SELMELIA_CLI_PATH pointing at the Selmelia-CLI.dll beside it and a temporary user profile (where
-/// the CLI keeps its settings, history and licence file), and keeps one client for each.
+/// the CLI keeps its settings, history and licence file), and keeps one client for each. The CLI's
+/// web requests (licence server, module downloads) go through a proxy on a closed loopback port, so
+/// they fail at once and nothing leaves the machine.
 /// </summary>
 public sealed class McpServerFixture : IAsyncLifetime
 {
@@ -36,6 +38,12 @@ public sealed class McpServerFixture : IAsyncLifetime
             ["XDG_CONFIG_HOME"] = roaming,
             ["APPDATA"] = roaming,
         };
+        var proxy = "http://127.0.0.1:" + FreeLoopbackPort();
+        foreach (var (name, value) in new[] { ("http_proxy", proxy), ("https_proxy", proxy), ("all_proxy", proxy), ("no_proxy", string.Empty) })
+        {
+            environment[name] = value;
+            environment[name.ToUpperInvariant()] = value;
+        }
 
         Stdio = await McpClient.CreateAsync(new StdioClientTransport(new StdioClientTransportOptions
         {
