@@ -21,14 +21,8 @@ internal sealed class CliSandbox : IDisposable
     public CliSandbox(bool withTools = false)
     {
         Root = Directory.CreateTempSubdirectory("selmelia-cli-").FullName;
-        // .NET on Linux answers an empty LocalApplicationData when the folder does not exist (the
-        // CLI would then write beside its working directory), so each folder is created here.
-        LocalAppData = Directory.CreateDirectory(Path.Combine(Root, "profile", "local")).FullName;
-        var roaming = Directory.CreateDirectory(Path.Combine(Root, "profile", "roaming")).FullName;
-        var closedPort = new TcpListener(IPAddress.Loopback, 0);
-        closedPort.Start();
-        var proxy = "http://127.0.0.1:" + ((IPEndPoint)closedPort.LocalEndpoint).Port;
-        closedPort.Stop();
+        _environment = ProfileEnvironment(Path.Combine(Root, "profile"));
+        LocalAppData = _environment["LOCALAPPDATA"];
         if (withTools)
         {
             var tools = Directory.CreateDirectory(Path.Combine(LocalAppData, "Selmelia", "Resources", "tools")).FullName;
@@ -38,22 +32,39 @@ internal sealed class CliSandbox : IDisposable
                 Directory.CreateSymbolicLink(Path.Combine(tools, Path.GetFileName(tool)), tool);
             }
         }
+    }
 
-        _environment = new Dictionary<string, string>
+    /// <summary>
+    /// The variables that give a CLI process this user profile, with its local and roaming folders,
+    /// and send its web requests to a proxy on a closed loopback port.
+    /// </summary>
+    public static Dictionary<string, string> ProfileEnvironment(string profile)
+    {
+        // .NET on Linux answers an empty LocalApplicationData when the folder does not exist (the
+        // CLI would then write beside its working directory), so each folder is created here.
+        var local = Directory.CreateDirectory(Path.Combine(profile, "local")).FullName;
+        var roaming = Directory.CreateDirectory(Path.Combine(profile, "roaming")).FullName;
+        var closedPort = new TcpListener(IPAddress.Loopback, 0);
+        closedPort.Start();
+        var proxy = "http://127.0.0.1:" + ((IPEndPoint)closedPort.LocalEndpoint).Port;
+        closedPort.Stop();
+        var environment = new Dictionary<string, string>
         {
-            ["HOME"] = Path.Combine(Root, "profile"),
-            ["USERPROFILE"] = Path.Combine(Root, "profile"),
-            ["XDG_DATA_HOME"] = LocalAppData,
-            ["LOCALAPPDATA"] = LocalAppData,
+            ["HOME"] = profile,
+            ["USERPROFILE"] = profile,
+            ["XDG_DATA_HOME"] = local,
+            ["LOCALAPPDATA"] = local,
             ["XDG_CONFIG_HOME"] = roaming,
             ["APPDATA"] = roaming,
         };
         // .NET reads the lower-case names first, so both spellings are set.
         foreach (var (name, value) in new[] { ("http_proxy", proxy), ("https_proxy", proxy), ("all_proxy", proxy), ("no_proxy", string.Empty) })
         {
-            _environment[name] = value;
-            _environment[name.ToUpperInvariant()] = value;
+            environment[name] = value;
+            environment[name.ToUpperInvariant()] = value;
         }
+
+        return environment;
     }
 
     public string Root { get; }

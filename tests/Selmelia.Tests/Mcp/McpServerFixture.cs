@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
 using ModelContextProtocol.Client;
+using Selmelia.Tests.Cli;
 
 namespace Selmelia.Tests.Mcp;
 
@@ -26,24 +27,8 @@ public sealed class McpServerFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var local = Directory.CreateDirectory(Path.Combine(_profile, "local")).FullName;
-        var roaming = Directory.CreateDirectory(Path.Combine(_profile, "roaming")).FullName;
-        var environment = new Dictionary<string, string?>
-        {
-            ["SELMELIA_CLI_PATH"] = CliProcess.DllPath,
-            ["HOME"] = _profile,
-            ["USERPROFILE"] = _profile,
-            ["XDG_DATA_HOME"] = local,
-            ["LOCALAPPDATA"] = local,
-            ["XDG_CONFIG_HOME"] = roaming,
-            ["APPDATA"] = roaming,
-        };
-        var proxy = "http://127.0.0.1:" + FreeLoopbackPort();
-        foreach (var (name, value) in new[] { ("http_proxy", proxy), ("https_proxy", proxy), ("all_proxy", proxy), ("no_proxy", string.Empty) })
-        {
-            environment[name] = value;
-            environment[name.ToUpperInvariant()] = value;
-        }
+        var environment = CliSandbox.ProfileEnvironment(_profile).ToDictionary(pair => pair.Key, pair => (string?)pair.Value);
+        environment["SELMELIA_CLI_PATH"] = CliProcess.DllPath;
 
         Stdio = await McpClient.CreateAsync(new StdioClientTransport(new StdioClientTransportOptions
         {
