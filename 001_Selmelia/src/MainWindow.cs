@@ -26,7 +26,7 @@ namespace Selmelia
         {
             try
             {
-                if (target == null || MainContent.Content == target)
+                if (target == null || (MainContent.Content == target && !_isNavigatingTransition))
                 {
                     afterShown?.Invoke();
                     return;
