@@ -126,7 +126,7 @@ namespace Selmelia.Modules
                 if (options != null)
                 {
                     // Trim handling
-                    if (options.TrimAudio && TryParseTimeSpan(options.TrimStart, out var startTs) && startTs.TotalSeconds > 0)
+                    if (options.TrimAudio && TryParseTimeSpan(options.TrimStart, out var startTs) && startTs.TotalSeconds >= 0)
                     {
                         // -ss is placed after -i, so it acts as an output option: FFmpeg decodes
                         // from the beginning and discards audio up to this point.
@@ -1135,11 +1135,11 @@ namespace Selmelia.Modules
                     // which changes pitch and tempo together. For example, +12 semitones turns
                     // 44100 into 88200, and -12 turns it into 22050.
                     double factor = Math.Pow(2.0, semitones / 12.0);
-                    // The rate is fixed at 44100 rather than read from the input, so both asetrate
-                    // and aresample work relative to this value.
+                    // The input is first resampled to a fixed 44100, so both asetrate and the
+                    // final aresample work relative to this value.
                     int sampleRate = 44100;
                     int targetRate = (int)(sampleRate * factor);
-                    AddFilter(filterChain, $"asetrate={targetRate},aresample={sampleRate}");
+                    AddFilter(filterChain, $"aresample={sampleRate},asetrate={targetRate},aresample={sampleRate}");
                 }
             }
 
@@ -1187,10 +1187,11 @@ namespace Selmelia.Modules
             string inputFlags = "";
             string filterChain = "";
 
-            if (TelephonyExtensions.Contains(inputExt))
+            if (TelephonyExtensions.Contains(inputExt) && inputExt != ".vqf" && inputExt != ".sph" && inputExt != ".nist")
             {
-                // Telephony extensions are read as raw headerless signed 16-bit little-endian,
-                // mono, at 8 kHz. This only works if the file really holds that layout.
+                // Telephony extensions other than the headered TwinVQ and SPHERE types are read as
+                // raw headerless signed 16-bit little-endian, mono, at 8 kHz. This only works if
+                // the file really holds that layout.
                 inputFlags = "-f s16le -ac 1 -ar 8000 ";
             }
 
@@ -1515,16 +1516,16 @@ namespace Selmelia.Modules
                 return true;
             }
 
-            // Handle general TimeSpan text
-            if (TimeSpan.TryParse(timeString, CultureInfo.InvariantCulture, out result))
-            {
-                return true;
-            }
-
             // Handle raw seconds
             if (double.TryParse(timeString, NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds))
             {
                 result = TimeSpan.FromSeconds(seconds);
+                return true;
+            }
+
+            // Handle general TimeSpan text
+            if (TimeSpan.TryParse(timeString, CultureInfo.InvariantCulture, out result))
+            {
                 return true;
             }
 
@@ -1908,7 +1909,7 @@ namespace Selmelia.Modules
 
                 // At most the first 64 KB is examined, which is enough for the statistics below
                 // without reading a large file.
-                byte[] sample = new byte[Math.Min(65536, (int)fileInfo.Length)];
+                byte[] sample = new byte[(int)Math.Min(65536, fileInfo.Length)];
                 using (var stream = File.Open(inputPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
                 {
                     int read = stream.Read(sample, 0, sample.Length);
