@@ -311,7 +311,7 @@ namespace Selmelia.Modules
                     var maxSigLen = signatures.Max(s => s.Length);
                     // The header read is capped at the file length, so a file shorter than a
                     // signature simply fails to match and no exception is thrown.
-                    var header = new byte[Math.Min(maxSigLen, (int)info.Length)];
+                    var header = new byte[(int)Math.Min(maxSigLen, info.Length)];
                     using (var fs = File.OpenRead(path))
                         _ = fs.Read(header, 0, header.Length);
 
