@@ -414,6 +414,9 @@ namespace Selmelia.Modules
                                     byte[] imageData = stream.Value;
                                     if (filter == "/FlateDecode")
                                     {
+                                        // Predictor-encoded rows are not plain pixel data.
+                                        var decodeParms = xObject.Elements.GetDictionary("/DecodeParms");
+                                        if (decodeParms != null && decodeParms.Elements.GetInteger("/Predictor") > 1) continue;
                                         try
                                         {
                                             imageData = DecompressFlateData(stream.Value);
