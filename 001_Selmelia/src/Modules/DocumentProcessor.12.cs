@@ -555,9 +555,9 @@ namespace Selmelia.Modules
                                     string finalImagePath = Path.Combine(imagesFolder, finalImageName);
                                     Directory.CreateDirectory(imagesFolder);
                                     File.Copy(image.TempFilePath, finalImagePath, true);
-                                    // Only the file name goes into src, so the link is relative to
-                                    // the HTML file's own folder.
-                                    string relativeImagePath = Path.GetFileName(finalImagePath);
+                                    // The src path is relative to the HTML file's own folder.
+                                    string htmlDir = Path.GetDirectoryName(Path.GetFullPath(outputPath)).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                                    string relativeImagePath = new Uri(htmlDir).MakeRelativeUri(new Uri(Path.GetFullPath(finalImagePath))).ToString();
                                     htmlBuilder.AppendLine($"      <img src=\"{relativeImagePath}\" alt=\"Image from page {page.PageNumber}\" class=\"page-image\" />");
                                 }
                                 else
