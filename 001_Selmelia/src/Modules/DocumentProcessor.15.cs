@@ -553,9 +553,11 @@ namespace Selmelia.Modules
                                     }
                                 }
 
-                                // Only direct Run children are read. Runs nested inside other
-                                // paragraph children, such as hyperlinks, are not included.
-                                foreach (var run in paragraph.Elements<Run>())
+                                // Runs nested inside other paragraph children, such as
+                                // hyperlinks, fields and insertions, are read too; deleted runs
+                                // and runs of paragraphs nested in text boxes are not.
+                                foreach (var run in paragraph.Descendants<Run>()
+                                    .Where(r => r.Ancestors<Paragraph>().FirstOrDefault() == paragraph && !r.Ancestors<DeletedRun>().Any()))
                                 {
                                     var span = new OdtSpan { Text = run.InnerText };
                                     if (run.RunProperties != null)
@@ -728,14 +730,17 @@ namespace Selmelia.Modules
                     case "ol":
                         var index = 0;
                         // ".//li" matches items at any depth. Nested items join the outer list's
-                        // numbering and take the prefix of the outer tag.
+                        // numbering and take the prefix of the outer tag; an item's own text leaves
+                        // out its nested lists, which come as items of their own.
                         foreach (var li in child.SelectNodes(".//li") ?? Enumerable.Empty<HtmlNode>())
                         {
                             index++;
                             var listItem = new OdtElement { Type = OdtElementType.ListItem };
                             var prefix = tagName == "ol" ? $"{index}. " : "- ";
                             listItem.Spans.Add(new OdtSpan { Text = prefix });
-                            ExtractTextFromHtmlForOdt(li, listItem);
+                            var ownText = li.CloneNode(true);
+                            foreach (var nested in ownText.SelectNodes(".//ul|.//ol") ?? Enumerable.Empty<HtmlNode>()) nested.Remove();
+                            ExtractTextFromHtmlForOdt(ownText, listItem);
                             elements.Add(listItem);
                         }
                         break;
@@ -746,7 +751,7 @@ namespace Selmelia.Modules
                         // The whole InnerText becomes one span, so inline formatting inside the
                         // block is lost. Only pre and code reached here become preformatted. Those
                         // inside p or div are extracted as inline text.
-                        codeElement.Spans.Add(new OdtSpan { Text = child.InnerText });
+                        codeElement.Spans.Add(new OdtSpan { Text = System.Net.WebUtility.HtmlDecode(child.InnerText) });
                         elements.Add(codeElement);
                         break;
                     
