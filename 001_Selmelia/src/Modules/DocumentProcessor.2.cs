@@ -238,7 +238,8 @@ namespace Selmelia.Modules
             }
 
             // Process runs with formatting
-            foreach (var run in paragraph.Elements<Run>())
+            foreach (var run in paragraph.Descendants<Run>()
+                .Where(r => r.Ancestors<Paragraph>().FirstOrDefault() == paragraph && !r.Ancestors<DeletedRun>().Any()))
             {
                 // Extract text
                 string runText = run.InnerText;
@@ -947,6 +948,32 @@ namespace Selmelia.Modules
                 else if (currentChar == '\\' && i + 1 < rtf.Length)
                 {
                     // RTF command
+                    char nextChar = rtf[i + 1];
+                    if (nextChar == '\\' || nextChar == '{' || nextChar == '}')
+                    {
+                        // Escaped literal character
+                        if (!inIgnorableGroup) text.Append(nextChar);
+                        i++;
+                        continue;
+                    }
+                    if (nextChar == '\'' && i + 3 < rtf.Length && Uri.IsHexDigit(rtf[i + 2]) && Uri.IsHexDigit(rtf[i + 3]))
+                    {
+                        // Hex-escaped character
+                        if (!inIgnorableGroup) text.Append((char)Convert.ToInt32(rtf.Substring(i + 2, 2), 16));
+                        i += 3;
+                        continue;
+                    }
+                    if (nextChar == '*')
+                    {
+                        // Optional destination group is skipped entirely
+                        if (!inIgnorableGroup)
+                        {
+                            inIgnorableGroup = true;
+                            ignorableDepth = 1;
+                        }
+                        i++;
+                        continue;
+                    }
                     int commandStart = i + 1;
                     while (i + 1 < rtf.Length && char.IsLetter(rtf[i + 1]))
                     {
