@@ -161,7 +161,14 @@ namespace Selmelia.Modules
                             var listPara = new RtfParagraph { IsListItem = true };
                             var bulletText = tagName == "ol" ? $"{index}. " : "- ";
                             listPara.Segments.Add(new RtfTextSegment { Text = bulletText });
-                            ExtractTextFromHtmlNode(liNode, listPara);
+                            // A nested list is left out of its parent item's text, because its items
+                            // are emitted as items of their own.
+                            var itemNode = liNode.CloneNode(true);
+                            foreach (var nestedList in itemNode.ChildNodes.Where(n => n.Name == "ul" || n.Name == "ol").ToList())
+                            {
+                                nestedList.Remove();
+                            }
+                            ExtractTextFromHtmlNode(itemNode, listPara);
                             paragraphs.Add(listPara);
                         }
                         break;
@@ -173,7 +180,7 @@ namespace Selmelia.Modules
                     case "pre":
                     case "code":
                         var codePara = new RtfParagraph { IsPreformatted = true };
-                        codePara.Segments.Add(new RtfTextSegment { Text = childNode.InnerText });
+                        codePara.Segments.Add(new RtfTextSegment { Text = System.Net.WebUtility.HtmlDecode(childNode.InnerText) });
                         paragraphs.Add(codePara);
                         break;
 
@@ -187,14 +194,26 @@ namespace Selmelia.Modules
                         var tablePara = new RtfParagraph();
                         // Tables are flattened to their combined text in one paragraph, with no
                         // cell structure.
-                        tablePara.Segments.Add(new RtfTextSegment { Text = childNode.InnerText });
+                        tablePara.Segments.Add(new RtfTextSegment { Text = System.Net.WebUtility.HtmlDecode(childNode.InnerText) });
                         paragraphs.Add(tablePara);
                         break;
 
-                    // Text sitting directly in a container, outside any block element, is skipped
-                    // here; only the block cases above emit paragraphs.
+                    // Script and style text is code rather than content, so it is left out.
+                    case "script":
+                    case "style":
+                        break;
+
+                    // Text sitting directly in a container, outside any block element, becomes its
+                    // own paragraph unless it is whitespace only.
                     case "#text":
-                        continue;
+                        var looseText = System.Net.WebUtility.HtmlDecode(childNode.InnerText);
+                        if (!string.IsNullOrWhiteSpace(looseText))
+                        {
+                            var textPara = new RtfParagraph();
+                            textPara.Segments.Add(new RtfTextSegment { Text = looseText });
+                            paragraphs.Add(textPara);
+                        }
+                        break;
 
                     default:
                         // Unlisted elements such as span or section are descended into so that the
@@ -302,16 +321,16 @@ namespace Selmelia.Modules
                             5 => 28,
                             _ => 26
                         };
-                        rtf.Append($@"\pard\b\fs{fontSize} ");
+                        rtf.Append($@"\pard\f2\b\fs{fontSize} ");
                     }
                     else if (para.IsListItem)
                     {
                         // 720 twips indent the paragraph by half an inch.
-                        rtf.Append(@"\pard\li720 ");
+                        rtf.Append(@"\pard\li720\f2\fs22 ");
                     }
                     else if (para.IsBlockquote)
                     {
-                        rtf.Append(@"\pard\li720\ri720\i ");
+                        rtf.Append(@"\pard\li720\ri720\f2\fs22\i ");
                     }
                     else if (para.IsPreformatted)
                     {
@@ -357,7 +376,7 @@ namespace Selmelia.Modules
 
                 rtf.AppendLine("}");
 
-                File.WriteAllText(outputPath, rtf.ToString(), Encoding.UTF8);
+                File.WriteAllText(outputPath, rtf.ToString(), new UTF8Encoding(false));
                 // Success requires that the file exists and is non-empty.
                 return File.Exists(outputPath) && new FileInfo(outputPath).Length > 0;
             }
