@@ -216,7 +216,7 @@ namespace Selmelia.Modules
 
             // Split property name and parameters (separated by ;)
             var propertyParts = propertyPart.Split(';');
-            string rawPropertyName = propertyParts[0];
+            string rawPropertyName = propertyParts[0].Substring(propertyParts[0].IndexOf('.') + 1);
 
             // Parse parameters
             var parameters = ParseVCardParameters(propertyParts.Skip(1).ToArray());
