@@ -245,7 +245,7 @@ namespace Selmelia.Modules
                         var cell = worksheet.Cell(rowNum, i + 1);
                         
                         // Try to infer data type and cast to appropriate type
-                        if (double.TryParse(fieldValue, out double numValue))
+                        if (double.TryParse(fieldValue, NumberStyles.Float, CultureInfo.InvariantCulture, out double numValue))
                             cell.Value = numValue;
                         else if (DateTime.TryParse(fieldValue, out DateTime dateValue))
                             cell.Value = dateValue;
@@ -289,7 +289,7 @@ namespace Selmelia.Modules
                         var cell = worksheet.Cell(rowNum, i + 1);
                         
                         // Try to infer data type
-                        if (double.TryParse(value, out double numValue))
+                        if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double numValue))
                             cell.Value = numValue;
                         else if (DateTime.TryParse(value, out DateTime dateValue))
                             cell.Value = dateValue;
@@ -540,7 +540,7 @@ namespace Selmelia.Modules
                                 else
                                 {
                                     // Element
-                                    value = element.Element(header)?.Value ?? "";
+                                    value = element.Elements().FirstOrDefault(e => e.Name.LocalName == header)?.Value ?? "";
                                 }
                                 
                                 var cell = worksheet.Cell(rowIndex, colIndex + 1);
