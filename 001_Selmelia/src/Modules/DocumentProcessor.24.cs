@@ -781,13 +781,13 @@ namespace Selmelia.Modules
                                 latex.Append($"\\sqrt[{degree}]{{{content}}}");
                             }
                         }
-                        else if (element is DocumentFormat.OpenXml.Math.SuperscriptProperties)
+                        else if (element is DocumentFormat.OpenXml.Math.Superscript superscript)
                         {
-                            latex.Append($"^{{{element.InnerText}}}");
+                            latex.Append($"{superscript.Base?.InnerText ?? ""}^{{{superscript.SuperArgument?.InnerText ?? ""}}}");
                         }
-                        else if (element is DocumentFormat.OpenXml.Math.SubscriptProperties)
+                        else if (element is DocumentFormat.OpenXml.Math.Subscript subscript)
                         {
-                            latex.Append($"_{{{element.InnerText}}}");
+                            latex.Append($"{subscript.Base?.InnerText ?? ""}_{{{subscript.SubArgument?.InnerText ?? ""}}}");
                         }
                         else
                         {
