@@ -766,7 +766,7 @@ public static partial class DocumentProcessor
                                     }
                                     
                                     // Check if formula might have errors
-                                    if (cell.Style.Font.FontColor.Color.A == 255)
+                                    if (cell.Style.Font.FontColor.ColorType != XLColorType.Theme && cell.Style.Font.FontColor.Color.A == 255)
                                     {
                                         if (cell.Style.Font.FontColor.Color.R == 255)
                                         {
