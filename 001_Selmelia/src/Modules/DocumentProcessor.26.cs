@@ -719,12 +719,13 @@ public static partial class DocumentProcessor
             }
             
             // Calculate overall table bounds
-            if (table.Rows.Any() && table.Rows[0].Any())
+            var filledCells = table.Rows.SelectMany(r => r).Where(c => !string.IsNullOrEmpty(c.Text)).ToList();
+            if (filledCells.Any())
             {
-                table.X = table.Rows.SelectMany(r => r).Min(c => c.X);
-                table.Y = table.Rows.SelectMany(r => r).Min(c => c.Y);
-                table.Width = table.Rows.SelectMany(r => r).Max(c => c.X + c.Width) - table.X;
-                table.Height = table.Rows.SelectMany(r => r).Max(c => c.Y + c.Height) - table.Y;
+                table.X = filledCells.Min(c => c.X);
+                table.Y = filledCells.Min(c => c.Y);
+                table.Width = filledCells.Max(c => c.X + c.Width) - table.X;
+                table.Height = filledCells.Max(c => c.Y + c.Height) - table.Y;
             }
             
             return table;
