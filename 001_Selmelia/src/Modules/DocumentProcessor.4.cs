@@ -79,7 +79,7 @@ namespace Selmelia.Modules
             // numbering sequence.
             foreach (var li in listNode.SelectNodes(".//li") ?? Enumerable.Empty<HtmlNode>())
             {
-                var text = HtmlEntity.DeEntitize(li.InnerText).Trim();
+                var text = HtmlEntity.DeEntitize(string.Concat(li.ChildNodes.Where(n => n.Name != "ul" && n.Name != "ol").Select(n => n.InnerText))).Trim();
                 if (string.IsNullOrWhiteSpace(text)) continue;
 
                 var paragraph = new Paragraph();
