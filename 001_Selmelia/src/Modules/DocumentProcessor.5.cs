@@ -111,7 +111,7 @@ namespace Selmelia.Modules
                 // The body size is the most frequent positive font size among text elements. For
                 // example, sizes 11, 11, 11, 14 and 18 give 11. On a tie, the size seen first
                 // wins. With no sized text it is 0.
-                var primaryBodyFontSize = (from element in pages.SelectMany(page => page.Elements)
+                var primaryBodyFontSize = (from element in pages.Where(page => page.Elements is not null).SelectMany(page => page.Elements)
                                            where element?.Text is not null
                                            select element.FontSize)
                                            .Where(size => size > 0)
