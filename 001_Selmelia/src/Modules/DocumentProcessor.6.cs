@@ -55,11 +55,14 @@ namespace Selmelia.Modules
     }
 
     // Build inline drawing
+    uint docPrId = 1U;
+    foreach (var dp in body.Descendants<DW.DocProperties>())
+     if (dp.Id != null && dp.Id.Value >= docPrId) docPrId = dp.Id.Value + 1U;
     var element =
      new DW.Inline(
       new DW.Extent() { Cx = imageCx, Cy = imageCy },
       new DW.EffectExtent() { LeftEdge = 0L, TopEdge = 0L, RightEdge = 0L, BottomEdge = 0L },
-      new DW.DocProperties() { Id = (UInt32Value)1U, Name = $"Picture {image.PageNumber}" },
+      new DW.DocProperties() { Id = (UInt32Value)docPrId, Name = $"Picture {image.PageNumber}" },
       new DW.NonVisualGraphicFrameDrawingProperties(new A.GraphicFrameLocks() { NoChangeAspect = true }),
       new A.Graphic(
        new A.GraphicData(
