@@ -118,7 +118,7 @@ public static class FileInspector
         new Signature("OLE2 compound document (DOC/XLS/PPT/MSI)", "application/x-ole-storage", new[] { ".doc", ".xls", ".ppt", ".msi", ".msg" }, 0, new byte[] { 0xD0, 0xCF, 0x11, 0xE0, 0xA1, 0xB1, 0x1A, 0xE1 }),
         new Signature("SQLite database", "application/vnd.sqlite3", new[] { ".db", ".sqlite", ".sqlite3", ".db3" }, 0, Ascii("SQLite format 3")),
         new Signature("Mobipocket eBook", "application/x-mobipocket-ebook", new[] { ".mobi", ".prc", ".azw", ".azw3" }, 60, Ascii("BOOKMOBI")),
-        new Signature("FictionBook", "application/x-fictionbook+xml", new[] { ".fb2" }, 0, Ascii("<?xml")),
+        new Signature("FictionBook", "application/x-fictionbook+xml", new[] { ".fb2" }, 0, Ascii("<FictionBook")),
 
         new Signature("TrueType font", "font/ttf", new[] { ".ttf" }, 0, new byte[] { 0x00, 0x01, 0x00, 0x00 }),
         new Signature("OpenType font", "font/otf", new[] { ".otf" }, 0, Ascii("OTTO")),
@@ -192,7 +192,7 @@ public static class FileInspector
         ct.ThrowIfCancellationRequested();
 
         // DetectFormat runs first so that binary formats win before text sniffing; a matched
-        // signature such as "<?xml" for FictionBook also pre-empts the XML branch.
+        // signature such as "<FictionBook" also pre-empts the XML branch.
         DetectFormat(report, header);
         AnalyzeEntropy(report, header);
         SniffText(report, header);
@@ -480,12 +480,17 @@ public static class FileInspector
         // or more besides tab, LF and CR.
         if (control > sample / 50) return null;
 
+        // Step back over continuation bytes so a character cut at the sample edge is left out.
+        int utf8Length = sample;
+        for (int k = 0; k < 3 && utf8Length > 0 && utf8Length < data.Length && (data[utf8Length] & 0xC0) == 0x80; k++)
+            utf8Length--;
+
         try
         {
             // The throwing decoder makes invalid sequences fail instead of turning into
-            // replacement characters. A multi-byte character cut off at the 8 KB edge also throws,
-            // so such UTF-8 falls back to Latin-1.
-            var text = new UTF8Encoding(false, throwOnInvalidBytes: true).GetString(data, 0, sample);
+            // replacement characters. A multi-byte character cut off at the 8 KB edge is excluded
+            // from the decoded range.
+            var text = new UTF8Encoding(false, throwOnInvalidBytes: true).GetString(data, 0, utf8Length);
             encoding = "UTF-8";
             return text;
         }
