@@ -530,7 +530,7 @@ namespace Selmelia.Modules
                             else if (layerBits == 2) // Layer II
                                 frameLen = 144 * bitrate * 1000 / sampleRate + padding;
                             else // Layer III
-                                frameLen = 144 * bitrate * 1000 / sampleRate + padding;
+                                frameLen = (versionBits == 3 ? 144 : 72) * bitrate * 1000 / sampleRate + padding;
 
                             if (frameLen <= 0) continue;
 
@@ -752,7 +752,7 @@ namespace Selmelia.Modules
                         else if (fl == 2) // Layer II
                             frameLength = 144 * fBitrate * 1000 / fRate + fp;
                         else // Layer III
-                            frameLength = 144 * fBitrate * 1000 / fRate + fp;
+                            frameLength = (fv == 3 ? 144 : 72) * fBitrate * 1000 / fRate + fp;
 
                         if (frameLength <= 0) break;
 
