@@ -34,9 +34,9 @@ namespace Selmelia.Modules
                 int scanDataStart = -1;
 
                 int pos = 2;
-                // Only the first 64 KB is searched for markers. If large APP segments push SOS or
-                // the table markers past this point, the file is reported as lacking them.
-                int maxScan = Math.Min(data.Length, 0x10000); // Scan first 64KB for markers
+                // The whole file is searched for markers, so large APP segments before SOS are
+                // walked over rather than cutting the search short.
+                int maxScan = data.Length; // Scan the whole file for markers
 
                 while (pos < maxScan - 1)
                 {
@@ -321,8 +321,7 @@ namespace Selmelia.Modules
                     // Search for DRI marker (0xFFDD)
                     for (int i = 2; i < Math.Min(maxScan, scanDataStart > 0 ? scanDataStart : maxScan) - 3; i++)
                     {
-                        // Only the header area before SOS is searched for DRI, and at most the
-                        // first 64 KB.
+                        // Only the header area before SOS is searched for DRI.
                         if (data[i] == 0xFF && data[i + 1] == 0xDD)
                         {
                             hasRestartInterval = true;
