@@ -821,11 +821,12 @@ public static partial class FileRepairProcessor
                         int frameLength;
                         if (layer == 1) // Layer III
                         {
-                            // Frame length in bytes is 144 × bitrate in bits per second ÷ sample
+                            // Frame length in bytes is 144 (72 for MPEG 2 and 2.5) × bitrate in
+                            // bits per second ÷ sample
                             // rate, plus one padding byte. For example, 128 kbps at 44100 Hz gives
                             // 144 × 128000 ÷ 44100 = 417 after integer division, or 418 with
                             // padding. The kbps value is multiplied by 1000 before dividing.
-                            frameLength = (144 * bitrate * 1000 / samplingRate) + paddingBit;
+                            frameLength = ((mpegVersion == 3 ? 144 : 72) * bitrate * 1000 / samplingRate) + paddingBit;
                         }
                         else if (layer == 2) // Layer II
                         {
