@@ -500,7 +500,8 @@ public static partial class FileRepairProcessor
         if (formatName is null) return;
 
         // WebM should not have h264 or hevc
-        if (formatName.Contains("webm"))
+        if (formatName.Contains("webm") && (!formatName.Contains("matroska") ||
+            Path.GetExtension(report.FilePath).Equals(".webm", StringComparison.OrdinalIgnoreCase)))
         {
             var allowedVideo = new HashSet<string> { "vp8", "vp9", "av1" };
             var allowedAudio = new HashSet<string> { "vorbis", "opus" };
