@@ -308,6 +308,7 @@ public static partial class FileRepairProcessor
                 var pyftsubset = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(fontToolsPath)!, "pyftsubset.exe");
                 string toolFile;
                 string args;
+                var flavorArg = ext == ".woff" ? " --flavor=woff" : ext == ".woff2" ? " --flavor=woff2" : "";
 
                 if (File.Exists(pyftsubset))
                 {
@@ -315,12 +316,12 @@ public static partial class FileRepairProcessor
                     // Subsetting with --unicodes=* keeps every mapped glyph, so pyftsubset serves
                     // as a full re-serialization. Output goes to a temp file so a failed run never
                     // leaves a partial outputPath behind.
-                    args = $"\"{inputPath}\" --output-file=\"{tempOutput}\" --unicodes=*";
+                    args = $"\"{inputPath}\" --output-file=\"{tempOutput}\" --unicodes=*{flavorArg}";
                 }
                 else
                 {
                     toolFile = fontToolsPath;
-                    args = $"subset \"{inputPath}\" --output-file=\"{tempOutput}\" --unicodes=*";
+                    args = $"subset \"{inputPath}\" --output-file=\"{tempOutput}\" --unicodes=*{flavorArg}";
                 }
 
                 // The timeout is 120000 ms, i.e. two minutes. Only the exit code is used, and the
