@@ -342,7 +342,7 @@ namespace Selmelia.Modules
 
         private static string DetermineOutputFormat(string outputPath, string requestedFormat)
         {
-            var outputExtension = ExtractExtension(outputPath);
+            var outputExtension = Path.GetExtension(outputPath)?.TrimStart('.').ToLowerInvariant();
             if (!string.IsNullOrWhiteSpace(outputExtension))
             {
                 return outputExtension;
