@@ -1040,7 +1040,7 @@ namespace Selmelia.Modules
                                 ImageConversionOptions.QualityLevel.High => 1.0,
                                 _ => 1.0
                             };
-                        result.Append($" -c:v libjxl -distance {jxlDistance:F1}");
+                        result.Append($" -c:v libjxl -distance {jxlDistance.ToString("F1", System.Globalization.CultureInfo.InvariantCulture)}");
                     }
                     if (options.HighColorFidelity)
                         result.Append(" -pix_fmt rgb48le");
