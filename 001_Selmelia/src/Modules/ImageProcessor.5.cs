@@ -218,9 +218,9 @@ namespace Selmelia.Modules
                         var outputFormat = outputExtForOptimize.TrimStart('.');
                         var inkscapeOptions = new InkscapeConversionOptions
                         {
-                            Dpi = options.VectorDpi > 0 ? options.VectorDpi : 300,
-                            ExportAreaDrawing = options.VectorExportAreaDrawing,
-                            PlainSvg = options.VectorPlainSvg
+                            Dpi = options?.VectorDpi > 0 ? options.VectorDpi : 300,
+                            ExportAreaDrawing = options?.VectorExportAreaDrawing ?? false,
+                            PlainSvg = options?.VectorPlainSvg ?? false
                         };
 
                         // Formats Inkscape can write directly are exported in one step. Any other
@@ -300,9 +300,9 @@ namespace Selmelia.Modules
                         {
                             var ieOptions = new InkscapeConversionOptions
                             {
-                                Dpi = options.VectorDpi > 0 ? options.VectorDpi : 300,
-                                ExportAreaDrawing = options.VectorExportAreaDrawing,
-                                PlainSvg = options.VectorPlainSvg
+                                Dpi = options?.VectorDpi > 0 ? options.VectorDpi : 300,
+                                ExportAreaDrawing = options?.VectorExportAreaDrawing ?? false,
+                                PlainSvg = options?.VectorPlainSvg ?? false
                             };
 
                             var outputFormat = outputExtForOptimize.TrimStart('.');
