@@ -480,6 +480,11 @@ namespace Selmelia.Modules
                                     if (!string.IsNullOrWhiteSpace(outputStageDirectory) && File.Exists(finalOutputPath))
                                     {
                                         File.Copy(finalOutputPath, outputPath, true);
+                                        foreach (var companion in Directory.GetFiles(outputStageDirectory))
+                                        {
+                                            if (!string.Equals(companion, finalOutputPath, StringComparison.OrdinalIgnoreCase))
+                                                File.Copy(companion, Path.Combine(outputDir ?? string.Empty, Path.GetFileName(companion)), true);
+                                        }
                                     }
                                 }
                                 finally
@@ -578,7 +583,34 @@ namespace Selmelia.Modules
             // Anything that chooses an importer by extension sees the same type.
             var stagedPath = Path.Combine(stagingDirectory, $"model{Path.GetExtension(inputPath)}");
             File.Copy(inputPath, stagedPath, true);
+            CopyReferencedCompanions(inputPath, stagingDirectory);
             return (stagedPath, stagingDirectory);
+        }
+
+        private static void CopyReferencedCompanions(string inputPath, string stagingDirectory)
+        {
+            var ext = Path.GetExtension(inputPath)?.ToLowerInvariant();
+            if (ext != ".gltf" && ext != ".obj") return;
+
+            var dir = Path.GetDirectoryName(inputPath) ?? ".";
+            var stagingFull = Path.GetFullPath(stagingDirectory) + Path.DirectorySeparatorChar;
+            var pattern = ext == ".gltf" ? @"""uri""\s*:\s*""([^""]+)""" : @"^\s*mtllib\s+(.+?)\s*$";
+            var matches = System.Text.RegularExpressions.Regex.Matches(
+                File.ReadAllText(inputPath), pattern, System.Text.RegularExpressions.RegexOptions.Multiline);
+
+            foreach (System.Text.RegularExpressions.Match match in matches)
+            {
+                var uri = match.Groups[1].Value;
+                if (uri.StartsWith("data:", StringComparison.OrdinalIgnoreCase) || uri.Contains("://")) continue;
+
+                var relative = uri.Replace('/', Path.DirectorySeparatorChar);
+                var source = Path.Combine(dir, relative);
+                var target = Path.GetFullPath(Path.Combine(stagingDirectory, relative));
+                if (!File.Exists(source) || !target.StartsWith(stagingFull, StringComparison.OrdinalIgnoreCase)) continue;
+
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(source, target, true);
+            }
         }
 
         /// <summary>
