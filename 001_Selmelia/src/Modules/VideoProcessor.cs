@@ -760,6 +760,9 @@ namespace Selmelia.Modules
                         });
                     }
 
+                    // Keep rotation, mirroring, deinterlace, denoise and colour filters built above
+                    baseFilters.AddRange(filterParts.Where(f => !string.IsNullOrEmpty(f) && !f.StartsWith("scale=")));
+
                     if (gifFps > 0) baseFilters.Add($"fps={gifFps}");
 
                     string ditherMethod = options.GifDithering switch
@@ -3411,7 +3414,7 @@ namespace Selmelia.Modules
                     var escapedPath = file.Replace("\\", "/").Replace("'", "'\\''" );
                     sb.AppendLine($"file '{escapedPath}'");
                 }
-                File.WriteAllText(tempPath, sb.ToString(), System.Text.Encoding.UTF8);
+                File.WriteAllText(tempPath, sb.ToString(), new System.Text.UTF8Encoding(false));
                 return tempPath;
             }
             catch (Exception) { return null; }
