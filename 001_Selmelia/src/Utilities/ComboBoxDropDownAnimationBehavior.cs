@@ -249,6 +249,10 @@ public static class ComboBoxDropDownAnimationBehavior
             return;
         }
 
+        // Removed first so a repeated Loaded never adds the handler twice.
+        var descriptor = DependencyPropertyDescriptor.FromProperty(ComboBox.IsDropDownOpenProperty, typeof(ComboBox));
+        descriptor?.RemoveValueChanged(combo, Combo_IsDropDownOpenChanged);
+        descriptor?.AddValueChanged(combo, Combo_IsDropDownOpenChanged);
         // The template popup is available only after loading, so handlers are hooked here as well
         // as on open.
         EnsurePopupHandlers(combo);
@@ -262,7 +266,10 @@ public static class ComboBoxDropDownAnimationBehavior
             return;
         }
 
-        // Unloaded releases the popup hooks. Loaded hooks them again.
+        // Unloaded releases the popup and drop-down hooks. Loaded hooks them again.
+        DependencyPropertyDescriptor
+            .FromProperty(ComboBox.IsDropDownOpenProperty, typeof(ComboBox))
+            ?.RemoveValueChanged(combo, Combo_IsDropDownOpenChanged);
         DetachPopupHandlers(combo);
         SetIsPopupOpen(combo, false);
     }
