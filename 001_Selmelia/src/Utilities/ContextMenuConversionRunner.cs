@@ -297,10 +297,29 @@ namespace Selmelia.Utilities
 
                 if (!acquired)
                 {
-                    // Another headless is compressing — just exit
+                    // Another headless is compressing — give it time to collect our entry
                     await Task.Delay(2000);
-                    compressMutex.Dispose();
-                    return 0;
+                    if (!ReadCompressFilePaths(compressBatchFile).Contains(request.InputPath, StringComparer.OrdinalIgnoreCase))
+                    {
+                        compressMutex.Dispose();
+                        return 0;
+                    }
+
+                    // Our entry was not collected: the holder is busy with an earlier archive, so wait our turn
+                    try
+                    {
+                        acquired = compressMutex.WaitOne();
+                    }
+                    catch (AbandonedMutexException)
+                    {
+                        acquired = true;
+                    }
+
+                    // Another waiter from the same selection may already have archived our entry
+                    if (!ReadCompressFilePaths(compressBatchFile).Contains(request.InputPath, StringComparer.OrdinalIgnoreCase))
+                    {
+                        return 0;
+                    }
                 }
 
                 // Wait for other simultaneous processes to write their file paths
