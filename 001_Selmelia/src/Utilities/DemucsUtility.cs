@@ -419,6 +419,8 @@ namespace Selmelia.Utilities
                         convertProcess.StartInfo.ArgumentList.Add(arg);
 
                     convertProcess.Start();
+                    convertProcess.BeginOutputReadLine();
+                    convertProcess.BeginErrorReadLine();
                     // Registered with ExternalProcessManager so the conversion process can be
                     // tracked while it runs.
                     ExternalProcessManager.Track(convertProcess, "FFmpeg Demucs input conversion");
