@@ -385,7 +385,10 @@ namespace Selmelia.Utilities
         public void CancelAll()
         {
             // Clear the queue
-            while (_downloadQueue.TryDequeue(out _)) { }
+            while (_downloadQueue.TryDequeue(out var queuedModule))
+            {
+                CancelDownload(queuedModule);
+            }
 
             // Cancel all current downloads
             foreach (var module in _cancellationTokens.Keys.ToList())
@@ -442,8 +445,9 @@ namespace Selmelia.Utilities
                     {
                         var state = _moduleStates[module];
                         
-                        // Skip if cancelled
-                        if (state.Status == ModuleDownloadStatus.Cancelled)
+                        // Skip if cancelled (or already reset after cancelling)
+                        if (state.Status == ModuleDownloadStatus.Cancelled ||
+                            state.Status == ModuleDownloadStatus.NotInstalled)
                         {
                             continue;
                         }
@@ -466,6 +470,12 @@ namespace Selmelia.Utilities
                         _isProcessing = false;
                     }
 
+                    // Pick up anything queued between the last dequeue and clearing the flag
+                    if (!_downloadQueue.IsEmpty)
+                    {
+                        StartProcessingQueue();
+                    }
+
                     // Notify queue completed
                     _ = Application.Current?.Dispatcher?.InvokeAsync(() =>
                     {
@@ -485,29 +495,36 @@ namespace Selmelia.Utilities
             // The token source is registered before the install starts, so that CancelDownload can
             // find it. It is removed and disposed in finally whatever the outcome.
             _cancellationTokens[module] = cts;
+            var progressGate = new object();
+            bool progressDone = false;
 
             try
             {
                 var progress = new Progress<ModuleInstallProgress>(update =>
                 {
-                    state.Progress = update.Percent;
-                    state.StatusText = update.Message;
-                    state.ErrorMessage = null;
-                    // Install stages are mapped onto download statuses. Finalizing is shown as
-                    // Extracting, and any stage not listed keeps the current status.
-                    state.Status = update.Stage switch
+                    lock (progressGate)
                     {
-                        ModuleInstallStage.Downloading => ModuleDownloadStatus.Downloading,
-                        ModuleInstallStage.Extracting => ModuleDownloadStatus.Extracting,
-                        ModuleInstallStage.Finalizing => ModuleDownloadStatus.Extracting,
-                        ModuleInstallStage.Completed => ModuleDownloadStatus.Installed,
-                        _ => state.Status
-                    };
-                    _ = Application.Current?.Dispatcher?.InvokeAsync(() =>
-                        OnModuleStateChanged(module, state));
+                        if (progressDone) return;
+                        state.Progress = update.Percent;
+                        state.StatusText = update.Message;
+                        state.ErrorMessage = null;
+                        // Install stages are mapped onto download statuses. Finalizing is shown as
+                        // Extracting, and any stage not listed keeps the current status.
+                        state.Status = update.Stage switch
+                        {
+                            ModuleInstallStage.Downloading => ModuleDownloadStatus.Downloading,
+                            ModuleInstallStage.Extracting => ModuleDownloadStatus.Extracting,
+                            ModuleInstallStage.Finalizing => ModuleDownloadStatus.Extracting,
+                            ModuleInstallStage.Completed => ModuleDownloadStatus.Installed,
+                            _ => state.Status
+                        };
+                        _ = Application.Current?.Dispatcher?.InvokeAsync(() =>
+                            OnModuleStateChanged(module, state));
+                    }
                 });
 
                 var result = await ModuleInstallService.InstallAsync(module, progress, cts.Token);
+                lock (progressGate) { progressDone = true; }
                 if (!result.Success)
                 {
                     // A failed result is turned into an exception so that it goes through the same
@@ -525,6 +542,7 @@ namespace Selmelia.Utilities
             }
             catch (OperationCanceledException)
             {
+                lock (progressGate) { progressDone = true; }
                 state.Status = ModuleDownloadStatus.Cancelled;
                 state.StatusText = "Cancelled";
                 state.Progress = 0;
@@ -535,6 +553,7 @@ namespace Selmelia.Utilities
             }
             catch (Exception ex)
             {
+                lock (progressGate) { progressDone = true; }
                 state.Status = ModuleDownloadStatus.Failed;
                 state.StatusText = "Failed";
                 state.ErrorMessage = ex.Message;
