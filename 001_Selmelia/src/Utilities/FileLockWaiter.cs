@@ -101,11 +101,11 @@ namespace Selmelia.Utilities
                 return false;
             }
 
-            // An existing file is checked through its folder; any other path is treated as the
-            // folder itself, and CanWriteToDirectory will create it.
-            string directory = File.Exists(path)
-                ? Path.GetDirectoryName(path)
-                : path;
+            // An existing folder is checked as itself; any other path is treated as a file and
+            // checked through its folder, which CanWriteToDirectory will create if missing.
+            string directory = Directory.Exists(path)
+                ? path
+                : Path.GetDirectoryName(Path.GetFullPath(path));
 
             if (string.IsNullOrWhiteSpace(directory))
             {
