@@ -691,6 +691,8 @@ namespace Selmelia.Utilities
                 return (false, "Module is not installed or installation path could not be determined.");
             }
 
+            installPath = GetTopLevelModuleDirectory(module, installPath) ?? installPath;
+
             // The path is known but the folder is gone, so only the tracking record needs
             // clearing, and this counts as success.
             if (!Directory.Exists(installPath))
@@ -756,13 +758,15 @@ namespace Selmelia.Utilities
                 return (false, "Module is not installed or installation path could not be determined.");
             }
 
-            if (!Directory.Exists(currentInstallPath))
+            if (!Directory.Exists(currentInstallPath) && !File.Exists(currentInstallPath))
             {
                 return (false, "Current module installation directory does not exist.");
             }
 
             var expectedFolderName = GetModuleFolderName(module);
-            var normalizedInstallPath = Path.GetFullPath(currentInstallPath);
+            var normalizedInstallPath = Path.GetFullPath(File.Exists(currentInstallPath)
+                ? Path.GetDirectoryName(currentInstallPath)!
+                : currentInstallPath);
             var currentFolderName = Path.GetFileName(normalizedInstallPath);
             var sourceDir = normalizedInstallPath;
             // Detected paths can be an inner folder or an executable's folder, such as
@@ -946,7 +950,13 @@ namespace Selmelia.Utilities
             if (deleteSource)
             {
                 progress?.Report(("Cleaning up old location...", 95));
-                Directory.Delete(sourcePath, true);
+                // The copy is complete, so files left behind in the old location do not fail the move.
+                try
+                {
+                    ForceDeleteDirectory(sourcePath);
+                }
+                catch (IOException) { }
+                catch (UnauthorizedAccessException) { }
                 return;
             }
 
