@@ -472,10 +472,9 @@ namespace Selmelia.Utilities
                         {
                             // Only the first UTF-16 unit of each dictionary entry is kept.
                             chars.Add(ch[0]);
-                            // The exponential assumes the values are log-probabilities. If they
-                            // were already probabilities, the results could exceed 1, which is why
-                            // the clamp follows.
-                            float conf = (float)Math.Exp(maxVal);
+                            // The values are taken as probabilities from the model's softmax
+                            // output.
+                            float conf = maxVal;
                             confidences.Add(conf);
                         }
                     }
@@ -580,9 +579,10 @@ namespace Selmelia.Utilities
 
                 // Dispose old
                 _detSession?.Dispose();
-                // The field is cleared before loading, so if loading throws, the flag will not be
-                // trusted because the version check will fail again next time.
+                // The field and flag are cleared before loading, so if loading throws, the next
+                // call loads again.
                 _detSession = null;
+                _detInitialized = false;
 
                 string modelPath = OcrModelManager.Instance.GetDetectionModelPath(version);
                 if (!System.IO.File.Exists(modelPath))
@@ -604,6 +604,7 @@ namespace Selmelia.Utilities
                 // Dispose old
                 _recSession?.Dispose();
                 _recSession = null;
+                _recInitialized = false;
 
                 var mgr = OcrModelManager.Instance;
                 string modelPath = mgr.GetRecognitionModelPath(langGroup);
