@@ -389,8 +389,8 @@ namespace Selmelia.Utilities
                             modified = true;
                         }
                     }
-                    // Without unwarping, save the image if rotation was corrected
-                    else if (modified)
+                    // Without an unwarped image, save the image if rotation was corrected
+                    if (modified && tempProcessedPath == null)
                     {
                         tempProcessedPath = Path.Combine(Path.GetTempPath(), $"ocr_preprocessed_{Guid.NewGuid():N}.png");
                         await image.SaveAsPngAsync(tempProcessedPath);
