@@ -28,9 +28,11 @@ namespace Selmelia.Utilities.Theming
         {
             // Clones are returned so callers can edit a theme without altering the shared
             // catalogue. Order: built-ins before custom, then Dark, Light, Night, then licence
-            // tier from Free to Pro, then display name ignoring case. includeCustomThemes does not
-            // change the result here.
-            return BuiltInThemes.Value.Values.Select(t => t.Clone()).ToList()
+            // tier from Free to Pro, then display name ignoring case. Custom themes are read from
+            // disk only when includeCustomThemes is true.
+            return BuiltInThemes.Value.Values.Select(t => t.Clone())
+                .Concat(includeCustomThemes ? LoadCustomThemes() : Enumerable.Empty<ThemeDefinition>())
+                .ToList()
                 .OrderBy(t => t.IsCustom ? 1 : 0)
                 .ThenBy(GetThemeListPriority)
                 .ThenBy(t => GetThemeLicenseSortLevel(t.RequiredLicense))
@@ -234,9 +236,12 @@ namespace Selmelia.Utilities.Theming
                 destination = Path.Combine(assetFolder, $"{nameOnly}-{counter++}{extension}");
             }
 
-            // Overwrite is needed for the case where destination and source resolve to the same
-            // path; every other destination was just found to be free.
-            File.Copy(sourcePath, destination, overwrite: true);
+            // When destination and source resolve to the same path the file is kept as it is;
+            // every other destination was just found to be free.
+            if (!string.Equals(Path.GetFullPath(destination), Path.GetFullPath(sourcePath), StringComparison.OrdinalIgnoreCase))
+            {
+                File.Copy(sourcePath, destination, overwrite: true);
+            }
             // The returned path is relative to the theme folder so the saved theme.json stays
             // valid wherever the profile lives. An empty string means nothing was copied.
             return Path.Combine("assets", Path.GetFileName(destination));
