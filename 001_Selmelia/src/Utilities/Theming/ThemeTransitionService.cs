@@ -57,6 +57,7 @@ public static class ThemeTransitionService
 
         // The overlay sits exactly over the owner, shows the old look and ignores input, so clicks
         // reach the real window underneath.
+        Point origin = OverlayOrigin(owner);
         var overlay = new Window
         {
             Owner = owner,
@@ -67,8 +68,8 @@ public static class ThemeTransitionService
             ResizeMode = ResizeMode.NoResize,
             Topmost = owner.Topmost,
             ShowActivated = false,
-            Left = owner.Left,
-            Top = owner.Top,
+            Left = origin.X,
+            Top = origin.Y,
             Width = owner.ActualWidth,
             Height = owner.ActualHeight,
             Content = image,
@@ -102,6 +103,20 @@ public static class ThemeTransitionService
                 applyTheme();
             }
         }
+    }
+
+    private static Point OverlayOrigin(Window owner)
+    {
+        if (owner.WindowState != WindowState.Maximized)
+        {
+            return new Point(owner.Left, owner.Top);
+        }
+
+        Point screen = owner.PointToScreen(new Point(0, 0));
+        PresentationSource source = PresentationSource.FromVisual(owner);
+        return source?.CompositionTarget != null
+            ? source.CompositionTarget.TransformFromDevice.Transform(screen)
+            : screen;
     }
 
     private static BitmapSource Capture(Window window)
