@@ -67,6 +67,9 @@ namespace Selmelia.Utilities
 
         private void OnTargetLoaded(object sender, RoutedEventArgs e)
         {
+            LocalizationManager.LanguageChanged -= OnLanguageChanged;
+            LocalizationManager.LanguageChanged += OnLanguageChanged;
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(TranslatedText)));
             if (sender is FrameworkElement element)
             {
                 UpdateFontSize(element);
@@ -75,6 +78,7 @@ namespace Selmelia.Utilities
 
         private void OnTargetUnloaded(object sender, RoutedEventArgs e)
         {
+            LocalizationManager.LanguageChanged -= OnLanguageChanged;
             if (sender is FrameworkElement element && _isShrunk)
             {
                 RestoreOriginalSize(element);
