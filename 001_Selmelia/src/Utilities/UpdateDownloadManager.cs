@@ -140,7 +140,7 @@ namespace Selmelia.Utilities
                     SupportsRanges = SupportsByteRanges(response.Headers),
                     ContentLength = response.Content?.Headers?.ContentLength ?? 0,
                     ETag = response.Headers.ETag?.Tag ?? string.Empty,
-                    LastModified = (response.Content?.Headers?.LastModified ?? response.Headers?.Date)?.ToString("R", CultureInfo.InvariantCulture) ?? string.Empty
+                    LastModified = response.Content?.Headers?.LastModified?.ToString("R", CultureInfo.InvariantCulture) ?? string.Empty
                 };
 
                 return metadata;
