@@ -93,7 +93,7 @@ namespace Selmelia.Views
 
         private ObservableCollection<ArchiveConversionOptions> archiveFiles = new ObservableCollection<ArchiveConversionOptions>();
         private int selectedIndex = -1;
-        private ArchiveConversionOptions archiveConversionOptions = new ArchiveConversionOptions();
+        private ArchiveConversionOptions archiveConversionOptions = LoadSavedArchiveOptions();
 
         public ArchiveConversionControl()
         {
@@ -1072,6 +1072,8 @@ namespace Selmelia.Views
                 // Remove processed file
                 archiveFiles.Remove(fileToProcess);
                 UpdateConversionOptions();
+                if (explicitFormat != null && cbToFormat.Items.Contains(explicitFormat))
+                    cbToFormat.SelectedItem = explicitFormat;
                 
                 // Update UI
                 if (archiveFiles.Count > 0)
@@ -1454,6 +1456,35 @@ namespace Selmelia.Views
         private SaveLocationResult GetSafeOutputPath(string originalPath, string fileName)
         {
             return ThemedSaveLocationDialog.GetSafeOutputPath(originalPath, fileName);
+        }
+
+        // Builds conversion options from the saved archive settings.
+        private static ArchiveConversionOptions LoadSavedArchiveOptions()
+        {
+            var currentSettings = UserSettings.LoadSettings();
+            var options = new ArchiveConversionOptions();
+            if (!string.IsNullOrEmpty(currentSettings.ArchiveQuality) &&
+                System.Enum.TryParse<ArchiveConversionOptions.CompressionLevel>(currentSettings.ArchiveQuality, out var compressionLevel))
+                options.Compression = compressionLevel;
+            options.Password = currentSettings.ArchiveZipPassword;
+            options.UseEncryption = currentSettings.ArchiveUseZipEncryption;
+            options.SplitSize = currentSettings.ArchiveSplitSize;
+            options.PreserveFolderStructure = currentSettings.ArchivePreserveFolderStructure;
+            options.PreserveAttributes = currentSettings.ArchivePreserveAttributes;
+            options.UseUtf8Encoding = currentSettings.ArchiveUseUtf8;
+            options.CreateSeparateFolderForExtraction = currentSettings.ArchiveCreateSeparateFolderForExtraction;
+            options.UseZip64 = currentSettings.ArchiveUseZip64;
+            options.PreserveUnixPermissions = currentSettings.ArchivePreserveUnixPermissions;
+            options.IncludeHiddenFiles = currentSettings.ArchiveIncludeHiddenFiles;
+            options.IncludeSystemFiles = currentSettings.ArchiveIncludeSystemFiles;
+            options.CompressFilesIndividually = currentSettings.ArchiveCompressFilesIndividually;
+            if (System.Enum.TryParse<ArchiveConversionOptions.CompressionMethod>(currentSettings.ArchiveMethod, out var method))
+                options.Method = method;
+            options.SolidCompression = currentSettings.ArchiveSolidCompression;
+            options.ThreadCount = currentSettings.ArchiveThreads;
+            options.ReplaceOriginal = currentSettings.ArchiveReplaceOriginal;
+            options.CustomSaveDirectory = currentSettings.DefaultCustomSaveDirectory;
+            return options;
         }
 
         private void SetStatus(string message)
