@@ -52,7 +52,8 @@ namespace Selmelia.Views
 
         // Video formats (for audio extraction)
         private readonly List<string> videoExtensions = new List<string> {
-            ".mp4", ".avi", ".mkv", ".mov", ".wmv", ".flv", ".webm", ".m4v", ".3gp", ".mpg", ".mpeg"
+            ".mp4", ".avi", ".mkv", ".mov", ".wmv", ".flv", ".webm", ".m4v", ".3gp", ".mpg", ".mpeg",
+            ".3g2", ".vob", ".ogv", ".ts", ".mts", ".divx", ".m2ts", ".m2t", ".f4v", ".rmvb", ".rm", ".ogm", ".dv", ".mxf", ".asf"
         };
         
         private DispatcherTimer timer;
@@ -175,6 +176,9 @@ namespace Selmelia.Views
             {
                 isCompactMode = this.ActualWidth < 400;
                 UpdateFileListVisibility();
+                // Unloaded removes the preview-settings subscription, so it is made again here.
+                App.PreviewSettingsChanged -= OnPreviewSettingsChanged;
+                App.PreviewSettingsChanged += OnPreviewSettingsChanged;
             };
 
             // Initialize UI
