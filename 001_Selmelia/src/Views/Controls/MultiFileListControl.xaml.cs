@@ -68,6 +68,7 @@ namespace Selmelia.Views.Controls
             {
                 ctrl._isUpdatingSelection = true;
                 ctrl.lvFiles.SelectedItem = e.NewValue;
+                ctrl.SelectedIndex = ctrl.lvFiles.SelectedIndex;
                 ctrl._isUpdatingSelection = false;
             }
         }
@@ -78,6 +79,7 @@ namespace Selmelia.Views.Controls
             {
                 ctrl._isUpdatingSelection = true;
                 ctrl.lvFiles.SelectedIndex = (int)e.NewValue;
+                ctrl.SelectedItem = ctrl.lvFiles.SelectedItem;
                 ctrl._isUpdatingSelection = false;
             }
         }
