@@ -214,12 +214,12 @@ namespace Selmelia.Views
 
         private void OwnerWindow_StateChanged(object sender, EventArgs e)
         {
-            // Maximized matches neither branch, so the banner stays as it was.
+            // Normal and Maximized both show the banner again unless it is closing.
             if (_ownerWindow?.WindowState == WindowState.Minimized)
             {
                 this.Hide();
             }
-            else if (_ownerWindow?.WindowState == WindowState.Normal && !_isClosing)
+            else if (!_isClosing)
             {
                 this.Show();
                 PositionAboveOwner();
