@@ -396,12 +396,14 @@ namespace Selmelia.Views
 
                 using (var process = Process.Start(psi))
                 {
+                    var errorTask = process?.StandardError.ReadToEndAsync();
+                    process?.StandardOutput.ReadToEnd();
                     process?.WaitForExit();
 
                     // Check if extraction was successful
                     if (process?.ExitCode != 0)
                     {
-                        string errorOutput = process?.StandardError.ReadToEnd() ?? "Unknown error";
+                        string errorOutput = errorTask?.Result ?? "Unknown error";
                         throw new Exception($"7z extraction failed: {errorOutput}");
                     }
                 }
@@ -462,6 +464,7 @@ namespace Selmelia.Views
             string extractScriptPath = Path.Combine(Path.GetTempPath(), $"extract_ebook_command_{Guid.NewGuid()}.bat");
             string logFilePath = Path.Combine(Path.GetTempPath(), $"extract_ebook_log_{Guid.NewGuid()}.txt");
             string vbsScriptPath = Path.Combine(Path.GetTempPath(), $"extract_silent_{Guid.NewGuid()}.vbs");
+            string completionMarker = Path.Combine(Path.GetTempPath(), $"extract_complete_{Guid.NewGuid()}.tmp");
 
             // Destination extraction path
             string extractTempPath = Path.Combine(Path.GetTempPath(), "ebook_convert_extract_temp");
@@ -483,6 +486,10 @@ namespace Selmelia.Views
                     writer.WriteLine($"echo Extracting archive >> \"{logFilePath}\"");
                     string sevenZipPath = ToolExtractionService.Get7zaPath();
                     writer.WriteLine($"\"{sevenZipPath}\" x \"{_tempDownloadFile}\" -o\"{extractTempPath}\" -y");
+                    writer.WriteLine("if errorlevel 1 (");
+                    writer.WriteLine($"  echo Extraction failed >> \"{logFilePath}\"");
+                    writer.WriteLine("  exit 1");
+                    writer.WriteLine(")");
 
                     // Determine the source directory
                     writer.WriteLine($"if exist \"{extractTempPath}\\ebook-convert\" (");
@@ -508,7 +515,6 @@ namespace Selmelia.Views
                     // Done
                     writer.WriteLine($"echo Extraction complete >> \"{logFilePath}\"");
                     // Create a marker file to signal completion
-                    string completionMarker = Path.Combine(Path.GetTempPath(), $"extract_complete_{Guid.NewGuid()}.tmp");
                     writer.WriteLine($"echo Completed > \"{completionMarker}\"");
                     writer.WriteLine("exit 0");
                 }
@@ -535,8 +541,6 @@ namespace Selmelia.Views
                     // since it runs elevated and we can't capture its exit code
                     StatusText = "Setting up - Please wait after confirming the prompt...";
 
-                    string completionMarker = Path.Combine(Path.GetTempPath(), $"extract_complete_{Guid.NewGuid()}.tmp");
-
                     // Wait and check for completion either via extraction directory content or log file
                     bool extractionComplete = false;
                     await Task.Run(() =>
@@ -545,7 +549,7 @@ namespace Selmelia.Views
                         for (int i = 0; i < 180; i++)
                         {
                             // Check if files were extracted
-                            if (Directory.Exists(ebookDestFolder) &&
+                            if (File.Exists(completionMarker) && Directory.Exists(ebookDestFolder) &&
                                 Directory.GetFiles(ebookDestFolder, "*.*", SearchOption.AllDirectories).Length > 0)
                             {
                                 extractionComplete = true;
@@ -561,6 +565,8 @@ namespace Selmelia.Views
                                     extractionComplete = true;
                                     break;
                                 }
+                                if (log.Contains("Extraction failed"))
+                                    break;
                             }
 
                             // Wait 1 second before checking again
@@ -584,6 +590,7 @@ namespace Selmelia.Views
                     if (File.Exists(extractScriptPath)) File.Delete(extractScriptPath);
                     if (File.Exists(logFilePath)) File.Delete(logFilePath);
                     if (File.Exists(vbsScriptPath)) File.Delete(vbsScriptPath);
+                    if (File.Exists(completionMarker)) File.Delete(completionMarker);
                 }
                 catch
                 {
