@@ -224,7 +224,7 @@ namespace Selmelia.Views
             {
                 Hide();
             }
-            else if (_ownerWindow?.WindowState == WindowState.Normal && !_isClosing)
+            else if (_ownerWindow != null && !_isClosing)
             {
                 Show();
                 PositionAboveOwner();
