@@ -705,8 +705,8 @@ namespace Selmelia.Views
             isProcessing = true;
             conversionCts = new CancellationTokenSource();
             StartProcessingAnimation();
-            btnConvert.IsEnabled = false;
-            btnCompactConvert.IsEnabled = false;
+            btnConvert.IsEnabled = true;
+            btnCompactConvert.IsEnabled = true;
             lvFontFiles.IsEnabled = false;
 
             // The target format is taken from the editable combo text at click time, so typed
@@ -799,9 +799,9 @@ namespace Selmelia.Views
                             TryReplaceOriginal(item.FilePath, result.OutputPath);
                         }
 
-                        // After a replace, history records the original's path as the location of
-                        // the output.
-                        var historyPath = conversionOptionsSettings.ReplaceOriginal ? item.FilePath : result.OutputPath;
+                        // History records the file actually written, also after a replace, since the
+                        // new file has its own name and the original is deleted.
+                        var historyPath = result.OutputPath;
                         LogFontConversionHistory(
                             item,
                             historyPath,
