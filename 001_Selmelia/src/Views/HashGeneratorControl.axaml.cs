@@ -268,6 +268,8 @@ namespace Selmelia.Views
             // Typing invalidates any file hash still running, so its late result cannot replace
             // the text result.
             _computeVersion++;
+            // The overtaken file run will not clear the busy flag itself, so it is cleared here.
+            if (_isBusy) SetBusy(false);
             _results = HashCalculator.ComputeTextHashes(text, _options.ToAlgorithmList());
             txtDropHint.Text = T("Hashing typed text ({0} characters)", text.Length);
             ShowResults();
