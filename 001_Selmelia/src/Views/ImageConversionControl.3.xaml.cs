@@ -286,8 +286,9 @@ namespace Selmelia.Views
                                     // beside the original.
                                     imgPreview.Source = null;
                                     await Task.Delay(100);
+                                    string replacedPath = IOPath.ChangeExtension(file.FilePath, IOPath.GetExtension(finalOutputPath));
                                     File.Delete(file.FilePath);
-                                    File.Move(finalOutputPath, file.FilePath);
+                                    File.Move(finalOutputPath, replacedPath);
                                 }
                                 catch (Exception)
                                 {
@@ -426,11 +427,14 @@ namespace Selmelia.Views
                             continue;
                         }
 
-                        // The temp name comes from the base name only, so two inputs with the same
-                        // name in different folders overwrite each other's downscaled copy.
-                        string downscaledPath = Path.Combine(tempDownscaleDir, $"{Path.GetFileNameWithoutExtension(filePath)}_downscaled{Path.GetExtension(filePath)}");
+                        // The temp name adds a unique part to the base name, so inputs with the same
+                        // name in different folders keep separate downscaled copies.
+                        string downscaledPath = Path.Combine(tempDownscaleDir, $"{Path.GetFileNameWithoutExtension(filePath)}_{Guid.NewGuid():N}_downscaled{Path.GetExtension(filePath)}");
 
-                        using var tempImage = SDImage.FromFile(filePath);
+                        SDImage decodedDds;
+                        try { decodedDds = SDImage.FromFile(filePath); }
+                        catch { continue; }
+                        using var tempImage = decodedDds;
                         if (tempImage.Width <= 2048 && tempImage.Height <= 2048)
                         {
                             continue;
@@ -468,7 +472,7 @@ namespace Selmelia.Views
                             continue;
 
                         string downscaledPath = Path.Combine(tempDownscaleDir,
-                            $"{Path.GetFileNameWithoutExtension(filePath)}_downscaled{Path.GetExtension(filePath)}");
+                            $"{Path.GetFileNameWithoutExtension(filePath)}_{Guid.NewGuid():N}_downscaled{Path.GetExtension(filePath)}");
 
                         double aspectRatio = (double)tempImage.Width / tempImage.Height;
                         int targetWidth, targetHeight;
