@@ -480,6 +480,9 @@ namespace Selmelia.Views
                     var result = await ProcessImageFileAsync(selectedFile, toFormat, linkedCts.Token);
 
                     conversionStopwatch?.Stop();
+                    // A cancel or timeout comes back as a failed result, which the catch below
+                    // then reports as cancelled rather than as a conversion error.
+                    if (!result.Success) linkedCts.Token.ThrowIfCancellationRequested();
 
                     HandleConversionResult(
                         result.Success,
@@ -770,7 +773,7 @@ namespace Selmelia.Views
                     // The original is deleted only after a successful conversion; any failure in
                     // this block is swallowed, so the converted file counts as a success even if
                     // the source remains.
-                    if (replaceOriginal)
+                    if (replaceOriginal && File.Exists(outputPath))
                     {
                         try
                         {
