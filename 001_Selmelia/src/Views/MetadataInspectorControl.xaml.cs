@@ -578,6 +578,8 @@ public partial class MetadataInspectorControl : UserControl
                 ShowReport(report);
             }
 
+            await LoadEditableFieldsAsync(result.OutputPath, report.FileType);
+
             // Clamped at zero because re-inspection can report more entries than before. An
             // invalid report counts as zero entries.
             var removed = Math.Max(0, entriesBefore - (report?.MetadataEntryCount ?? 0));
