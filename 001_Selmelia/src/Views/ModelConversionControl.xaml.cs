@@ -513,7 +513,7 @@ namespace Selmelia.Views
                 lastAdded = item;
             }
 
-            if (addedCount == 0) return;
+            if (addedCount == 0) { dropAreaTimer?.Start(); return; }
 
             if (lastAdded != null)
             {
@@ -638,8 +638,8 @@ namespace Selmelia.Views
             conversionCts = new CancellationTokenSource();
 
             StartProcessingAnimation();
-            btnConvert.IsEnabled = false;
-            btnCompactConvert.IsEnabled = false;
+            btnConvert.IsEnabled = true;
+            btnCompactConvert.IsEnabled = true;
             lvModelFiles.IsEnabled = false;
 
             // The target format is read from the combo box at click time and stored lowercase
@@ -742,9 +742,11 @@ namespace Selmelia.Views
                             TryReplaceOriginal(item.FilePath, result.OutputPath);
                         }
 
-                        // After a replace, the converted data sits at the original path, so
-                        // history records that path instead of the output path.
-                        var historyOutput = conversionOptionsSettings.ReplaceOriginal ? item.FilePath : result.OutputPath;
+                        // After a replace, the converted data sits at the original path with the
+                        // new extension, so history records that path instead of the output path.
+                        var historyOutput = conversionOptionsSettings.ReplaceOriginal && !File.Exists(result.OutputPath)
+                            ? Path.ChangeExtension(item.FilePath, Path.GetExtension(result.OutputPath))
+                            : result.OutputPath;
                         LogModelConversionHistory(item, historyOutput, conversionOptionsSettings.TargetFormat, conversionOptionsSettings.ReplaceOriginal);
 
                         // Converted items leave the list, so on a partial failure only the failed
@@ -1048,6 +1050,20 @@ namespace Selmelia.Views
                 // File.Replace needs a backup path. It is the original path with a .bak extension,
                 // and it is deleted once the replace succeeds.
                 var backup = Path.ChangeExtension(originalPath, ".bak");
+                var target = Path.ChangeExtension(originalPath, Path.GetExtension(newPath));
+
+                // With a different format, the converted file takes the original's name with the
+                // new extension and the original is removed.
+                if (!string.Equals(target, originalPath, StringComparison.OrdinalIgnoreCase))
+                {
+                    if (!string.Equals(Path.GetFullPath(target), Path.GetFullPath(newPath), StringComparison.OrdinalIgnoreCase))
+                    {
+                        if (File.Exists(target)) return;
+                        File.Move(newPath, target);
+                    }
+                    File.Delete(originalPath);
+                    return;
+                }
 
                 // This moves the converted file over the original, so the original's name is kept
                 // and the separate output file no longer exists.
