@@ -72,6 +72,7 @@ namespace Selmelia.Views
                 ProgressBar.Value = 100;
                 ProgressText.Text = "100%";
                 btnCancel.Content = EmailSender.T("Close", null);
+                btnCancel.IsEnabled = true;
             });
         }
 
@@ -82,6 +83,7 @@ namespace Selmelia.Views
                 _isCompleted = true;
                 StatusMessage.Text = "Error: " + errorMessage;
                 btnCancel.Content = EmailSender.T("Close", null);
+                btnCancel.IsEnabled = true;
                 HeaderIcon.Text = "\uE783"; // Error icon
             });
         }
