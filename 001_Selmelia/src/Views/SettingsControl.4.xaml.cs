@@ -413,9 +413,10 @@ namespace Selmelia.Views
                 if (transform != null)
                 {
                     var p = transform.Transform(new Point(0,0));
-                    // This centres the section in the viewport. For example, Y 900, viewport 600
+                    // Y is relative to the visible area, so the current offset is added. This
+                    // centres the section in the viewport. For example, offset 0, Y 900, viewport 600
                     // and height 200 give 900 - 200 = 700. A negative result is clamped to 0.
-                    double target = p.Y - (RootScroll.ViewportHeight - SidebarExpander.ActualHeight) / 2.0;
+                    double target = RootScroll.VerticalOffset + p.Y - (RootScroll.ViewportHeight - SidebarExpander.ActualHeight) / 2.0;
                     if (target < 0) target = 0;
                     RootScroll.ScrollToVerticalOffset(target);
                 }
