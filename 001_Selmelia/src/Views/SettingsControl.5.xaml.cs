@@ -60,6 +60,8 @@ namespace Selmelia.Views
                         
                         // Clears the local Height and resets Opacity so the content is at full
                         // size and fully visible the next time the expander opens.
+                        fe.BeginAnimation(FrameworkElement.HeightProperty, null);
+                        fe.BeginAnimation(UIElement.OpacityProperty, null);
                         fe.ClearValue(FrameworkElement.HeightProperty);
                         fe.Opacity = 1.0;
                     };
@@ -211,6 +213,8 @@ namespace Selmelia.Views
                 try
                 {
                     
+                    content.BeginAnimation(FrameworkElement.HeightProperty, null);
+                    content.BeginAnimation(UIElement.OpacityProperty, null);
                     content.ClearValue(FrameworkElement.HeightProperty);
                     content.Opacity = 1.0;
                     
@@ -403,12 +407,12 @@ namespace Selmelia.Views
                 else
                 {
                     // A drop on a non-item element or on empty space moves the item to the end.
-                    newIndex = _sidebarItemsVM.Count - 1;
+                    newIndex = _sidebarItemsVM.Count;
                 }
             }
             else
             {
-                newIndex = _sidebarItemsVM.Count - 1;
+                newIndex = _sidebarItemsVM.Count;
             }
 
             // When an item moves down, its removal shifts later items up by one. For example,
