@@ -165,9 +165,10 @@ namespace Selmelia.Views
 
                 txtModuleInstallPath.Text = defaultBasePath;
 
-                if (installedModules.Count > 0)
+                // A failed move leaves modules in the custom folder, so the setting is kept.
+                if (installedModules.Count > 0 && !await MoveInstalledModulesAsync(defaultBasePath))
                 {
-                    await MoveInstalledModulesAsync(defaultBasePath);
+                    return;
                 }
 
                 // Settings are loaded again rather than reusing the copy above, because the move
@@ -184,9 +185,9 @@ namespace Selmelia.Views
 
         /// <summary>
         /// Moves every installed module to newBasePath one at a time, then saves newBasePath as the
-        /// custom path.
+        /// custom path if every module moved. Returns whether every module moved.
         /// </summary>
-        private async Task MoveInstalledModulesAsync(string newBasePath)
+        private async Task<bool> MoveInstalledModulesAsync(string newBasePath)
         {
             // The installed list is rebuilt here rather than taken from the caller, so a module
             // whose state changed after the click is still handled correctly.
@@ -194,7 +195,9 @@ namespace Selmelia.Views
                 .Where(m => ModuleManager.IsModuleInstalled(m))
                 .ToList();
 
-            if (installedModules.Count == 0) return;
+            if (installedModules.Count == 0) return true;
+
+            bool allMoved = true;
 
             try
             {
@@ -232,6 +235,7 @@ namespace Selmelia.Views
 
                     if (!success)
                     {
+                        allMoved = false;
                         var errorState = new ModuleDownloadState
                         {
                             Status = ModuleDownloadStatus.Failed,
@@ -255,20 +259,32 @@ namespace Selmelia.Views
                     }
                 }
 
-                // This runs after the loop whether or not every move succeeded.
-                var settings = Selmelia.Utilities.UserSettings.LoadSettings();
-                settings.CustomModuleInstallPath = newBasePath;
-                Selmelia.Utilities.UserSettings.SaveSettings(settings);
+                // The new path is saved only when every move succeeded.
+                if (allMoved)
+                {
+                    var settings = Selmelia.Utilities.UserSettings.LoadSettings();
+                    settings.CustomModuleInstallPath = newBasePath;
+                    Selmelia.Utilities.UserSettings.SaveSettings(settings);
+                }
 
                 DownloadQueueService.Instance.InvalidateAllCaches();
             }
             catch (Exception ex)
             {
+                allMoved = false;
                 System.Windows.MessageBox.Show($"Error moving modules: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 // After an unexpected exception, states are re-read from disk, so cards left
                 // showing "Moving..." reflect where the modules actually are.
                 DownloadQueueService.Instance.RefreshModuleStates();
             }
+
+            // The setting is unchanged, so the box shows the folder that is still in use.
+            if (!allMoved)
+            {
+                txtModuleInstallPath.Text = ResourcePathResolver.GetEffectiveModuleRoot(Selmelia.Utilities.UserSettings.LoadSettings(), true);
+            }
+
+            return allMoved;
         }
 
         /// <summary>
@@ -651,9 +667,9 @@ namespace Selmelia.Views
                     // If the install directory is gone, the uninstall actually succeeded.
                     // Reconcile the UI instead of showing an error.
                     string installPathAfter = ModuleManager.GetModuleInstallPath(module);
-                    // An empty path or a missing folder is treated as uninstalled. The uninstall
-                    // is recorded and the card is reset, and no error is shown.
-                    if (string.IsNullOrEmpty(installPathAfter) || !Directory.Exists(installPathAfter))
+                    // An empty path or a missing folder or executable is treated as uninstalled.
+                    // The uninstall is recorded and the card is reset, and no error is shown.
+                    if (string.IsNullOrEmpty(installPathAfter) || (!Directory.Exists(installPathAfter) && !File.Exists(installPathAfter)))
                     {
                         ModuleVersionManager.TrackUninstallation(ModuleVersionManager.GetModuleKey(module));
                         ModuleVersionManager.RemoveInstalledVersion(module);
