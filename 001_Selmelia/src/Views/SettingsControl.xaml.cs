@@ -526,6 +526,14 @@ namespace Selmelia.Views
             
             InitializeModuleManagement();
 
+            if (_cooldownTimer == null)
+            {
+                _cooldownTimer = new DispatcherTimer();
+                _cooldownTimer.Interval = TimeSpan.FromSeconds(0.1);
+                _cooldownTimer.Tick += CooldownTimer_Tick;
+                if (_cooldownRemaining > 0) _cooldownTimer.Start();
+            }
+
             // Subscribe to the download-service signal.
             DownloadQueueService.Instance.ModuleStateChanged += OnDownloadServiceModuleStateChanged;
         }
