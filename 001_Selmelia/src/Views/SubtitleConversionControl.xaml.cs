@@ -778,11 +778,9 @@ namespace Selmelia.Views
                             TryReplaceOriginal(item.FilePath, result.OutputPath);
                         }
 
-                        // History records the source path as the output when the original was
-                        // replaced, since that is where the user expects the file to be.
-                        string historyOutputPath = conversionOptions.ReplaceOriginal
-                            ? item.FilePath
-                            : result.OutputPath;
+                        // History records the file actually written as the output, including
+                        // when the original was replaced, since the new file has its own name.
+                        string historyOutputPath = result.OutputPath;
                         LogSubtitleConversionHistory(item, historyOutputPath, conversionOptions.TargetFormat, conversionOptions.ReplaceOriginal, result.OutputBytes);
 
                         // Converted files are removed from the list one by one, so after a cancel
