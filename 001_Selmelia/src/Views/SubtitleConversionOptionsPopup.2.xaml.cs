@@ -224,6 +224,7 @@ namespace Selmelia.Views
                 {
                     // With reduced motion no animation runs, so opacity is set directly; a panel
                     // left at 0 by an earlier fade-out would otherwise stay invisible.
+                    spCustomDirectory.BeginAnimation(OpacityProperty, null);
                     spCustomDirectory.Opacity = 1;
                 }
             }
