@@ -232,7 +232,8 @@ namespace Selmelia.Views.TutorialPages
                     var currentState = DownloadQueueService.Instance.GetModuleState(module.Value);
                     // Ticking a module that is already installed must not queue it again. This
                     // also covers the programmatic tick in the Installed case.
-                    if (currentState?.Status != ModuleDownloadStatus.Installed)
+                    if (currentState?.Status != ModuleDownloadStatus.Installed &&
+                        currentState?.Status != ModuleDownloadStatus.Extracting)
                     {
                         DownloadQueueService.Instance.QueueDownload(module.Value);
                     }
