@@ -293,10 +293,12 @@ namespace Selmelia.Views
                 });
                 try
                 {
+                    var errorTask = process?.StandardError.ReadToEndAsync();
+                    process?.StandardOutput.ReadToEnd();
                     process?.WaitForExit();
                     if (process?.ExitCode != 0)
                     {
-                        string errorOutput = process?.StandardError.ReadToEnd() ?? "Unknown error";
+                        string errorOutput = errorTask?.Result ?? "Unknown error";
                         throw new Exception("7z extraction failed: " + errorOutput);
                     }
                 }
@@ -352,6 +354,10 @@ namespace Selmelia.Views
                     writer.WriteLine($"echo Extracting archive >> \"{logFilePath}\"");
                     string _7z = ToolExtractionService.Get7zaPath();
                     writer.WriteLine($"\"{_7z}\" x \"{_tempDownloadFile}\" -o\"{upscalerSourcePath}\" -y");
+                    writer.WriteLine("if errorlevel 1 (");
+                    writer.WriteLine($"  echo Extraction failed >> \"{logFilePath}\"");
+                    writer.WriteLine("  exit 1");
+                    writer.WriteLine(")");
                     writer.WriteLine($"if exist \"{upscalerSourcePath}\\upscale\" (");
                     writer.WriteLine($"  set SOURCE_FOLDER=\"{upscalerSourcePath}\\upscale\"");
                     writer.WriteLine($") else (");
@@ -388,12 +394,6 @@ namespace Selmelia.Views
                     {
                         for (int i = 0; i < 180; i++)
                         {
-                            if (Directory.Exists(upscalerDestFolder) &&
-                                Directory.GetFiles(upscalerDestFolder, "*.*", System.IO.SearchOption.AllDirectories).Length > 0)
-                            {
-                                extractionComplete = true;
-                                break;
-                            }
                             if (File.Exists(logFilePath))
                             {
                                 string logContents = File.ReadAllText(logFilePath);
@@ -402,6 +402,8 @@ namespace Selmelia.Views
                                     extractionComplete = true;
                                     break;
                                 }
+                                if (logContents.Contains("Extraction failed"))
+                                    break;
                             }
                             System.Threading.Thread.Sleep(1000);
                         }
