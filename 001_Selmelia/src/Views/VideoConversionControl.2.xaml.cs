@@ -600,6 +600,14 @@ namespace Selmelia.Views
                 isProcessing = false;
                 return;
             }
+
+            // A canceled batch keeps its token source until its loop has ended, so a new batch
+            // does not start before then.
+            if (_upscaleCts != null)
+            {
+                SetStatus(T("Upscaling canceled."));
+                return;
+            }
             
             // The selected item must be a string starting with "Upscale to ". Any other item or an
             // empty file list stops here before any license or model check.
@@ -949,7 +957,8 @@ namespace Selmelia.Views
             int processedCount = 0;
             var failedFiles = new List<string>();
             isProcessing = true;
-            _upscaleCts = new System.Threading.CancellationTokenSource();
+            var cts = new System.Threading.CancellationTokenSource();
+            _upscaleCts = cts;
 
             // Animate convert button to Cancel during interpolation
             AnimateConversionButtonToCancel();
@@ -969,7 +978,7 @@ namespace Selmelia.Views
             {
             while (videoFiles.Count > 0)
             {
-                if (_upscaleCts.Token.IsCancellationRequested) break;
+                if (cts.Token.IsCancellationRequested) break;
 
                 var file = videoFiles.First();
                 DisplayPreview(file.FilePath);
@@ -1030,7 +1039,7 @@ namespace Selmelia.Views
                         });
                     });
 
-                    bool success = await RifeProcessor.InterpolateVideoAsync(file.FilePath, outputPath, percentProgress, _upscaleCts.Token, phaseProgress, rifeSession);
+                    bool success = await RifeProcessor.InterpolateVideoAsync(file.FilePath, outputPath, percentProgress, cts.Token, phaseProgress, rifeSession);
 
                     // Only success together with an existing output file counts. Anything else is
                     // recorded as failed.
@@ -1085,7 +1094,14 @@ namespace Selmelia.Views
                 rifeSession?.Dispose();
             }
 
-            if (_upscaleCts.Token.IsCancellationRequested)
+            // A newer run has started after a cancel; the shared state now belongs to it.
+            if (!ReferenceEquals(_upscaleCts, cts))
+            {
+                cts.Dispose();
+                return;
+            }
+
+            if (cts.Token.IsCancellationRequested)
                 SetStatus(T("Frame interpolation canceled."));
             else if (failedFiles.Count > 0)
                 SetStatus(T("Interpolated {0} of {1} videos. {2} failed.", processedCount, totalFiles, failedFiles.Count));
@@ -1097,8 +1113,8 @@ namespace Selmelia.Views
             // Re-animate the button back from Cancel to original state
             await ResetConversionButtonAnimated();
 
-            _upscaleCts.Dispose();
-            _upscaleCts = null;
+            cts.Dispose();
+            if (ReferenceEquals(_upscaleCts, cts)) _upscaleCts = null;
             isProcessing = false;
             videoFiles.Clear();
             UpdateFileListVisibility();
