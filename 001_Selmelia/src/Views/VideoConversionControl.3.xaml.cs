@@ -169,7 +169,8 @@ namespace Selmelia.Views
             isProcessing = true;
             // A fresh token source for each run. The cancel branch at the top reaches it through
             // this field.
-            _upscaleCts = new CancellationTokenSource();
+            var cts = new CancellationTokenSource();
+            _upscaleCts = cts;
             AnimateConversionButtonToCancel();
             // Freeze UI during processing
             lvVideoFiles.IsEnabled = false;
@@ -182,7 +183,7 @@ namespace Selmelia.Views
             {
                 // Always takes the head of the queue. Every path through the body either removes
                 // that file or breaks out of the loop, so it cannot spin on the same item.
-                while (videoFiles.Count > 0 && !_upscaleCts.Token.IsCancellationRequested)
+                while (videoFiles.Count > 0 && !cts.Token.IsCancellationRequested)
                 {
                     var file = videoFiles.First();
 
@@ -253,7 +254,7 @@ namespace Selmelia.Views
                             outputPath,
                             tempDir,
                             upscaleSettings,
-                            _upscaleCts.Token,
+                            cts.Token,
                             (status) =>
                             {
                                 // The progress callback may come from a non-UI thread, so the
@@ -341,11 +342,18 @@ namespace Selmelia.Views
                 videoUpscaleSession?.Dispose();
             }
 
+            // A newer run has started after a cancel; the shared state now belongs to it.
+            if (!ReferenceEquals(_upscaleCts, cts))
+            {
+                cts.Dispose();
+                return;
+            }
+
             if (saveDialogCancelledDuringUpscale)
             {
                 SetStatus(this.T("Upscaling canceled - no save location selected."));
             }
-            else if (_upscaleCts.Token.IsCancellationRequested)
+            else if (cts.Token.IsCancellationRequested)
             {
                 SetStatus(this.T("Upscaling canceled."));
             }
@@ -360,8 +368,8 @@ namespace Selmelia.Views
             await ResetConversionButtonAnimated();
 
             // Only disposed here, after the loop has stopped using the token.
-            _upscaleCts.Dispose();
-            _upscaleCts = null;
+            cts.Dispose();
+            if (ReferenceEquals(_upscaleCts, cts)) _upscaleCts = null;
             isUpscaling = false;
             isProcessing = false;
 
@@ -533,11 +541,9 @@ namespace Selmelia.Views
                         mediaPreview.Source = null;
                     });
                     await Task.Delay(200);
-                    // There is a window between this delete and the move where the original is
-                    // gone. If the move fails, only the temp copy remains, and it sits in the
-                    // folder that is cleaned up afterwards.
-                    File.Delete(inputPath);
-                    File.Move(actualOutputPath, outputPath);
+                    // The move overwrites the original in one step, so if it fails the original
+                    // is still in place.
+                    File.Move(actualOutputPath, outputPath, true);
                 }
 
                 return File.Exists(outputPath);
@@ -590,10 +596,12 @@ namespace Selmelia.Views
                 {
                     process.Start();
                     ExternalProcessManager.Track(process, "FFprobe video frame rate");
-                    // stdout is fully read before stderr. If a process fills the stderr pipe
-                    // first, both reads can block until it exits.
-                    string output = await process.StandardOutput.ReadToEndAsync();
-                    string error = await process.StandardError.ReadToEndAsync();
+                    // stdout and stderr are read at the same time so neither pipe can fill and
+                    // block the process.
+                    var outputTask = process.StandardOutput.ReadToEndAsync();
+                    var errorTask = process.StandardError.ReadToEndAsync();
+                    string output = await outputTask;
+                    string error = await errorTask;
                     await process.WaitForExitAsync();
 
                     string combinedOutput = output + error;
