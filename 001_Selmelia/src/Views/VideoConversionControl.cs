@@ -106,9 +106,9 @@ namespace Selmelia.Views
             Loaded += VideoConversionControl_Loaded;
             Unloaded += VideoConversionControl_Unloaded;
             IsVisibleChanged += VideoConversionControl_IsVisibleChanged;
-            // This subscription is made once, in the constructor, but Unloaded removes it. A
-            // control that is unloaded and loaded again therefore stops getting preview-setting
-            // changes.
+            // This subscription is made in the constructor. Unloaded removes it and Loaded
+            // makes it again, so a control that is unloaded and loaded again keeps getting
+            // preview-setting changes.
             App.PreviewSettingsChanged += OnPreviewSettingsChanged;
             cbToFormat.ItemsSource = videoFormats;
             string defaultFormat;
@@ -202,6 +202,8 @@ namespace Selmelia.Views
         
         private async void VideoConversionControl_Loaded(object sender, RoutedEventArgs e)
         {
+            App.PreviewSettingsChanged -= OnPreviewSettingsChanged;
+            App.PreviewSettingsChanged += OnPreviewSettingsChanged;
             // This repeats the 400-pixel width test from UserControl_SizeChanged. It is needed
             // because SizeChanged may not have fired before the first layout, and both places must
             // use the same threshold.
