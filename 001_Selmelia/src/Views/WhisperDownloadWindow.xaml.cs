@@ -392,7 +392,7 @@ namespace Selmelia.Views
                 {
                     // New format: files directly at root of extraction folder
                     string[] folders = Directory.GetDirectories(tempExtractFolder);
-                    extractedWhisperFolder = folders.Length == 1 ? folders[0] : tempExtractFolder;
+                    extractedWhisperFolder = folders.Length == 1 && Directory.GetFiles(tempExtractFolder).Length == 0 ? folders[0] : tempExtractFolder;
                 }
 
                 string whisperDestFolder = Path.Combine(_destinationFolder, "whisper");
@@ -460,6 +460,10 @@ namespace Selmelia.Views
                     // Use 7za.exe extraction service
                     string sevenZipPath = ToolExtractionService.Get7zaPath();
                     writer.WriteLine($"\"{sevenZipPath}\" x \"{_tempDownloadFile}\" -o\"{tempExtractFolder}\" -y");
+                    writer.WriteLine("if errorlevel 1 (");
+                    writer.WriteLine("  echo Extraction failed >> \"" + logFilePath + "\"");
+                    writer.WriteLine("  exit 1");
+                    writer.WriteLine(")");
 
                     writer.WriteLine("echo Preparing destination >> \"" + logFilePath + "\"");
                     writer.WriteLine($"if exist \"{whisperDestFolder}\" rmdir /S /Q \"{whisperDestFolder}\"");
@@ -508,6 +512,7 @@ namespace Selmelia.Views
                         for (int i = 0; i < maxWaitSeconds; i++)
                         {
                             if (Directory.Exists(whisperDestFolder) &&
+                                File.Exists(logFilePath) && File.ReadAllText(logFilePath).Contains("Extraction complete") &&
                                 Directory.GetFiles(whisperDestFolder, "*.*", SearchOption.AllDirectories).Length > 0)
                             {
                                 extractionComplete = true;
@@ -522,6 +527,8 @@ namespace Selmelia.Views
                                     extractionComplete = true;
                                     break;
                                 }
+                                if (log.Contains("Extraction failed"))
+                                    break;
                             }
 
                             Thread.Sleep(1000);
