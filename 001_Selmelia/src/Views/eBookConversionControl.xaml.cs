@@ -711,7 +711,8 @@ namespace Selmelia.Views
         }
         private void chkCustomSave_Checked(object sender, RoutedEventArgs e)
         {
-            spCustomSave.Visibility = Visibility.Visible;
+            // The folder row stays hidden in the compact layout, as UserControl_SizeChanged hides it.
+            if (!isCompactMode) spCustomSave.Visibility = Visibility.Visible;
             var settings = UserSettings.LoadSettings();
             if (string.IsNullOrEmpty(txtSaveDirectory.Text) && !string.IsNullOrEmpty(settings.DefaultCustomSaveDirectory))
             {
@@ -889,7 +890,7 @@ namespace Selmelia.Views
             }
             // isConverting blocks drops and browsing while files are being processed.
             isConverting = true;
-            btnConvert.IsEnabled = false;
+            btnConvert.IsEnabled = true;
             AnimateConversionButtonToCancel();
             StartConversionAnimation();
             lvEbookFiles.IsEnabled = false;
@@ -1024,10 +1025,9 @@ namespace Selmelia.Views
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 string outExt = "." + toFormat.ToLower();
-                // This reads conversionOptions.ReplaceOriginal, not chkReplaceOriginal. The
-                // checkbox is only loaded from settings in the constructor, so ticking it has no
-                // effect here.
-                bool replaceOriginal = conversionOptions.ReplaceOriginal;
+                // This reads chkReplaceOriginal, which the constructor loads from settings, so the
+                // checkbox's current state decides whether the original is replaced.
+                bool replaceOriginal = chkReplaceOriginal.IsChecked == true;
                 string outputPath;
                 if (replaceOriginal)
                 {
@@ -1035,10 +1035,10 @@ namespace Selmelia.Views
                     // extension changes. For example, book.mobi becomes book.epub.
                     outputPath = Path.ChangeExtension(file.FilePath, outExt);
                 }
-                else if (!string.IsNullOrEmpty(conversionOptions.CustomSaveDirectory))
+                else if (chkCustomSave.IsChecked == true && !string.IsNullOrEmpty(txtSaveDirectory.Text))
                 {
                     string fileName = Path.GetFileNameWithoutExtension(file.FilePath) + outExt;
-                    outputPath = Path.Combine(conversionOptions.CustomSaveDirectory, fileName);
+                    outputPath = Path.Combine(txtSaveDirectory.Text, fileName);
                 }
                 else
                 {
@@ -1162,7 +1162,10 @@ namespace Selmelia.Views
                 optionsPopup.RenderTransform = scale;
                 optionsPopup.RenderTransformOrigin = new Point(0.5, 0.5);
                 // The popup edits are copied back only through OptionsApplied, which replaces the
-                // options and persists them.
+                // options and persists them. The panel's save checkboxes decide at conversion time,
+                // so the popup starts from them and hands its choices back to them.
+                conversionOptions.ReplaceOriginal = chkReplaceOriginal.IsChecked == true;
+                conversionOptions.CustomSaveDirectory = chkCustomSave.IsChecked == true ? txtSaveDirectory.Text : "";
                 optionsPopup.LoadOptions(conversionOptions);
 
                 // Filter fields based on initially selected format
@@ -1174,6 +1177,9 @@ namespace Selmelia.Views
                 {
                     conversionOptions = args.Options;
                     SaveOptionsToSettings();
+                    chkReplaceOriginal.IsChecked = conversionOptions.ReplaceOriginal;
+                    chkCustomSave.IsChecked = !string.IsNullOrEmpty(conversionOptions.CustomSaveDirectory);
+                    if (chkCustomSave.IsChecked == true) txtSaveDirectory.Text = conversionOptions.CustomSaveDirectory;
                 };
                 optionsPopup.btnClose.Click += (s, e) =>
                 {
