@@ -651,9 +651,9 @@ namespace Selmelia.Modules
         }
 
         /// <summary>
-        /// Control words go first, then the braces and backslashes, then whitespace is collapsed.
-        /// The order matters: "{\b Hello}\par world" becomes "Hello world". Only lowercase control
-        /// words match.
+        /// The text comes from ExtractTextFromRtf, which decodes escaped characters and skips
+        /// destination groups, and its whitespace is collapsed: "{\b Hello}\par world" becomes
+        /// "Hello world".
         /// </summary>
         private static string ExtractRtfText(string rtfContent)
         {
@@ -661,15 +661,7 @@ namespace Selmelia.Modules
             
             try
             {
-                // Remove RTF control codes and keep only text
-                var textOnly = System.Text.RegularExpressions.Regex.Replace(
-                    System.Text.RegularExpressions.Regex.Replace(
-                        System.Text.RegularExpressions.Regex.Replace(rtfContent, 
-                            @"\\[a-z]+\d*\s?", " "), // Remove RTF control words
-                        @"[\{\}\\]", ""), // Remove remaining RTF control characters
-                    @"\s+", " "); // Normalize whitespace
-                
-                return textOnly.Trim();
+                return System.Text.RegularExpressions.Regex.Replace(ExtractTextFromRtf(rtfContent), @"\s+", " ").Trim();
             }
             catch (Exception)
             {
