@@ -471,10 +471,13 @@ namespace Selmelia.Modules
             // Descendants visits elements at every depth, and InnerText includes nested text, so a
             // listed element inside another is emitted twice. For example, <li><p>x</p></li> gives
             // "- x" and "x". Unlisted tags are skipped, but their listed descendants still appear.
+            // A list item's text leaves out its nested lists, whose items come on their own lines.
             var nodes = (doc.DocumentNode.SelectSingleNode("//body") ?? doc.DocumentNode).Descendants().Where(n => n.NodeType == HtmlNodeType.Element);
             foreach (var node in nodes)
             {
-                string text = HtmlEntity.DeEntitize(node.InnerText).Trim();
+                string text = HtmlEntity.DeEntitize(node.Name == "li"
+                    ? string.Concat(node.ChildNodes.Where(n => n.Name != "ul" && n.Name != "ol").Select(n => n.InnerText))
+                    : node.InnerText).Trim();
                 // Elements whose text is only whitespace produce nothing.
                 if (string.IsNullOrEmpty(text)) continue;
                 switch (node.Name.ToLower())
