@@ -648,11 +648,12 @@ namespace Selmelia.Modules
                                 }
 
                                 // Extract runs with formatting
-                                foreach (var run in para.Elements<DocumentFormat.OpenXml.Wordprocessing.Run>())
+                                foreach (var run in para.Descendants<DocumentFormat.OpenXml.Wordprocessing.Run>()
+                                    .Where(r => r.Ancestors<DocumentFormat.OpenXml.Wordprocessing.Paragraph>().FirstOrDefault() == para && !r.Ancestors<DocumentFormat.OpenXml.Wordprocessing.DeletedRun>().Any()))
                                 {
-                                    // Only direct runs are read, so runs inside hyperlinks or
-                                    // content controls are left out. Tabs and breaks have no text
-                                    // and vanish from InnerText.
+                                    // Runs inside hyperlinks, fields, insertions or content
+                                    // controls are read too; deleted runs are not. Tabs and breaks
+                                    // have no text and vanish from InnerText.
                                     var rtfRun = new RtfTextSegment
                                     {
                                         Text = run.InnerText
