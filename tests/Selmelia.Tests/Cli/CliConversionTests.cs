@@ -1,8 +1,13 @@
 using System.IO.Compression;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
 using ClosedXML.Excel;
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Formats.Jpeg;
+using W = DocumentFormat.OpenXml.Wordprocessing;
 
 namespace Selmelia.Tests.Cli;
 
@@ -56,6 +61,110 @@ public class CliConversionTests
         var output = Path.ChangeExtension(input, format);
         Assert.Contains("Converted: " + input + " -> " + output, stdout);
         Assert.Contains(expected, File.ReadAllText(output).ReplaceLineEndings("\n"));
+    }
+
+    /// <summary>The paragraphs of a written document, each as its trimmed text, empty ones left out.</summary>
+    private static string[] ParagraphsOf(string path)
+    {
+        string[] paragraphs;
+        if (path.EndsWith(".docx") || path.EndsWith(".odt"))
+        {
+            using var zip = ZipFile.OpenRead(path);
+            var docx = path.EndsWith(".docx");
+            var xml = XDocument.Load(zip.GetEntry(docx ? "word/document.xml" : "content.xml")!.Open());
+            XNamespace ns = docx ? "http://schemas.openxmlformats.org/wordprocessingml/2006/main" : "urn:oasis:names:tc:opendocument:xmlns:text:1.0";
+            paragraphs = xml.Descendants(ns + "p").Select(p => docx ? string.Concat(p.Descendants(ns + "t").Select(t => t.Value)) : p.Value).ToArray();
+        }
+        else
+        {
+            paragraphs = File.ReadAllLines(path);
+        }
+
+        return paragraphs.Select(p => p.Trim()).Where(p => p.Length > 0).ToArray();
+    }
+
+    [Theory]
+    [InlineData("list.md", "- alpha\n  - beta\n- gamma\n\n```\nx < y && \"z\"\n```\n", "docx", "• alpha|• beta|• gamma|x < y && \"z\"")]
+    [InlineData("list.md", "- alpha\n  - beta\n- gamma\n\n```\nx < y && \"z\"\n```\n", "odt", "- alpha|- beta|- gamma|x < y && \"z\"")]
+    [InlineData("list.html", "<ul><li>alpha<ul><li>beta</li></ul></li><li>gamma</li></ul>", "md", "- alpha|- beta|- gamma")]
+    public void NestedListItemsAndCodeBlocksAreWrittenOnceAsTheyRead(string name, string content, string format, string expected)
+    {
+        using var sandbox = new CliSandbox();
+        var input = sandbox.WriteText(name, content);
+
+        var (code, _, stderr) = sandbox.Run("convert", "--input", input, "--output-format", format);
+
+        Assert.True(code == 0, stderr);
+        Assert.Equal(expected.Split('|'), ParagraphsOf(Path.ChangeExtension(input, format)));
+    }
+
+    [Theory]
+    [InlineData("txt")]
+    [InlineData("odt")]
+    [InlineData("rtf")]
+    public void WordTextInsideHyperlinksAndInsertionsIsKept(string format)
+    {
+        using var sandbox = new CliSandbox();
+        var input = sandbox.PathOf("link.docx");
+        using (var document = WordprocessingDocument.Create(input, WordprocessingDocumentType.Document))
+        {
+            var main = document.AddMainDocumentPart();
+            var link = main.AddHyperlinkRelationship(new Uri("https://example.com/"), true);
+            main.Document = new W.Document(new W.Body(new W.Paragraph(
+                new W.Run(new W.Text("See ") { Space = SpaceProcessingModeValues.Preserve }),
+                new W.Hyperlink(new W.Run(new W.Text("the site"))) { Id = link.Id },
+                new W.InsertedRun(new W.Run(new W.Text(" now") { Space = SpaceProcessingModeValues.Preserve })) { Id = "1", Author = "Ada" },
+                new W.DeletedRun(new W.Run(new W.DeletedText(" gone") { Space = SpaceProcessingModeValues.Preserve })) { Id = "2", Author = "Ada" })));
+        }
+
+        var (code, _, stderr) = sandbox.Run("convert", "--input", input, "--output-format", format);
+
+        Assert.True(code == 0, stderr);
+        var output = sandbox.PathOf("link." + format);
+        var text = format == "odt" ? string.Join("\n", ParagraphsOf(output)) : File.ReadAllText(output);
+        Assert.Contains("See the site now", text);
+        Assert.DoesNotContain("gone", text);
+    }
+
+    [Fact]
+    public void RtfToTextDecodesEscapesAndSkipsOptionalGroups()
+    {
+        using var sandbox = new CliSandbox();
+        var input = sandbox.WriteText("note.rtf", @"{\rtf1\ansi{\fonttbl{\f0 Arial;}}{\*\generator Riched20 10.0;}\f0 Caf\'e9 na\'efve, C:\\windows and \{braces\}\par}");
+
+        var (code, _, stderr) = sandbox.Run("convert", "--input", input, "--output-format", "txt");
+
+        Assert.True(code == 0, stderr);
+        Assert.Equal(@"Café naïve, C:\windows and {braces}", File.ReadAllText(sandbox.PathOf("note.txt")).Trim());
+    }
+
+    [Fact]
+    public void PdfToHtmlLinksImagesExtractedToAnotherFolder()
+    {
+        using var sandbox = new CliSandbox();
+        var input = sandbox.WritePdfWithImages("scan.pdf", 1);
+
+        var (code, _, stderr) = sandbox.Run("convert", "--input", input, "--output-format", "html", "--output", sandbox.PathOf("web/scan.html"),
+            "--extract-images-to-folder", "--image-extraction-path", sandbox.PathOf("images"));
+
+        Assert.True(code == 0, stderr);
+        var src = Regex.Match(File.ReadAllText(sandbox.PathOf("web/scan.html")), "<img src=\"([^\"]+)\"").Groups[1].Value;
+        Assert.Equal(sandbox.PathOf("images/page1_img1.png"), Path.GetFullPath(Path.Combine(sandbox.PathOf("web"), src)));
+    }
+
+    [Fact]
+    public void PdfToWordGivesEachImageItsOwnDrawingId()
+    {
+        using var sandbox = new CliSandbox();
+        var input = sandbox.WritePdfWithImages("scan.pdf", 2);
+
+        var (code, _, stderr) = sandbox.Run("convert", "--input", input, "--output-format", "docx");
+
+        Assert.True(code == 0, stderr);
+        using var document = WordprocessingDocument.Open(sandbox.PathOf("scan.docx"), false);
+        var ids = document.MainDocumentPart!.Document!.Descendants<DocumentFormat.OpenXml.Drawing.Wordprocessing.DocProperties>().Select(p => p.Id!.Value).ToList();
+        Assert.Equal(2, ids.Count);
+        Assert.Equal(ids.Count, ids.Distinct().Count());
     }
 
     [Fact]

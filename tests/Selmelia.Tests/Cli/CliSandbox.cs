@@ -3,6 +3,9 @@ using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
+using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Writer;
 
 namespace Selmelia.Tests.Cli;
 
@@ -107,6 +110,27 @@ internal sealed class CliSandbox : IDisposable
         }
 
         image.SaveAsPng(path);
+        return path;
+    }
+
+    /// <summary>A one-page PDF showing that many PNG images, one above the other.</summary>
+    public string WritePdfWithImages(string name, int count)
+    {
+        var png = new MemoryStream();
+        using (var image = new Image<Rgba32>(64, 48, new Rgba32(200, 40, 40)))
+        {
+            image.SaveAsPng(png);
+        }
+
+        var builder = new PdfDocumentBuilder();
+        var page = builder.AddPage(PageSize.A4);
+        for (var i = 0; i < count; i++)
+        {
+            page.AddPng(png.ToArray(), new PdfRectangle(72, 600 - i * 200, 264, 744 - i * 200));
+        }
+
+        var path = PathOf(name);
+        File.WriteAllBytes(path, builder.Build());
         return path;
     }
 
