@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
@@ -50,6 +51,7 @@ public class CliConversionTests
     [InlineData("talk.srt", "1\n00:00:01,000 --> 00:00:02,500\nHello there\n", "vtt", "00:00:01.000 --> 00:00:02.500\nHello there")]
     [InlineData("people.csv", "name,age\nAda,36\n", "json", "\"name\": \"Ada\"")]
     [InlineData("notes.md", "# Title\n\nSome *text*.\n", "html", "<h1 id=\"title\">Title</h1>")]
+    [InlineData("ada.vcf", "BEGIN:VCARD\nVERSION:3.0\nFN:Ada\nitem1.EMAIL:ada@example.com\nEND:VCARD\n", "json", "\"Email\": \"ada@example.com\"")]
     public void ConvertRoutesTextFormatsToTheirEngine(string name, string content, string format, string expected)
     {
         using var sandbox = new CliSandbox();
@@ -165,6 +167,39 @@ public class CliConversionTests
         var ids = document.MainDocumentPart!.Document!.Descendants<DocumentFormat.OpenXml.Drawing.Wordprocessing.DocProperties>().Select(p => p.Id!.Value).ToList();
         Assert.Equal(2, ids.Count);
         Assert.Equal(ids.Count, ids.Distinct().Count());
+    }
+
+    [Fact]
+    public void MarkdownToRtfStartsWithItsHeaderAndWritesANestedItemOnce()
+    {
+        using var sandbox = new CliSandbox();
+        var input = sandbox.WriteText("list.md", "# Title\n\n- one\n  - inner\n- two\n");
+
+        var (code, _, stderr) = sandbox.Run("convert", "--input", input, "--output-format", "rtf");
+
+        Assert.True(code == 0, stderr);
+        var rtf = Encoding.UTF8.GetString(File.ReadAllBytes(sandbox.PathOf("list.rtf")));
+        Assert.StartsWith(@"{\rtf1", rtf, StringComparison.Ordinal);
+        Assert.Single(Regex.Matches(rtf, "inner"));
+        Assert.Contains(@"\pard\li720\f2\fs22 - inner\par", rtf);
+    }
+
+    /// <summary>A German culture reads "1.5" as 15 (the dot groups thousands there), so the files' dot decimals must not go through it.</summary>
+    [Theory]
+    [InlineData("prices.csv", "name,price\nTea,1.5\n")]
+    [InlineData("prices.tsv", "name\tprice\nTea\t1.5\n")]
+    public void DelimitedTextToXlsxKeepsDotDecimalsUnderACommaCulture(string name, string content)
+    {
+        using var sandbox = new CliSandbox();
+        var input = sandbox.WriteText(name, content);
+        var environment = CliSandbox.ProfileEnvironment(sandbox.PathOf("profile"));
+        environment["LC_ALL"] = "de_DE.UTF-8";
+
+        var (code, _, stderr) = CliProcess.Run(environment, "convert", "--input", input, "--output-format", "xlsx");
+
+        Assert.True(code == 0, stderr);
+        using var workbook = new XLWorkbook(sandbox.PathOf("prices.xlsx"));
+        Assert.Equal(1.5, workbook.Worksheet(1).Cell("B2").GetDouble());
     }
 
     [Fact]
