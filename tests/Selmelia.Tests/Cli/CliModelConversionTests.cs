@@ -56,6 +56,23 @@ public class CliModelConversionTests
         Assert.Equal(36, (int)gltf["accessors"]![(int)primitive["indices"]!]!["count"]!);
     }
 
+    /// <summary>Assimp works on a copy in an ASCII-only folder; a glTF's buffer file must go with it both ways.</summary>
+    [Fact]
+    public void GltfWithItsBufferFileConvertsInANonAsciiFolder()
+    {
+        using var sandbox = new CliSandbox();
+        var input = sandbox.WriteText("modèles/cube.obj", CubeObj);
+
+        var (toGltf, _, stderr) = sandbox.Run("convert", "--input", input, "--output-format", "gltf");
+        Assert.True(toGltf == 0, stderr);
+        var gltf = JsonNode.Parse(File.ReadAllText(sandbox.PathOf("modèles/cube.gltf")))!;
+        Assert.True(File.Exists(sandbox.PathOf("modèles/" + (string)gltf["buffers"]![0]!["uri"]!)));
+        var (toStl, _, stderrStl) = sandbox.Run("convert", "--input", sandbox.PathOf("modèles/cube.gltf"), "--output-format", "stl");
+
+        Assert.True(toStl == 0, stderrStl);
+        Assert.Equal(12, File.ReadLines(sandbox.PathOf("modèles/cube.stl")).Count(l => l.Trim().StartsWith("facet normal")));
+    }
+
     /// <summary>The scale multiplies the centred cube, so its corners move from ±0.5 to ±1.</summary>
     [Fact]
     public void ScaleMultiplierIsSeenInTheWrittenCoordinates()

@@ -25,6 +25,22 @@ public class CliToolsTests
         Assert.False((bool)json["data"]!["extensionMatches"]!);
     }
 
+    /// <summary>An XML declaration alone makes no FictionBook, and a character cut at the 8 KB sample
+    /// edge leaves the text UTF-8.</summary>
+    [Theory]
+    [InlineData("data.xml", 0, "<?xml version=\"1.0\"?>\n<data><a>1</a></data>\n", "application/xml")]
+    [InlineData("notes.txt", 8191, "é\n", "text/plain")]
+    public void IdentifyReadsXmlAndUtf8Text(string name, int padding, string text, string mimeType)
+    {
+        using var sandbox = new CliSandbox();
+        var input = sandbox.WriteText(name, new string('a', padding) + text);
+
+        var (code, json) = sandbox.RunJson("tools", "identify", "--input", input);
+
+        Assert.Equal(0, code);
+        Assert.Equal((mimeType, "UTF-8"), ((string?)json["data"]!["mimeType"], (string?)json["data"]!["textEncoding"]));
+    }
+
     [Fact]
     public void MetadataListsExifAndClearWritesACleanCopy()
     {

@@ -14,7 +14,7 @@ namespace Selmelia.Tests.Engines;
 
 /// <summary>
 /// One conversion per family through the entry the CLI calls (ConversionRetryOrchestrator with the
-/// options the CLI builds by default), on inputs made here, the output read back.
+/// options the CLI builds by default, or the few a test names), on inputs made here, the output read back.
 /// </summary>
 public sealed class ConversionFamilyTests : IDisposable
 {
@@ -91,6 +91,44 @@ public sealed class ConversionFamilyTests : IDisposable
         var streams = Probe(output, "stream=codec_type,width,height").Split('\n').Select(s => s.Trim()).ToArray();
         Assert.Contains("video,64,48", streams);
         Assert.Contains(streams, s => s.StartsWith("audio"));
+    }
+
+    /// <summary>A two-second 48 kHz tone comes out one second long: trimmed from zero to its end
+    /// time, or shifted up an octave (the pitch shift changes speed with pitch).</summary>
+    [Theory]
+    [InlineData(true, 0)]
+    [InlineData(false, 12)]
+    public async Task Audio_trim_from_zero_and_octave_shift_halve_the_tone(bool trim, int semitones)
+    {
+        var input = PathOf("tone.wav");
+        Run(VideoProcessor.FindFFmpegPath(), $"-f lavfi -i sine=sample_rate=48000:duration=2 \"{input}\"");
+        var output = PathOf("short.wav");
+        var options = new AudioConversionOptions
+        {
+            TrimAudio = trim, TrimStart = "00:00:00", TrimEnd = "00:00:01",
+            AdjustPitch = semitones != 0, PitchSemitones = semitones,
+        };
+
+        var result = await ConversionRetryOrchestrator.ConvertAudioWithRetryAsync(input, output, options);
+
+        Assert.True(result.Success, result.FinalError);
+        var seconds = double.Parse(Probe(output, "format=duration"), System.Globalization.CultureInfo.InvariantCulture);
+        Assert.InRange(seconds, 0.98, 1.02);
+    }
+
+    /// <summary>With dithering the GIF goes through a palette graph, which must keep the rotation.</summary>
+    [Fact]
+    public async Task Video_to_dithered_gif_keeps_the_rotation()
+    {
+        var input = PathOf("clip.mp4");
+        Run(VideoProcessor.FindFFmpegPath(), $"-f lavfi -i testsrc=size=64x48:rate=10:duration=1 -pix_fmt yuv420p \"{input}\"");
+        var output = PathOf("clip.gif");
+        var options = new VideoConversionOptions { Rotation = "90CW", GifDithering = VideoConversionOptions.GifDitherMode.Bayer };
+
+        var result = await ConversionRetryOrchestrator.ConvertVideoWithRetryAsync(input, output, options);
+
+        Assert.True(result.Success, result.FinalError);
+        Assert.Equal("48,64", Probe(output, "stream=width,height"));
     }
 
     [Fact]

@@ -76,6 +76,33 @@ public sealed class RetryDecisionTests : IDisposable
         Assert.False(File.Exists(PathOf("cut.mkv")));
     }
 
+    /// <summary>Valid files that the repair analysis must leave alone: an MPEG-2 Layer III MP3 (its
+    /// frames are half the MPEG-1 size), H.264 in Matroska, and a JPEG whose header segments pass 64 KB.</summary>
+    [Theory]
+    [InlineData("low.mp3", "-f lavfi -i sine=sample_rate=24000:duration=10 -c:a libmp3lame -b:a 48k")]
+    [InlineData("clip.mkv", "-f lavfi -i testsrc=size=64x48:rate=10:duration=1 -c:v libx264 -pix_fmt yuv420p")]
+    [InlineData("photo.jpg", "-f lavfi -i testsrc=size=64x48 -frames:v 1")]
+    public async Task Valid_files_get_no_issue_from_the_repair_analysis(string name, string ffmpegArgs)
+    {
+        var input = PathOf(name);
+        Ffmpeg($"{ffmpegArgs} \"{input}\"");
+        if (name.EndsWith(".jpg"))
+        {
+            // Two 40 KB comment segments right after the start marker.
+            var comment = new byte[40004];
+            comment[0] = 0xFF;
+            comment[1] = 0xFE;
+            comment[2] = 40002 >> 8;
+            comment[3] = 40002 & 0xFF;
+            var bytes = File.ReadAllBytes(input);
+            File.WriteAllBytes(input, [.. bytes[..2], .. comment, .. comment, .. bytes[2..]]);
+        }
+
+        var report = await FileRepairProcessor.AnalyzeFileAsync(input);
+
+        Assert.Empty(report.Issues.Select(i => i.Id));
+    }
+
     [Fact]
     public async Task Zip_cut_before_its_central_directory_is_repaired_from_the_local_headers()
     {
