@@ -62,6 +62,22 @@ public sealed class ConversionFamilyTests : IDisposable
         Assert.True(pixel.R > 150 && pixel.G < 60 && pixel.B < 60, pixel.ToString());
     }
 
+    /// <summary>Under a culture with a decimal comma, lossy JPEG XL still gets a distance that FFmpeg reads.</summary>
+    [Fact]
+    public async Task Image_png_to_lossy_jxl_under_a_decimal_comma_culture()
+    {
+        var input = PathOf("in.png");
+        using (var image = new Image<Rgba32>(40, 30, new Rgba32(200, 10, 10)))
+            image.SaveAsPng(input);
+        var output = PathOf("out.jxl");
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+
+        var result = await ConversionRetryOrchestrator.ConvertImageWithRetryAsync(input, output, new ImageConversionOptions());
+
+        Assert.True(result.Success, result.FinalError);
+        Assert.Equal("jpegxl,40,30", Probe(output, "stream=codec_name,width,height"));
+    }
+
     [Fact]
     public async Task Audio_wav_tone_to_mp3()
     {
