@@ -65,4 +65,32 @@ public class ContextMenuConversionTests
             Assert.Equal(["a.png", "b.png"], archive.Entries.Select(e => e.Name).Order());
         }
     }
+
+    /// <summary>
+    /// A compress clicked while the process of an earlier compress still builds its archive (here a
+    /// thread holding the runner's compress gate for 3 s) waits its turn instead of doing nothing.
+    /// </summary>
+    [Fact]
+    public void CompressDuringAnEarlierCompressWaitsAndStillArchives()
+    {
+        using var sandbox = new ContextMenuSandbox();
+        var a = sandbox.WritePng("a.png");
+        using var held = new ManualResetEventSlim();
+        var earlier = new Thread(() =>
+        {
+            using var gate = new Mutex(false, @"Global\SelmeliaContextMenuCompressGate");
+            gate.WaitOne();
+            held.Set();
+            Thread.Sleep(3000);
+            gate.ReleaseMutex();
+        });
+        earlier.Start();
+        held.Wait();
+
+        var code = sandbox.Run("--input", a, "--format", "archive", "--tool", "compress-zip");
+        earlier.Join();
+
+        Assert.Equal(0, code);
+        Assert.Equal("a.png,a.zip", string.Join(',', Directory.GetFiles(sandbox.Work).Select(Path.GetFileName).Order()));
+    }
 }

@@ -24,4 +24,27 @@ public class ModuleAvailabilityTests(TempProfile profile)
         Assert.True(result.Success && result.Installed, result.ErrorMessage);
         Assert.Equal(moduleFolder, result.InstallPath);
     }
+
+    [Fact]
+    public async Task UninstallRemovesTheWholeFolderOfAModuleFoundByItsExecutable()
+    {
+        var module = ModuleManager.ModuleType.Inkscape;
+        var moduleRoot = profile.NewFolder();
+        var settings = UserSettings.LoadSettings();
+        settings.CustomModuleInstallPath = moduleRoot;
+        UserSettings.SaveSettings(settings);
+        var moduleFolder = Path.Combine(moduleRoot, "tools", ModuleManager.GetModuleFolderName(module));
+        Directory.CreateDirectory(Path.Combine(moduleFolder, "bin"));
+        Directory.CreateDirectory(Path.Combine(moduleFolder, "share"));
+        File.WriteAllText(Path.Combine(moduleFolder, "bin", "inkscape.com"), "exe");
+        File.WriteAllText(Path.Combine(moduleFolder, "share", "data.txt"), "data");
+        ModuleInstallService.InvalidateModuleCaches(module);
+
+        var (success, error) = await ModuleManager.UninstallModuleAsync(module);
+        ModuleInstallService.InvalidateModuleCaches(module);
+
+        Assert.True(success, error);
+        Assert.False(Directory.Exists(moduleFolder));
+        Assert.False(ModuleManager.IsModuleInstalled(module));
+    }
 }
