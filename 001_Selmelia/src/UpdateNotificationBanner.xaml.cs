@@ -146,7 +146,7 @@ namespace Selmelia.Views
             {
                 Hide();
             }
-            else if (_ownerWindow?.WindowState == WindowState.Normal && !_isClosing && _isShown)
+            else if (_ownerWindow != null && !_isClosing && _isShown)
             {
                 Show();
                 PositionAboveOwner();
