@@ -287,6 +287,12 @@ namespace Selmelia.Views
             App.PreviewSettingsChanged += OnPreviewSettingsChanged;
             
             // Event handlers
+            // Unloaded removes the subscription, so Loaded makes it again when the tab comes back.
+            this.Loaded += (s, e) =>
+            {
+                App.PreviewSettingsChanged -= OnPreviewSettingsChanged;
+                App.PreviewSettingsChanged += OnPreviewSettingsChanged;
+            };
             this.Unloaded += ImageConversionControl_Unloaded;
             this.IsVisibleChanged += ImageConversionControl_IsVisibleChanged;
         }
