@@ -1,5 +1,5 @@
 // Stand-in for the netDxf library, which no package registry serves here.
-// Selmelia names only netDxf.Vector3 (its X and Y, in DocumentProcessor.24's CadDrawingTransform); nothing reads or writes DXF through it.
+// Selmelia names only netDxf.Vector3 (its X and Y, in DocumentProcessor's CadDrawingTransform); nothing reads or writes DXF through it.
 namespace netDxf
 {
     public struct Vector3
