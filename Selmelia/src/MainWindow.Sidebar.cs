@@ -118,7 +118,7 @@ namespace Selmelia
                         var removeFadeOut = new DoubleAnimation
                         {
                             To = 0.0,
-                            Duration = TimeSpan.FromMilliseconds(ConversionOptionsSlotAnimationMilliseconds * speed),
+                            Duration = TimeSpan.FromMilliseconds(220 * speed),
                             EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseIn }
                         };
                         // Runs after the fade ends. By then the button may already be gone from

@@ -177,9 +177,7 @@ namespace Selmelia
                 base.OnRenderToolStripBackground(e);
                 WinFormsDrawing.Rectangle bounds = new WinFormsDrawing.Rectangle(0, 0, e.ToolStrip.Width, e.ToolStrip.Height);
 
-                // The starting alpha is taken from HTBOTTOM. Color.FromArgb throws
-                // ArgumentException unless that value is between 0 and 255.
-                using (WinFormsDrawing2D.LinearGradientBrush brush = new WinFormsDrawing2D.LinearGradientBrush(bounds, WinFormsDrawing.Color.FromArgb((int)HTBOTTOM, WinFormsColor.White), WinFormsDrawing.Color.FromArgb(0, WinFormsColor.White), WinFormsDrawing2D.LinearGradientMode.Vertical))
+                using (WinFormsDrawing2D.LinearGradientBrush brush = new WinFormsDrawing2D.LinearGradientBrush(bounds, WinFormsDrawing.Color.FromArgb(15, WinFormsColor.White), WinFormsDrawing.Color.FromArgb(0, WinFormsColor.White), WinFormsDrawing2D.LinearGradientMode.Vertical))
                 {
                     e.Graphics.FillRectangle(brush, bounds);
                 }

@@ -56,12 +56,12 @@ namespace Selmelia
                 this.Opacity = 0.0;
 
                 // Create animations
-                DoubleAnimation scaleAnimation = new DoubleAnimation(0.8, 1.0, TimeSpan.FromMilliseconds(ConversionOptionsSlotAnimationMilliseconds))
+                DoubleAnimation scaleAnimation = new DoubleAnimation(0.8, 1.0, TimeSpan.FromMilliseconds(220))
                 {
                     EasingFunction = new QuadraticEase() { EasingMode = EasingMode.EaseOut }
                 };
 
-                DoubleAnimation opacityAnimation = new DoubleAnimation(0.0, 1.0, TimeSpan.FromMilliseconds(ConversionOptionsSlotAnimationMilliseconds))
+                DoubleAnimation opacityAnimation = new DoubleAnimation(0.0, 1.0, TimeSpan.FromMilliseconds(220))
                 {
                     EasingFunction = new QuadraticEase() { EasingMode = EasingMode.EaseOut }
                 };

@@ -135,7 +135,7 @@ namespace Selmelia
             {
                 From = 0,
                 To = 1,
-                Duration = TimeSpan.FromMilliseconds(ConversionOptionsSlotAnimationMilliseconds),
+                Duration = TimeSpan.FromMilliseconds(220),
                 EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut }
             };
 
@@ -244,12 +244,12 @@ namespace Selmelia
                 WindowState = WindowState.Normal;
                 _notifyIcon.Visible = false;
             };
-            openMenuItem.Padding = new Forms.Padding(HTTOP, 7, HTTOP, 7);
+            openMenuItem.Padding = new Forms.Padding(12, 7, 12, 7);
             openMenuItem.AutoSize = false;
             openMenuItem.Height = 30;
             // Both menu items get the same fixed size with AutoSize off, so the width does not
             // follow the text length.
-            openMenuItem.Width = ANIMATION_COOLDOWN_MS;
+            openMenuItem.Width = 400;
             contextMenu.Items.Add(openMenuItem);
 
             var separator = new Forms.ToolStripSeparator();
@@ -258,10 +258,10 @@ namespace Selmelia
 
             var exitMenuItem = new Forms.ToolStripMenuItem(T("Exit"));
             exitMenuItem.Click += (s, e) => Close();
-            exitMenuItem.Padding = new Forms.Padding(HTTOP, 7, HTTOP, 7);
+            exitMenuItem.Padding = new Forms.Padding(12, 7, 12, 7);
             exitMenuItem.AutoSize = false;
             exitMenuItem.Height = 30;
-            exitMenuItem.Width = ANIMATION_COOLDOWN_MS;
+            exitMenuItem.Width = 400;
             contextMenu.Items.Add(exitMenuItem);
 
             ApplyThemeToContextMenu(contextMenu);
@@ -377,7 +377,7 @@ namespace Selmelia
                     // The line is drawn at the vertical middle of the clip rectangle, inset by the
                     // same amount on both sides.
                     int midY = e.ClipRectangle.Height / 2;
-                    int left = HTTOP, right = HTTOP;
+                    int left = 12, right = 12;
 
                     using (Pen pen = new Pen(separatorColor, 1))
                     {
@@ -394,7 +394,7 @@ namespace Selmelia
         /// </summary>
         private Image CreateTextIcon(string text, Font font, Color color)
         {
-            var bitmap = new Bitmap(HTBOTTOMLEFT, HTBOTTOMLEFT);
+            var bitmap = new Bitmap(16, 16);
             using (var g = Graphics.FromImage(bitmap))
             {
                 g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
@@ -406,7 +406,7 @@ namespace Selmelia
                         Alignment = StringAlignment.Center,
                         LineAlignment = StringAlignment.Center
                     };
-                    g.DrawString(text, font, brush, new RectangleF(0, 0, HTBOTTOMLEFT, HTBOTTOMLEFT), sf);
+                    g.DrawString(text, font, brush, new RectangleF(0, 0, 16, 16), sf);
                 }
             }
             return bitmap;

@@ -902,9 +902,9 @@ namespace Selmelia.Utilities
                 return;
             }
 
-            // DefaultSmoothness is reused here as a 0.1 s cap on frame time. After a long stall, a
-            // frame moves at most as far as six 60 Hz frames would.
-            deltaSeconds = Math.Min(deltaSeconds, DefaultSmoothness);
+            // Frame time is capped at 0.1 s. After a long stall, a frame moves at most as far as
+            // six 60 Hz frames would.
+            deltaSeconds = Math.Min(deltaSeconds, 0.1);
 
             // Calculate distance
             double currentOffset = scrollViewer.VerticalOffset;
