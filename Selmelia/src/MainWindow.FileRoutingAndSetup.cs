@@ -362,14 +362,14 @@ namespace Selmelia
         private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
             // WM_SYSCOMMAND message helps catch window commands like minimize/maximize from the title bar
-            if (msg == 0x0112) // WM_SYSCOMMAND
+            if (msg == WM_SYSCOMMAND)
             {
                 // The low four bits of the SC_* value are used internally by Windows, so they are
                 // masked off before comparing commands.
                 int command = wParam.ToInt32() & 0xFFF0;
                 
                 // Check if it's a minimize command
-                if (command == 0xF020) // SC_MINIMIZE
+                if (command == SC_MINIMIZE)
                 {
                     // Instead of letting Windows minimize the window, we do our custom animation
                     PerformMinimizeAnimation();
@@ -378,7 +378,7 @@ namespace Selmelia
                     handled = true; // Mark as handled so Windows doesn't perform its default minimize
                     return IntPtr.Zero;
                 }
-                else if (command == 0xF120) // SC_RESTORE
+                else if (command == SC_RESTORE)
                 {
                     // Track that we're restoring
                     _isMinimized = true;

@@ -716,7 +716,7 @@ namespace Selmelia.Utilities
                 var samples = new List<float>();
                 // Reads one second of interleaved stereo per call. The whole file is then held in
                 // memory as a List<float> before it is split.
-                var buffer = new float[44100 * 2];
+                var buffer = new float[SampleRate * 2];
                 int read;
                 while ((read = sampleProvider.Read(buffer, 0, buffer.Length)) > 0)
                 {
