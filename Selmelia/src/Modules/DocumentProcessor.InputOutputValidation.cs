@@ -245,8 +245,7 @@ namespace Selmelia.Modules
 					return;
 				}
 			}
-			string text = inputExt;
-			if (text == ".xlsx" || text == ".docx" || text == ".pptx" || text == ".odt" || text == ".ods" || text == ".odp")
+			if (inputExt == ".xlsx" || inputExt == ".docx" || inputExt == ".pptx" || inputExt == ".odt" || inputExt == ".ods" || inputExt == ".odp")
 			{
 				try
 				{
@@ -346,26 +345,25 @@ namespace Selmelia.Modules
 				try
 				{
 					outputExt = outputExt.ToLowerInvariant();
-					string text = outputExt;
-					if (!(text == ".pdf"))
+					if (!(outputExt == ".pdf"))
 					{
-						if (text == ".docx" || text == ".docm" || text == ".dotx")
+						if (outputExt == ".docx" || outputExt == ".docm" || outputExt == ".dotx")
 						{
 							DocumentProcessor.ValidateWordprocessingOutput(outputPath, flag);
 						}
-						else if (text == ".xlsx" || text == ".xltx")
+						else if (outputExt == ".xlsx" || outputExt == ".xltx")
 						{
 							DocumentProcessor.ValidateSpreadsheetOutput(outputPath, flag);
 						}
-						else if (text == ".pptx" || text == ".ppsx" || text == ".potx")
+						else if (outputExt == ".pptx" || outputExt == ".ppsx" || outputExt == ".potx")
 						{
 							DocumentProcessor.ValidatePresentationOutput(outputPath, flag);
 						}
 						else
 						{
-							if (!(text == ".odt" || text == ".ods" || text == ".odp" || text == ".ott" || text == ".ots" || text == ".otp"))
+							if (!(outputExt == ".odt" || outputExt == ".ods" || outputExt == ".odp" || outputExt == ".ott" || outputExt == ".ots" || outputExt == ".otp"))
 							{
-								if (text == ".doc" || text == ".xls" || text == ".ppt" || text == ".pps")
+								if (outputExt == ".doc" || outputExt == ".xls" || outputExt == ".ppt" || outputExt == ".pps")
 								{
 									DocumentProcessor.ValidateOleCompoundOutput(outputPath, outputExt);
 								}

@@ -679,9 +679,7 @@ namespace Selmelia.Modules
             
             try
             {
-                string content = File.ReadAllText(path);
-                
-                return content;
+                return File.ReadAllText(path);
             }
             catch (Exception)
             {
@@ -695,9 +693,7 @@ namespace Selmelia.Modules
             
             try
             {
-                string content = File.ReadAllText(path);
-                
-                return content;
+                return File.ReadAllText(path);
             }
             catch (Exception)
             {

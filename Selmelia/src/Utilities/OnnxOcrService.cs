@@ -223,9 +223,7 @@ namespace Selmelia.Utilities
             float scaleY = (float)origH / mapH;
 
             // Find connected components (simple flood fill)
-            var boxes = FindConnectedComponentBoxes(binaryMap, mapH, mapW, scaleX, scaleY);
-
-            return boxes;
+            return FindConnectedComponentBoxes(binaryMap, mapH, mapW, scaleX, scaleY);
         }
 
         /// <summary>

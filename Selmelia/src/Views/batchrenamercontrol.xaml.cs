@@ -280,13 +280,11 @@ public partial class BatchRenamerControl : UserControl
 				// file.
 				foreach (var item in _lastUndoMap)
 				{
-					item.Deconstruct(out var key, out var value);
-					string newPath = key;
-					string value2 = value;
+					item.Deconstruct(out var newPath, out var originalPath);
 					int num2 = _files.FindIndex((string f) => string.Equals(f, newPath, StringComparison.OrdinalIgnoreCase));
-					if (num2 >= 0 && File.Exists(value2))
+					if (num2 >= 0 && File.Exists(originalPath))
 					{
-						_files[num2] = value2;
+						_files[num2] = originalPath;
 					}
 				}
 				// Undo covers one batch only; the map is dropped even if some entries failed to
