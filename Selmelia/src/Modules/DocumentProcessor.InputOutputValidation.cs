@@ -29,7 +29,7 @@ namespace Selmelia.Modules
 			{
 				return;
 			}
-			Table table2 = new Table(new OpenXmlElement[]
+			Table wordTable = new Table(new OpenXmlElement[]
 			{
 				new TableProperties(new OpenXmlElement[]
 				{
@@ -113,7 +113,7 @@ namespace Selmelia.Modules
 						tableCell
 					});
 				}
-                table2.Append(new OpenXmlElement[]
+                wordTable.Append(new OpenXmlElement[]
 				{
 					row
 				});
@@ -121,7 +121,7 @@ namespace Selmelia.Modules
 			}
 			body.Append(new OpenXmlElement[]
 			{
-				table2
+				wordTable
 			});
 			// An empty paragraph after the table keeps a table appended next from merging into
 			// this one.
@@ -217,18 +217,18 @@ namespace Selmelia.Modules
 			{
 				try
 				{
-					byte[] array = new byte[4];
+					byte[] header = new byte[4];
 					using (FileStream fileStream = File.OpenRead(inputPath))
 					{
 						// A PDF shorter than four bytes is rejected as invalid data rather than
 						// skipped.
-						if (fileStream.Read(array, 0, 4) < 4)
+						if (fileStream.Read(header, 0, 4) < 4)
 						{
 							throw new InvalidDataException("File is too small to be a valid PDF");
 						}
 					}
 					// These four bytes must match the PDF header signature.
-					if (array[0] != 37 || array[1] != 80 || array[2] != 68 || array[3] != 70)
+					if (header[0] != 37 || header[1] != 80 || header[2] != 68 || header[3] != 70)
 					{
 						throw new InvalidDataException("File does not appear to be a valid PDF (invalid header)");
 					}
@@ -249,10 +249,10 @@ namespace Selmelia.Modules
 			{
 				try
 				{
-					byte[] array2 = new byte[2];
-					using (FileStream fileStream2 = File.OpenRead(inputPath))
+					byte[] header = new byte[2];
+					using (FileStream fileStream = File.OpenRead(inputPath))
 					{
-						if (fileStream2.Read(array2, 0, 2) < 2)
+						if (fileStream.Read(header, 0, 2) < 2)
 						{
 							return;
 						}
@@ -293,8 +293,8 @@ namespace Selmelia.Modules
                         break;
                 }
                 string text;
-                string text2;
-                if (inputLooksLikeOoxmlDocument && FileRepairProcessor.TryExtractRecoveredOoxmlPlainText(inputPath, inputExt, out text, out text2) && !string.IsNullOrWhiteSpace(text))
+                string recoveredParts;
+                if (inputLooksLikeOoxmlDocument && FileRepairProcessor.TryExtractRecoveredOoxmlPlainText(inputPath, inputExt, out text, out recoveredParts) && !string.IsNullOrWhiteSpace(text))
                 {
                     return text;
                 }
@@ -339,7 +339,7 @@ namespace Selmelia.Modules
 			}
 			// This flag controls whether the checks below demand real content or only a
 			// well-formed container.
-			bool flag = DocumentProcessor.InputHadSubstantiveContent(inputPath);
+			bool inputHadContent = DocumentProcessor.InputHadSubstantiveContent(inputPath);
 			if (!string.IsNullOrWhiteSpace(outputExt))
 			{
 				try
@@ -349,15 +349,15 @@ namespace Selmelia.Modules
 					{
 						if (outputExt == ".docx" || outputExt == ".docm" || outputExt == ".dotx")
 						{
-							DocumentProcessor.ValidateWordprocessingOutput(outputPath, flag);
+							DocumentProcessor.ValidateWordprocessingOutput(outputPath, inputHadContent);
 						}
 						else if (outputExt == ".xlsx" || outputExt == ".xltx")
 						{
-							DocumentProcessor.ValidateSpreadsheetOutput(outputPath, flag);
+							DocumentProcessor.ValidateSpreadsheetOutput(outputPath, inputHadContent);
 						}
 						else if (outputExt == ".pptx" || outputExt == ".ppsx" || outputExt == ".potx")
 						{
-							DocumentProcessor.ValidatePresentationOutput(outputPath, flag);
+							DocumentProcessor.ValidatePresentationOutput(outputPath, inputHadContent);
 						}
 						else
 						{
@@ -367,7 +367,7 @@ namespace Selmelia.Modules
 								{
 									DocumentProcessor.ValidateOleCompoundOutput(outputPath, outputExt);
 								}
-								else if (DocumentProcessor.IsTextLikeDocumentOutput(outputExt) && flag)
+								else if (DocumentProcessor.IsTextLikeDocumentOutput(outputExt) && inputHadContent)
 								{
 									DocumentProcessor.ValidateTextLikeOutput(outputPath);
 								}
@@ -380,7 +380,7 @@ namespace Selmelia.Modules
 					}
 					else
 					{
-						DocumentProcessor.ValidatePdfOutput(outputPath, flag);
+						DocumentProcessor.ValidatePdfOutput(outputPath, inputHadContent);
 					}
 				}
 				catch (Exception)
@@ -407,9 +407,9 @@ namespace Selmelia.Modules
 
 		private static bool IsBinaryDocumentOutput(string? outputExt)
 		{
-			string text = (outputExt != null) ? outputExt.ToLowerInvariant() : null;
+			string lowerExt = (outputExt != null) ? outputExt.ToLowerInvariant() : null;
 			bool result;
-            switch (text)
+            switch (lowerExt)
             {
                 case ".docx":
                 case ".docm":
@@ -441,9 +441,9 @@ namespace Selmelia.Modules
 
 		private static bool IsTextLikeDocumentOutput(string? outputExt)
 		{
-			string text = (outputExt != null) ? outputExt.ToLowerInvariant() : null;
+			string lowerExt = (outputExt != null) ? outputExt.ToLowerInvariant() : null;
 			bool result;
-			switch (text)
+			switch (lowerExt)
 			{
 			case ".txt":
 			case ".csv":

@@ -450,12 +450,12 @@ namespace Selmelia.Views
             }
 
             // Update convert button state based on whether input and output formats are the same
-            if (lvDocumentFiles.SelectedItem is DocumentFileItem selctedFile)
+            if (lvDocumentFiles.SelectedItem is DocumentFileItem selectedFile)
             {
                 // The input extension here has no dot, matching the dot-less lower-cased format
                 // name. For example, "report.PDF" gives "pdf", which equals "PDF" lower-cased and
                 // disables Convert.
-                var inputExtension = Path.GetExtension(selctedFile.FilePath).ToLower().TrimStart('.');
+                var inputExtension = Path.GetExtension(selectedFile.FilePath).ToLower().TrimStart('.');
                 var outputExtension = (cbToFormat.SelectedItem as string)?.ToLower();
 
                 // Extract Images is allowed for any input, so the same-format rule does not apply.

@@ -148,7 +148,7 @@ public partial class BatchRenamerControl : UserControl
 
 	private void AddFiles(IEnumerable<string> paths)
 	{
-		int num = 0;
+		int addedCount = 0;
 		foreach (string path in paths)
 		{
 			// Duplicates are rejected case-insensitively, and paths that are not existing files
@@ -156,12 +156,12 @@ public partial class BatchRenamerControl : UserControl
 			if (File.Exists(path) && !_files.Contains(path, StringComparer.OrdinalIgnoreCase))
 			{
 				_files.Add(path);
-				num++;
+				addedCount++;
 			}
 		}
 		// Nothing is rebuilt when every path was rejected, which leaves the current status text in
 		// place.
-		if (num > 0)
+		if (addedCount > 0)
 		{
 			RebuildPreview();
 		}
@@ -200,10 +200,10 @@ public partial class BatchRenamerControl : UserControl
 		}
 		// Read before the preview is rebuilt so the cross-fade runs only when switching from the
 		// placeholder, not on every keystroke.
-		bool flag = PreviewScroll.Visibility != Visibility.Visible;
+		bool wasShowingPlaceholder = PreviewScroll.Visibility != Visibility.Visible;
 		_preview = BatchRenamer.BuildPreview(_files, _options);
 		PreviewList.ItemsSource = _preview;
-		if (flag)
+		if (wasShowingPlaceholder)
 		{
 			ToolAnimations.CrossFade(PlaceholderPanel, PreviewScroll);
 		}
@@ -245,10 +245,10 @@ public partial class BatchRenamerControl : UserControl
 						// The new path is rebuilt from the file's own folder plus the preview
 						// name; it must match the undo map key exactly (ignoring case) or the
 						// entry is left alone.
-						string text = Path.Combine(Path.GetDirectoryName(_files[i]) ?? string.Empty, batchRenamePreviewItem.NewName);
-						if (result.UndoMap.ContainsKey(text))
+						string newPath = Path.Combine(Path.GetDirectoryName(_files[i]) ?? string.Empty, batchRenamePreviewItem.NewName);
+						if (result.UndoMap.ContainsKey(newPath))
 						{
-							_files[i] = text;
+							_files[i] = newPath;
 						}
 					}
 				}
@@ -274,17 +274,17 @@ public partial class BatchRenamerControl : UserControl
 			SetBusy(busy: true, T("Undoing rename..."));
 			try
 			{
-				int num = await BatchRenamer.UndoAsync(_lastUndoMap).ConfigureAwait(continueOnCapturedContext: true);
+				int restoredCount = await BatchRenamer.UndoAsync(_lastUndoMap).ConfigureAwait(continueOnCapturedContext: true);
 				// Each new path maps to its original; a file is pointed back only if the original
 				// name now exists on disk, so entries whose undo failed keep tracking the renamed
 				// file.
 				foreach (var item in _lastUndoMap)
 				{
 					item.Deconstruct(out var newPath, out var originalPath);
-					int num2 = _files.FindIndex((string f) => string.Equals(f, newPath, StringComparison.OrdinalIgnoreCase));
-					if (num2 >= 0 && File.Exists(originalPath))
+					int index = _files.FindIndex((string f) => string.Equals(f, newPath, StringComparison.OrdinalIgnoreCase));
+					if (index >= 0 && File.Exists(originalPath))
 					{
-						_files[num2] = originalPath;
+						_files[index] = originalPath;
 					}
 				}
 				// Undo covers one batch only; the map is dropped even if some entries failed to
@@ -292,7 +292,7 @@ public partial class BatchRenamerControl : UserControl
 				_lastUndoMap = null;
 				btnUndo.IsEnabled = false;
 				RebuildPreview();
-				SetStatusText(T("Restored {0} file name(s).", num));
+				SetStatusText(T("Restored {0} file name(s).", restoredCount));
 			}
 			catch (Exception ex)
 			{
