@@ -490,10 +490,10 @@ namespace Selmelia.Modules
 				}
 				// At least 90% of the bytes must be printable ASCII, tab, CR or LF. For example, a
 				// 1000-byte file needs 900 such bytes.
-				if ((double)bytes.Count(delegate(byte b)
+				if (bytes.Count(delegate(byte b)
 				{
 					return b == 9 || b == 10 || b == 13 || (b >= 32 && b <= 126);
-				}) < (double)bytes.Length * 0.9)
+				}) < bytes.Length * 0.9)
 				{
 					return false;
 				}

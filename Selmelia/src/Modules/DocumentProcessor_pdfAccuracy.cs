@@ -38,7 +38,7 @@ namespace Selmelia.Modules
             double stepX = spanX / 60.0;
             // A probe still counts as empty if up to about 1% of the words cross it. With 250
             // words the allowance is 2, and it is never below 1.
-            int allowance = Math.Max(1, (int)((double)words.Count * 0.01));
+            int allowance = Math.Max(1, (int)(words.Count * 0.01));
             double maxY = words.Max((Word w) => w.BoundingBox.Top);
             double minY = words.Min((Word w) => w.BoundingBox.Bottom);
             double spanY = maxY - minY;
@@ -50,7 +50,7 @@ namespace Selmelia.Modules
             bool[] emptyColumns = new bool[60];
             for (int column = 1; column < 60; column++)
             {
-                double x = minX + stepX * (double)column;
+                double x = minX + stepX * column;
                 // The comparisons are strict, so a word whose edge lies exactly on the probe does
                 // not count as crossing it.
                 int crossing = words.Count((Word w) => w.BoundingBox.Left < x && w.BoundingBox.Right > x);
@@ -75,7 +75,7 @@ namespace Selmelia.Modules
                 int runEnd = i - 1;
                 // The gutter sits at the middle of the empty run. A run over probes 20 to 23 gives
                 // minX + stepX * 21.5.
-                double gutterX = minX + stepX * (double)(runStart + runEnd) / 2.0;
+                double gutterX = minX + stepX * (runStart + runEnd) / 2.0;
                 // Gutters within 12% of either edge are ignored. With a 480-point span that is
                 // 57.6 points from each side.
                 if (gutterX <= minX + spanX * 0.12 || gutterX >= maxX - spanX * 0.12)
@@ -465,7 +465,7 @@ namespace Selmelia.Modules
                 {
                     using SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.Rgba32> decoded = SixLabors.ImageSharp.Image.Load<SixLabors.ImageSharp.PixelFormats.Rgba32>(rawBytes);
                     using MemoryStream memoryStream = new MemoryStream();
-                    SixLabors.ImageSharp.ImageExtensions.SaveAsPng((SixLabors.ImageSharp.Image)decoded, memoryStream);
+                    SixLabors.ImageSharp.ImageExtensions.SaveAsPng(decoded, memoryStream);
                     bytes = memoryStream.ToArray();
                     format = "png";
                     return bytes.Length != 0;

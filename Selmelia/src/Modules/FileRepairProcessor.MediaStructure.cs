@@ -212,7 +212,7 @@ public static partial class FileRepairProcessor
                 }
                 else
                 {
-                    boxSize = (long)boxSizeRaw;
+                    boxSize = boxSizeRaw;
                 }
 
                 // Check that box is large enough and doesn't extend beyond file

@@ -682,7 +682,7 @@ public static partial class FileRepairProcessor
             {
                 // This is the number of bytes actually present from the start of the sample data
                 // to the end of the file.
-                long remainingBytes = (long)fileLength - dataChunkOffset;
+                long remainingBytes = fileLength - dataChunkOffset;
                 // A shortfall of up to two bytes is tolerated before the data chunk is reported as
                 // truncated.
                 if (dataChunkSize > remainingBytes + 2)

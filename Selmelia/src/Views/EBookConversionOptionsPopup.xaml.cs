@@ -831,7 +831,7 @@ namespace Selmelia.Views
             this.Width = 400;
             
             // Reduce internal padding
-            ((System.Windows.Controls.Border)((UserControl)this).Content).Padding = new Thickness(8);
+            ((System.Windows.Controls.Border)this.Content).Padding = new Thickness(8);
             
             // Reduce font sizes for all labels and text
             foreach (var textBlock in FindVisualChildren<TextBlock>(this))
@@ -893,7 +893,7 @@ namespace Selmelia.Views
             this.Width = 400;
             
             // Restore internal padding
-            ((System.Windows.Controls.Border)((UserControl)this).Content).Padding = new Thickness(15);
+            ((System.Windows.Controls.Border)this.Content).Padding = new Thickness(15);
             
             // Restore original font sizes where needed
             foreach (var textBlock in FindVisualChildren<TextBlock>(this))
