@@ -19,7 +19,6 @@ using Selmelia.Views;
 using System.Windows.Interop;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Wpf;
-using SystemColors = System.Windows.SystemParameters;
 using Application = System.Windows.Application;
 using Color = System.Windows.Media.Color;
 using MessageBox = System.Windows.MessageBox;

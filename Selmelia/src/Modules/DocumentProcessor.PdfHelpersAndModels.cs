@@ -9,7 +9,6 @@ using A = DocumentFormat.OpenXml.Drawing;
 using PIC = DocumentFormat.OpenXml.Drawing.Pictures;
 using Presentation = DocumentFormat.OpenXml.Presentation;
 using SpreadsheetDrawing = DocumentFormat.OpenXml.Drawing.Spreadsheet;
-using RootA = DocumentFormat.OpenXml.Drawing.Diagram;
 using ClosedXML.Excel;
 using UglyToad.PdfPig.DocumentLayoutAnalysis;
 using UglyToad.PdfPig.DocumentLayoutAnalysis.WordExtractor;

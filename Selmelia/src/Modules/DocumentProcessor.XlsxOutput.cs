@@ -51,7 +51,6 @@ using System.Windows.Documents;
 using Selmelia;
 using Word = DocumentFormat.OpenXml.Wordprocessing;
 using Excel = DocumentFormat.OpenXml.Spreadsheet;
-using Text = DocumentFormat.OpenXml.Drawing;
 using PdfSharp.Pdf;
 using System.Net.NetworkInformation;
 using HtmlAgilityPack;
