@@ -12,7 +12,7 @@ namespace Selmelia.Modules
     public static partial class FileRepairProcessor
     {
         /// <summary>
-        /// Phase 3: Analyzes Ogg container structure for page-level issues
+        /// Analyzes Ogg container structure for page-level issues
         /// including capture patterns, CRC errors, page sequence, and codec identification.
         /// </summary>
         private static void AnalyzeOggStructure(string filePath, FileHealthReport report)
@@ -281,7 +281,7 @@ namespace Selmelia.Modules
         }
 
         /// <summary>
-        /// Phase 3A: Analyzes ADTS raw AAC stream structure — sync words,
+        /// Analyzes ADTS raw AAC stream structure — sync words,
         /// frame lengths, profile consistency, and frame count validation.
         /// </summary>
         private static void AnalyzeAacStructure(string filePath, FileHealthReport report)
@@ -458,7 +458,7 @@ namespace Selmelia.Modules
         }
 
         /// <summary>
-        /// Phase 3B: Comprehensive MP3 frame analysis — Xing/Info VBR header validation,
+        /// Comprehensive MP3 frame analysis — Xing/Info VBR header validation,
         /// frame sync detection, frame count accuracy, and detection of truncated last frame.
         /// </summary>
         private static void AnalyzeMp3StructureEnhanced(string filePath, FileHealthReport report)
@@ -818,7 +818,7 @@ namespace Selmelia.Modules
         }
 
         /// <summary>
-        /// Phase 2: Format-specific audio repair dispatcher with Ogg/AAC-aware repair paths.
+        /// Format-specific audio repair dispatcher with Ogg/AAC-aware repair paths.
         /// </summary>
         internal static async Task RepairAudioFileAsync(
             string inputPath, string outputPath,
@@ -891,7 +891,7 @@ namespace Selmelia.Modules
         }
 
         /// <summary>
-        /// Phase 2: WAV/RIFF repair — stream copy with header rewrite, falls back to PCM re-encode.
+        /// WAV/RIFF repair — stream copy with header rewrite, falls back to PCM re-encode.
         /// </summary>
         private static async Task RepairWavAsync(
             string inputPath, string outputPath, string tempOutput,
