@@ -249,35 +249,7 @@ namespace Selmelia.Views
                 optionsUI.RenderTransformOrigin = new System.Windows.Point(0.5, 0.5);
 
                 // Load current settings
-                var currentSettings = UserSettings.LoadSettings();
-                var options = new ArchiveConversionOptions();
-                
-                // Load archive-specific settings
-                if (!string.IsNullOrEmpty(currentSettings.ArchiveQuality) && 
-                    System.Enum.TryParse<ArchiveConversionOptions.CompressionLevel>(currentSettings.ArchiveQuality, out var compressionLevel))
-                    options.Compression = compressionLevel;
-                
-                options.Password = currentSettings.ArchiveZipPassword;
-                options.UseEncryption = currentSettings.ArchiveUseZipEncryption;
-                options.SplitSize = currentSettings.ArchiveSplitSize;
-                options.PreserveFolderStructure = currentSettings.ArchivePreserveFolderStructure;
-                options.PreserveAttributes = currentSettings.ArchivePreserveAttributes;
-                options.UseUtf8Encoding = currentSettings.ArchiveUseUtf8;
-                options.CreateSeparateFolderForExtraction = currentSettings.ArchiveCreateSeparateFolderForExtraction;
-                options.UseZip64 = currentSettings.ArchiveUseZip64;
-                options.PreserveUnixPermissions = currentSettings.ArchivePreserveUnixPermissions;
-                options.IncludeHiddenFiles = currentSettings.ArchiveIncludeHiddenFiles;
-                options.IncludeSystemFiles = currentSettings.ArchiveIncludeSystemFiles;
-                options.CompressFilesIndividually = currentSettings.ArchiveCompressFilesIndividually;
-
-                // Load compression method
-                if (System.Enum.TryParse<ArchiveConversionOptions.CompressionMethod>(currentSettings.ArchiveMethod, out var method))
-                    options.Method = method;
-                
-                options.SolidCompression = currentSettings.ArchiveSolidCompression;
-                options.ThreadCount = currentSettings.ArchiveThreads;
-                options.ReplaceOriginal = currentSettings.ArchiveReplaceOriginal;
-                options.CustomSaveDirectory = currentSettings.DefaultCustomSaveDirectory;
+                var options = LoadSavedArchiveOptions();
 
                 // Load the options into the UI
                 optionsUI.LoadOptions(options);
