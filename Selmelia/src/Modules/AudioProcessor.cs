@@ -19,7 +19,9 @@ namespace Selmelia.Modules
 {
     public static class AudioProcessor
     {
-        private static readonly string[] TelephonyExtensions = { ".dct", ".dsp", ".nist", ".sph", ".vqf" };
+        // Headerless telephony types only; TwinVQ (.vqf) and SPHERE (.sph, .nist) carry headers that
+        // FFmpeg's own demuxers read.
+        private static readonly string[] TelephonyExtensions = { ".dct", ".dsp" };
         private static readonly string[] TrackerExtensions = { ".mod", ".it", ".xm", ".s3m", ".mtm", ".669", ".ult", ".med" };
         private static readonly string[] MidiExtensions = { ".mid", ".midi", ".kar", ".rmi" };
         private static readonly string[] DsdExtensions = { ".dff", ".dsf" };
@@ -1187,11 +1189,10 @@ namespace Selmelia.Modules
             string inputFlags = "";
             string filterChain = "";
 
-            if (TelephonyExtensions.Contains(inputExt) && inputExt != ".vqf" && inputExt != ".sph" && inputExt != ".nist")
+            if (TelephonyExtensions.Contains(inputExt))
             {
-                // Telephony extensions other than the headered TwinVQ and SPHERE types are read as
-                // raw headerless signed 16-bit little-endian, mono, at 8 kHz. This only works if
-                // the file really holds that layout.
+                // Telephony extensions are read as raw headerless signed 16-bit little-endian,
+                // mono, at 8 kHz. This only works if the file really holds that layout.
                 inputFlags = "-f s16le -ac 1 -ar 8000 ";
             }
 
