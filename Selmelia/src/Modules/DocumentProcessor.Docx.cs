@@ -238,8 +238,7 @@ namespace Selmelia.Modules
             }
 
             // Process runs with formatting
-            foreach (var run in paragraph.Descendants<Run>()
-                .Where(r => r.Ancestors<Paragraph>().FirstOrDefault() == paragraph && !r.Ancestors<DeletedRun>().Any()))
+            foreach (var run in ParagraphRuns(paragraph))
             {
                 // Extract text
                 string runText = run.InnerText;
@@ -294,6 +293,16 @@ namespace Selmelia.Modules
         /// <summary>
         /// Process tables with better formatting preservation
         /// </summary>
+        /// <summary>
+        /// The runs of a paragraph, also those nested in hyperlinks, fields and insertions; deleted
+        /// runs and runs of paragraphs nested in text boxes are left out.
+        /// </summary>
+        private static IEnumerable<Run> ParagraphRuns(Paragraph paragraph)
+        {
+            return paragraph.Descendants<Run>()
+                .Where(r => r.Ancestors<Paragraph>().FirstOrDefault() == paragraph && !r.Ancestors<DeletedRun>().Any());
+        }
+
         private static void ProcessTable(StringBuilder sb, Table table, bool preserveStyles)
         {
             if (preserveStyles)

@@ -556,8 +556,7 @@ namespace Selmelia.Modules
                                 // Runs nested inside other paragraph children, such as
                                 // hyperlinks, fields and insertions, are read too; deleted runs
                                 // and runs of paragraphs nested in text boxes are not.
-                                foreach (var run in paragraph.Descendants<Run>()
-                                    .Where(r => r.Ancestors<Paragraph>().FirstOrDefault() == paragraph && !r.Ancestors<DeletedRun>().Any()))
+                                foreach (var run in ParagraphRuns(paragraph))
                                 {
                                     var span = new OdtSpan { Text = run.InnerText };
                                     if (run.RunProperties != null)
@@ -738,9 +737,7 @@ namespace Selmelia.Modules
                             var listItem = new OdtElement { Type = OdtElementType.ListItem };
                             var prefix = tagName == "ol" ? $"{index}. " : "- ";
                             listItem.Spans.Add(new OdtSpan { Text = prefix });
-                            var ownText = li.CloneNode(true);
-                            foreach (var nested in ownText.SelectNodes(".//ul|.//ol") ?? Enumerable.Empty<HtmlNode>()) nested.Remove();
-                            ExtractTextFromHtmlForOdt(ownText, listItem);
+                            ExtractTextFromHtmlForOdt(WithoutNestedLists(li), listItem);
                             elements.Add(listItem);
                         }
                         break;

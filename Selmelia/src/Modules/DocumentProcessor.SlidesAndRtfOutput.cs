@@ -648,8 +648,7 @@ namespace Selmelia.Modules
                                 }
 
                                 // Extract runs with formatting
-                                foreach (var run in para.Descendants<DocumentFormat.OpenXml.Wordprocessing.Run>()
-                                    .Where(r => r.Ancestors<DocumentFormat.OpenXml.Wordprocessing.Paragraph>().FirstOrDefault() == para && !r.Ancestors<DocumentFormat.OpenXml.Wordprocessing.DeletedRun>().Any()))
+                                foreach (var run in ParagraphRuns(para))
                                 {
                                     // Runs inside hyperlinks, fields, insertions or content
                                     // controls are read too; deleted runs are not. Tabs and breaks
