@@ -79,7 +79,7 @@ namespace Selmelia.Modules
             // numbering sequence.
             foreach (var li in listNode.SelectNodes(".//li") ?? Enumerable.Empty<HtmlNode>())
             {
-                var text = HtmlEntity.DeEntitize(string.Concat(li.ChildNodes.Where(n => n.Name != "ul" && n.Name != "ol").Select(n => n.InnerText))).Trim();
+                var text = HtmlEntity.DeEntitize(WithoutNestedLists(li).InnerText).Trim();
                 if (string.IsNullOrWhiteSpace(text)) continue;
 
                 var paragraph = new Paragraph();
@@ -96,6 +96,20 @@ namespace Selmelia.Modules
                 // give "1. a" and "2. b".
                 itemCount++;
             }
+        }
+
+        /// <summary>
+        /// A copy of a list item without the lists nested in it. ".//li" reaches nested items on
+        /// their own, so their text is left out of the parent item's.
+        /// </summary>
+        private static HtmlNode WithoutNestedLists(HtmlNode listItem)
+        {
+            var ownPart = listItem.CloneNode(true);
+            foreach (var nestedList in ownPart.SelectNodes(".//ul|.//ol") ?? Enumerable.Empty<HtmlNode>())
+            {
+                nestedList.Remove();
+            }
+            return ownPart;
         }
 
         private static void ProcessTableForDocx(Body body, HtmlNode tableNode)

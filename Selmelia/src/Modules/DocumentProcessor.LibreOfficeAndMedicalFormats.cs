@@ -475,9 +475,7 @@ namespace Selmelia.Modules
             var nodes = (doc.DocumentNode.SelectSingleNode("//body") ?? doc.DocumentNode).Descendants().Where(n => n.NodeType == HtmlNodeType.Element);
             foreach (var node in nodes)
             {
-                string text = HtmlEntity.DeEntitize(node.Name == "li"
-                    ? string.Concat(node.ChildNodes.Where(n => n.Name != "ul" && n.Name != "ol").Select(n => n.InnerText))
-                    : node.InnerText).Trim();
+                string text = HtmlEntity.DeEntitize((node.Name == "li" ? WithoutNestedLists(node) : node).InnerText).Trim();
                 // Elements whose text is only whitespace produce nothing.
                 if (string.IsNullOrEmpty(text)) continue;
                 switch (node.Name.ToLower())

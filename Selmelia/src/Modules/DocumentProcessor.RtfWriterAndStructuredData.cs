@@ -163,12 +163,7 @@ namespace Selmelia.Modules
                             listPara.Segments.Add(new RtfTextSegment { Text = bulletText });
                             // A nested list is left out of its parent item's text, because its items
                             // are emitted as items of their own.
-                            var itemNode = liNode.CloneNode(true);
-                            foreach (var nestedList in itemNode.ChildNodes.Where(n => n.Name == "ul" || n.Name == "ol").ToList())
-                            {
-                                nestedList.Remove();
-                            }
-                            ExtractTextFromHtmlNode(itemNode, listPara);
+                            ExtractTextFromHtmlNode(WithoutNestedLists(liNode), listPara);
                             paragraphs.Add(listPara);
                         }
                         break;
