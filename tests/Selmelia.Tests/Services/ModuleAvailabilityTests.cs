@@ -5,14 +5,21 @@ namespace Selmelia.Tests.Services;
 [Collection(ServicesCollection.Name)]
 public class ModuleAvailabilityTests(TempProfile profile)
 {
-    [Fact]
-    public async Task AModelInTheChosenModuleFolderIsReadyWithoutADownload()
+    /// <summary>A new empty folder, saved as the custom module folder.</summary>
+    private string NewModuleRoot()
     {
-        var module = ModuleManager.ModuleType.Upscaler;
         var moduleRoot = profile.NewFolder();
         var settings = UserSettings.LoadSettings();
         settings.CustomModuleInstallPath = moduleRoot;
         UserSettings.SaveSettings(settings);
+        return moduleRoot;
+    }
+
+    [Fact]
+    public async Task AModelInTheChosenModuleFolderIsReadyWithoutADownload()
+    {
+        var module = ModuleManager.ModuleType.Upscaler;
+        var moduleRoot = NewModuleRoot();
         var moduleFolder = Directory.CreateDirectory(Path.Combine(moduleRoot, "models", ModuleManager.GetModuleFolderName(module))).FullName;
         File.WriteAllText(Path.Combine(moduleFolder, "quality.onnx"), "model");
         ModuleInstallService.InvalidateModuleCaches(module);
@@ -29,10 +36,7 @@ public class ModuleAvailabilityTests(TempProfile profile)
     public async Task UninstallRemovesTheWholeFolderOfAModuleFoundByItsExecutable()
     {
         var module = ModuleManager.ModuleType.Inkscape;
-        var moduleRoot = profile.NewFolder();
-        var settings = UserSettings.LoadSettings();
-        settings.CustomModuleInstallPath = moduleRoot;
-        UserSettings.SaveSettings(settings);
+        var moduleRoot = NewModuleRoot();
         var moduleFolder = Path.Combine(moduleRoot, "tools", ModuleManager.GetModuleFolderName(module));
         Directory.CreateDirectory(Path.Combine(moduleFolder, "bin"));
         Directory.CreateDirectory(Path.Combine(moduleFolder, "share"));
