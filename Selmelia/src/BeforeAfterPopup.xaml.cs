@@ -163,11 +163,13 @@ namespace Selmelia
                 var imagePosition = ImageViewbox.TranslatePoint(new Point(0, 0), ContentPanel);
                 var imageBottomRight = ImageViewbox.TranslatePoint(new Point(ImageViewbox.ActualWidth, ImageViewbox.ActualHeight), ContentPanel);
 
+                // Read the slider's fraction against the old bounds before they change
+                double currentPercent = GetSliderPercent();
+
                 // Calculate image boundaries
                 imageRect = new Rect(imagePosition, imageBottomRight);
 
                 // Reposition slider handle
-                double currentPercent = GetSliderPercent();
                 MoveSliderToPercent(currentPercent);
 
                 // Update slider handle vertical position
