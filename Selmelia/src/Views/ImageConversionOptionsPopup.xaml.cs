@@ -758,10 +758,42 @@ namespace Selmelia.Views
 
             var sData = UserSettings.LoadSettings();
 
-            // Without passed options, take the target-resize flag from the saved settings.
+            // Without passed options, take the saved image settings (DDS, vector and ICO are read
+            // from them below either way), so the first save writes the same values back.
             if (options == null)
             {
+                if (Enum.TryParse(sData.DefaultImageQuality, true, out ImageConversionOptions.QualityLevel quality)) _currentOptions.Quality = quality;
+                if (Enum.TryParse(sData.DefaultImageResizeMode, true, out ImageConversionOptions.ResizeMode resize)) _currentOptions.Resize = resize;
+                if (Enum.TryParse(sData.DefaultImageColorMode, true, out ImageConversionOptions.ColorHandling colorMode)) _currentOptions.ColorMode = colorMode;
+                if (Enum.TryParse(sData.DefaultImageOptimization, true, out ImageConversionOptions.CompressionOptimization optimization)) _currentOptions.Optimization = optimization;
+                if (Enum.TryParse(sData.ImageResizeFilter, true, out ImageConversionOptions.ResizeFilter scaleFilter)) _currentOptions.ScaleFilter = scaleFilter;
+                if (Enum.TryParse(sData.ImageGifDithering, true, out ImageConversionOptions.GifDither gifDither)) _currentOptions.GifDithering = gifDither;
+                if (Enum.TryParse(sData.ImageHdrToneMapping, true, out ImageConversionOptions.HdrToneMappingMode toneMapping)) _currentOptions.HdrToneMapping = toneMapping;
+                if (Enum.TryParse(sData.ImageHdrOutputIntent, true, out ImageConversionOptions.HdrOutputIntent hdrOutput)) _currentOptions.HdrOutput = hdrOutput;
+                _currentOptions.ReplaceOriginal = sData.ReplaceOriginalImage;
+                _currentOptions.UseCustomSaveDirectory = sData.UseCustomSaveDirectory;
+                _currentOptions.CustomSaveDirectory = sData.DefaultCustomSaveDirectory;
+                _currentOptions.CustomWidth = sData.ImageCustomWidth;
+                _currentOptions.CustomHeight = sData.ImageCustomHeight;
+                _currentOptions.MaxDimension = sData.ImageMaxDimension;
+                _currentOptions.ResizePercentage = sData.ImageResizePercentage;
+                _currentOptions.PreserveMetadata = sData.PreserveImageMetadata;
+                _currentOptions.ApplySharpen = sData.ApplyImageSharpen;
+                _currentOptions.EnableTransparency = sData.EnableImageTransparency;
+                _currentOptions.UseCustomCompression = sData.UseCustomImageCompression;
+                _currentOptions.CompressionLevel = sData.ImageCompressionLevel;
+                _currentOptions.OptimizeToTargetSize = sData.ImageOptimizeToTargetSize;
                 _currentOptions.AllowResizeDuringTargetSize = sData.ImageAllowTargetResize;
+                _currentOptions.TargetSizeKB = sData.ImageTargetSizeKB;
+                _currentOptions.GifMaxColors = sData.ImageGifMaxColors;
+                _currentOptions.GifLoopCount = sData.ImageGifLoopCount;
+                _currentOptions.ApngPlays = sData.ImageApngPlays;
+                _currentOptions.HighColorFidelity = sData.ImageHighColorFidelity;
+                _currentOptions.EnableHdrProcessing = sData.ImageEnableHdrProcessing;
+                _currentOptions.HdrExposure = sData.ImageHdrExposure;
+                _currentOptions.HdrHighlightCompression = sData.ImageHdrHighlightCompression;
+                _currentOptions.HdrGamma = sData.ImageHdrGamma;
+                _currentOptions.HdrPrefer16Bit = sData.ImageHdrPrefer16Bit;
             }
 
             // Set radio buttons
@@ -1112,9 +1144,8 @@ namespace Selmelia.Views
         /// </summary>
         private void SaveCurrentOptions()
         {
-            // _currentOptions is unset when the popup is shown without calling LoadOptions, as
-            // ShowAsWindow does with null options. In that case the first save builds fresh
-            // options from the controls.
+            // _currentOptions is unset when the popup is shown without calling LoadOptions. In that
+            // case the first save builds fresh options from the controls.
             if (_currentOptions == null) _currentOptions = new ImageConversionOptions();
 
             // Read values from UI
@@ -1380,8 +1411,7 @@ namespace Selmelia.Views
                 Topmost = false
             };
 
-            if (options != null)
-                optionsControl.LoadOptions(options);
+            optionsControl.LoadOptions(options);
 
             // Override click handler to close window instead of popup
             optionsControl.btnClose.Click -= optionsControl.btnClose_Click;
