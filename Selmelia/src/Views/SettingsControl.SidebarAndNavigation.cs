@@ -223,6 +223,7 @@ namespace Selmelia.Views
             {
                 if (folderBrowserDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
+                    settings.DefaultCustomSaveDirectory = folderBrowserDialog.SelectedPath;
                     UserSettings.SaveSettings(settings);
                 }
             }
