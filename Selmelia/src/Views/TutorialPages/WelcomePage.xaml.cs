@@ -689,13 +689,12 @@ namespace Selmelia.Views.TutorialPages
                 bool foundLanguage = TrySelectLanguageByExactMatch(uiCulture.Name) || 
                                      TrySelectLanguageByExactMatch(culture.Name) ||
                                      
-                                     // If no exact match, try to match by language (ignoring region)
-                                     TrySelectLanguageByLanguageOnly(uiCulture.TwoLetterISOLanguageName) || 
-                                     TrySelectLanguageByLanguageOnly(culture.TwoLetterISOLanguageName) ||
-                                     
-                                     // Special cases for languages with multiple variants
+                                     // If no exact match, try the special cases for languages with multiple
+                                     // variants, then match by language (ignoring region)
                                      TrySelectLanguageBySpecialCases(uiCulture.Name) ||
-                                     TrySelectLanguageBySpecialCases(culture.Name);
+                                     TrySelectLanguageByLanguageOnly(uiCulture.TwoLetterISOLanguageName) || 
+                                     TrySelectLanguageBySpecialCases(culture.Name) ||
+                                     TrySelectLanguageByLanguageOnly(culture.TwoLetterISOLanguageName);
                 
                 // If no match was found, default to English
                 if (!foundLanguage)
