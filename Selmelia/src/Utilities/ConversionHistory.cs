@@ -61,6 +61,7 @@ namespace Selmelia.Utilities
                     ExecuteWithHistoryMutex(() =>
                     {
                         var diskItems = LoadHistoryItemsFromFile();
+                        if (diskItems == null) return;
                         // Puts the newest entry first. Deduplication keeps the first copy of each
                         // identity, so a re-added entry moves to the top.
                         diskItems.Insert(0, normalizedItem);
@@ -68,8 +69,8 @@ namespace Selmelia.Utilities
                         SaveHistoryItemsToFile(updatedItems);
                     });
 
-                    // Stays null when the mutex times out or the action throws. In that case the
-                    // in-memory list is left unchanged.
+                    // Stays null when the mutex times out, the file cannot be read or the action
+                    // throws. In that case the in-memory list is left unchanged.
                     if (updatedItems != null)
                     {
                         ReplaceHistoryItemsOnDispatcher(updatedItems);
@@ -191,6 +192,7 @@ namespace Selmelia.Utilities
                 ExecuteWithHistoryMutex(() =>
                 {
                     var diskItems = LoadHistoryItemsFromFile();
+                    if (diskItems == null) return;
                     // Removes only the first entry whose identity matches, compared
                     // case-insensitively.
                     var index = diskItems.FindIndex(existing => string.Equals(
@@ -299,8 +301,8 @@ namespace Selmelia.Utilities
                 }
 
                 var json = File.ReadAllText(HistoryFilePath);
-                // A JSON "null" file gives an empty list. Any read or parse failure also yields an
-                // empty list.
+                // A JSON "null" file gives an empty list. Any read or parse failure yields null, so
+                // callers do not overwrite a file they could not read.
                 var diskItems = JsonSerializer.Deserialize<List<ConversionHistoryItem>>(json)
                     ?? new List<ConversionHistoryItem>();
 
@@ -310,7 +312,7 @@ namespace Selmelia.Utilities
             }
             catch (Exception)
             {
-                return new List<ConversionHistoryItem>();
+                return null;
             }
         }
 

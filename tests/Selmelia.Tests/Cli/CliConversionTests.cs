@@ -47,6 +47,22 @@ public class CliConversionTests
         Assert.Equal(sandbox.PathOf("photo.bmp"), (string?)entry["TargetPath"]);
     }
 
+    [Fact]
+    public void ConvertLeavesAHistoryFileItCannotReadAsItWas()
+    {
+        using var sandbox = new CliSandbox();
+        var input = sandbox.WritePng("photo.png");
+        var historyFile = Path.Combine(sandbox.LocalAppData, "Selmelia", "conversion_history.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(historyFile)!);
+        const string unreadable = """[{"FileName":"old.png","OriginalPath":"old.png"},""";
+        File.WriteAllText(historyFile, unreadable);
+
+        var (code, _, stderr) = sandbox.Run("convert", "--input", input, "--output-format", "bmp");
+
+        Assert.True(code == 0, stderr);
+        Assert.Equal(unreadable, File.ReadAllText(historyFile));
+    }
+
     [Theory]
     [InlineData("talk.srt", "1\n00:00:01,000 --> 00:00:02,500\nHello there\n", "vtt", "00:00:01.000 --> 00:00:02.500\nHello there")]
     [InlineData("people.csv", "name,age\nAda,36\n", "json", "\"name\": \"Ada\"")]
