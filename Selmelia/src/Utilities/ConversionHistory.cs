@@ -1,6 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -98,10 +99,11 @@ namespace Selmelia.Utilities
             {
                 // A lone "-" is treated as "no size" and gives 0.
                 if (string.IsNullOrEmpty(sizeString) || sizeString == "-") return 0;
-                // Keeps only digits and dots, so "1.5 MB" becomes "1.5". A string with several
-                // dots fails to parse and returns 0.
-                var digits = new string(sizeString.Where(c => char.IsDigit(c) || c == '.').ToArray());
-                if (!double.TryParse(digits, out var size)) return 0;
+                // Keeps only digits and the decimal mark, which the size was written with in the
+                // user's culture, so "1.5 MB" and "1,5 MB" both become "1.5". A string with several
+                // marks fails to parse and returns 0.
+                var digits = new string(sizeString.Where(c => char.IsDigit(c) || c == '.' || c == ',').ToArray()).Replace(',', '.');
+                if (!double.TryParse(digits, CultureInfo.InvariantCulture, out var size)) return 0;
                 // Units are checked in the order KB, MB, GB and use powers of 1024. For example,
                 // "1.5 MB" gives 1572864.
                 if (sizeString.Contains("KB")) return (long)(size * 1024);
