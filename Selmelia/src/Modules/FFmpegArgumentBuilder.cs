@@ -9,6 +9,7 @@ internal class FFmpegArgumentBuilder
     private readonly string _outputPath;
     private readonly string _inputOptions;
     private readonly Dictionary<string, string> _extraArgsDict;
+    private readonly List<KeyValuePair<string, string>> _extraArgsList = new();
     private readonly HashSet<string> _usedExtraArgsKeys;
 
     private string _videoCodec;
@@ -48,17 +49,17 @@ internal class FFmpegArgumentBuilder
         // A null value and a whitespace-only value both become "", so Build skips the
         // input-options prefix.
         _inputOptions = inputOptions?.Trim() ?? "";
-        _extraArgsDict = ParseExtraArgs(extraArgs);
+        _extraArgsDict = ParseExtraArgs(extraArgs, _extraArgsList);
         _usedExtraArgsKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     }
 
     /// <summary>
     /// 解析额外参数字符串为键值对字典
     /// </summary>
-    private static Dictionary<string, string> ParseExtraArgs(string extraArgs)
+    private static Dictionary<string, string> ParseExtraArgs(string extraArgs, List<KeyValuePair<string, string>> allArgs)
     {
         // Keys are compared case-insensitively, so "-C:V" matches "-c:v". If a key is repeated,
-        // the last value wins.
+        // the last value wins here; allArgs keeps every occurrence in order for the pass-through.
         var parsedArgs = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         if (string.IsNullOrWhiteSpace(extraArgs)) return parsedArgs;
 
@@ -118,6 +119,7 @@ internal class FFmpegArgumentBuilder
             if (args[i].StartsWith('-') && i + 1 < args.Count && !args[i + 1].StartsWith('-'))
             {
                 parsedArgs[args[i]] = args[i + 1];
+                allArgs.Add(new(args[i], args[i + 1]));
                 i++;
             }
             else if (args[i].StartsWith('-'))
@@ -125,6 +127,7 @@ internal class FFmpegArgumentBuilder
                 // A token that starts with '-' and has no value is stored with an empty value. A
                 // token that doesn't start with '-' and follows a bare flag is dropped.
                 parsedArgs[args[i]] = string.Empty;
+                allArgs.Add(new(args[i], string.Empty));
             }
         }
 
@@ -383,7 +386,7 @@ internal class FFmpegArgumentBuilder
         if (!string.IsNullOrEmpty(_audioBitrate)) sb.Append(_audioBitrate).Append(' ');
 
         // 其他额外参数
-        foreach (var kvp in _extraArgsDict)
+        foreach (var kvp in _extraArgsList)
         {
             if (!_usedExtraArgsKeys.Contains(kvp.Key))
             {

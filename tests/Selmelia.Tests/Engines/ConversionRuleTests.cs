@@ -183,6 +183,9 @@ public class FFmpegArgumentBuilderTests
     // A user pixel format wins over the default format filter; user -map and -movflags drop the defaults.
     [InlineData("-pix_fmt yuv444p -map 0:v -movflags frag_keyframe",
         "-hwaccel auto -i \"in.mkv\" -c:v libx264 -crf 23 -pix_fmt yuv444p -c:a aac -b:a 192k -map 0:v -movflags frag_keyframe \"out.mp4\"")]
+    // A flag given more than once passes through every time, in order.
+    [InlineData("-map 0:v -map 0:a:1 -metadata title=A -metadata artist=B",
+        "-hwaccel auto -i \"in.mkv\" -c:v libx264 -crf 23 -vf \"format=yuv420p\" -c:a aac -b:a 192k -map 0:v -map 0:a:1 -metadata title=A -metadata artist=B -movflags +faststart \"out.mp4\"")]
     // Audio stream copy takes no bitrate.
     [InlineData("-c:a copy",
         "-hwaccel auto -i \"in.mkv\" -map 0:v? -map 0:a? -map 0:s? -map 0:t? -c:v libx264 -crf 23 -vf \"format=yuv420p\" -c:a copy -movflags +faststart \"out.mp4\"")]
