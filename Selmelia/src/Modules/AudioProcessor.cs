@@ -1259,13 +1259,16 @@ namespace Selmelia.Modules
                 flagsBuilder.Append("-c:a aac ");
                 
                 string profile = options.AacProfile;
+                // FFmpeg's native aac encoder has no SBR: an aac_he or aac_he_v2 profile marks its
+                // LC stream as HE, which decoders refuse, so the HE choices are written as LC with
+                // the twoloop coder.
                 if (profile == "HE-AAC")
                 {
-                    flagsBuilder.Append("-aac_coder twoloop -profile:a aac_he ");
+                    flagsBuilder.Append("-aac_coder twoloop -profile:a aac_low ");
                 }
                 else if (profile == "HE-AACv2")
                 {
-                    flagsBuilder.Append("-aac_coder twoloop -profile:a aac_he_v2 ");
+                    flagsBuilder.Append("-aac_coder twoloop -profile:a aac_low ");
                 }
                 else
                 {

@@ -93,6 +93,23 @@ public sealed class ConversionFamilyTests : IDisposable
         Assert.InRange(seconds, 0.9, 1.2);
     }
 
+    /// <summary>An HE profile picked for M4A output still gives AAC that decodes.</summary>
+    [Theory]
+    [InlineData("HE-AAC")]
+    [InlineData("HE-AACv2")]
+    public async Task Audio_wav_tone_to_m4a_with_an_he_profile_decodes(string profile)
+    {
+        var input = PathOf("tone.wav");
+        Run(VideoProcessor.FindFFmpegPath(), $"-f lavfi -i sine=frequency=440:duration=1 -ac 2 \"{input}\"");
+        var output = PathOf("tone.m4a");
+
+        var result = await ConversionRetryOrchestrator.ConvertAudioWithRetryAsync(input, output, new AudioConversionOptions { AacProfile = profile });
+
+        Assert.True(result.Success, result.FinalError);
+        Run(VideoProcessor.FindFFmpegPath(), $"-i \"{output}\" -f null -");
+        Assert.Equal("aac", Probe(output, "stream=codec_name"));
+    }
+
     [Fact]
     public async Task Video_mp4_clip_to_webm()
     {
