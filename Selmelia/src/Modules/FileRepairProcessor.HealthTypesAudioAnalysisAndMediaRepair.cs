@@ -300,8 +300,9 @@ namespace Selmelia.Modules
 
                 if (isVideo)
                 {
-                    encodeArgs.AddRange(new[] { "-c:v", "libx264", "-preset", "medium", "-crf", "23" });
-                    encodeArgs.AddRange(new[] { "-c:a", "aac", "-b:a", "192k" });
+                    // Ogg takes neither H.264 nor AAC, so an .ogv output gets Theora and Vorbis.
+                    if (outExt == ".ogv") encodeArgs.AddRange(new[] { "-c:v", "libtheora", "-q:v", "7", "-c:a", "libvorbis", "-q:a", "5" });
+                    else encodeArgs.AddRange(new[] { "-c:v", "libx264", "-preset", "medium", "-crf", "23", "-c:a", "aac", "-b:a", "192k" });
 
                     var filterComplex = new List<string>();
                     if (needsDeinterlace) filterComplex.Add("yadif=1");
@@ -341,6 +342,8 @@ namespace Selmelia.Modules
                     if (outExt == ".mp3") encodeArgs.AddRange(new[] { "-c:a", "libmp3lame", "-q:a", "2" });
                     else if (outExt == ".flac") encodeArgs.AddRange(new[] { "-c:a", "flac" });
                     else if (outExt == ".wav") encodeArgs.AddRange(new[] { "-c:a", "pcm_s16le" });
+                    else if (outExt is ".ogg" or ".oga") encodeArgs.AddRange(new[] { "-c:a", "libvorbis", "-q:a", "5" });
+                    else if (outExt == ".opus") encodeArgs.AddRange(new[] { "-c:a", "libopus", "-b:a", "128k" });
                     else encodeArgs.AddRange(new[] { "-c:a", "aac", "-b:a", "192k" });
                 }
 

@@ -103,6 +103,23 @@ public sealed class RetryDecisionTests : IDisposable
         Assert.Empty(report.Issues.Select(i => i.Id));
     }
 
+    /// <summary>A re-encode repair of a Theora/Vorbis Ogg video, written as Ogg video or as Ogg or Opus audio.</summary>
+    [Theory]
+    [InlineData("out.ogv")]
+    [InlineData("out.ogg")]
+    [InlineData("out.opus")]
+    public async Task Ogg_video_re_encode_repair_writes_codecs_that_ogg_takes(string outputName)
+    {
+        var input = PathOf("clip.ogv");
+        Ffmpeg($"-f lavfi -i testsrc=size=64x48:rate=10:duration=1 -f lavfi -i sine=duration=1 -shortest -c:v libtheora -c:a libvorbis \"{input}\"");
+        var issues = new List<FileHealthIssue> { new() { Id = "corrupt_data", IsFixable = true } };
+
+        var result = await FileRepairProcessor.RepairFileAsync(input, PathOf(outputName), issues);
+
+        Assert.True(result.Success, result.ErrorMessage);
+        Assert.True(new FileInfo(PathOf(outputName)).Length > 0);
+    }
+
     [Fact]
     public async Task Zip_cut_before_its_central_directory_is_repaired_from_the_local_headers()
     {
