@@ -300,8 +300,10 @@ namespace Selmelia.Modules
 
                 if (isVideo)
                 {
-                    // Ogg takes neither H.264 nor AAC, so an .ogv output gets Theora and Vorbis.
+                    // Ogg and WebM take neither H.264 nor AAC, so an .ogv output gets Theora and
+                    // Vorbis, and a .webm output VP9 and Opus.
                     if (outExt == ".ogv") encodeArgs.AddRange(new[] { "-c:v", "libtheora", "-q:v", "7", "-c:a", "libvorbis", "-q:a", "5" });
+                    else if (outExt == ".webm") encodeArgs.AddRange(new[] { "-c:v", "libvpx-vp9", "-crf", "32", "-b:v", "0", "-c:a", "libopus", "-b:a", "128k" });
                     else encodeArgs.AddRange(new[] { "-c:v", "libx264", "-preset", "medium", "-crf", "23", "-c:a", "aac", "-b:a", "192k" });
 
                     var filterComplex = new List<string>();

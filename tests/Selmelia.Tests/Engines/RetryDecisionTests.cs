@@ -103,9 +103,10 @@ public sealed class RetryDecisionTests : IDisposable
         Assert.Empty(report.Issues.Select(i => i.Id));
     }
 
-    /// <summary>A re-encode repair of a Theora/Vorbis Ogg video, written as Ogg video or as Ogg or Opus audio.</summary>
+    /// <summary>A re-encode repair of a Theora/Vorbis Ogg video, written as Ogg or WebM video or as Ogg or Opus audio.</summary>
     [Theory]
     [InlineData("out.ogv")]
+    [InlineData("out.webm")]
     [InlineData("out.ogg")]
     [InlineData("out.opus")]
     public async Task Ogg_video_re_encode_repair_writes_codecs_that_ogg_takes(string outputName)
