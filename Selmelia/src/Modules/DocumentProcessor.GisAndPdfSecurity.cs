@@ -359,7 +359,7 @@ namespace Selmelia.Modules
 
                 string effectiveUserPassword = userPassword;
                 string effectiveOwnerPassword = string.IsNullOrWhiteSpace(ownerPassword)
-                    ? (string.IsNullOrWhiteSpace(userPassword) ? Guid.NewGuid().ToString("N") : userPassword + "_owner")
+                    ? Guid.NewGuid().ToString("N")
                     : ownerPassword;
 
                 if (!string.IsNullOrWhiteSpace(effectiveUserPassword))
