@@ -84,6 +84,8 @@ namespace SharpKml.Dom
     {
         public OuterBoundary? OuterBoundary { get; set; }
         public List<InnerBoundary> InnerBoundary { get; } = new();
+
+        public void AddInnerBoundary(InnerBoundary boundary) => InnerBoundary.Add(boundary);
     }
 
     public class OuterBoundary : Element

@@ -297,6 +297,20 @@ namespace Selmelia.Modules
                     }
                     kmlPolygon.OuterBoundary = new SharpKml.Dom.OuterBoundary { LinearRing = linearRing };
                 }
+
+                // Inner boundaries (holes, every later line string)
+                foreach (var innerBoundary in polygon.Coordinates.Skip(1))
+                {
+                    var innerRing = new SharpKml.Dom.LinearRing();
+                    foreach (var c in innerBoundary.Coordinates.OfType<GeoJSON.Net.Geometry.Position>())
+                    {
+                        innerRing.Coordinates.Add(new SharpKml.Base.Vector(
+                            c.Latitude,
+                            c.Longitude,
+                            c.Altitude ?? 0));
+                    }
+                    kmlPolygon.AddInnerBoundary(new SharpKml.Dom.InnerBoundary { LinearRing = innerRing });
+                }
                 
                 return kmlPolygon;
             }
