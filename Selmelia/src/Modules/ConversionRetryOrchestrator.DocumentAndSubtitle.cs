@@ -174,6 +174,12 @@ namespace Selmelia.Modules
                 log.AppendLine("=== Attempt 2: LibreOffice headless conversion ===");
                 var loOutputDir = Path.GetDirectoryName(outputPath)!;
                 var targetExt = Path.GetExtension(outputPath).TrimStart('.');
+                // A file already there under LibreOffice's input-based name that is not the
+                // requested output is the user's own, so LibreOffice then writes into a private
+                // folder instead of replacing it.
+                var loNamedOutput = Path.Combine(loOutputDir, Path.GetFileNameWithoutExtension(inputPath) + "." + targetExt);
+                if (!string.Equals(loNamedOutput, outputPath, StringComparison.OrdinalIgnoreCase) && File.Exists(loNamedOutput))
+                    loOutputDir = Path.Combine(Path.GetTempPath(), $"selmelia_lo_{Guid.NewGuid():N}");
                 if (!LibreOfficeUtility.CanConvert(inputPath, targetExt, out var loSupportReason))
                 {
                     log.AppendLine($"Result: Skipped - {loSupportReason}");
@@ -215,6 +221,13 @@ namespace Selmelia.Modules
                     catch (Exception ex)
                     {
                         log.AppendLine($"Result: Exception - {ex.Message}");
+                    }
+                    finally
+                    {
+                        // The private folder, when one was used, goes with whatever LibreOffice
+                        // left in it.
+                        if (!string.Equals(loOutputDir, Path.GetDirectoryName(outputPath), StringComparison.OrdinalIgnoreCase))
+                            try { Directory.Delete(loOutputDir, recursive: true); } catch { }
                     }
                 }
                 // This runs whether the attempt failed or threw, so the next attempt always starts

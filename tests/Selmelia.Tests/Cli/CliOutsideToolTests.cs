@@ -46,6 +46,19 @@ public class CliOutsideToolTests
     }
 
     [Fact]
+    public void TextToWordDocUnderAnotherNameLeavesTheFileNamedLikeTheInput()
+    {
+        using var sandbox = new CliSandbox(withTools: true);
+        var input = sandbox.WriteText("note.txt", "A paragraph kept through LibreOffice.\n");
+        var existing = sandbox.WriteText("note.doc", "The user's own file.\n");
+
+        var doc = Convert(sandbox, input, "doc", sandbox.PathOf("report.doc"));
+
+        Assert.Equal([0xD0, 0xCF, 0x11, 0xE0], File.ReadAllBytes(doc)[..4]);
+        Assert.Equal("The user's own file.\n", File.ReadAllText(existing));
+    }
+
+    [Fact]
     public void ZipTo7zThrough7ZipKeepsTheEntries()
     {
         using var sandbox = new CliSandbox(withTools: true);
