@@ -705,14 +705,15 @@ namespace Selmelia.Modules
                     {
                         try
                         {
-                            string outDir = Path.GetDirectoryName(outputPath);
+                            // LibreOffice writes into a private folder, so a file of the user's
+                            // named like its output is never replaced.
+                            string outDir = Path.Combine(Path.GetTempPath(), $"selmelia_lo_{Guid.NewGuid():N}");
                             var res = Selmelia.Utilities.LibreOfficeUtility.ConvertAsync(inputPath, "pdf", outDir).ConfigureAwait(false).GetAwaiter().GetResult();
                             bool loSuccess = res.Item1;
                             
                             // The result is expected in outDir under the input's base name.
-                            // Example: "Budget.numbers" with outDir "C:\out" gives
-                            // "C:\out\Budget.pdf". That file is moved to outputPath when the two
-                            // names differ.
+                            // Example: "Budget.numbers" gives "Budget.pdf" in outDir. That file
+                            // is moved to outputPath.
                             string loOutFile = Path.Combine(outDir, Path.GetFileNameWithoutExtension(inputPath) + ".pdf");
                             if (loSuccess && File.Exists(loOutFile))
                             {
@@ -730,6 +731,7 @@ namespace Selmelia.Modules
                                 }
                                 success = true;
                             }
+                            try { Directory.Delete(outDir, recursive: true); } catch { }
                         }
                         catch (Exception ex)
                         {
