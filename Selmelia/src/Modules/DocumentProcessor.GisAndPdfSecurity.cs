@@ -467,7 +467,10 @@ namespace Selmelia.Modules
 
                     return n.IndexOf(keyword, StringComparison.OrdinalIgnoreCase) >= 0 ||
                            (keyword == "128" && n.IndexOf("aes", StringComparison.OrdinalIgnoreCase) >= 0);
-                }) ?? fallback;
+                })
+                    // A requested level the library lacks takes its 128-bit level, not no encryption.
+                    ?? (keyword == "None" ? null : names.FirstOrDefault(n => n.IndexOf("128", StringComparison.OrdinalIgnoreCase) >= 0))
+                    ?? fallback;
 
                 object parsed = Enum.Parse(enumType, selected);
                 prop.SetValue(settings, parsed);
