@@ -348,7 +348,7 @@ namespace Selmelia.Modules
                     var doc = XDocument.Load(stream);
                     XNamespace ns = doc.Root!.Name.Namespace;
 
-                    sharedStrings = doc.Descendants(ns + "t").Select(e => e.Value).ToList();
+                    sharedStrings = doc.Root!.Elements(ns + "si").Select(si => string.Concat(si.Elements(ns + "t").Concat(si.Elements(ns + "r").Elements(ns + "t")).Select(e => e.Value))).ToList();
                 }
 
                 // Read worksheets

@@ -241,6 +241,32 @@ public class CliConversionTests
         Assert.Equal(["\"name\",\"qty\",\"total\"", "\"Ada, Ltd\",\"3\",\"6\""], File.ReadAllLines(sandbox.PathOf("stock.csv")));
     }
 
+    /// <summary>Without its [Content_Types].xml ClosedXML refuses the workbook, so the text comes from the basic reader of its parts.</summary>
+    [Fact]
+    public void DamagedWorkbookToTextKeepsARichTextStringInOneCell()
+    {
+        using var sandbox = new CliSandbox();
+        var input = sandbox.PathOf("notes.xlsx");
+        const string main = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+        using (var zip = ZipFile.Open(input, ZipArchiveMode.Create))
+        {
+            foreach (var (name, xml) in new[]
+            {
+                ("xl/sharedStrings.xml", $"<sst xmlns=\"{main}\"><si><r><rPr><b/></rPr><t>Bold</t></r><r><t xml:space=\"preserve\"> plain</t></r></si><si><t>Next</t></si></sst>"),
+                ("xl/worksheets/sheet1.xml", $"<worksheet xmlns=\"{main}\"><sheetData><row r=\"1\"><c r=\"A1\" t=\"s\"><v>0</v></c><c r=\"B1\" t=\"s\"><v>1</v></c></row></sheetData></worksheet>"),
+            })
+            {
+                using var writer = new StreamWriter(zip.CreateEntry(name).Open());
+                writer.Write(xml);
+            }
+        }
+
+        var (code, _, stderr) = sandbox.Run("convert", "--input", input, "--output-format", "txt");
+
+        Assert.True(code == 0, stderr);
+        Assert.Equal("Bold plain\tNext", File.ReadAllText(sandbox.PathOf("notes.txt")).Trim());
+    }
+
     [Fact]
     public void ConvertToYamlKeepsEachRowsValues()
     {
