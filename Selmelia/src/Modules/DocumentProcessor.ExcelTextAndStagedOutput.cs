@@ -239,16 +239,9 @@ namespace Selmelia.Modules
 
         private static async Task CreateEmptyPptx(string outputPath)
         {
-            // Create a minimal PPTX using OpenXML
-            using var presentationDocument = DocumentFormat.OpenXml.Packaging.PresentationDocument.Create(outputPath, DocumentFormat.OpenXml.PresentationDocumentType.Presentation);
-            var presentationPart = presentationDocument.AddPresentationPart();
-            presentationPart.Presentation = new DocumentFormat.OpenXml.Presentation.Presentation();
-
-            var slideMasterIdList = new DocumentFormat.OpenXml.Presentation.SlideMasterIdList();
-            var slideIdList = new DocumentFormat.OpenXml.Presentation.SlideIdList();
-
-            presentationPart.Presentation.SlideMasterIdList = slideMasterIdList;
-            presentationPart.Presentation.SlideIdList = slideIdList;
+            // The package that text presentations start from (slide master, layout, theme and
+            // slide size), with no slides.
+            using var presentationDocument = CreatePresentationFile(outputPath, out _);
 
             await Task.CompletedTask;
         }

@@ -267,6 +267,21 @@ public class CliConversionTests
         Assert.Equal("Bold plain\tNext", File.ReadAllText(sandbox.PathOf("notes.txt")).Trim());
     }
 
+    /// <summary>PowerPoint opens a presentation only with its slide master, theme and sizes, even when it has no slides.</summary>
+    [Fact]
+    public void EmptyInputToPptxWritesACompletePresentation()
+    {
+        using var sandbox = new CliSandbox();
+        var input = sandbox.WriteText("empty.txt", string.Empty);
+
+        var (code, _, stderr) = sandbox.Run("convert", "--input", input, "--output-format", "pptx", "--retry", "off");
+
+        Assert.True(code == 0, stderr);
+        using var presentation = PresentationDocument.Open(sandbox.PathOf("empty.pptx"), false);
+        Assert.Empty(new DocumentFormat.OpenXml.Validation.OpenXmlValidator().Validate(presentation));
+        Assert.NotNull(Assert.Single(presentation.PresentationPart!.SlideMasterParts).ThemePart);
+    }
+
     [Fact]
     public void ConvertToYamlKeepsEachRowsValues()
     {
