@@ -496,13 +496,15 @@ namespace Selmelia.Modules
             if (string.IsNullOrEmpty(input)) return input;
 
             var sb = new System.Text.StringBuilder(input.Length);
-            foreach (char c in input)
+            for (int i = 0; i < input.Length; i++)
             {
+                char c = input[i];
                 // XML valid characters: TAB (0x09), LF (0x0A), CR (0x0D), 
                 // and ranges 0x20-0xD7FF, 0xE000-0xFFFD, 0x10000-0x10FFFF
                 if (c == 0x09 || c == 0x0A || c == 0x0D || 
                     (c >= 0x20 && c <= 0xD7FF) || 
-                    (c >= 0xE000 && c <= 0xFFFD))
+                    (c >= 0xE000 && c <= 0xFFFD) ||
+                    char.IsSurrogatePair(input, i) || (i > 0 && char.IsSurrogatePair(input, i - 1)))
                 {
                     sb.Append(c);
                 }

@@ -66,6 +66,7 @@ public class CliConversionTests
     [Theory]
     [InlineData("talk.srt", "1\n00:00:01,000 --> 00:00:02,500\nHello there\n", "vtt", "00:00:01.000 --> 00:00:02.500\nHello there")]
     [InlineData("people.csv", "name,age\nAda,36\n", "json", "\"name\": \"Ada\"")]
+    [InlineData("people.json", "[{\"name\":\"Ada \U0001F600\"}]", "csv", "\"Ada \U0001F600\"")]
     [InlineData("notes.md", "# Title\n\nSome *text*.\n", "html", "<h1 id=\"title\">Title</h1>")]
     [InlineData("ada.vcf", "BEGIN:VCARD\nVERSION:3.0\nFN:Ada\nitem1.EMAIL:ada@example.com\nEND:VCARD\n", "json", "\"Email\": \"ada@example.com\"")]
     public void ConvertRoutesTextFormatsToTheirEngine(string name, string content, string format, string expected)
