@@ -515,8 +515,8 @@ namespace Selmelia.Modules
 
         /// <summary>
         /// Tries, in order: a direct read for known text formats, a direct read for any file not on
-        /// the binary list, the document converter, and raw stream extraction. The result is an
-        /// empty string if all of them fail.
+        /// the binary list that holds no NUL character, the document converter, and raw stream
+        /// extraction. The result is an empty string if all of them fail.
         /// </summary>
         private static string TryExtractPlainText(string inputPath, string inputExt, string tempFolder, string quality, ConversionOptions.LayoutPreservation layoutOption, string fonts, bool preserveHyperlinks, bool optimizeImages)
         {
@@ -535,8 +535,9 @@ namespace Selmelia.Modules
                 if (!quickCheck.Contains(inputExt.ToLower()))
                 {
                     var quickRead = File.ReadAllText(inputPath);
-                    // Blank content falls through to the converter instead of being returned.
-                    if (!string.IsNullOrWhiteSpace(quickRead))
+                    // Blank content, or binary content (a NUL character, as in images and zip
+                    // packages), falls through to the converter instead of being returned.
+                    if (!string.IsNullOrWhiteSpace(quickRead) && !quickRead.Contains('\0'))
                     {
                         return quickRead;
                     }

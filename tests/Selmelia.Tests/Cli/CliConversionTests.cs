@@ -283,6 +283,25 @@ public class CliConversionTests
         Assert.NotNull(Assert.Single(presentation.PresentationPart!.SlideMasterParts).ThemePart);
     }
 
+    /// <summary>A Pages package is a zip, so its bytes are no text: its words come from its index.xml.</summary>
+    [Fact]
+    public void PagesToXlsxWritesTheDocumentsTextNotItsBytes()
+    {
+        using var sandbox = new CliSandbox();
+        var input = sandbox.PathOf("memo.pages");
+        using (var zip = ZipFile.Open(input, ZipArchiveMode.Create))
+        using (var writer = new StreamWriter(zip.CreateEntry("index.xml").Open()))
+        {
+            writer.Write("<sl:document xmlns:sl=\"http://developer.apple.com/namespaces/sl\"><sl:body><sl:p>Hello from Pages</sl:p></sl:body></sl:document>");
+        }
+
+        var (code, _, stderr) = sandbox.Run("convert", "--input", input, "--output-format", "xlsx");
+
+        Assert.True(code == 0, stderr);
+        using var workbook = new XLWorkbook(sandbox.PathOf("memo.xlsx"));
+        Assert.Equal("Hello from Pages", workbook.Worksheet(1).Cell("A1").GetString());
+    }
+
     [Fact]
     public void ConvertToYamlKeepsEachRowsValues()
     {
