@@ -545,7 +545,7 @@ namespace Selmelia.Modules
                                 var cell = worksheet.Cell(rowIndex, colIndex + 1);
                                 
                                 // Try to infer data type
-                                if (double.TryParse(value, out double numValue))
+                                if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double numValue))
                                     cell.Value = numValue;
                                 else
                                     cell.Value = value;

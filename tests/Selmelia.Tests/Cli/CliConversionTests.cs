@@ -220,6 +220,21 @@ public class CliConversionTests
     }
 
     [Fact]
+    public void XmlToXlsxKeepsDotDecimalsUnderACommaCulture()
+    {
+        using var sandbox = new CliSandbox();
+        var input = sandbox.WriteText("prices.xml", "<items><item><price>1.5</price></item></items>");
+        var environment = CliSandbox.ProfileEnvironment(sandbox.PathOf("profile"));
+        environment["LC_ALL"] = "de_DE.UTF-8";
+
+        var (code, _, stderr) = CliProcess.Run(environment, "convert", "--input", input, "--output-format", "xlsx");
+
+        Assert.True(code == 0, stderr);
+        using var workbook = new XLWorkbook(sandbox.PathOf("prices.xlsx"));
+        Assert.Equal(1.5, workbook.Worksheet(1).Cell("A2").GetDouble());
+    }
+
+    [Fact]
     public void ConvertWritesASpreadsheetsCellsAsCsv()
     {
         using var sandbox = new CliSandbox();
