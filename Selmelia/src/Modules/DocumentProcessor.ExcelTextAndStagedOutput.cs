@@ -362,7 +362,7 @@ namespace Selmelia.Modules
                         // the output.
                         foreach (var cell in cells)
                         {
-                            var cellValue = cell.Element(ns + "v")?.Value;
+                            var cellValue = cell.Element(ns + "v")?.Value ?? cell.Element(ns + "is")?.Value;
                             // A shared-string cell holds an index into the table read above; an
                             // index past its end is written as the raw number instead.
                             if (cell.Attribute("t")?.Value == "s" && int.TryParse(cellValue, out int index) && index < sharedStrings.Count)

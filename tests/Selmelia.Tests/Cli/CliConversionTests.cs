@@ -258,8 +258,10 @@ public class CliConversionTests
     }
 
     /// <summary>Without its [Content_Types].xml ClosedXML refuses the workbook, so the text comes from the basic reader of its parts.</summary>
-    [Fact]
-    public void DamagedWorkbookToTextKeepsARichTextStringInOneCell()
+    [Theory]
+    [InlineData("<c r=\"A1\" t=\"s\"><v>0</v></c><c r=\"B1\" t=\"s\"><v>1</v></c>", "Bold plain\tNext")]
+    [InlineData("<c r=\"A1\" t=\"inlineStr\"><is><t>Ada</t></is></c><c r=\"B1\"><v>36</v></c>", "Ada\t36")]
+    public void DamagedWorkbookToTextKeepsEachCellsString(string cells, string expected)
     {
         using var sandbox = new CliSandbox();
         var input = sandbox.PathOf("notes.xlsx");
@@ -269,7 +271,7 @@ public class CliConversionTests
             foreach (var (name, xml) in new[]
             {
                 ("xl/sharedStrings.xml", $"<sst xmlns=\"{main}\"><si><r><rPr><b/></rPr><t>Bold</t></r><r><t xml:space=\"preserve\"> plain</t></r></si><si><t>Next</t></si></sst>"),
-                ("xl/worksheets/sheet1.xml", $"<worksheet xmlns=\"{main}\"><sheetData><row r=\"1\"><c r=\"A1\" t=\"s\"><v>0</v></c><c r=\"B1\" t=\"s\"><v>1</v></c></row></sheetData></worksheet>"),
+                ("xl/worksheets/sheet1.xml", $"<worksheet xmlns=\"{main}\"><sheetData><row r=\"1\">{cells}</row></sheetData></worksheet>"),
             })
             {
                 using var writer = new StreamWriter(zip.CreateEntry(name).Open());
@@ -280,7 +282,7 @@ public class CliConversionTests
         var (code, _, stderr) = sandbox.Run("convert", "--input", input, "--output-format", "txt");
 
         Assert.True(code == 0, stderr);
-        Assert.Equal("Bold plain\tNext", File.ReadAllText(sandbox.PathOf("notes.txt")).Trim());
+        Assert.Equal(expected, File.ReadAllText(sandbox.PathOf("notes.txt")).Trim());
     }
 
     /// <summary>PowerPoint opens a presentation only with its slide master, theme and sizes, even when it has no slides.</summary>
