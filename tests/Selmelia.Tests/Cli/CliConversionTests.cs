@@ -203,9 +203,10 @@ public class CliConversionTests
 
     /// <summary>A German culture reads "1.5" as 15 (the dot groups thousands there), so the files' dot decimals must not go through it.</summary>
     [Theory]
-    [InlineData("prices.csv", "name,price\nTea,1.5\n")]
-    [InlineData("prices.tsv", "name\tprice\nTea\t1.5\n")]
-    public void DelimitedTextToXlsxKeepsDotDecimalsUnderACommaCulture(string name, string content)
+    [InlineData("prices.csv", "name,price\nTea,1.5\n", "B2")]
+    [InlineData("prices.tsv", "name\tprice\nTea\t1.5\n", "B2")]
+    [InlineData("prices.xml", "<items><item><price>1.5</price></item></items>", "A2")]
+    public void DelimitedTextToXlsxKeepsDotDecimalsUnderACommaCulture(string name, string content, string cell)
     {
         using var sandbox = new CliSandbox();
         var input = sandbox.WriteText(name, content);
@@ -216,22 +217,7 @@ public class CliConversionTests
 
         Assert.True(code == 0, stderr);
         using var workbook = new XLWorkbook(sandbox.PathOf("prices.xlsx"));
-        Assert.Equal(1.5, workbook.Worksheet(1).Cell("B2").GetDouble());
-    }
-
-    [Fact]
-    public void XmlToXlsxKeepsDotDecimalsUnderACommaCulture()
-    {
-        using var sandbox = new CliSandbox();
-        var input = sandbox.WriteText("prices.xml", "<items><item><price>1.5</price></item></items>");
-        var environment = CliSandbox.ProfileEnvironment(sandbox.PathOf("profile"));
-        environment["LC_ALL"] = "de_DE.UTF-8";
-
-        var (code, _, stderr) = CliProcess.Run(environment, "convert", "--input", input, "--output-format", "xlsx");
-
-        Assert.True(code == 0, stderr);
-        using var workbook = new XLWorkbook(sandbox.PathOf("prices.xlsx"));
-        Assert.Equal(1.5, workbook.Worksheet(1).Cell("A2").GetDouble());
+        Assert.Equal(1.5, workbook.Worksheet(1).Cell(cell).GetDouble());
     }
 
     [Fact]
