@@ -109,7 +109,7 @@ public sealed class RetryDecisionTests : IDisposable
     [InlineData("out.webm")]
     [InlineData("out.ogg")]
     [InlineData("out.opus")]
-    public async Task Ogg_video_re_encode_repair_writes_codecs_that_ogg_takes(string outputName)
+    public async Task Ogg_video_re_encode_repair_writes_codecs_that_the_output_container_takes(string outputName)
     {
         var input = PathOf("clip.ogv");
         Ffmpeg($"-f lavfi -i testsrc=size=64x48:rate=10:duration=1 -f lavfi -i sine=duration=1 -shortest -c:v libtheora -c:a libvorbis \"{input}\"");
