@@ -172,14 +172,10 @@ namespace Selmelia.Modules
             {
                 log.AppendLine();
                 log.AppendLine("=== Attempt 2: LibreOffice headless conversion ===");
-                var loOutputDir = Path.GetDirectoryName(outputPath)!;
+                // LibreOffice writes into a private folder, so a file of the user's named like its
+                // output is never replaced.
+                var loOutputDir = Path.Combine(Path.GetTempPath(), $"selmelia_lo_{Guid.NewGuid():N}");
                 var targetExt = Path.GetExtension(outputPath).TrimStart('.');
-                // A file already there under LibreOffice's input-based name that is not the
-                // requested output is the user's own, so LibreOffice then writes into a private
-                // folder instead of replacing it.
-                var loNamedOutput = Path.Combine(loOutputDir, Path.GetFileNameWithoutExtension(inputPath) + "." + targetExt);
-                if (!string.Equals(loNamedOutput, outputPath, StringComparison.OrdinalIgnoreCase) && File.Exists(loNamedOutput))
-                    loOutputDir = Path.Combine(Path.GetTempPath(), $"selmelia_lo_{Guid.NewGuid():N}");
                 if (!LibreOfficeUtility.CanConvert(inputPath, targetExt, out var loSupportReason))
                 {
                     log.AppendLine($"Result: Skipped - {loSupportReason}");
@@ -224,10 +220,8 @@ namespace Selmelia.Modules
                     }
                     finally
                     {
-                        // The private folder, when one was used, goes with whatever LibreOffice
-                        // left in it.
-                        if (!string.Equals(loOutputDir, Path.GetDirectoryName(outputPath), StringComparison.OrdinalIgnoreCase))
-                            try { Directory.Delete(loOutputDir, recursive: true); } catch { }
+                        // The private folder goes with whatever LibreOffice left in it.
+                        try { Directory.Delete(loOutputDir, recursive: true); } catch { }
                     }
                 }
                 // This runs whether the attempt failed or threw, so the next attempt always starts
